@@ -1,0 +1,49 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+namespace FenveBex {
+ internal sealed partial class Dashboard:Form{
+ /// <summary>
+ /// The button stays disabled until the request ends, to stop a double create. A failure may come
+ /// after the share was created, so the error text points to the list before retrying.
+ /// </summary>
+ private async void CreateShare(object sender,EventArgs e){var b=(Button)sender;b.Enabled=false;try{await CreateReadShare(session,name.Text,level[0].Checked?"basic":"detailed",days[0].Checked?7:(days[1].Checked?30:0));if(session.Closed)return;string value=T("GeControl Machines Feed v1 · somente leitura","GeControl Machines Feed v1 · read only","GeControl Machines Feed v1 · 読み取り専用")+"\r\nURL: "+session.Endpoint+"#token="+Uri.EscapeDataString(session.ReadToken);CopyTechnical(value);if(!statusText.IsDisposed)statusText.Text=T("Copiado. Guarde agora; o token não é exibido de novo.","Copied. Save it now; the token is not shown again.","コピーしました。トークンは再表示されません。");}catch{if(!statusText.IsDisposed)statusText.Text=T("Não foi possível criar/copiar. Confira a lista antes de repetir.","Could not create/copy. Check the list before retrying.","作成・コピーできません。一覧を確認してください。");}finally{if(!b.IsDisposed)b.Enabled=true;}}
+ private async void Share(FlowLayoutPanel p){await ShareList(p);}
+ private async void List(FlowLayoutPanel p){await ShareList(p);}
+ /// <summary>
+ /// The URL must end with the shares path and answer a GET before it is applied. On failure the
+ /// stored admin URL and token are cleared, unless the form is closing.
+ /// </summary>
+ private EventHandler ManagementApply(TextBox url,TextBox token,Label status){async void apply(object sender,EventArgs e){try{string endpoint=FeedClient.Endpoint(url.Text.Trim(),test).AbsoluteUri;if(!endpoint.EndsWith("/machines/v1/shares",StringComparison.Ordinal))throw new InvalidDataException();string normalized=FeedClient.Token(token.Text);await FeedClient.Request(endpoint,normalized,"GET",null,test,"");ApplyFeedManagement(session,p,endpoint,normalized,anchor);}catch{if(session.Closed||p.IsDisposed||disposed)return;adminUrl="";adminToken="";if(!status.IsDisposed)status.Text=T("Gestão indisponível","Management unavailable","管理に接続できません");}}return apply;}
+ /// <summary>
+ /// Controls are copied out first, because removing from p.Controls while enumerating it would
+ /// change the collection. Only rows tagged "share-row" are removed; other controls stay.
+ /// </summary>
+ private async Task LoadAdmin(FlowLayoutPanel p){try{JavaScriptSerializer j=Program.Json;object json=j.DeserializeObject(await FeedClient.Request(adminUrl,adminToken,"GET",null,test,""));if(p.IsDisposed)return;var old=new Control[p.Controls.Count];p.Controls.CopyTo(old,0);foreach(var c in old)if(c.Tag as string=="share-row"){p.Controls.Remove(c);c.Dispose();}
+     // Only ids of exactly 24 lowercase hex characters are accepted, since the id is appended to
+     // the revoke URL path.
+     foreach(var item in Arr(Get(json,"shares"))){var id=S(Get(item,"id"));if(!Regex.IsMatch(id,"\\A[a-f0-9]{24}\\z"))continue;var l=new Label{Text=SafeLabel(Get(item,"name"),"")+" · "+(S(Get(item,"level"))=="basic"?T("Básico","Basic","基本"):T("Detalhado","Detailed","詳細"))+" · "+(Get(item,"expires_at")==null?T("Sem validade","No expiry","無期限"):ResetTime(Get(item,"expires_at")))+"\n"+T("Último acesso: ","Last access: ","最終アクセス: ")+ResetTime(Get(item,"last_access")),AutoSize=true,Tag="share-row",MaximumSize=new Size(p.Width-SlimMachineHeight,0)};
+      // The revoke URL and token are captured at click time, so a later admin change does not
+      // redirect this DELETE. The panel refreshes only if this confirmation is still the open
+      // popover.
+      p.Controls.Add(l);EventHandler r=(sender,e)=>{string revokeUrl=adminUrl+"/"+id,revokeToken=adminToken;var anchor=SourceControlAnchor((Control)sender);ToolStripDropDown confirmation=null;async Task revokeAndRefresh(){await FeedClient.Request(revokeUrl,revokeToken,"DELETE",null,test,"");if(!disposed&&confirmation!=null&&!confirmation.IsDisposed&&confirmation.Visible&&ReferenceEquals(sourcePopover,confirmation))SharePanel(anchor);}SourceConfirmation(anchor,T("Revogar link","Revoke link","リンクを失効させる"),T("Revogar este link agora?","Revoke this link now?","このリンクを失効させますか？"),T("Revogar","Revoke","失効させる"),()=>revokeAndRefresh());confirmation=sourcePopover;};var b=ActionButton(p,T("Revogar","Revoke","失効させる"),r);b.Tag="share-row";}
+   }catch{if(!p.IsDisposed)Caption(p,T("Lista indisponível","List unavailable","一覧を取得できません"));}}
+/// <summary>
+/// The source is checked again after the await because the source list may have changed while the
+/// request ran. If saving fails, the new source is removed so memory matches what was stored.
+/// </summary>
+private async Task AddSource(string text,string token,string name,Func<bool> active,string pin=null){var part=FeedClient.Parse(text,token);var url=FeedClient.Endpoint(part.Key,test).AbsoluteUri;CheckNewSource(url,part.Value);Source s=new Source{Url=url,Token=part.Value,ColorHex=palette[sources.Count%palette.Length],Pin=pin??""};var json=await FeedClient.Request(s.Url,s.Token,"GET",null,test,s.Pin);string body=json;if(!active())throw new OperationCanceledException();CheckNewSource(url,part.Value);var root=FeedRoot(body);s.Machines=ParseFeed(s,body);s.Name=SafeLabel(name,SafeLabel(Get(root,"name"),T("Fonte","Source","接続先")));s.Error="";sources.Add(s);try{SaveSources();}catch{sources.Remove(s);throw;}}
+ private byte[] ExportVault(byte[] secret){return FeedVault.Export(secret,"synthetic-password-210");}
+ private byte[] ImportVault(byte[] portable){return FeedVault.Import(portable,"synthetic-password-210");}
+ private byte[] ImportVaultWrong(byte[] portable){return FeedVault.Import(portable,"wrong-password-210");}
+ private byte[] ImportVaultRefused(byte[] portable){return FeedVault.Import(portable,"synthetic-password-210");}
+ private bool MapIsSource(Hit h,Source s){return h.Kind=="group:"+s.Id;}
+ private bool ColumnIsSource(Hit h,Source s){return h.Kind=="group:"+s.Id;}
+ private bool SearchSelectsSource(Hit h,Source s){return h.Kind=="select"&&h.Machine.Source==s;}
+}
+}
