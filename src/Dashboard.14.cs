@@ -469,7 +469,7 @@ namespace FenveBex
             return id.Length == 0 ? null : homeMachines.Find(delegate (Machine m) { return S(Get(m.Data, "id")) == id; });
         }
 
-        private async Task RepairHouseConnection()
+        private async Task RepairHouseConnectionThroughApi()
         {
             await Api.Repair();
             // The wait gives the machine time to send a fresh heartbeat before visto_epoch is
@@ -508,7 +508,7 @@ namespace FenveBex
         private bool HandleHouseProfileClick(Hit hit)
         {
             if (hit.Kind == "profile-back") { NavigateHouse("machines"); return true; }
-            if (hit.Kind == "profile-repair") { RepairHouseConnectionFromClick(); return true; }
+            if (hit.Kind == "profile-repair") { StartHouseRepair(); return true; }
             if (hit.Kind.StartsWith("profile-tab:", StringComparison.Ordinal))
             {
                 houseProfileTab = hit.Kind.Substring(12);
@@ -534,7 +534,7 @@ namespace FenveBex
             houseRepairing = true;
             Invalidate();
             try { await Api.Repair(); await Task.Delay(3600); }
-            catch (Exception ex) { LogNotice("profile-repair " + ex.Message); }
+            catch (Exception ex) { PainelLog("profile-repair " + ex.Message); }
             finally
             {
                 // The result is set in finally, so a failed Repair call still clears

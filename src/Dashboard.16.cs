@@ -17,6 +17,7 @@ namespace FenveBex
 {
     sealed partial class Dashboard : Form
     {
+        enum AlertPhase { Detected, Linked, Queued, Assigned, Resolved, Ended }
         Color HouseAlertTone(object row)
         {
             switch (S(Get(row, "severity")))

@@ -296,7 +296,7 @@ internal sealed partial class Dashboard : Form {
           Post(D("t", "perfil.estado", "sessao", D("tipo", "local")));
           // A route that was queued while the panel was loading is delivered only after hello and
           // the first snapshot.
-          PushPainel(); if (pendingPainelRoute != null) { Post(pendingPainelRoute); pendingPainelRoute = null; } RefreshStartupForPainel(); break;
+          PushPainel(); if (pendingPainelRoute != null) { Post(pendingPainelRoute); pendingPainelRoute = null; } MenuStartupVoid(); break;
         // A request whose req is not exactly 36 characters gets no reply.
         case "perfil.equipar": if (req.Length == 36)
           // A standalone panel cannot resolve/download/verify a FenveBex capability.
@@ -308,17 +308,17 @@ internal sealed partial class Dashboard : Form {
           // system's native window move.
           if (WindowState == FormWindowState.Normal && !dashboardFullscreen) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } break;
         case "win": PainelWindow(S(Get(o, "action"))); break; case "setting": PainelSetting(S(Get(o, "key")), Get(o, "value")); break;
-        case "settings.restore": RestorePainelSettings(S(Get(o, "section"))); break;
+        case "settings.restore": SettingsResetSection(S(Get(o, "section"))); break;
         case "conn.add": case "conn.test": ConnAdd(req, o, t == "conn.test"); break; case "conn.edit": ConnEdit(req, o); break;
-        case "conn.probe": ProbeConnection(req, S(Get(o, "id"))); break;
+        case "conn.probe": PainelRefreshSource(req, S(Get(o, "id"))); break;
         // The id is read now, because the removal runs after this handler returns. Exceptions
         // thrown there are not caught by the catch below.
         case "conn.remove": string id = S(Get(o, "id")); BeginInvoke(new Action(() => ConnRemove(req, id))); break;
         case "export": string name = S(Get(o, "name")), content = S(Get(o, "content"));
           BeginInvoke(new Action(() => { var outcome = WriteFile(name, content); Result(req, outcome.Ok, outcome.Ok ? null : outcome.Message,
             outcome.Ok ? (object)outcome.Message : null); PushPainel(); })); break;
-        case "open": PainelOpen(S(Get(o, "what"))); break; case "update.check": CheckUpdateForPainel(); break;
-        case "update.apply": UseUpdateAction(); break;
+        case "open": PainelOpen(S(Get(o, "what"))); break; case "update.check": MenuUpdateVoid(); break;
+        case "update.apply": UpdateAction(); break;
         case "notify.test": if (tray != null) tray.ShowBalloonTip(4000, "GeControl · " + T("teste", "test", "テスト"), T("Notificações nativas funcionando.", "Native notifications are working.", "ネイティブ通知は正常です。"), ToolTipIcon.Info); break;
         case "notify.event":
           if (tray == null || !desktopAlerts || QuietAlerts()) break;

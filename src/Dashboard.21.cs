@@ -32,8 +32,9 @@ internal sealed partial class Dashboard : Form {
   internal bool Collapsed;internal double Stamp;
   internal List<Machine> Machines=new List<Machine>();
   internal object Flow, Root;
+  internal string Label,Status;internal bool Enabled; // SCAFFOLD (T3): decide these from the provisioning result
  }
- private class Machine {public Source Source;public Dictionary<string,object> Data;public int Scroll,ConfigScroll;public List<PointF> History=new List<PointF>();}
+ private class Machine {public Source Source;public Dictionary<string,object> Data;public int Scroll,ConfigScroll;public List<PointF> History=new List<PointF>();public string Id{get{return S(Get(Data,"id"));}}}
  private sealed partial class Grid {
   internal readonly List<RectangleF> Cells=new List<RectangleF>();
   internal Grid(float width,float height,int count) {
@@ -47,8 +48,9 @@ internal sealed partial class Dashboard : Form {
    for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(width2+OsIconSize),Machines.Y,width2,Machines.Height));
   }
  }
- private class Hit {public RectangleF Bounds;public string Kind;public Machine Machine;}
- private class TipHit {public RectangleF Bounds;public string Text;}
+ private class Hit {public RectangleF Bounds;public string Kind;public Machine Machine;public string Id,Text,Action;public object Observation;public Source Source;public SettingHit Setting;}
+ private sealed class SettingHit {public string Key;}
+ private class TipHit {public RectangleF Bounds;public string Text;public PointF Point{get{return new PointF(Bounds.X+Bounds.Width/2,Bounds.Y+Bounds.Height/2);}}public string Help{get{return Text;}}}
  private class DesktopDropDown : ToolStripDropDown {
   protected override CreateParams CreateParams {
    get {
@@ -84,7 +86,7 @@ internal sealed partial class Dashboard : Form {
   }
  }
  private sealed class ReadShareSession : IDisposable {
-  internal string Endpoint="https://feed.example/machines/v1/feed";internal string ReadToken="";internal bool Revealed;internal bool Closed;internal Action Changed;
+  internal string Endpoint="https://feed.example/machines/v1/feed";internal string ReadToken="";internal string Notice="";internal bool Revealed;internal bool Closed;internal Action Changed;
   internal void Created(string endpoint,string readToken) {
    // A late creation result after Dispose is ignored, so a closed session never regains a token.
    if(Closed)return;
@@ -389,6 +391,7 @@ internal sealed partial class Dashboard : Form {
  }
  private sealed class HouseArtFrame {
   internal RectangleF Bounds;internal Machine Machine;internal string State;internal Color Tone;
+  internal string Id{get{return State;}}
  }
 
  private sealed partial class HouseModelPainter {

@@ -68,14 +68,14 @@ namespace FenveBex
   }
   private async void RefreshTick(object sender,EventArgs e)
   {
-   await Fetch();
+   await FetchFeed(true);
    if(!test&&UpdateDue(lastUpdateCheck,DateTime.UtcNow,updating))await CheckUpdate(false);
   }
   private async void StopTimerTick(object sender,EventArgs e)
   {
    PainelTick();
    RefreshAccountClock();
-   await ApplyPendingFeedProvision();
+   await ImportFeedProvision();
    await InteractionTick();
    // WaitOne(0) polls without blocking; the stop request is honoured only when
    // UpdateInteractionSafe is true.
@@ -120,7 +120,7 @@ namespace FenveBex
    ShowReleaseNotice();
    stopTimer.Start();
    StartPainelSoon();
-   await BeginShownLoad(Fetch);
+   await BeginShownLoad(() => FetchFeed(true));
    if(disposed)return;
    if(sourceStoreNotice.Length>0&&tray!=null)tray.ShowBalloonTip(8000,"GeControl",sourceStoreNotice,ToolTipIcon.Warning);
    refresh.Start();
@@ -181,7 +181,7 @@ namespace FenveBex
      if(qaTicks!=0)return;
      qaTicks=1;
      qaTimer.Stop();
-     await QaMemoryColdStart232();
+     await Qa232Memory();
      Close();
      return;
     }
@@ -202,13 +202,13 @@ namespace FenveBex
      // them.
      qaTimer.Stop();
      QaStage("feed-groups");
-     await QaGroups();
-     await Qa230();
+     await QaFeed210();
+     await QaCore();
      QaGroupSummary231();
      QaLifecycle231();
      // Legacy layout is off only while QaHouse runs.
      qaLegacyLayout=false;
-     await QaHouse();
+     await QaHouseAsync();
      qaLegacyLayout=true;
      qaLayout&=qa230;
      QaStage("idle");

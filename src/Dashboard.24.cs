@@ -313,7 +313,7 @@ namespace FenveBex
                             RebuildGroups();
                             Size=new Size(viewport.Width-24,viewport.Height-48);
                             Check230("scroll_clamp_and_no_idle_animation_"+viewport.Width+"_"+(int)(dpi*100f),scrollClamped&&flowScroll<=FlowMaxScroll()&&!flowAnimation.Enabled);
-                            await Qa230Technical(viewport,dpi);
+                            await TechnicalShareQa(viewport,dpi);
                         }
                     }
                     // The run must never have filled the real clipboard or kept a technical share

@@ -59,7 +59,7 @@ namespace FenveBex
                 });
                 QaFeed211(text211);
                 await QaFeed221(text211);
-                await QaSourcePopovers231(text211);
+                await Qa231(text211);
                 // The helpers above may have changed home state. Compact is off and the scale is 1
                 // so that later hit coordinates are predictable.
                 homeMachines.Clear(); homeMachines.AddRange(saved); homeFlow=flow0; compact=false; scale=1f;

@@ -168,8 +168,8 @@ namespace FenveBex {
     KeyValuePair<string,string> parsed=FeedClient.Parse(S(Get(source,"url")),S(Get(source,"token")));
     // A match needs the same URL, ignoring case, and the exact same token. A matching source is
     // refreshed instead of added a second time.
-    Source candidate=sources.Find(item=>string.Equals(item.Url==null?"":item.Url.AbsoluteUri,parsed.Key,StringComparison.OrdinalIgnoreCase) && item.Token==parsed.Value);
-    if(candidate==null) await AddValidatedSource(parsed.Key,parsed.Value,SafeLabel(Get(source,"name"),""),()=>test,"");
+    Source candidate=sources.Find(item=>string.Equals(item.Url??"",parsed.Key,StringComparison.OrdinalIgnoreCase) && item.Token==parsed.Value);
+    if(candidate==null) await AddSource(parsed.Key,parsed.Value,SafeLabel(Get(source,"name"),""),()=>test,"");
     else { candidate.Machines=ParseFeed(candidate,await FeedClient.Request(candidate.Url,candidate.Token,"GET",null,false,"")); candidate.Error=""; }
     // The admin fields are set before saving so that they are persisted. If the save fails they
     // are put back, so memory matches what is on disk.
@@ -178,7 +178,7 @@ namespace FenveBex {
     RebuildGroups(); WriteStatus();
     // Reached only after a successful save. vault_recreated reports whether the source store
     // raised a notice.
-    FeedProvision.Finish(new {ok=true,version=Program.VersionString,interactive_session=FeedProvision.SessionId,admin_configured=true,groups=sources.ConvertAll(item=>(object)new {url=item.Url==null?null:item.Url.AbsoluteUri,name=item.Name,label=item.Label,enabled=item.Enabled,status=item.Status,machines=item.Machines.Count,error=item.Error}),vault_recreated=sourceStoreNotice.Length>0});
+    FeedProvision.Finish(new {ok=true,version=Program.VersionString,interactive_session=FeedProvision.SessionId,admin_configured=true,groups=sources.ConvertAll(item=>(object)new {url=item.Url,name=item.Name,label=item.Label,enabled=item.Enabled,status=item.Status,machines=item.Machines.Count,error=item.Error}),vault_recreated=sourceStoreNotice.Length>0});
    } catch(Exception e){try{File.WriteAllText(Path.Combine(FeedProvision.Root,"result.json"),Program.Json.Serialize(new {ok=false,version=Program.VersionString,error=SourceError(e)}),new UTF8Encoding(false));}catch{}} finally{feedProvisionBusy=false;}
   }
  }

@@ -37,7 +37,7 @@ internal sealed partial class Dashboard : Form {
                 FeedCheck("231_filter_no_white_margin", edge.R < 100 && edge.G < 120 && edge.B < 150);
             }
             more.Close();
-            await QaThemedConfirmation231();
+            await PerformSourceConfirmationQaIfRequested(RectangleF.Empty);
             using (var feed = new LocalFeedQA(standard)) {
                 AddSourcePanel(new RectangleF(12, 64, 126, 26));
                 var first = sourcePopover;
@@ -91,9 +91,9 @@ internal sealed partial class Dashboard : Form {
         if (!test || !qaMemoryOnly || qaTicks != 1 || qaTimer.Enabled) throw new InvalidOperationException("Cold replay requires first isolated QA tick");
         try {
             QaStage("cold-gui-replay");
-            await QaMemory232();
+            await RunMemory232Replay();
         } catch (Exception ex) { qaError = ex.GetType().Name; qa232MemoryPass = false; ExitCode = 2; }
-        // An exception from QaMemory232 is recorded by type name with exit code 2, and the report
+        // An exception from RunMemory232Replay is recorded by type name with exit code 2, and the report
         // is still written below.
         var geometryPass = Width <= WorkArea.Width && Height <= WorkArea.Height;
         var foregroundPass = qaForeground == GetForegroundWindow();

@@ -46,7 +46,7 @@ namespace FenveBex {
     houseOpen="";
     Check230("400_grid_four_three_two_one_equal_cards",gridOk);
     Check230("400_idle_and_working_animate_without_pointer",houseHovered.Length==0&&houseTimer.Enabled&&houseAnimated.Exists(f=>f.Id=="idle")&&houseAnimated.Exists(f=>f.Id=="working")&&!houseAnimated.Exists(f=>f.Id=="alert"));
-   await QaHouseIdleMotion();
+   await Production400IdleResourceAsync();
    var data=new Dictionary<string,object>();
    data["id"]="qa-guardian-task"; data["name"]="QA · leitura de telemetria"; data["status"]="queued"; data["machine"]="desktop";
    var alert=new Dictionary<string,object>();

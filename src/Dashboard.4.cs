@@ -132,8 +132,8 @@ namespace FenveBex
    int width=parent.ClientSize.Width-SlimMachineHeight;var toggle=ActionButton(parent,T("Para desenvolvedores ▾","For developers ▾","開発者向け ▾"),delegate{});toggle.Name="technical-expand";
    var content=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Width=width,MaximumSize=new Size(width,0),Margin=Padding.Empty,Visible=false};
    parent.Controls.Add(content);technicalContent=content;
-   // The panel is rebuilt so its size follows the expanded or collapsed content.
-   toggle.Click+=delegate{content.Visible=!content.Visible;SharePanel();};
+   // The popover is refitted so its size follows the expanded or collapsed content.
+   toggle.Click+=delegate{content.Visible=!content.Visible;FitSourcePopover(parent,sourcePopover);};
    Caption(content,T("Feed v1 · somente leitura · HTTPS GET","Feed v1 · read only · HTTPS GET","Feed v1 · 読み取り専用 · HTTPS GET"));
    var endpoint=Input(content,session.Endpoint,false,false);endpoint.ReadOnly=true;endpoint.Name="technical-endpoint";
    Caption(content,"Authorization: Bearer · schema: fenvebex-machines-feed/1");

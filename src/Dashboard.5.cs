@@ -155,13 +155,13 @@ s.Stamp = generated; s.Root = root; RememberSummaryTelemetry(s, json); return re
 /// <summary>
 /// The snapshot lets the source list change while a refresh is awaited.
 /// </summary>
-async Task RefreshSources() { foreach (Source s in sources.ToArray()) await RefreshSource(s); }
+async Task RefreshSourcesInTurn() { foreach (Source s in sources.ToArray()) await RefreshSourceBasicLevel(s); }
 /// <summary>
 /// The feed is parsed and then re-serialized before ParseFeed sees it. machineMessage is reset only
 /// when the error text changes, so a repeating failure is not re-posted. The rebuild runs on the UI
 /// thread and is skipped until the handle exists.
 /// </summary>
-async Task RefreshSource(Source s) { try { string url = s.Url + "?level=auto&basic=true&activity=false"; object feedRoot = Program.Json.DeserializeObject(await FeedClient.Get(url, s.Token)); s.Machines = ParseFeed(s, Program.Json.Serialize(feedRoot)); s.Error = ""; machineMessage = ""; } catch (Exception ex) { string error = SourceError(ex); if (s.Error != error) { s.Error = error; machineMessage = SourceError(ex); } } if (IsHandleCreated) { BeginInvoke((Action)delegate { RebuildGroups(); ResizeDashboard(); }); InvalidateTelemetry(); } }
+async Task RefreshSourceBasicLevel(Source s) { try { string url = s.Url + "?level=auto&basic=true&activity=false"; object feedRoot = Program.Json.DeserializeObject(await FeedClient.Get(url, s.Token)); s.Machines = ParseFeed(s, Program.Json.Serialize(feedRoot)); s.Error = ""; machineMessage = ""; } catch (Exception ex) { string error = SourceError(ex); if (s.Error != error) { s.Error = error; machineMessage = SourceError(ex); } } if (IsHandleCreated) { BeginInvoke((Action)delegate { RebuildGroups(); ResizeDashboard(); }); InvalidateTelemetry(); } }
 void DrawSourceToolbar(Graphics g, float? top = null, float left = 12) { float y = top ?? 130; string[] labels = { T("Compartilhar", "Share", "共有"), T("+ Adicionar fonte", "+ Add source", "＋接続先") }; string[] kinds = { "share", "add-source" }; for (int i = 0; i < 2; i++) { RectangleF r = new RectangleF(left + (i==0?0:108), y, i==0?100:126, 26); Fill(g, r, Color.FromArgb(36,49,67), 6); CenterLabel(g, labels[i], small, cyan, r); hits.Add(new Hit{Bounds=r, Kind=kinds[i]}); } string name = sourceFilter == "home" ? HomeName : T("Todos", "All", "すべて"); Source selected = sources.Find(delegate(Source x) { return x.Id == sourceFilter; }); if (selected != null) name = selected.Name; RectangleF sel = new RectangleF(left + 242, y, 146, 26); Fill(g, sel, Color.FromArgb(36,49,67), 6); CenterLabel(g, name + " ▾", small, ink, sel); hits.Add(new Hit{Bounds=sel, Kind="source-filter"}); tips.Add(new TipHit{Bounds=sel, Text=name}); }
 int NavigationContent() { return SummaryNavigationContent(); }
 bool DrawGroups(Graphics g, RectangleF bounds) { DrawSummaryNavigation(g, bounds); return true; }

@@ -159,8 +159,8 @@ internal sealed partial class Dashboard : Form
             // success.
             if (completed || busy) return; busy = true; add.Enabled = transfer.Enabled = false; add.Text = T("Testando linha segura…", "Testing through the secure line…", "安全な経路を確認しています…");
             // The popover closes only if it is still the current one. The lambda lets
-            // AddValidatedSource check the same thing.
-            try { await AddValidatedSource(source.Text, token.Text, "", () => sourcePopover == input); completed = true; if (sourcePopover == input) sourcePopover.Close(); }
+            // AddSource check the same thing.
+            try { await AddSource(source.Text, token.Text, "", () => sourcePopover == input); completed = true; if (sourcePopover == input) sourcePopover.Close(); }
             catch { status.Text = T("Endereço, token ou servidor inválido.", "Invalid address, token or server.", "アドレス、トークン、またはサーバーが無効です。"); }
             finally { busy = false; if (!completed) { add.Enabled = transfer.Enabled = true; add.Text = T("Testar e adicionar", "Test and add", "接続テスト・追加"); } fit?.Invoke(); }
         };
@@ -273,7 +273,7 @@ internal sealed partial class Dashboard : Form
                 // checked, the value is null.
                 int choice = -1; for (int i = 0; i < days.Length; i++) if (days[i].Checked) choice = i; int? pickedDays = choice < 0 ? (int?)null : new[] { 7, 30, 0 }[choice];
                 Dictionary<string, object> response;
-                using (var request = new HttpReq("POST", adminUrl + "/shares", session, new
+                using (var request = new HttpReq("POST", adminUrl + "/shares", adminToken, new
                 {
                     name = name.Text,
                     level = level[1].Checked ? "detailed" : "basic",

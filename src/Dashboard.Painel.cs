@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 namespace FenveBex {
   sealed partial class Dashboard {
+    enum UpdateStatus { None, Current, Available, Downloading, Verifying, Ready, Waiting, Installing, Error }
     async Task CheckUpdate(bool manual) {
       if (updating || disposed || test || updateStatus == UpdateStatus.Waiting ||
           updateStatus == UpdateStatus.Installing) return;
@@ -20,7 +21,7 @@ namespace FenveBex {
       try {
         try {
           object manifest = Program.Json.DeserializeObject(Encoding.UTF8.GetString(
-              await Program.Download(MemoryManifestUrl, 16384, 5000)));
+              await Program.Download(Program.ManifestUrl, 16384, 5000)));
           string version = S(Get(manifest, "version"));
           Version parsed;
           // The version must be exactly three numeric parts and survive a round trip through
@@ -37,7 +38,7 @@ namespace FenveBex {
           string hash = S(Get(manifest, "sha256"));
           // The manifest's url must equal the address built from the manifest location and
           // version. Any other url rejects the whole manifest.
-          string url = new Uri(new Uri(MemoryManifestUrl),
+          string url = new Uri(new Uri(Program.ManifestUrl),
                                "releases/FenveBex.Widget-" + version + ".zip").AbsoluteUri;
           if (!Regex.IsMatch(hash, "\\A[0-9a-fA-F]{64}\\z") ||
               S(Get(manifest, "url")) != url)

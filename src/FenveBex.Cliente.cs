@@ -127,7 +127,7 @@ sealed partial class Dashboard : Form {
    QaSettingsPreferences();QaHouseShell();QaHouseRoutes(house[1]);
    NavigateHouse("local");CaptureHouseQA("400-esta-maquina");
    Check230("400_local_machine_using_host_identity",ReferenceEquals(LocalHouseMachine(),house[1])&&houseProfileTab=="running"&&hits.Exists(h=>h.Kind=="house-profile-back")&&HouseFinishedToday(house[1]).Count==1);
-   await QaHouseGuardianAndGrid(house[1]);
+   await Production400GuardianResponsiveInnerAsync(house[1]);
    // A selected status can be zero while the home summary is non-empty.
    NavigateHouse("summary");selected=SummarySelection("remote-fixture");this.machines.Clear();
    Check230("302_status_counts_casa_when_external_view_empty",!Stale&&StatusMachineCount==house.Count);

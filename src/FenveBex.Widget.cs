@@ -95,7 +95,7 @@ namespace FenveBex
                     {
                         try
                         {
-                            byte[] manifestBytes = await Program.Download(MemoryManifestUrl, 16384, 5000);
+                            byte[] manifestBytes = await Program.Download(Program.ManifestUrl, 16384, 5000);
                             object manifest = Program.Json.DeserializeObject(Encoding.UTF8.GetString(manifestBytes));
                             // This counts as warmed only if the manifest version has three
                             // dot-separated numeric parts and the await came back on the UI
@@ -298,7 +298,7 @@ namespace FenveBex
                     transport_cpu_ms = transportCpu,
                     ingest_cpu_ms = ingestCpu,
                     private_endpoints_used = false,
-                    public_tls_url = MemoryManifestUrl,
+                    public_tls_url = Program.ManifestUrl,
                     public_tls_warmed = tlsWarmed,
                     tls_error = tlsError,
                     error = replayError,
@@ -394,7 +394,7 @@ namespace FenveBex
             Invalidate();
             try
             {
-                await Fetch(false);
+                await FetchFeed(false);
                 Machine local = LocalHouseMachine();
                 // A stale feed means the VPS never answered. A missing or non-current local
                 // machine means the VPS answered but this computer's heartbeat is absent. Each

@@ -109,6 +109,16 @@ namespace FenveBex
                 finally { if (gotMutex) mutex.ReleaseMutex(); }
             }
         }
+        /// <summary>
+        /// The JSON goes to a temporary file beside the target first, so a reader never sees a
+        /// half-written file.
+        /// </summary>
+        internal static void WriteJsonAtomic(string path, string json)
+        {
+            string temporary = path + ".tmp";
+            File.WriteAllText(temporary, json, new UTF8Encoding(false));
+            if (File.Exists(path)) File.Replace(temporary, path, null); else File.Move(temporary, path);
+        }
         internal static async Task<byte[]> Download(string url, int limit, int ms = 5000)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

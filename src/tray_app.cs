@@ -190,7 +190,7 @@ private sealed class AddSourcePopup
   try{
    try{
     KeyValuePair<string,string> parsed=owner.ParseSourcePaste(text.Text,token.Visible?token.Text:"");
-    await owner.AddValidatedSource(parsed.Key,parsed.Value,"",Open,"");
+    await owner.AddSource(parsed.Key,parsed.Value,"",Open,"");
     // The popup can close while the test connection runs. Once it is gone, no control is touched
     // and the result is dropped.
     if(panel.IsDisposed||popup.IsDisposed||!popup.Visible)return;
