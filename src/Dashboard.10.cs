@@ -12,6 +12,20 @@ using System.Windows.Forms;
 namespace FenveBex
 {
 internal sealed partial class Dashboard : Form {
+    // The selected machine id, or "summary:<group>" for a group summary. Slim machine rows advance
+    // SlimMachineStep. RailWidth is the width of the house rail, also the blue of the rows' inset.
+    private string selected;
+    private const int SlimMachineStep = 44, RailWidth = 54;
+    // The "Updated to X" note and its expiry (UTC).
+    private string releaseNotice = "";
+    private DateTime releaseNoticeUntil;
+    // The feed announced a newer widget; InteractionTick consumes it.
+    private bool updateHintPending;
+    // Input tracking for the heartbeat: the message filter, this process and its session, and the
+    // last input the app saw (epoch seconds).
+    private InteractionFilter interactionFilter;
+    private int interactionProcessId, interactionSessionId;
+    private double lastInteractionEpoch;
     /// <summary>
     /// This never runs in test mode. Any IO failure quietly skips the notice.
     /// </summary>

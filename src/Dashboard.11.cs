@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections;
 using System.Linq;
+using System.IO;
 using System.Web.Script.Serialization;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -9,6 +10,40 @@ using System.Windows.Forms;
 
 namespace FenveBex {
     internal sealed partial class Dashboard : Form {
+        /// <summary>
+        /// Live data: the machine reports online, is not flagged stale, and its feed is current. A
+        /// remote machine follows its source; a home machine needs a loaded, fresh home snapshot.
+        /// </summary>
+        bool Current(Machine m) { return B(Get(m.Data, "online")) && !B(Get(m.Data, "stale")) && (m.Source != null ? SourceCurrent(m.Source) : !failed && !Stale); }
+        /// <summary>
+        /// Takes in a home snapshot {gerado_epoch, maquinas, fluxo_ia, dashboard}. Its shape is
+        /// checked before anything changes, so a bad snapshot throws and leaves the previous one.
+        /// Machines keep the scroll positions of the same id in the previous snapshot.
+        /// </summary>
+        void ApplyHome(object root) {
+            if (!(root is Dictionary<string, object>) || !(Get(root, "maquinas") is object[])) throw new InvalidDataException("format:maquinas");
+            var list = new List<Machine>();
+            foreach (object row in Arr(Get(root, "maquinas"))) {
+                var data = row as Dictionary<string, object>;
+                if (data == null) throw new InvalidDataException("format:maquinas");
+                Machine previous = homeMachines.Find(delegate(Machine m) { return m.Id == S(Get(data, "id")); });
+                list.Add(new Machine { Data = data, Scroll = previous == null ? 0 : previous.Scroll, ConfigScroll = previous == null ? 0 : previous.ConfigScroll });
+            }
+            homeMachines.Clear(); homeMachines.AddRange(list);
+            homeFlow = Get(root, "fluxo_ia"); dashboardData = Get(root, "dashboard"); epoch = N(Get(root, "gerado_epoch"), 0);
+        }
+        /// <summary>
+        /// A home poll. The snapshot goes in while the chosen group stays, so a source filter keeps
+        /// showing that source. Its history points are compacted, its queue and published version
+        /// may raise notices, and a good snapshot clears the failed flag.
+        /// </summary>
+        void ApplyHomeFeed(string json) {
+            object root = Program.Json.DeserializeObject(json);
+            ApplyHome(root); failed = false;
+            CompactHomeHistories(Get(root, "maquinas"));
+            ObserveQueueNotices(root); ObservePublishedWidget(root);
+            RebuildGroups();
+        }
         /// <summary>
         /// An activity counts as running unless it is stale, flagged paused, or its state is in the
         /// stop list. Unknown or empty states count as running. "estado" wins over "state" whenever

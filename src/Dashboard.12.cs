@@ -14,6 +14,27 @@ namespace FenveBex
 {
     internal sealed partial class Dashboard : Form
     {
+        /// <summary>
+        /// Swaps the points of each home row's history arrays (compactHomeHistoryKeys) for compact
+        /// HistoryPoints, in place. An array changes only when it is a plain object[] whose every
+        /// point compacts; points already compact are skipped. Returns the points converted.
+        /// </summary>
+        private int CompactHomeHistories(object rows)
+        {
+            int converted = 0;
+            foreach (object row in Arr(rows))
+                foreach (string key in compactHomeHistoryKeys)
+                {
+                    var points = Get(row, key) as object[];
+                    if (points == null || points.GetType() != typeof(object[])) continue;
+                    var compact = new HistoryPoint[points.Length]; bool complete = true;
+                    for (int i = 0; i < points.Length && complete; i++) if (!(points[i] is HistoryPoint)) { compact[i] = HistoryPoint.TryCompact(points[i]); complete = compact[i] != null; }
+                    if (!complete) continue;
+                    for (int i = 0; i < points.Length; i++) if (compact[i] != null) { points[i] = compact[i]; converted++; }
+                }
+            return converted;
+        }
+
         private void QaHistoryPoint232()
         {
             var legacy = new List<object>();

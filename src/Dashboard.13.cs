@@ -1,6 +1,9 @@
 using System; using System.Collections.Generic; using System.Collections; using System.Diagnostics; using System.Drawing; using System.Drawing.Drawing2D; using System.Globalization; using System.IO; using System.Net; using System.Runtime.InteropServices; using System.Security.Principal; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Windows.Forms;
 namespace FenveBex{
 internal sealed partial class Dashboard:Form{
+// Per source id, the queue and alert telemetry of its last feed; per group, a stand-in Machine that
+// only holds the scroll position of that group's summary.
+readonly Dictionary<string,object> summarySourceTelemetry=new Dictionary<string,object>();readonly Dictionary<string,Machine> summaryScrollStates=new Dictionary<string,Machine>();
 void QaGroupSummary231(){
 // This routine clears the live machine, source and cache collections, so it must never run outside
 // isolated test mode.

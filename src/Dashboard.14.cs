@@ -19,6 +19,11 @@ namespace FenveBex
 {
     internal sealed partial class Dashboard : Form
     {
+        private int houseScroll;
+        private string houseProfileId = "", houseProfileTab = "charts";
+        private bool houseRepairing;
+        private Bitmap houseListMarks;
+
         private string HouseFilterLabel(string field, string value)
         {
             // Empty values are shown, searched and grouped under HouseUnknown.
@@ -167,7 +172,7 @@ namespace FenveBex
             {
                 // The skip field lets the filter menu count a field's values while ignoring that
                 // field's own filter, so the other choices still show non-zero counts.
-                if (filter.Key != skip && entry.Field(filter.Key) != filter.Value) return false;
+                if (filter.Key != skip && !string.Equals(entry.Field(filter.Key), filter.Value, StringComparison.CurrentCultureIgnoreCase)) return false;
             }
             // With no search text, any row that passed the filters matches.
             if (options.Search.Length == 0) return true;
@@ -468,6 +473,9 @@ namespace FenveBex
             // An empty local id returns null without searching.
             return id.Length == 0 ? null : homeMachines.Find(delegate (Machine m) { return S(Get(m.Data, "id")) == id; });
         }
+
+        // Unix epoch seconds as a UTC time; 0 gives the epoch itself.
+        private static DateTime UnixUtc(double seconds) { return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(seconds); }
 
         private async Task RepairHouseConnectionThroughApi()
         {

@@ -12,6 +12,18 @@ using System.Windows.Forms;
 
 namespace FenveBex {
     internal sealed partial class Dashboard : Form {
+        private int houseProfileHours;
+        // gerado_epoch of the applied home snapshot; Stale is measured from it.
+        private double epoch;
+        private readonly System.Windows.Forms.Timer houseTimer = new System.Windows.Forms.Timer();
+        // Animated art frames of the last paint, and whether the paint running now is a frame.
+        private readonly List<HouseArtFrame> houseAnimated = new List<HouseArtFrame>();
+        private bool houseAnimationPaint;
+        // Card fill, card edge and the window behind them; the heading and value fonts, in pixels
+        // like the others.
+        private static readonly Color HouseCard = Color.FromArgb(22, 31, 46), HouseBorder = Color.FromArgb(41, 56, 78), HouseBackground = Color.FromArgb(16, 21, 31);
+        private readonly Font houseHeading = new Font("Segoe UI", 20F, FontStyle.Bold, GraphicsUnit.Pixel), houseValue = new Font("Segoe UI", 15F, FontStyle.Bold, GraphicsUnit.Pixel);
+
         private void DrawHouseProfileHero(Graphics g, Machine machine, RectangleF hero, RectangleF clip) {
             string state = HouseState(machine);
             Color tone = HouseStateColor(state);
@@ -373,6 +385,12 @@ namespace FenveBex {
                 Invalidate();
             }
         }
+
+        // SystemParametersInfoW; SPI_GETCLIENTAREAANIMATION reads whether Windows animates
+        // client areas.
+        private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
+        [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
+        private static extern bool HouseSystemParameters(uint action, uint parameter, out uint value, uint update);
 
         private void RefreshHouseSystemMotion() {
             // Follow the system's client-area animation preference; when it

@@ -17,6 +17,19 @@ namespace FenveBex
 {
     sealed partial class Dashboard : Form
     {
+        // The outer margin of the layouts.
+        const int Pad = 12;
+        // Seconds a departing signal takes to fade out.
+        const double SignalTransition = .6;
+        string houseAlertScope = "", houseAlertHovered = "";
+        RectangleF houseAlertScene;
+        int houseAlertPage;
+        // The pointer across the scene, -1..1 on each axis.
+        PointF houseAlertPointer;
+        bool houseAlertKnown;
+        ToolStripDropDown houseAlertPopover;
+        readonly Dictionary<string, HouseSignal> houseSignals = new Dictionary<string, HouseSignal>();
+        readonly List<HouseSignal> houseSignalOrder = new List<HouseSignal>();
         enum AlertPhase { Detected, Linked, Queued, Assigned, Resolved, Ended }
         Color HouseAlertTone(object row)
         {

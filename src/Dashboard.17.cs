@@ -59,6 +59,24 @@ namespace FenveBex {
         CapturePanel("304-initial-shell");failed=hide;return QaOnlyCurrentHouseShell()&&panelMode=="panel"&&!B(Get(SettingsData(),"compact"));
     }
 
+    /// <summary>
+    /// Items 0 and 1 open settings and the overview; show brings the window up first (the
+    /// self-test passes an empty action, so its hidden window stays put). The check items are kept
+    /// in fields so SetPinned, SetTaskbar, ToggleHouseEffects and the startup toggle keep them in
+    /// step, and the startup mark is read again each time the menu opens.
+    /// </summary>
+    ContextMenuStrip BuildTrayMenu(Action show){
+        var menu=NewMenu(true);
+        menu.Items.Add(T("Configurações","Settings","設定"),null,delegate{show();OpenPainelRoute("settings",null,"settings");});
+        menu.Items.Add(T("Abrir visão geral","Open overview","概要を開く"),null,delegate{show();OpenPainelRoute("summary",null,"summary");});
+        pinItem=new ToolStripMenuItem(T("Sempre na frente","Always on top","常に手前に表示"),null,delegate{SetPinned(!pinned);SaveSettings();}){Checked=pinned};
+        taskbarItem=new ToolStripMenuItem(T("Botão na barra de tarefas","Taskbar button","タスクバーに表示"),null,delegate{SetTaskbar(!taskbar);SaveSettings();}){Checked=taskbar};
+        reduceEffectsItem=new ToolStripMenuItem(T("Reduzir efeitos","Reduce effects","効果を減らす"),null,delegate{ToggleHouseEffects();}){Checked=reduceHouseEffects};
+        startupItem=new ToolStripMenuItem(T("Iniciar com o Windows","Start with Windows","Windows起動時に開始"),null,StartupMenu_Click);
+        menu.Items.AddRange(new ToolStripItem[]{new ToolStripSeparator(),pinItem,taskbarItem,reduceEffectsItem,startupItem,new ToolStripMenuItem(T("Procurar atualização","Check for updates","更新を確認"),null,delegate{MenuUpdateVoid();}),new ToolStripSeparator(),new ToolStripMenuItem(T("Sair","Exit","終了"),null,delegate{Exit();})});
+        menu.Opening+=delegate{RefreshStartupState();};
+        return menu;
+    }
     string RailLabel(string kind){switch(kind){case "summary":return T("Resumo","Overview","概要");case "local":return T("Esta máquina","This machine","このマシン");case "machines":return T("Máquinas","Machines","マシン");case "queue":return T("Fila","Queue","キュー");case "activities":return T("Em andamento","In progress","実行中");case "accounts":return T("Contas","Accounts","アカウント");case "alerts":return T("Alertas","Alerts","警告");default:return T("Configurações","Settings","設定");}}
     /// <summary>
     /// Sub-views map onto the rail item that owns them, and an open settings page overrides
@@ -71,7 +89,7 @@ namespace FenveBex {
     /// houseView untouched. Any other view resets the profile and scroll, and "local" also resets
     /// its tab and hours.
     /// </summary>
-    void NavigateHouse(string view){houseAlertHovered="";houseAlertPointer=PointF.Empty;if(view=="settings"){settingsOpen=true;houseAnimated.Clear();UpdateHouseTimer();EnterSettings();}else{settingsOpen=false;houseView=view;houseProfileId="";houseScroll=0;if(view=="local"){houseProfileTab="running";houseProfileHours=0;}}hoveredChrome="";houseHovered="";Invalidate();}
+    void NavigateHouse(string view){houseAlertHovered="";houseAlertPointer=PointF.Empty;if(view=="settings"){settingsOpen=true;houseAnimated.Clear();UpdateHouseTimer();RetrySettingsStartup();}else{settingsOpen=false;houseView=view;houseProfileId="";houseScroll=0;if(view=="local"){houseProfileTab="running";houseProfileHours=0;}}hoveredChrome="";houseHovered="";Invalidate();}
     Color AlertTone(int count){return count<=0?muted:amber;}
     /// <summary>
     /// Counts of 100 and above show as "99+".
@@ -100,6 +118,14 @@ namespace FenveBex {
     /// <summary>
     /// Work-area bounds are emptied so areas from the house view do not stay active under settings.
     /// </summary>
+    /// <summary>
+    /// The header band of every layout: the logo and name on the left and the window buttons on
+    /// the right, 30 square with 6 between them at y 17, like the banner beside them. The strip
+    /// button is drawn only in the legacy layout, the only one with a strip mode.
+    /// </summary>
+    void DrawChrome(Graphics g){BrandIcon.DrawHeader(g,brandHeader,18,20);Label(g,"GeControl",title,ink,54,21,100);var kinds=new List<string>{"pin","minimize","maximize","hide"};if(qaLegacyLayout)kinds.Insert(1,"compact");float x=LW-12-kinds.Count*36+6;
+        foreach(string kind in kinds){var bind=new RectangleF(x,17,30,30);bool active=kind=="pin"&&pinned;Color tone=SettingsAccent;if(active||hoveredChrome==kind)Fill(g,bind,Color.FromArgb(active?40:21,tone),7);ChromeIcon(g,kind,bind.X+15,bind.Y+15,active?tone:ink);
+            hits.Add(new Hit{Bounds=bind,Kind=kind});tips.Add(new TipHit{Bounds=bind,Text=kind=="pin"?T("Sempre no topo","Always on top","常に手前に表示"):kind=="compact"?T("Faixa ou painel","Strip or panel","コンパクト / パネル"):kind=="minimize"?T("Minimizar","Minimize","最小化"):kind=="maximize"?T("Maximizar","Maximize","最大化"):T("Ocultar","Hide","隠す")});x+=36;}}
     void DrawSettingsShell(Graphics g){navBounds=detailBounds=workBounds=houseViewport=RectangleF.Empty;int alerts=HouseAlerts(true).Count;DrawHouseRail(g,alerts);DrawHouseAlertTag(g,new RectangleF(LW-Pad-112,74,112,27),alerts);DrawSettings(g,new RectangleF(66,70,LW-54-24,Math.Max(1,LH-64-12-6)));}
     /// <summary>
     /// The early return skips repaints while the pointer stays on the same item. Only rail hits and
@@ -149,6 +175,14 @@ namespace FenveBex {
     /// </summary>
     void ToggleWindowSize(){if(dashboardFullscreen)SetPanelMode("panel");else{if(compact)SetPanelMode("panel");ShowWindow(Handle,WindowState==FormWindowState.Maximized?4:3);Invalidate();}}
 
+    // Click targets of the last paint, in logical units; the last match wins.
+    readonly List<Hit> hits=new List<Hit>();
+    // settingsOpen shows the settings page. hoveredChrome is the rail or header hit under the
+    // pointer, "" for none.
+    bool settingsOpen;string hoveredChrome="";
+    // Preferences kept in the settings file: tema, idioma ("" follows Windows), intervalo_s and
+    // maquinas_ocultas.
+    bool graphiteTheme;string preferredLanguage="";int settingsInterval=5;readonly HashSet<string> hiddenHouseMachines=new HashSet<string>();
     string PreferredLanguage=>preferredLanguage;
     bool IsGraphiteTheme=>graphiteTheme;
     Color SettingsAccent=>graphiteTheme?GraphiteAccent:cyan;

@@ -16,6 +16,28 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 namespace FenveBex {
 internal sealed partial class Dashboard : Form {
+  // The tray icon, created outside test mode by CreateTray.
+  private NotifyIcon tray;
+  // The painel host (FenveBex.Painel.PainelHost) and its lifecycle: on and ready once the page
+  // says so, the fallback bar, a snapshot held back while hidden; failures with the next retry;
+  // start and hidden-since times (MaxValue while shown); the start stage or last failure, the
+  // window state last posted, and the route to post once ready.
+  private object painel;
+  private bool painelOn, painelReady, painelFallback, painelDirty;
+  private int painelFalhas;
+  private DateTime painelRetry, painelStartedAt, painelHiddenAt = DateTime.MaxValue;
+  private string painelStage = "", painelLast = "", lastPanelProblem = "";
+  private object pendingPainelRoute;
+  // Queue notices: the route of the last balloon, the events already seen with their times, the
+  // tasks requeued in the last scan, the last version seen and the last accepted snapshot time.
+  private Dictionary<string, object> noticeRoute;
+  private readonly Dictionary<string, double> noticeSeen = new Dictionary<string, double>(StringComparer.Ordinal);
+  private readonly HashSet<string> noticeWaiting = new HashSet<string>(StringComparer.Ordinal);
+  private string noticeVersion;
+  private double noticeWatermark;
+  // The previous CPU sample for the painel's performance reply.
+  private DateTime sampledAt;
+  private double sampledCpu;
   private List<QueueNotice> QueueNotices(object root, double stamp, double now) {
     var result = new List<QueueNotice>();
     // A snapshot is dropped if its stamp is more than 150 s old, more than 10 s ahead, or not
@@ -189,6 +211,10 @@ internal sealed partial class Dashboard : Form {
     StopPainel();
   }
 
+  /// <summary>
+  /// StartPainelWhenReady reports its own failures, so nothing waits for it here.
+  /// </summary>
+  private void StartPainelSoon() { StartPainelWhenReady(); }
   private void DrawPainelStartup(Graphics g) {
     g.Clear(Color.FromArgb(10, 17, 31));
     var mid = ClientSize.Width / 2f;
@@ -284,13 +310,26 @@ internal sealed partial class Dashboard : Form {
     PostUpdate();
   }
   private void PostUpdate() { Post(D("t", "update", "version", Program.VersionString, "latest", updateVersion.Length > 0 ? updateVersion : null,
-    "state", updateStatus.ToString().ToLowerInvariant(), "checked_at", (long)(lastUpdateCheck - new DateTime(1970, 1, 1)).TotalSeconds)); }
+    "state", updateStatus.ToString().ToLowerInvariant(), "checked_at", lastUpdateCheck == DateTime.MinValue ? null : (object)(long)(lastUpdateCheck - new DateTime(1970, 1, 1)).TotalSeconds)); }
+  /// <summary>
+  /// conn.add and conn.test from the painel, {url, token, name, pin}: the link is tested like the
+  /// add-source popover does, and only conn.add keeps the source. The reply carries an ErrorCode.
+  /// </summary>
+  private async void ConnAdd(string req, object m, bool testOnly) {
+    try {
+      if (testOnly) { var part = FeedClient.Parse(S(Get(m, "url")), S(Get(m, "token"))); ParseFeed(new Source(), await FeedClient.Request(FeedClient.Endpoint(part.Key, test).AbsoluteUri, part.Value, "GET", null, test, S(Get(m, "pin")))); }
+      else { await AddSource(S(Get(m, "url")), S(Get(m, "token")), S(Get(m, "name")), IsNotDisposed, FeedClient.Pin(S(Get(m, "pin")))); RebuildGroups(); }
+      Result(req, true, null, null); if (!testOnly) PushPainel();
+    } catch (Exception e) { Result(req, false, ErrorCode(e), null); }
+  }
+  // Ends this window's mouse capture, before the caption drag is handed to the system.
+  [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ReleaseCapture();
   private void PainelMessage(string json) { object o; try { o = PainelJson.DeserializeObject(json); } catch { return; } string t = S(Get(o, "t"));
     string req = S(Get(o, "req")); try {
       // Ready clears the fallback, the failure count and the retry time, so the next failure
       // starts its backoff again from 10 s.
       switch (t) { case "ready": painelOn = painelReady = true; painelFallback = false; painelFalhas = 0; painelRetry = DateTime.MinValue; UpdateHouseTimer();
-          PainelArea(); Invalidate(); PainelLog("painel: pronto 5.2.0"); Post(D("t", "hello", "version", Program.VersionString, "lang", Lang, "settings", PainelSettings(),
+          PainelArea(); Invalidate(); PainelLog("painel: pronto " + Program.VersionString); Post(D("t", "hello", "version", Program.VersionString, "lang", Lang, "settings", PainelSettings(),
             "startup", settingsStartup,
             "workspace", sourceFilter == "home" ? "casa" : sourceFilter, "notes", PainelNotes(), "panel_problem", lastPanelProblem));
           Post(D("t", "perfil.estado", "sessao", D("tipo", "local")));
@@ -315,8 +354,7 @@ internal sealed partial class Dashboard : Form {
         // thrown there are not caught by the catch below.
         case "conn.remove": string id = S(Get(o, "id")); BeginInvoke(new Action(() => ConnRemove(req, id))); break;
         case "export": string name = S(Get(o, "name")), content = S(Get(o, "content"));
-          BeginInvoke(new Action(() => { var outcome = WriteFile(name, content); Result(req, outcome.Ok, outcome.Ok ? null : outcome.Message,
-            outcome.Ok ? (object)outcome.Message : null); PushPainel(); })); break;
+          BeginInvoke(new Action(() => { PainelExport(req, name, content); PushPainel(); })); break;
         case "open": PainelOpen(S(Get(o, "what"))); break; case "update.check": MenuUpdateVoid(); break;
         case "update.apply": UpdateAction(); break;
         case "notify.test": if (tray != null) tray.ShowBalloonTip(4000, "GeControl · " + T("teste", "test", "テスト"), T("Notificações nativas funcionando.", "Native notifications are working.", "ネイティブ通知は正常です。"), ToolTipIcon.Info); break;
@@ -359,7 +397,19 @@ internal sealed partial class Dashboard : Form {
       case "restore":
         // Return from non-destructive dashboard fullscreen through the same
         // normal Bounds owner before applying an ordinary maximize/restore.
-        if (dashboardFullscreen) SetPanelMode("panel"); WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; break; } PainelShown(); }
+        if (dashboardFullscreen) SetPanelMode("panel"); WindowState = action == "maximize" ? FormWindowState.Maximized : FormWindowState.Normal; break; } PainelShown(); }
+  private async void ToggleStartupForPainel() { await RefreshSettingsStartup(true, null); PostSettings(); }
+  /// <summary>
+  /// The log is copied as it is to the file the user picks.
+  /// </summary>
+  private void ExportPainelLog() {
+    using (var save = new SaveFileDialog { FileName = "ixvomex.log", Filter = "Log|*.log", OverwritePrompt = true })
+      if (File.Exists(LogPath) && save.ShowDialog(this) == DialogResult.OK) File.Copy(LogPath, save.FileName, true); }
+  /// <summary>
+  /// The menu is built again in the current language and the old one is disposed.
+  /// </summary>
+  private void RebuildLocalizedTray() { if (tray == null) return; var old = tray.ContextMenuStrip;
+    tray.ContextMenuStrip = BuildTrayMenu(() => ShowWindowFromTray(true)); if (old != null) old.Dispose(); }
   private void PainelSetting(string key, object value) {
     // A value that is not a bool reads as off, and a value that is not a string reads as an empty
     // string.

@@ -7,6 +7,8 @@ using System.Windows.Forms;
 
 namespace FenveBex {
     internal sealed partial class Dashboard : Form {
+        // Height of the account strip, the band from y 64 to 124 in the legacy layout.
+        private const int FlowHeight = 60;
         private void DrawSummary(Graphics g, RectangleF bounds) {
             string claudeWarning = ClaudeWarning();
             if (claudeWarning.Length > 0) {
@@ -109,6 +111,10 @@ namespace FenveBex {
         /// </summary>
         private string AccountDetails(object account) { var text = new System.Text.StringBuilder(); text.AppendLine(ProviderName(account) + " · " + S(Get(account, "apelido"))); text.AppendLine(CascadeLabel(account) + " · " + QuotaState(account)); if (ShowAccountReturn(account)) text.AppendLine(ReturnLabel(account)); foreach (string id in AccountWindows(account)) { object window = Get(Get(account, "janelas"), id); object left = Percent(Get(window, "restante_pct")); if (left == null) continue; text.AppendLine((id == "h5" ? "5h" : id == "mes" ? T("Mês", "Month", "月") : "7d") + T(" · usado ", " · used ", " · 使用 ") + Number(100 - N(left, 0), "%") + T(" · resta ", " · remaining ", " · 残り ") + Number(left, "%") + T(" · renova ", " · resets ", " · 更新 ") + ResetTime(Get(window, "renova_epoch"))); } text.AppendLine(T("Motores: ", "Engines: ", "エンジン: ") + EngineNames(account)); text.AppendLine(T("Agentes: ", "Agents: ", "エージェント: ") + N(Get(account, "agentes_rodando"), 0) + T(" · fila por cota: ", " · quota queue: ", " · 枠待ち: ") + N(Get(account, "fila_cota"), 0)); text.AppendLine(T("Último limite: ", "Last limit: ", "最終制限: ") + ResetTime(Get(account, "ultimo_limite_epoch"))); text.Append(T("Medição: ", "Measured: ", "計測: ") + ResetTime(Get(account, "medido_epoch"))); return text.ToString(); }
         /// <summary>
+        /// The account's windows in display order: 5 hours, 7 days, then the month.
+        /// </summary>
+        private IEnumerable<string> AccountWindows(object account) { Dictionary<string, object> windows = Map(Get(account, "janelas")); return Array.FindAll(new[] { "h5", "d7", "mes" }, windows.ContainsKey); }
+        /// <summary>
         /// An empty or missing engine list shows "—".
         /// </summary>
         private string EngineNames(object account) { var list = Arr(Get(account, "motores")); var names = list.ConvertAll(item => S(item)); string joined = string.Join(", ", names.ToArray()); return joined.Length > 0 ? joined : "—"; }
@@ -190,6 +196,13 @@ namespace FenveBex {
             g.Restore(state);
         }
 
+        /// <summary>
+        /// One line right-aligned in the box and cut with an ellipsis.
+        /// </summary>
+        private void TextAt(Graphics g, string text, Font f, Color c, RectangleF box) {
+            using (StringFormat format = new StringFormat { Alignment = StringAlignment.Far, FormatFlags = StringFormatFlags.NoWrap, Trimming = StringTrimming.EllipsisCharacter })
+            using (SolidBrush brush = new SolidBrush(c)) g.DrawString(text, f, brush, box, format);
+        }
         // Minimal notation for plan credits ("162.19" → "162.2").
         private string DecimalNumber(object value) {
             if (value == null) return "—";
@@ -210,7 +223,7 @@ namespace FenveBex {
         /// Totals of 1000 GB or more switch to decimal terabytes: 2000 shows "2 TB" and 1500 shows
         /// "1.5 TB". A missing free value hides the whole line.
         /// </summary>
-        private string DiskAbsolute(Machine m) { object free = Get(m.Data, "disco_livre_gb"), total = Get(m.Data, "disco_total_gb"); if (free == null) return "—"; return DecimalNumber(free) + T(" GB livres", " GB free", " GB 空き") + (total == null ? "" : T(" de ", " of ", " / ") + (N(total,0) >= 1000 ? (N(total,0)/1000).ToString("0.#", CultureInfo.CurrentCulture) + " TB" : DecimalNumber(total) + " GB")); }
+        private string DiskAbsolute(Machine m) { object free = Get(m.Data, "disco_livre_gb"), total = Get(m.Data, "disco_total_gb"); if (free == null) return "—"; return DecimalNumber(free) + T(" GB livres", " GB free", " GB 空き") + (total == null ? "" : T(" de ", " of ", " / ") + (N(total,0) >= 1000 ? DecimalNumber(N(total,0)/1000) + " TB" : DecimalNumber(total) + " GB")); }
         private void MiniMetric(Graphics g, float x, float y, float width, string name, object value, Color color) { MiniMetric(g, x, y, width, name, value, color, null); }
         /// <summary>
         /// The bar is clamped to 0–100, but the tooltip shows the raw percentage plus the absolute

@@ -350,6 +350,8 @@ namespace FenveBex {
     }
     bool IsNotDisposed() { return !disposed; }
 
+    // Group colours a source may take, in the vault's "#rrggbb" form.
+    readonly string[] palette = { "#b297fa", "#59dbe7", "#56d38d", "#f4b942", "#f06262", "#72aaff" };
     static readonly string[] WeeklyWindow = { "d7" };
     static readonly string[] MonthlyWindow = { "mes" };
     static readonly string[] GlmWindows = { "d7", "h5" };

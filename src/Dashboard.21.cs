@@ -23,6 +23,8 @@ using System.Windows.Forms;
 
 namespace FenveBex {
 internal sealed partial class Dashboard : Form {
+ // The grid gap, and WS_EX_TOOLWINDOW, which keeps a window off the taskbar.
+ private const int Gap=16,ToolWindow=0x80;
  private sealed class Source {
   internal string Id=Guid.NewGuid().ToString("N"),Name="",Url="",Token="",ColorHex="#b297fa",Error="offline",Pin="";
   /// <summary>
@@ -32,7 +34,13 @@ internal sealed partial class Dashboard : Form {
   internal bool Collapsed;internal double Stamp;
   internal List<Machine> Machines=new List<Machine>();
   internal object Flow, Root;
-  internal string Label,Status;internal bool Enabled; // SCAFFOLD (T3): decide these from the provisioning result
+  /// <summary>
+  /// How a group reads in the provisioning result: its shown name, whether its last poll answered,
+  /// and the connection state word the painel also uses (live, stale or error).
+  /// </summary>
+  internal string Label{get{return Name;}}
+  internal bool Enabled{get{return Error.Length==0;}}
+  internal string Status{get{return Error.Length>0?"error":Stamp>0&&Now-Stamp<=150&&Stamp-Now<=120?"live":"stale";}}
  }
  private class Machine {public Source Source;public Dictionary<string,object> Data;public int Scroll,ConfigScroll;public List<PointF> History=new List<PointF>();public string Id{get{return S(Get(Data,"id"));}}}
  private sealed partial class Grid {

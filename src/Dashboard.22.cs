@@ -1,5 +1,6 @@
 using Microsoft.Win32;
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -66,6 +67,16 @@ namespace FenveBex
     }
    }
   }
+  // refresh fetches the feeds every settingsInterval seconds (ApplyRefreshInterval); stopTimer
+  // polls the named events once a second. Both start in DashboardShown, outside test mode only.
+  private readonly System.Windows.Forms.Timer refresh=new System.Windows.Forms.Timer(),stopTimer=new System.Windows.Forms.Timer();
+  // The named events other processes set: stop, capture, capture the taskbar, capture the shell.
+  private EventWaitHandle stopEvent,captureEvent,taskbarCaptureEvent,shellCaptureEvent;
+  // failed is set when the last home fetch failed. ExitCode is the process exit code Program
+  // returns after a self-test run. MinimizeStyle is WS_MINIMIZEBOX.
+  private bool failed;
+  internal int ExitCode;
+  private const int MinimizeStyle=0x20000;
   private async void RefreshTick(object sender,EventArgs e)
   {
    await FetchFeed(true);
@@ -126,6 +137,18 @@ namespace FenveBex
    refresh.Start();
    RegisterUninstall();
   }
+  // A home fetch is running; the last applied home JSON, when it was taken and how long it took.
+  private bool fetching;private string homeRaw;private double homeAt;private long homeApiMs;
+  /// <summary>
+  /// The tray tooltip carries the status after every fetch and provisioning: how many machines are
+  /// shown and whether the home feed is live. Tooltips take at most 63 characters.
+  /// </summary>
+  private void WriteStatus()
+  {
+   if(tray==null)return;
+   string text="GeControl · "+StatusMachineCount+T(" máquinas"," machines"," 台")+" · "+(failed||Stale?T("Casa offline","Home offline","ホームはオフライン"):T("ao vivo","live","ライブ"));
+   tray.Text=text.Length>63?text.Substring(0,63):text;
+  }
   private async Task FetchFeed(bool refreshSharedSources)
   {
    if(fetching||disposed||test)return;
@@ -167,6 +190,16 @@ namespace FenveBex
     PushPainel();
    }
   }
+  // Self-test state. qaMemoryOnly and qaFull come from SetupQA; the pass flags below are written
+  // to qa.json, and qa211 and qaFeeds start true because their checks only ever clear them.
+  private bool qaMemoryOnly,qaFull,qaLegacyLayout,qaLayout,qa211=true,qaFeeds=true,qaTaskbar,qaMinimize,qaHide,qaStaleVerified,qaInvalidPreserved,qaFocusNegative;
+  private int qaTicks;private Stopwatch qaClock;private TimeSpan qaCpu;
+  private IntPtr qaForeground,qaFocusHook;
+  private long qaMaxMemory,qaSteadyMaxMemory;private readonly List<object> qaMemorySamples=new List<object>();private float layoutCardHeight;
+  private readonly List<string> qaFeedChecks=new List<string>();
+  private readonly List<object> qaFocusEvents=new List<object>(),qaFocusStages=new List<object>(),qa211Checks=new List<object>(),qa220Checks=new List<object>(),qa220Cases=new List<object>(),qa230Checks=new List<object>(),qa230Cases=new List<object>(),alignmentCases=new List<object>();
+  // House capture file name → SHA-256 of the PNG.
+  private readonly Dictionary<string,string> qaHouseCaptures=new Dictionary<string,string>();
   private async void QaTimerTick(object sender,EventArgs e)
   {
    // Ticks that arrive while a native child wait is open are only counted, so the tick body never
@@ -195,7 +228,7 @@ namespace FenveBex
      QaStage("legacy-master-detail");
      QaMasterDetail();
      QaStage("legacy-211");
-     Qa211();
+     QaQueueNotices();
      Qa220();
      qaLayout&=qaMaster&&qaFlow&&qa211&&qa220;
      // The timer stays stopped through the awaited stages so that tick 2 cannot interleave with

@@ -96,7 +96,8 @@ namespace FenveBex {
                 example.Text = owner.ShareCurl(session) + "\r\n\r\n" + owner.ShareFetch(session);
                 reveal.Enabled = session.ReadToken.Length > 0;
                 reveal.Text = session.Revealed ? owner.T("Ocultar token de leitura", "Hide read token", "読み取りトークンを隠す") : owner.T("Revelar token de leitura", "Reveal read token", "読み取りトークンを表示");
-                notice.Text = session.Revealed ? owner.T("Token de leitura revelado: os exemplos e a cópia o incluem.", "Read token revealed: examples and copies include it.", "読み取りトークンを表示中。コードとコピーに含まれます。") : owner.T("MASKED · os exemplos copiam apenas SEU_TOKEN. Só o token recém-criado pode ser revelado nesta sessão.", "MASKED · examples copy only YOUR_TOKEN. Only the token just created can be revealed in this session.", "MASKED · コピーにはYOUR_READ_TOKENのみ。今回作成した読み取りトークンだけ表示できます。");
+                // The session's own notice, such as a copy confirmation, follows the state text.
+                notice.Text = (session.Revealed ? owner.T("Token de leitura revelado: os exemplos e a cópia o incluem.", "Read token revealed: examples and copies include it.", "読み取りトークンを表示中。コードとコピーに含まれます。") : owner.T("MASKED · os exemplos copiam apenas SEU_TOKEN. Só o token recém-criado pode ser revelado nesta sessão.", "MASKED · examples copy only YOUR_TOKEN. Only the token just created can be revealed in this session.", "MASKED · コピーにはYOUR_READ_TOKENのみ。今回作成した読み取りトークンだけ表示できます。")) + (session.Notice.Length > 0 ? " " + session.Notice : "");
             }
 
             public async void DownloadSchema(object sender, EventArgs e) {
@@ -135,6 +136,9 @@ namespace FenveBex {
                 }
             }
         }
+
+        // Whether the last test-mode schema download wrote its file.
+        private bool qaSchemaSaved;
 
         private async Task QaTechnicalDownloadButton(Label status) {
             // Both flags are reset first so an earlier run's result is never read as this one's.

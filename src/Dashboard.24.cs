@@ -17,6 +17,12 @@ namespace FenveBex
 {
     sealed partial class Dashboard : Form
     {
+        // When set, return labels are computed at this QA time instead of the clock's.
+        double? qaReturnNow;
+        // The accounts shown, {contas, desatualizado, menor_folga_pct}, built by RebuildGroups
+        // from the home feed's fluxo_ia and each source's accounts; and the open quota popover.
+        object flow, homeFlow;
+        QuotaDropDown quotaPopover;
         /// <summary>
         /// Self-test for quota display, account order, share links, scrolling and layout. It
         /// snapshots the dashboard state, replaces it with fixtures, records each result through
@@ -358,6 +364,160 @@ namespace FenveBex
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
             }
+        }
+
+        // The account strip's animation steps every 15 ms toward flowTarget.
+        readonly System.Windows.Forms.Timer flowAnimation = new System.Windows.Forms.Timer { Interval = 15 };
+        // Repaints caused by the account clock, and the countdown bucket last painted.
+        int accountClockInvalidations; long accountClock;
+
+        /// <summary>
+        /// Groups keep the order RebuildGroups gave them: home first, then the chosen source order.
+        /// Inside a group the cascade order applies, unranked accounts follow and reserves come
+        /// last. The sort is stable, so accounts that tie keep their feed order.
+        /// </summary>
+        List<object> OrderedAccounts()
+        {
+            return Arr(Get(flow, "contas")).OrderBy(account => N(Get(account, "_group_order"), 0))
+                .ThenBy(account => IsReserve(account) ? 1 : 0)
+                .ThenBy(account => Get(account, "posicao_cascata") == null ? 1 : 0)
+                .ThenBy(account => N(Get(account, "posicao_cascata"), 0)).ToList();
+        }
+
+        // Runs of ordered accounts that share a group.
+        List<List<object>> AccountGroups()
+        {
+            var groups = new List<List<object>>();
+            foreach (object account in OrderedAccounts())
+            {
+                if (groups.Count == 0 || AccountGroupId(groups[groups.Count - 1][0]) != AccountGroupId(account)) groups.Add(new List<object>());
+                groups[groups.Count - 1].Add(account);
+            }
+            return groups;
+        }
+
+        // An account without group fields belongs to home.
+        string AccountGroupId(object account)
+        {
+            string id = S(Get(account, "_group_id"));
+            return id.Length > 0 ? id : "home";
+        }
+
+        /// <summary>
+        /// One part per provider, in order of appearance: "Claude 1/3 contas OK" counts the accounts
+        /// whose state reads OK, and a provider whose accounts all run on credits reads "Codex
+        /// créditos". The group size closes the line.
+        /// </summary>
+        string AccountTotals(List<object> group)
+        {
+            var parts = new List<string>();
+            foreach (string provider in group.Select(account => S(Get(account, "provedor"))).Distinct().ToList())
+            {
+                var accounts = group.FindAll(account => S(Get(account, "provedor")) == provider);
+                string name = ProviderName(accounts[0]).Split(new[] { " / ", " · " }, StringSplitOptions.None)[0];
+                parts.Add(accounts.TrueForAll(account => NormalizeAccountState(S(Get(account, "estado"))) == "creditos")
+                    ? name + " " + T("créditos", "credits", "クレジット")
+                    : name + " " + accounts.FindAll(account => QuotaState(account) == "OK").Count + "/" + accounts.Count + T(" contas OK", " accounts OK", " アカウントOK"));
+            }
+            parts.Add(group.Count + T(" contas", " accounts", " アカウント"));
+            return string.Join(" · ", parts.ToArray());
+        }
+
+        // A blocked account, or one with a known return, shows its return; any other its state.
+        string AccountBottom(object account)
+        {
+            return ShowAccountReturn(account) || AccountExhausted(account) ? ReturnLabel(account) : QuotaState(account);
+        }
+
+        /// <summary>
+        /// A return is shown only for current data, not for an account running on credits, and only
+        /// when some reset or return time blocks it.
+        /// </summary>
+        bool ShowAccountReturn(object account)
+        {
+            return !AccountStale(account) && NormalizeAccountState(S(Get(account, "estado"))) != "creditos" && BlockingReset(account) > 0;
+        }
+
+        string ReturnLabel(object account) { return ReturnLabelAt(account, ReturnNow); }
+
+        /// <summary>
+        /// The time left until BlockingReset, counted from now, then the local reset time, as in
+        /// "volta em 1d 14h · 12/03 09:00". With no known reset it reads "volta: sem previsão".
+        /// </summary>
+        string ReturnLabelAt(object account, double now)
+        {
+            double reset = BlockingReset(account);
+            if (reset <= 0) return T("volta: sem previsão", "return: unknown", "再開時刻不明");
+            int minutes = (int)Math.Max(0, (reset - now) / 60), days = minutes / 1440, hours = minutes / 60 % 24;
+            string left = days > 0 ? T(days + "d " + hours + "h", days + "d " + hours + "h", days + "日 " + hours + "時間")
+                : hours > 0 ? T(hours + "h " + minutes % 60 + "min", hours + "h " + minutes % 60 + "min", hours + "時間 " + minutes % 60 + "分")
+                : T(minutes + " min", minutes + " min", minutes + "分");
+            return T("volta em ", "returns in ", "再開まで ") + left + " · " + ResetTime(reset);
+        }
+
+        bool IsReserve(object account) { return B(Get(account, "reserva")); }
+
+        /// <summary>
+        /// Stale data never claims a limit. An explicit limit state counts even on credits;
+        /// otherwise credits stay usable, and any window measured at 0% remaining is a limit.
+        /// </summary>
+        bool AccountExhausted(object account)
+        {
+            if (AccountStale(account)) return false;
+            string state = NormalizeAccountState(S(Get(account, "estado")));
+            if (state == "estourada") return true;
+            if (state == "creditos") return false;
+            foreach (string id in AccountWindows(account))
+            {
+                object left = Get(Get(Get(account, "janelas"), id), "restante_pct");
+                if (left != null && N(left, 1) <= 0) return true;
+            }
+            return false;
+        }
+
+        // The quota collector measures at least every 1200 s, so an older measurement is not fresh.
+        bool AccountMeasurementFresh(object account)
+        {
+            double measured = N(Get(account, "medido_epoch"), 0);
+            return measured > 0 && Now - measured <= 1200 && measured - Now <= 120;
+        }
+
+        string AccountMeasurementNote(object account) { return AccountMeasurementFresh(account) ? "" : T("sem medição", "not measured", "未計測"); }
+
+        /// <summary>
+        /// How far the strip scrolls: every group block with the gaps between them, less the clip
+        /// of DrawFlow, whose band spans the window less 12 on each side and gives 42 to the clip
+        /// margins and the arrows.
+        /// </summary>
+        int FlowMaxScroll()
+        {
+            int content = -Pad;
+            foreach (var group in AccountGroups()) content += AccountGroupWidth(group) + Pad;
+            return Math.Max(0, content - (int)(LW - 24 - 42));
+        }
+
+        /// <summary>
+        /// One animation step covers a third of the way to the target, and the last few pixels at
+        /// once. The timer keeps stepping until the target is reached, then stops.
+        /// </summary>
+        void AdvanceAccountScroll()
+        {
+            flowTarget = Math.Max(0, Math.Min(flowTarget, FlowMaxScroll()));
+            int delta = flowTarget - flowScroll;
+            flowScroll += Math.Abs(delta) <= 3 ? delta : delta / 3;
+            if (flowScroll == flowTarget) flowAnimation.Stop(); else if (!flowAnimation.Enabled) flowAnimation.Start();
+            Invalidate();
+        }
+
+        /// <summary>
+        /// Runs every second. The countdowns repaint only when their bucket moved, without a new
+        /// feed, and each such repaint is counted.
+        /// </summary>
+        void RefreshAccountClock()
+        {
+            long key = AccountClockKey(ReturnNow);
+            if (key == accountClock) return;
+            accountClock = key; accountClockInvalidations++; InvalidateTelemetry();
         }
     }
 }

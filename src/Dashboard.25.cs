@@ -9,17 +9,22 @@ using System.Windows.Forms;
 namespace FenveBex {
  internal sealed partial class Dashboard:Form{
  /// <summary>
- /// The button stays disabled until the request ends, to stop a double create. A failure may come
- /// after the share was created, so the error text points to the list before retrying.
+ /// The share popover's handlers, which read its session and form controls.
  /// </summary>
- private async void CreateShare(object sender,EventArgs e){var b=(Button)sender;b.Enabled=false;try{await CreateReadShare(session,name.Text,level[0].Checked?"basic":"detailed",days[0].Checked?7:(days[1].Checked?30:0));if(session.Closed)return;string value=T("GeControl Machines Feed v1 · somente leitura","GeControl Machines Feed v1 · read only","GeControl Machines Feed v1 · 読み取り専用")+"\r\nURL: "+session.Endpoint+"#token="+Uri.EscapeDataString(session.ReadToken);CopyTechnical(value);if(!statusText.IsDisposed)statusText.Text=T("Copiado. Guarde agora; o token não é exibido de novo.","Copied. Save it now; the token is not shown again.","コピーしました。トークンは再表示されません。");}catch{if(!statusText.IsDisposed)statusText.Text=T("Não foi possível criar/copiar. Confira a lista antes de repetir.","Could not create/copy. Check the list before retrying.","作成・コピーできません。一覧を確認してください。");}finally{if(!b.IsDisposed)b.Enabled=true;}}
- private async void Share(FlowLayoutPanel p){await ShareList(p);}
- private async void List(FlowLayoutPanel p){await ShareList(p);}
- /// <summary>
- /// The URL must end with the shares path and answer a GET before it is applied. On failure the
- /// stored admin URL and token are cleared, unless the form is closing.
- /// </summary>
- private EventHandler ManagementApply(TextBox url,TextBox token,Label status){async void apply(object sender,EventArgs e){try{string endpoint=FeedClient.Endpoint(url.Text.Trim(),test).AbsoluteUri;if(!endpoint.EndsWith("/machines/v1/shares",StringComparison.Ordinal))throw new InvalidDataException();string normalized=FeedClient.Token(token.Text);await FeedClient.Request(endpoint,normalized,"GET",null,test,"");ApplyFeedManagement(session,p,endpoint,normalized,anchor);}catch{if(session.Closed||p.IsDisposed||disposed)return;adminUrl="";adminToken="";if(!status.IsDisposed)status.Text=T("Gestão indisponível","Management unavailable","管理に接続できません");}}return apply;}
+ private sealed partial class ReadSharePanel{
+  /// <summary>
+  /// The button stays disabled until the request ends, to stop a double create. A failure may come
+  /// after the share was created, so the error text points to the list before retrying.
+  /// </summary>
+  public async void CreateShare(object sender,EventArgs e){var b=(Button)sender;b.Enabled=false;try{await owner.CreateReadShare(session,name.Text,level[0].Checked?"basic":"detailed",days[0].Checked?7:(days[1].Checked?30:0));if(session.Closed)return;string value=owner.T("GeControl Machines Feed v1 · somente leitura","GeControl Machines Feed v1 · read only","GeControl Machines Feed v1 · 読み取り専用")+"\r\nURL: "+session.Endpoint+"#token="+Uri.EscapeDataString(session.ReadToken);owner.CopyTechnical(value);if(!statusText.IsDisposed)statusText.Text=owner.T("Copiado. Guarde agora; o token não é exibido de novo.","Copied. Save it now; the token is not shown again.","コピーしました。トークンは再表示されません。");}catch{if(!statusText.IsDisposed)statusText.Text=owner.T("Não foi possível criar/copiar. Confira a lista antes de repetir.","Could not create/copy. Check the list before retrying.","作成・コピーできません。一覧を確認してください。");}finally{if(!b.IsDisposed)b.Enabled=true;}}
+  public async void Share(FlowLayoutPanel p){await owner.ShareList(p);}
+  public async void List(FlowLayoutPanel p){await owner.ShareList(p);}
+  /// <summary>
+  /// The URL must end with the shares path and answer a GET before it is applied. On failure the
+  /// stored admin URL and token are cleared, unless the form is closing.
+  /// </summary>
+  public EventHandler ManagementApply(TextBox url,TextBox token,Label status){async void apply(object sender,EventArgs e){try{string endpoint=FeedClient.Endpoint(url.Text.Trim(),owner.test).AbsoluteUri;if(!endpoint.EndsWith("/machines/v1/shares",StringComparison.Ordinal))throw new InvalidDataException();string normalized=FeedClient.Token(token.Text);await FeedClient.Request(endpoint,normalized,"GET",null,owner.test,"");owner.ApplyFeedManagement(session,p,endpoint,normalized,anchor);}catch{if(session.Closed||p.IsDisposed||owner.disposed)return;owner.adminUrl="";owner.adminToken="";if(!status.IsDisposed)status.Text=owner.T("Gestão indisponível","Management unavailable","管理に接続できません");}}return apply;}
+ }
  /// <summary>
  /// Controls are copied out first, because removing from p.Controls while enumerating it would
  /// change the collection. Only rows tagged "share-row" are removed; other controls stay.

@@ -19,6 +19,21 @@ namespace FenveBex
     internal sealed partial class Dashboard : Form
     {
         /// <summary>
+        /// Feed transport self-test, between parsing (211) and the source popovers (231). The
+        /// synthetic feed must come back from a loopback server through FeedClient.Request exactly
+        /// as served, after one GET with the exact bearer line; a 503 must come back as an error
+        /// code that is neither "expired" nor "limited", never as a feed.
+        /// </summary>
+        async Task QaFeed221(string text) {
+            using (var feed = new LocalFeedQA(text)) {
+                string body = await FeedClient.Request(feed.Url, feed.Token, "GET", null, test, "");
+                FeedCheck("221_loopback_exact_body_and_bearer", body == text && feed.Requests == 1 && feed.Authenticated);
+                feed.Status = 503; string code = "";
+                try { await FeedClient.Request(feed.Url, feed.Token, "GET", null, test, ""); } catch (Exception ex) { code = FeedClient.Error(ex); }
+                FeedCheck("221_server_error_code", code.Length > 0 && code != "expired" && code != "limited" && feed.Requests == 2);
+            }
+        }
+        /// <summary>
         /// Feed self-test. It snapshots the dashboard state, runs each check through FeedCheck, and
         /// restores the snapshot in the finally block whether the checks pass or throw.
         /// </summary>

@@ -141,6 +141,11 @@ namespace FenveBex {
     finally { diagnostics.checkpoint("close-scheduled-after-callback"); callbackCompleted=true; closeTimer.Start(); }
    }
   }
+  /// <summary>
+  /// An automatic check is due an hour after the last one, never while another runs. Before the
+  /// first check last is DateTime.MinValue, so the first one is due at once.
+  /// </summary>
+  bool UpdateDue(DateTime last, DateTime now, bool busy) { return !busy && now - last >= TimeSpan.FromHours(1); }
   async Task InteractionTick() {
    WriteInteraction();
    if (!test) {
@@ -153,6 +158,8 @@ namespace FenveBex {
    }
    if (releaseNotice.Length>0 && DateTime.UtcNow>=releaseNoticeUntil) { releaseNotice=""; Invalidate(); }
   }
+  // A provisioning import is running; the next attempt may not start before feedProvisionAfter.
+  bool feedProvisionBusy; DateTime feedProvisionAfter;
   async Task ImportFeedProvision() {
    // feedProvisionAfter limits attempts to one every 30 seconds, including after a failure.
    if(test||feedProvisionBusy||DateTime.UtcNow<feedProvisionAfter||!FeedProvision.Interactive||!File.Exists(Path.Combine(FeedProvision.Root,"request.bin"))) return;
@@ -169,7 +176,7 @@ namespace FenveBex {
     // A match needs the same URL, ignoring case, and the exact same token. A matching source is
     // refreshed instead of added a second time.
     Source candidate=sources.Find(item=>string.Equals(item.Url??"",parsed.Key,StringComparison.OrdinalIgnoreCase) && item.Token==parsed.Value);
-    if(candidate==null) await AddSource(parsed.Key,parsed.Value,SafeLabel(Get(source,"name"),""),()=>test,"");
+    if(candidate==null) await AddSource(parsed.Key,parsed.Value,SafeLabel(Get(source,"name"),""),()=>!disposed,"");
     else { candidate.Machines=ParseFeed(candidate,await FeedClient.Request(candidate.Url,candidate.Token,"GET",null,false,"")); candidate.Error=""; }
     // The admin fields are set before saving so that they are persisted. If the save fails they
     // are put back, so memory matches what is on disk.

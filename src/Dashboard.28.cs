@@ -11,6 +11,10 @@ using System.Threading.Tasks;
 
 namespace FenveBex {
 internal sealed partial class Dashboard : Form {
+    // Text on the confirmation's own surface.
+    Color foreground { get { return ink; } }
+    // The tray's "Start with Windows" item, and the flag set while a startup change runs.
+    ToolStripMenuItem startupItem; bool startupChanging;
     /// <summary>
     /// The flag and the disabled item block a second toggle while one is still running. The state
     /// is read again after the change, so the check mark shows what schtasks reports rather than
@@ -41,6 +45,32 @@ internal sealed partial class Dashboard : Form {
     /// read fails, the item is disabled.
     /// </summary>
     async void RefreshStartupState() { if (startupChanging) return; try { startupItem.Checked = await ReadStartupEnabled(); startupItem.Enabled = true; } catch { startupItem.Enabled = false; } }
+
+    /// <summary>
+    /// Plain controls for the confirmation popover: a wrapping label of the given width and at
+    /// least the given height, and a rounded source button of a fixed size.
+    /// </summary>
+    sealed class SourceControlFactory {
+        internal Label CreateLabel(string text, Color c, int w, int h) { return new Label { Text = text, ForeColor = c, BackColor = Color.Transparent, AutoSize = true, MaximumSize = new Size(w, 0), MinimumSize = new Size(w, h), UseMnemonic = false }; }
+        internal Button Button(string text, Color c, Size s) { return new SourceAction { Text = text, ForeColor = c, Size = s, Margin = new Padding(0, 0, 8, 0) }; }
+    }
+    readonly SourceControlFactory sourceControls = new SourceControlFactory();
+
+    /// <summary>
+    /// Opens the one source popover at the anchor and returns its host, whose first item holds the
+    /// panel; callers size it with FitSourcePopover.
+    /// </summary>
+    DesktopDropDown OpenSourcePopover(RectangleF anchor) { Popover(anchor, 344, 160); return sourcePopover; }
+
+    /// <summary>
+    /// A message in the source popover instead of a dialog: the text in red and a Close button.
+    /// </summary>
+    void SourceFeedback(RectangleF anchor, string message) {
+        DesktopDropDown host = OpenSourcePopover(anchor); FlowLayoutPanel panel = (FlowLayoutPanel)((ToolStripControlHost)host.Items[0]).Control; panel.Name = "source-feedback";
+        SourceLabel(panel, message, red).Name = "source-status";
+        Button close = SourceButton(panel, T("Fechar", "Close", "閉じる")); close.Name = "source-feedback-close"; close.Click += delegate { host.Close(); };
+        FitSourcePopover(panel, host);
+    }
 
     void SourceConfirmation(RectangleF anchor, string title, string warning, string confirmText, Func<Task> action) {
         ToolStripDropDown panelHost = OpenSourcePopover(anchor); FlowLayoutPanel panel = (FlowLayoutPanel)((ToolStripControlHost)panelHost.Items[0]).Control; panel.Name = "source-confirmation";
@@ -80,12 +110,12 @@ internal sealed partial class Dashboard : Form {
         SourceConfirmation(anchor, "QA synthetic", T("Confirmar ação?", "Confirm action?", "操作を確認しますか？"), T("Confirmar", "Confirm", "確認"), () => { applied++; return Task.FromResult(0); });
         ToolStripDropDown panelHost = sourcePopover; FlowLayoutPanel panel = (FlowLayoutPanel)((ToolStripControlHost)panelHost.Items[0]).Control;
         FeedCheck("231_themed_confirmation_waits_for_choice", applied == 0 && panelHost.Visible && AppIdentity.PopupIsToolWindow(panelHost.Handle) && panel.Name == "source-confirmation");
-        ((Button)panel.Controls["source-confirmation-cancel"]).PerformClick();
+        ((Button)panel.Controls.Find("source-confirmation-cancel", true)[0]).PerformClick();
         FeedCheck("231_themed_confirmation_cancel_preserves", applied == 0 && !panelHost.Visible);
         // The first attempt throws synchronously, and the second succeeds. The try around await
         // action() catches either form of failure.
         SourceConfirmation(anchor, "QA synthetic", T("Confirmar ação?", "Confirm action?", "操作を確認しますか？"), T("Confirmar", "Confirm", "確認"), () => { attempts++; if (attempts == 1) throw new InvalidOperationException(); applied++; return Task.FromResult(0); });
-        panelHost = sourcePopover; panel = (FlowLayoutPanel)((ToolStripControlHost)panelHost.Items[0]).Control; Button yes = (Button)panel.Controls["source-confirmation-yes"]; Label status = (Label)panel.Controls["source-status"];
+        panelHost = sourcePopover; panel = (FlowLayoutPanel)((ToolStripControlHost)panelHost.Items[0]).Control; Button yes = (Button)panel.Controls.Find("source-confirmation-yes", true)[0]; Label status = (Label)panel.Controls["source-status"];
         yes.PerformClick(); await System.Threading.Tasks.Task.Delay(1);
         FeedCheck("231_themed_confirmation_error_inline_retry", attempts == 1 && applied == 0 && panelHost.Visible && yes.Enabled && status.Visible && status.ForeColor == red);
         yes.PerformClick(); await System.Threading.Tasks.Task.Delay(1);

@@ -6,6 +6,11 @@ using System.Windows.Forms;
 
 namespace FenveBex {
 internal sealed partial class Dashboard : Form {
+    // The failure text and process id written to qa.json, and the executable hash the memory
+    // replay reports (64 hex characters once it has run).
+    string qaError = "", qa232MemoryHash = ""; int qaProcessId;
+    // The styled menus that are open (NewMenu adds them, and they leave the list when disposed).
+    readonly System.Collections.Generic.List<ContextMenuStrip> sourceMenus = new System.Collections.Generic.List<ContextMenuStrip>();
     async System.Threading.Tasks.Task Qa231(string standard) {
         // The test replaces sources and the filter and opens real popups, so it refuses to run
         // outside isolated test mode.

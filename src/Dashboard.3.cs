@@ -1,6 +1,14 @@
 using System; using System.Collections.Generic; using System.Diagnostics; using System.Drawing; using System.Drawing.Drawing2D; using System.Globalization; using System.IO; using System.IO.Compression; using System.Net; using System.Net.Sockets; using System.Reflection; using System.Resources; using System.Text; using System.Text.RegularExpressions; using System.Threading; using System.Web.Script.Serialization; using System.Windows.Forms;
 namespace FenveBex {
 internal sealed partial class Dashboard : Form {
+    // The OS badge is OsIconSize square. Colours: main and secondary text, then accent (Claude),
+    // warning, error or offline, ok, and Codex or RAM. Font sizes are pixels, so a paint's scale
+    // transform renders them at any DPI; Mono substitutes its own family for Segoe UI.
+    const int OsIconSize=16;
+    readonly Color ink=Color.FromArgb(232,238,246),muted=Color.FromArgb(139,153,173),cyan=Color.FromArgb(89,219,231),amber=Color.FromArgb(244,185,66),red=Color.FromArgb(240,98,98),green=Color.FromArgb(86,211,141),purple=Color.FromArgb(178,151,250);
+    readonly Font small=new Font("Segoe UI",11f,FontStyle.Regular,GraphicsUnit.Pixel),normal=new Font("Segoe UI",12f,FontStyle.Regular,GraphicsUnit.Pixel),bold=new Font("Segoe UI",11f,FontStyle.Bold,GraphicsUnit.Pixel),title=new Font("Segoe UI",17f,FontStyle.Bold,GraphicsUnit.Pixel);
+    // Tooltip regions of the last paint, in logical units; the last match wins.
+    readonly List<TipHit> tips=new List<TipHit>();
     void DrawDetail(Graphics g,Machine m,RectangleF bounds){ if(DrawGroupSummaryDetail(g,bounds))return; Fill(g,bounds,Color.FromArgb(24,SummaryGroupStep,46),12); hits.Add(new Hit{Bounds=bounds,Kind="card",Machine=m}); LabelVar(g,S(Get(m.Data,"nome")),title,ink,bounds.X+OsIconSize,bounds.Y+10,bounds.Width-32); tips.Add(new TipHit{Bounds=new RectangleF(bounds.X+OsIconSize,bounds.Y+8,bounds.Width-32,28),Text=OsTooltip(m)}); List<KeyValuePair<string,object>> items=new List<KeyValuePair<string,object>>();
         // With a source, each agent pool gets its own ring and the "shared" key is relabelled.
         // Otherwise a dictionary of agents yields Claude, Codex and a queue with no total.
@@ -111,6 +119,28 @@ internal sealed partial class Dashboard : Form {
         // scroll gives a 100 thumb.
         if(maximum>0){float track=Math.Max(1,bounds.Height-10),thumb=Math.Max(16,track*track/(track+maximum)); Fill(g,new RectangleF(bounds.Right-2,bounds.Y+5+(track-thumb)*offset/maximum,2,thumb),muted,1);}
     }
+    /// <summary>
+    /// A radius of 0 fills a plain rectangle; otherwise the corners follow Round.
+    /// </summary>
+    void Fill(Graphics g,RectangleF r,Color c,float radius=0){using(SolidBrush b=new SolidBrush(c)){if(radius<=0){g.FillRectangle(b,r);return;}using(GraphicsPath path=Round(r,radius))g.FillPath(b,path);}}
+    /// <summary>
+    /// SourceRound in layout units: the diameter is capped by the shorter side and never drops
+    /// below 2. The caller disposes the path.
+    /// </summary>
+    GraphicsPath Round(RectangleF r,float radius){var path=new GraphicsPath();float diameter=Math.Max(2,Math.Min(radius*2,Math.Min(r.Width,r.Height)));path.AddArc(r.Left,r.Top,diameter,diameter,180,90);path.AddArc(r.Right-diameter,r.Top,diameter,diameter,270,90);path.AddArc(r.Right-diameter,r.Bottom-diameter,diameter,diameter,0,90);path.AddArc(r.Left,r.Bottom-diameter,diameter,diameter,90,90);path.CloseFigure();return path;}
+    /// <summary>
+    /// One line from (x, y), cut at width. Label is for the widget's own words and simply clips;
+    /// LabelVar is for data, whose length is unknown, and ends in an ellipsis. A width below 1
+    /// draws nothing, since GDI+ reads a zero width as no limit.
+    /// </summary>
+    void Label(Graphics g,string text,Font f,Color c,float x,float y,float width){LineAt(g,text,f,c,x,y,width,StringTrimming.None);}
+    void LabelVar(Graphics g,string text,Font f,Color c,float x,float y,float width){LineAt(g,text,f,c,x,y,width,StringTrimming.EllipsisCharacter);}
+    void LineAt(Graphics g,string text,Font f,Color c,float x,float y,float width,StringTrimming trimming){if(width<1)return;using(StringFormat format=new StringFormat{FormatFlags=StringFormatFlags.NoWrap,Trimming=trimming})using(SolidBrush b=new SolidBrush(c))g.DrawString(text,f,b,new RectangleF(x,y,width,f.GetHeight(g)+2),format);}
+    /// <summary>
+    /// A [used, total] pair as "used/total" in whole numbers, each missing side as "—": [2, 4]
+    /// gives "2/4" and [null, 4] gives "—/4".
+    /// </summary>
+    string Ratio(object pair){List<object> v=Arr(pair);return Number(v.Count>0?v[0]:null,"")+"/"+Number(v.Count>1?v[1]:null,"");}
     void CenterLabel(Graphics g,string text,Font font,Color color,RectangleF bounds){ using(StringFormat f=new StringFormat{Alignment=StringAlignment.Center,LineAlignment=StringAlignment.Center,FormatFlags=StringFormatFlags.NoWrap,Trimming=StringTrimming.EllipsisCharacter})using(SolidBrush b=new SolidBrush(color))g.DrawString(text,font,b,bounds,f);}
     /// <summary>
     /// An activity counts as current only when its machine is current and it isn't marked stale by
@@ -140,6 +170,9 @@ internal sealed partial class Dashboard : Form {
         // testing komori before build.
         foreach(object item in allActivities){var type=S(Get(item,"tipo"));var project=S(Get(item,"projeto"));var label=S(Get(item,"rotulo"));if(label.Length==0)label=S(Get(item,"tarefa"));if(label.Length==0)label=project;if(label.Length==0)label=S(Get(item,"nome"));var icon=type.IndexOf("komori",StringComparison.OrdinalIgnoreCase)>=0?"komori":type.IndexOf("build",StringComparison.OrdinalIgnoreCase)>=0?"build":type.IndexOf("emu",StringComparison.OrdinalIgnoreCase)>=0?"emu":"agent";if(label.Length==0||label=="Projeto não informado")label=icon=="emu"?T("Emulador disponível","Emulator ready","エミュレータ待機中"):icon=="build"?T("Build em andamento","Build in progress","ビルド中"):T("Tarefa em andamento","Task in progress","タスク実行中");double seconds=ActivityElapsed(m,item,Now);string text=seconds<0?"":seconds>=3600?(seconds/3600).ToString("0.0",CultureInfo.InvariantCulture)+"h":seconds>=60?Math.Floor(seconds/60).ToString(CultureInfo.InvariantCulture)+"m":Math.Max(0,(int)seconds).ToString(CultureInfo.InvariantCulture)+"s";if(B(Get(item,"pausado")))text="Ⅱ "+text;IconAt(g,icon,x,y+2,icon=="agent"?purple:cyan);LabelVar(g,label,bold,ink,x+OsIconSize+7,y,width-72);Label(g,text,small,ActivityCurrent(m,item)?muted:amber,x+width-45,y+1,45);var details=new List<string>();var platform=S(Get(item,"plataforma"));var engine=S(Get(item,"motor"));var account=S(Get(item,"conta"));if(platform.Length>0)details.Add(platform);if(engine.Length>0)details.Add(engine=="codex"?"Codex":engine=="claude"?"Claude":engine);if(account.Length>0&&account!="Conta"&&!account.Equals(engine,StringComparison.OrdinalIgnoreCase))details.Add(account);if(details.Count==0)details.Add(icon=="emu"?T("Disponível para testes","Ready for testing","テスト待機中"):icon=="build"?T("Compilando","Building","ビルド中"):T("Em execução","Running","実行中"));LabelVar(g,string.Join(" · ",details.ToArray()),small,muted,x+OsIconSize+7,y+19,width-OsIconSize-7);y+=43;}
     }
+    // This PC's WSL: whether its VM runs (null when unknown), the distributions registered for
+    // the user, and when that was last read.
+    bool? localWsl;string localDistro;DateTime localWslChecked;
     /// <summary>
     /// Runs at most every 30 seconds and never in test mode. localWsl is reset to null first, so it
     /// stays null when neither process query succeeds. A vmmemWSL or vmmem process marks WSL

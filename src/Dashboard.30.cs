@@ -13,6 +13,8 @@ using System.Windows.Forms;
 
 namespace FenveBex {
  internal sealed partial class Dashboard : Form {
+  // Repaints made as house animation frames; the paint routine counts them.
+  private int qaHouseAnimationPaints;
   private async Task Production400GuardianResponsiveInnerAsync(Machine atlas) {
    QaStage("400-guardian-responsive");
    // Shared view state is saved here and restored in finally, whatever the checks do.

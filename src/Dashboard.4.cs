@@ -15,6 +15,11 @@ namespace FenveBex
 {
  internal sealed partial class Dashboard : Form
  {
+  // Summary groups advance SummaryGroupStep; account chips are 118 wide and AccountWidth apart;
+  // slim machine rows are SlimMachineHeight high. The chip and group-header rectangles of the
+  // last paint, scrolled out of view or not, are kept for the layout self-check.
+  private const int SummaryGroupStep=32,AccountWidth=124,SlimMachineHeight=40;
+  private readonly List<RectangleF> accountChipBounds=new List<RectangleF>(),accountHeaderBounds=new List<RectangleF>();
   private void DrawFlow(Graphics g, RectangleF bounds)
   {
    // These lists are rebuilt on every paint, and the layout self-check reads them.
@@ -68,6 +73,19 @@ namespace FenveBex
    }g.Restore(state);
    foreach(int direction in new[]{-1,1}){var arrow=new RectangleF(bounds.Right-30,bounds.Y+(direction<0?3:SummaryGroupStep),24,25);Fill(g,arrow,Color.FromArgb(38,51,70),6);CenterLabel(g,direction<0?"‹":"›",bold,cyan,arrow);hits.Add(new Hit{Bounds=arrow,Kind=direction<0?"flow-prev":"flow-next"});tips.Add(new TipHit{Bounds=arrow,Text=T("Rolar contas","Scroll accounts","アカウントをスクロール")});}
   }
+  // A group block gives each chip AccountWidth; its header spans them.
+  private int AccountGroupWidth(List<object> group){return Math.Max(1,group.Count)*AccountWidth;}
+  private Color AccountGroupColor(object account){string hex=S(Get(account,"_group_color"));return hex.Length>0?GroupColor(hex):cyan;}
+  private string AccountGroupName(object account){string name=S(Get(account,"_group_name"));return name.Length>0?name:HomeName;}
+  /// <summary>
+  /// The chip follows the tighter window, the one with the most used (100 minus remaining). With
+  /// h5 at 8% remaining and d7 at 92%, h5 wins at 92% used. Null when no window has a percentage.
+  /// </summary>
+  private object AccountChipUsed(object account,out string window){window="";object used=null;foreach(string id in AccountWindows(account)){object left=Percent(Get(Get(Get(account,"janelas"),id),"restante_pct"));if(left==null)continue;double value=100-N(left,0);if(used==null||value>N(used,0)){used=value;window=id;}}return used;}
+  // "40%" for the weekly window, "5h 92%" for the 5-hour one, else the state.
+  private string ShortAccountStatus(object account){object used=AccountChipUsed(account,out string window);if(used==null)return QuotaState(account);string percent=(int)Math.Round(N(used,0))+"%";return window=="h5"?"5h "+percent:percent;}
+  // The cascade position leads the name, as in "#1 Kenji".
+  private string ShortAccountName(object account){object rank=Get(account,"posicao_cascata");string alias=S(Get(account,"apelido"));return rank==null?alias:"#"+N(rank,0)+" "+alias;}
   private bool ApplyFeedManagement(ReadShareSession session,FlowLayoutPanel panel,string url,string token,RectangleF anchor)
   {
    // A late result after the share was closed, the panel disposed or the form disposed must not
@@ -127,6 +145,10 @@ namespace FenveBex
    if(test){qaTechnicalOpened=url;return;}
    Process.Start(new ProcessStartInfo(url){UseShellExecute=true});
   }
+  // The developer share of the open share popover: its session and the panel it fills.
+  private ReadShareSession technicalShare;private FlowLayoutPanel technicalContent;
+  // The only pages the developer share may open, and the schema it downloads.
+  private const string FeedDocs="https://feed.example/machines/v1/docs",FeedSchema="https://feed.example/machines/v1/schema.json";
   private void AddTechnicalShare(FlowLayoutPanel parent,ReadShareSession session)
   {
    int width=parent.ClientSize.Width-SlimMachineHeight;var toggle=ActionButton(parent,T("Para desenvolvedores ▾","For developers ▾","開発者向け ▾"),delegate{});toggle.Name="technical-expand";
@@ -147,14 +169,16 @@ namespace FenveBex
    // token.
    var example=Input(content,"",false,true);example.ReadOnly=true;example.Name="technical-example";example.Tag="read-share-secret";example.Height=(int)(156*scale);example.ScrollBars=ScrollBars.Both;example.WordWrap=false;
    // This runs once right away because the reveal button was created with empty text and the
-   // example starts blank.
-   session.Changed=delegate{notice.Text=session.Notice;reveal.Text=session.Revealed?T("Ocultar read_token e snippets ativos","Hide read_token and live snippets","read_tokenと実行可能コードを隠す"):T("Revelar somente agora","Reveal now only","今だけ表示");example.Text=session.Revealed?ShareCurl(session)+"\r\n\r\n"+ShareFetch(session):"";};session.Changed();
+   // example starts blank. The view shows MASKED and keeps Reveal disabled until a token exists.
+   var view=new TechnicalShare{content=content,endpoint=endpoint,token=token,notice=notice,reveal=reveal,example=example,owner=this,session=session};session.Changed=view.Refresh;session.Changed();
    ActionButton(content,T("Abrir documentação","Open documentation","ドキュメントを開く"),delegate{OpenTechnical(FeedDocs);}).Name="technical-docs";
    ActionButton(content,T("Abrir JSON Schema","Open JSON Schema","JSON Schemaを開く"),delegate{OpenTechnical(FeedSchema);}).Name="technical-schema";
    var downloadStatus=new Label{AutoSize=true,MaximumSize=new Size(width-20,0)};
    ActionButton(content,T("Baixar schema…","Download schema…","スキーマを保存…"),async delegate{
-    // Skipped while a self-check is running.
+    // Skipped while a self-check is running. Test mode downloads from the preset QA address to the
+    // preset path instead of asking for a file.
     if(qaWorking)return;
+    if(test){await QaTechnicalDownloadButton(downloadStatus);return;}
     SaveFileDialog dialog=null;bool saved=false;
     try
     {
@@ -163,7 +187,7 @@ namespace FenveBex
      if(dialog.ShowDialog(sourcePopover)!=DialogResult.OK)return;
      downloadStatus.Text=T("Baixando…","Downloading…","ダウンロード中…");await DownloadTechnicalSchema(dialog.FileName);saved=true;
     }
-    catch(Exception ex){if(!sourcePopover.IsDisposed)downloadStatus.Text=ex is UnauthorizedAccessException?T("Sem permissão para salvar neste local.","Permission denied for this location.","この場所に保存する権限がありません。"):(ex is IOException?T("Não foi possível concluir o download.","Could not finish the download.","ダウンロードを完了できませんでした。"):T("Falha ao baixar o schema.","Schema download failed.","スキーマをダウンロードできませんでした。"));}
+    catch(Exception ex){if(!downloadStatus.IsDisposed)downloadStatus.Text=ex is UnauthorizedAccessException?T("Sem permissão para salvar neste local.","Permission denied for this location.","この場所に保存する権限がありません。"):(ex is IOException?T("Não foi possível concluir o download.","Could not finish the download.","ダウンロードを完了できませんでした。"):T("Falha ao baixar o schema.","Schema download failed.","スキーマをダウンロードできませんでした。"));}
     finally{if(saved){try{Invoke(new Action(()=>downloadStatus.Text=T("Schema salvo.","Schema saved.","スキーマを保存しました。")));}catch{} }}
    }).Name="technical-download";
    // This is added after the download button, so the status shows just below it.
@@ -172,6 +196,69 @@ namespace FenveBex
    Caption(content,T("Básico: máquinas, métricas e contagens; sem atividades, contas de IA ou tarefas. Detalhado: activities, ai_accounts e dashboard somente leitura.","Basic: machines, metrics and counts; no activities, AI accounts or tasks. Detailed: activities, ai_accounts and read-only dashboard.","基本: マシン・測定値・件数のみ。活動・AIアカウント・タスクなし。詳細: activities、ai_accounts、読み取り専用dashboard。"));
    Caption(content,T("60 leituras/min/compartilhamento · 120 req/min/IP · gestão 30/min · cache 10s · atualize a cada 10s. Validade 7/30 dias ou sem validade. Revogação imediata; autenticação antes do cache.","60 reads/min/share · 120 req/min/IP · management 30/min · cache 10s · refresh every 10s. Expiry: 7/30 days or unlimited. Immediate revocation; authentication before cache.","共有ごと60読取/分・IPごと120要求/分・管理30/分・キャッシュ10秒・更新10秒。期限7日/30日/無期限。即時失効、キャッシュ前に認証。"));
    Caption(content,T("401 inválido/expirado/revogado · 403 origem/canal · 429 limite (Retry-After) · 503 snapshot indisponível. O POST retorna o token de leitura uma única vez; ao fechar, ele é removido deste painel.","401 invalid/expired/revoked · 403 origin/channel · 429 rate limit (Retry-After) · 503 snapshot unavailable. POST returns the read token once; closing clears it from this panel.","401 無効/期限切れ/失効・403 接続元/経路・429 回数制限(Retry-After)・503 スナップショット未取得。読取トークンはPOST時に一度だけ返却。閉じるとパネルから消去。"));
+  }
+  /// <summary>
+  /// The feed gives "so" as text, the fixtures as {familia, nome, versao}. Sources also carry the
+  /// text in config.tipo, where home machines keep their role instead, which names no system.
+  /// </summary>
+  private string OsName(Machine m)
+  {
+   object so=Get(m.Data,"so");string name=so is string?(string)so:S(Get(so,"nome"));
+   if(name.Length==0)name=S(Get(Get(m.Data,"config"),"tipo"));
+   return name=="principal"||name=="central"||name=="secundaria"?"":name;
+  }
+  /// <summary>
+  /// windows, android, ios, macos, linux or generic, from the family and the name. The spaces
+  /// keep "BIOS" from reading as iOS.
+  /// </summary>
+  private string OsFamily(Machine m)
+  {
+   string text=" "+(S(Get(Get(m.Data,"so"),"familia"))+" "+OsName(m)).ToLowerInvariant()+" ";
+   return text.Contains("windows")?"windows":text.Contains("android")?"android":text.Contains(" ios ")?"ios":text.Contains("macos")||text.Contains("mac os")?"macos":text.Contains("linux")||text.Contains("ubuntu")||text.Contains("debian")||text.Contains("fedora")?"linux":"generic";
+  }
+  /// <summary>
+  /// GPU machines and the central machine show their role; every other machine its system.
+  /// </summary>
+  private string OsIconKind(Machine m){return IsGpu(m)?"gpu":S(Get(m.Data,"tipo"))=="central"?"server":OsFamily(m);}
+  /// <summary>
+  /// The system's name, or its family's, then the version: "Windows 11 Home · 10.0.26300".
+  /// </summary>
+  private string OsTooltip(Machine m)
+  {
+   string family=OsFamily(m),name=OsName(m),version=S(Get(Get(m.Data,"so"),"versao"));
+   if(name.Length==0)name=family=="windows"?"Windows":family=="linux"?"Linux":family=="android"?"Android":family=="ios"?"iOS":family=="macos"?"macOS":T("Sistema não informado","System not reported","システム情報なし");
+   return version.Length>0?name+" · "+version:name;
+  }
+  /// <summary>
+  /// Draws the OsIconKind badge in an OsIconSize square at (x, y) and returns that square.
+  /// Machines that are not current draw it muted; background cuts the inner details out.
+  /// </summary>
+  private RectangleF DrawOsIcon(Graphics g,Machine m,float x,float y,bool current,Color background)
+  {
+   var box=new RectangleF(x,y,OsIconSize,OsIconSize);Color color=current?cyan:muted;
+   var state=g.Save();g.SmoothingMode=SmoothingMode.AntiAlias;
+   using(var brush=new SolidBrush(color))using(var cut=new SolidBrush(background))using(var pen=new Pen(color,1.4f))
+   switch(OsIconKind(m))
+   {
+    case "windows":
+     for(int i=0;i<4;i++)g.FillRectangle(brush,x+1+i%2*7.5f,y+1+i/2*7.5f,6.5f,6.5f);break;
+    case "linux":
+     g.FillEllipse(brush,x+4,y+1,8,8);g.FillEllipse(brush,x+2,y+6,12,10);g.FillEllipse(cut,x+5,y+8,6,7);g.FillEllipse(cut,x+6,y+3,1.5f,1.5f);g.FillEllipse(cut,x+8.5f,y+3,1.5f,1.5f);break;
+    case "android":
+     g.FillPie(brush,x+2,y+2,12,11,180,180);g.FillRectangle(brush,x+2,y+8.5f,12,6.5f);g.DrawLine(pen,x+4,y+1,x+5.5f,y+3.5f);g.DrawLine(pen,x+12,y+1,x+10.5f,y+3.5f);g.FillEllipse(cut,x+5,y+5,1.8f,1.8f);g.FillEllipse(cut,x+9.2f,y+5,1.8f,1.8f);break;
+    case "ios":
+     using(var path=Round(new RectangleF(x+3.5f,y+1,9,14),2.5f))g.DrawPath(pen,path);g.FillEllipse(brush,x+7,y+11.5f,2,2);break;
+    case "macos":
+     g.FillEllipse(brush,x+1.5f,y+4,13,11.5f);g.FillEllipse(brush,x+8,y,4.5f,4);g.FillEllipse(cut,x+11.5f,y+6,5,5);break;
+    case "gpu":
+     g.DrawRectangle(pen,x+3,y+3,10,10);g.FillRectangle(brush,x+6,y+6,4,4);for(int i=5;i<=11;i+=3){g.DrawLine(pen,x+i,y,x+i,y+2);g.DrawLine(pen,x+i,y+14,x+i,y+16);g.DrawLine(pen,x,y+i,x+2,y+i);g.DrawLine(pen,x+14,y+i,x+16,y+i);}break;
+    case "server":
+     for(int i=0;i<3;i++){g.FillRectangle(brush,x+1,y+1+i*5,14,4);g.FillEllipse(cut,x+11,y+2+i*5,2,2);}break;
+    default:
+     g.DrawRectangle(pen,x+1.5f,y+2,13,9);g.DrawLine(pen,x+8,y+11,x+8,y+14);g.DrawLine(pen,x+4.5f,y+14.5f,x+11.5f,y+14.5f);break;
+   }
+   g.Restore(state);
+   return box;
   }
   private void Qa234OsAndQuota(object healthy)
   {
@@ -203,6 +290,9 @@ namespace FenveBex
    // check stops reflecting the real chip.
    using(var bitmap=new Bitmap(4,4))using(var g=Graphics.FromImage(bitmap)){float width=118f,valueWidth=Math.Min(width-30,g.MeasureString(status,small).Width+2);return g.MeasureString(name,small).Width<=width-20-valueWidth;}
   }
+  // qa230 starts true because Check230 only ever clears it. qaWorking, while set, keeps the schema
+  // download button idle.
+  private bool qa230=true,qaWorking;
   /// <summary>
   /// One failing check clears qa230 for the whole run, while every result is still logged.
   /// </summary>

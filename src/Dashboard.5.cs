@@ -8,13 +8,37 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 namespace FenveBex {
 sealed partial class Dashboard : Form {
+// The account strip's scroll offset and the target its animation moves toward.
+int flowScroll, flowTarget;
+/// <summary>
+/// A wheel or arrow scroll lands at once, clamped to the content, and stops any animation.
+/// </summary>
+void ScrollAccounts(int delta) { flowScroll = Math.Max(0, Math.Min(FlowMaxScroll(), flowScroll + delta)); flowTarget = flowScroll; flowAnimation.Stop(); Invalidate(); }
+/// <summary>
+/// "all", "home" or a source id, kept in the vault. A vault that had to be recreated leaves a
+/// notice for the start balloon; sourceStoreError stays set while no vault can be written at all.
+/// </summary>
+string sourceFilter = "all", sourceStoreNotice = ""; bool sourceStoreError, homeCollapsed;
+// Written only by the set-aside RefreshSourceBasicLevel.
+string machineMessage = "";
+/// <summary>
+/// The home snapshot counts as stale with the same bounds SourceCurrent uses: gerado_epoch more
+/// than 150 s old or more than 120 s ahead. Before the first snapshot epoch is 0, which is stale.
+/// </summary>
+bool Stale { get { return Now - epoch > 150 || epoch - Now > 120; } }
+/// <summary>
+/// The strip works on copies, so the group fields never reach the feed's own account objects.
+/// Remote ids get the "&lt;sourceId&gt;:" prefix that AccountStale and the account hits rely on, which
+/// also keeps "account-1" of two sources apart.
+/// </summary>
+object GroupAccount(object account, string groupId, string groupName, int order, string colorHex) { Dictionary<string,object> clone = new Dictionary<string,object>(Map(account)); string id = S(Get(account, "id")); if (groupId != "home" && !id.StartsWith(groupId + ":", StringComparison.Ordinal)) clone["id"] = groupId + ":" + id; clone["_group_id"] = groupId; clone["_group_order"] = order; clone["_group_name"] = groupName; clone["_group_color"] = colorHex; return clone; }
 /// <summary>
 /// An account is stale if its state says so, or if it was measured more than 1200 s ago or more
 /// than 120 s ahead of Now. Otherwise it follows the source whose id plus ":" prefixes the account
 /// id, or the Stale flag when no source matches.
 /// </summary>
 bool AccountStale(object account) { string id = S(Get(account, "id")); Source source = sources.Find(delegate(Source x) { return id.StartsWith(x.Id + ":", StringComparison.Ordinal); }); double measured = N(Get(account, "medido_epoch")); if (NormalizeAccountState(S(Get(account, "estado"))) == "desatualizado") return true; if (measured > 0 && (Now - measured > 1200 || measured - Now > 120)) return true; return source != null ? !SourceCurrent(source) : Stale; }
-string SourceState(Source s) { return s.Error == "expired" ? T("Expirada ou revogada", "Expired or revoked", "期限切れ・失効") : s.Error == "limited" ? T("Limite temporário", "Rate limited", "一時制限") : s.Error.Length == 0 ? (Now - s.Stamp > 150 ? T("Dados antigos", "Stale data", "古い情報") : T("Ao vivo", "Live", "ライブ")) : T("Fonte offline", "Source offline", "接続できません"); }
+string SourceState(Source s) { return s.Error == "expired" ? T("Expirada ou revogada", "Expired or revoked", "期限切れ・失効") : s.Error == "limited" ? T("Limite temporário", "Rate limited", "一時制限") : s.Error.Length == 0 ? (!SourceCurrent(s) ? T("Dados antigos", "Stale data", "古い情報") : T("Ao vivo", "Live", "ライブ")) : T("Fonte offline", "Source offline", "接続できません"); }
 Color GroupColor(string hex) { try { return ColorTranslator.FromHtml(hex); } catch { return purple; } }
 /// <summary>
 /// A source counts as current only with no error, a positive stamp, age of at most 150 s and at
@@ -125,9 +149,9 @@ object usage = Get(it, "usage"), agents = Get(usage, "agents"); Dictionary<strin
 // Only these agent keys are kept, and any others in the feed are dropped.
 foreach (string k in new[] { "shared", "claude", "codex", "cortex", "gemini", "glm", "qwen" }) if (Get(agents, k) != null) aga[k] = FeedCapacity(Get(agents, k));
 // Only the first 30 entries are kept, with no time filtering, and invalid fields become null.
-List<object> history = new List<object>(); foreach (object point in Arr(Get(it, "history"))) { if (history.Count >= 30) break; history.Add(new { epoch = Positive(Get(point,"at")), cpu = Percent(Get(point,"cpu_percent")), ram = Percent(Get(point,"ram_percent")), gpu_c = Temperature(Get(point,"gpu_celsius")), gpu = Percent(Get(point,"gpu_percent")) }); }
+List<object> history = new List<object>(); foreach (object point in Arr(Get(it, "history"))) { if (history.Count >= 30) break; history.Add(new { t = Positive(Get(point,"at")), cpu = Percent(Get(point,"cpu_percent")), ram = Percent(Get(point,"ram_percent")), gpu_c = Temperature(Get(point,"gpu_celsius")), gpu = Percent(Get(point,"gpu_percent")) }); }
 // Activities are read only at the detailed level.
-List<object> activities = new List<object>(); foreach (object activity in Arr(level == "detailed" ? Get(it,"activities") : null)) { if (activities.Count >= 50) break; activities.Add(new { tipo = SafeLabel(Get(activity,"type")), nome = SafeLabel(Get(activity,"name")), projeto = SafeLabel(Get(activity,"project")), motor = SafeLabel(Get(activity,"engine")), conta = SafeLabel(Get(activity,"account")), estado = SafeLabel(Get(activity,"state")), inicio = Positive(Get(activity,"started_epoch")), etapa = SafeLabel(Get(activity,"stage")), elapsed_s = Positive(Get(activity,"elapsed_s")), progresso_pct = Percent(Get(activity,"progress_pct")), eta_epoch = Positive(Get(activity,"eta_epoch")) }); }
+List<object> activities = new List<object>(); foreach (object activity in Arr(level == "detailed" ? Get(it,"activities") : null)) { if (activities.Count >= 50) break; activities.Add(new { tipo = SafeLabel(Get(activity,"type")), nome = SafeLabel(Get(activity,"name")), projeto = SafeLabel(Get(activity,"project")), motor = SafeLabel(Get(activity,"engine")), conta = SafeLabel(Get(activity,"account")), estado = SafeLabel(Get(activity,"state")), inicio = Positive(Get(activity,"started_epoch")), etapa = SafeLabel(Get(activity,"stage")), decorrido_s = Positive(Get(activity,"elapsed_s")), progresso_pct = Percent(Get(activity,"progress_pct")), eta_epoch = Positive(Get(activity,"eta_epoch")) }); }
 List<object> services = new List<object>(); foreach (object raw in Arr(Get(it,"services"))) { if (services.Count >= 24) break; services.Add(new { id = SafeLabel(Get(raw,"id")), nome = SafeLabel(Get(raw,"name")), online = Get(raw,"online") is bool ? Get(raw,"online") : null, estado = SafeLabel(Get(raw,"state")), state = SafeLabel(Get(raw,"runtime_state")), policy = SafeLabel(Get(raw,"policy")), capacity_policy = SafeLabel(Get(raw,"capacity_policy")), slots_free = FeedCount(Get(raw,"slots_free"), 1e6), model = level == "detailed" ? SafeLabel(Get(raw,"model")) : "", occupants = FeedOccupants(level == "detailed" ? Get(raw,"occupants") : null), slots_usados = FeedCount(Get(raw,"slots_used"), 1e6), slots_total = FeedCount(Get(raw,"slots_total"), 1e6) }); }
 List<object> gpus = new List<object>(); foreach (object gpu in Arr(level == "detailed" ? Get(it,"gpu_slots") : null)) { if (gpus.Count >= SlimMachineHeight) break; gpus.Add(new { servico = SafeLabel(Get(gpu,"service")), nome = SafeLabel(Get(gpu,"name")), usados = FeedCount(Get(gpu,"used"), 1e6), total = FeedCount(Get(gpu,"total"), 1e6) }); }
 // The serialize and deserialize round trip turns the anonymous object into a dictionary, so the
@@ -141,7 +165,8 @@ m.Data["visto_epoch"] = Positive(Get(it,"last_seen_epoch"));
 string ms = S(Get(it,"state")); m.Data["estado_visual"] = ms == "throttled" ? "braked" : ms;
 m.Source = s;
 result.Add(m); }
-// Account ids restart at account-1 for each feed, so they are positional.
+// Account ids restart at account-1 for each feed, so they are positional; GroupAccount prefixes
+// remote ones with the source id.
 List<object> accounts = new List<object>(); ai = 0;
 // Both h5 and d7 are always present, with null fields when the feed omits them.
 foreach (object raw in Arr(level == "detailed" ? Get(root, "ai_accounts") : null)) { if (accounts.Count >= 24) break; Dictionary<string,object> windows = new Dictionary<string,object>(); foreach (string key in new[] { "h5", "d7" }) windows[key] = new { restante_pct = Percent(Get(Get(Get(raw,"windows"),key),"remaining_percent")), renova_epoch = Positive(Get(Get(Get(raw,"windows"),key),"renews_at")) };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
@@ -13,6 +14,15 @@ namespace FenveBex;
 
 internal sealed partial class Dashboard : Form
 {
+    // The remote sources (at most 16), in the order the user chose.
+    readonly List<Source> sources = new List<Source>();
+    // Share management: the shares index (https://…/machines/v1/shares) and its admin token.
+    string adminUrl = "", adminToken = "";
+    // The one open source popover; Popover closes the previous one.
+    DesktopDropDown sourcePopover;
+
+    // The group being dragged ("" when none) and where, in logical units, the press began.
+    string groupDrag = ""; PointF groupDragStart;
     void AddMenu(ContextMenuStrip m, string text, Action action) => m.Items.Add(text, null, delegate { action(); });
 
     void ShowMenu(ContextMenuStrip menu, RectangleF anchor)
@@ -128,6 +138,31 @@ internal sealed partial class Dashboard : Form
     void AddSourcePanel(RectangleF anchor)
     {
         var p = Popover(anchor, 344, 250);
+        // The popup object keeps the controls and handles their events, so a result that arrives
+        // after the popover closed can tell and touches nothing.
+        var popup = new AddSourcePopup { owner = this, panel = p, popup = sourcePopover, anchor = anchor };
+        p.Name = "source-add-popover"; p.Padding = new Padding((int)(14 * scale));
+        popup.title = SourceLabel(p, T("Adicionar fonte", "Add source", "接続先を追加"), null); popup.title.Name = "source-title"; popup.title.Font = new Font(p.Font, FontStyle.Bold); popup.title.Disposed += popup.TitleDisposed;
+        SourceLabel(p, T("Cole o link + token compartilhados.", "Paste the shared link + token.", "共有リンクとトークンを貼り付けてください。"), muted);
+        popup.text = SourceInput(p, "source-input", false, true);
+        popup.tokenCaption = SourceLabel(p, T("Token separado", "Separate token", "トークンを個別に入力"), muted); popup.tokenCaption.Name = "source-token-caption";
+        popup.token = SourceInput(p, "source-token", true);
+        popup.tokenCaption.Visible = false; popup.token.Visible = false;
+        popup.add = SourceButton(p, T("Testar e adicionar", "Test and add", "接続テスト・追加"), true); popup.add.Name = "source-submit";
+        popup.transfer = SourceButton(p, T("Importar/exportar fontes cifradas", "Import/export encrypted sources", "暗号化した接続先の読み込み・書き出し")); popup.transfer.Name = "source-transfer";
+        popup.status = SourceLabel(p, sourceStoreNotice, muted); popup.status.Name = "source-status"; popup.status.Visible = popup.status.Text.Length > 0;
+        popup.fit = popup.Fit; popup.detect = popup.Detect;
+        popup.text.TextChanged += popup.TextChanged; popup.status.Resize += popup.Resized; popup.add.Click += popup.AddClick; popup.transfer.Click += popup.TransferClick;
+        popup.fit();
+    }
+
+    /// <summary>
+    /// The earlier add-source popover, set aside: it closes on success and shows the token box for
+    /// any link that is not a /v1/status link.
+    /// </summary>
+    void AddSourcePanelClosingOnSuccess(RectangleF anchor)
+    {
+        var p = Popover(anchor, 344, 250);
         var originalAnchor = anchor;
         // input remembers this popover. Later comparisons with sourcePopover tell whether it has
         // since been replaced.
@@ -143,9 +178,10 @@ internal sealed partial class Dashboard : Form
         var status = SourceLabel(p, sourceStoreNotice, muted); status.Name = "source-status"; status.Visible = status.Text.Length > 0;
         bool completed = false, busy = false;
         Action fit = null;
-        // The base height is 320, growing by the token rows when they are shown. The host item is
-        // resized too, because its AutoSize is off.
-        fit = delegate { int h = 320; if (tokenLabel.Visible) h += tokenLabel.Height + token.Height + SlimMachineHeight; p.Size = new Size(p.Width, Math.Min((int)(h * scale), Math.Max(190, WorkArea.Height - 24))); if (input != null && input.Items.Count > 0) input.Items[0].Size = p.Size; };
+        // The base height is 320 logical pixels, growing by the token rows when they are shown; the
+        // row heights are already in device pixels. The host item is resized too, because its
+        // AutoSize is off.
+        fit = delegate { int h = (int)(320 * scale); if (tokenLabel.Visible) h += tokenLabel.Height + token.Height + (int)(SlimMachineHeight * scale); p.Size = new Size(p.Width, Math.Min(h, Math.Max(190, WorkArea.Height - 24))); if (input != null && input.Items.Count > 0) input.Items[0].Size = p.Size; };
         Action detect = null;
         // The separate token field appears only for a link that normalizes and does not already
         // end in /v1/status.
@@ -239,6 +275,37 @@ internal sealed partial class Dashboard : Form
     void SharePanel(RectangleF anchor)
     {
         var p = Popover(anchor, 520);
+        // The share panel object carries the session and the form controls its handlers read.
+        var share = new ReadSharePanel { owner = this, p = p, session = BeginReadShare(p), anchor = anchor };
+        Caption(p, T("Compartilhamentos somente leitura", "Read-only shares", "読み取り専用の共有"));
+        // Without both an admin URL and an admin token, only the setup form is shown.
+        if (adminUrl.Length == 0 || adminToken.Length == 0)
+        {
+            Caption(p, T("Configurar gestão do feed", "Configure feed management", "フィード管理を設定"));
+            var url = Input(p, "https://feed.example/machines/v1/shares"); var token = Input(p, "", true); var status = new Label { AutoSize = true }; p.Controls.Add(status);
+            ActionButton(p, T("Conectar", "Connect", "接続"), share.ManagementApply(url, token, status));
+            AddTechnicalShare(p, share.session);
+            return;
+        }
+        Caption(p, T("Nome do compartilhamento", "Share name", "共有名")); share.name = Input(p, "IxvoMex");
+        share.level = ShareChoices(p, T("Nível de acesso", "Access level", "アクセスレベル"), new[] { T("Básico · máquinas e contagens", "Basic · machines and counts", "基本 · マシンと件数"), T("Detalhado · tarefas e contas de IA", "Detailed · tasks and AI accounts", "詳細 · タスクとAIアカウント") });
+        share.days = ShareChoices(p, T("Validade", "Expiry", "有効期限"), new[] { T("7 dias", "7 days", "7日"), T("30 dias", "30 days", "30日"), T("Sem validade", "No expiry", "無期限") });
+        share.statusText = new Label { AutoSize = true, MaximumSize = new Size(p.Width - 40, 0) }; p.Controls.Add(share.statusText);
+        ActionButton(p, T("Criar e copiar link + token", "Create and copy link + token", "作成・リンクとトークンをコピー"), share.CreateShare);
+        ActionButton(p, T("Atualizar links ativos", "Refresh active links", "有効なリンクを更新"), async delegate { share.statusText.Text = ""; try { await ShareList(p); } catch { share.statusText.Text = T("Não foi possível atualizar", "Could not refresh", "更新できません"); } });
+        AddTechnicalShare(p, share.session);
+        // The first list load is posted so it runs after the panel is built and shown. Its errors
+        // are ignored; the refresh button reports them instead.
+        BeginInvoke((Action)(async delegate { try { await ShareList(p); } catch { } }));
+    }
+
+    /// <summary>
+    /// The older share popover, set aside: it creates shares for the "windows-widget" grantee with
+    /// expires_in_days and copies the returned share_url.
+    /// </summary>
+    void SharePanelWithGrantee(RectangleF anchor)
+    {
+        var p = Popover(anchor, 520);
         var session = BeginReadShare(p);
         Caption(p, T("Compartilhamentos somente leitura", "Read-only shares", "読み取り専用の共有"));
         // Without both an admin URL and an admin token, only the setup form is shown.
@@ -273,7 +340,7 @@ internal sealed partial class Dashboard : Form
                 // checked, the value is null.
                 int choice = -1; for (int i = 0; i < days.Length; i++) if (days[i].Checked) choice = i; int? pickedDays = choice < 0 ? (int?)null : new[] { 7, 30, 0 }[choice];
                 Dictionary<string, object> response;
-                using (var request = new HttpReq("POST", adminUrl + "/shares", adminToken, new
+                using (var request = new HttpReq("POST", adminUrl, adminToken, new
                 {
                     name = name.Text,
                     level = level[1].Checked ? "detailed" : "basic",
@@ -287,7 +354,9 @@ internal sealed partial class Dashboard : Form
                         ? T("Token exibido uma única vez; link + token copiados.", "Token shown only once; link + token copied.", "トークンは一度のみ表示。リンクとトークンをコピーしました。")
                         : T("Token exibido uma única vez; copie agora.", "Token shown only once; copy it now.", "トークンは一度のみ表示。今すぐコピーしてください。");
                 else SourceConfirmation(new RectangleF(anchor.X, anchor.Y, 180, 44), T("Link e token criados", "Link and token created", "リンクとトークンを作成しました"), T("Token exibido uma única vez:", "Token shown only once:", "トークンは一度のみ表示："), T("Copiar", "Copy", "コピー"), () => { if (!TryCopy(pairing)) throw new InvalidOperationException(); return Task.FromResult(0); });
-                await ShareList(p);
+                // The confirmation replaces and disposes this popover, so the list is refreshed
+                // only while the panel still exists.
+                if (!p.IsDisposed) await ShareList(p);
             }
             catch (Exception ex) { statusText.Text = test ? T("Não foi possível criar", "Could not create", "作成できません") + " " + ex.Message : T("Não foi possível criar", "Could not create", "作成できません"); }
         });
@@ -299,13 +368,14 @@ internal sealed partial class Dashboard : Form
     }
 
     /// <summary>
-    /// The loop first removes every control after the first 6 (5 in test mode), so a refresh
-    /// replaces the listed rows instead of appending to them.
+    /// Once the list has arrived, every control tagged "share-row" is removed, so a refresh replaces
+    /// the listed rows instead of appending to them and the form above the list stays. Removing and
+    /// adding run without an await between them, so overlapping refreshes cannot double the rows.
     /// </summary>
     async Task ShareList(FlowLayoutPanel p)
     {
-        while (p.Controls.Count > (test ? 5 : 6)) p.Controls.RemoveAt(p.Controls.Count - 1);
-        var list = await GetObject(adminUrl + "/shares?limit=100", 15000);
+        var list = await GetObject(adminUrl + "?limit=100", 15000);
+        for (int i = p.Controls.Count - 1; i >= 0; i--) if (p.Controls[i].Tag as string == "share-row") p.Controls[i].Dispose();
         var shares = Arr(Get(list, "shares")); int count = 0;
         foreach (object raw in shares)
         {
@@ -314,24 +384,93 @@ internal sealed partial class Dashboard : Form
             if (count++ == 8) break;
             // "Used" reflects only whether last_seen_at parses as a date, not how recent it is.
             string id = G(raw, "id"), level = G(raw, "level") == "detailed" ? T("Detalhado", "Detailed", "詳細") : T("Básico", "Basic", "基本"), used = ParseFlex(Get(raw, "last_seen_at")) == null ? T("nunca usado", "never used", "未使用") : T("usado recentemente", "used recently", "最近使用");
-            p.Controls.Add(new Label { Text = G(raw, "name") + "\n" + level + " · " + used + " · " + T("criado ", "created ", "作成 ") + RelTime(ParseDate(Get(raw, "created_at"))), AutoSize = true, Margin = new Padding(3, 6, 3, 8) });
+            p.Controls.Add(new Label { Text = G(raw, "name") + "\n" + level + " · " + used + " · " + T("criado ", "created ", "作成 ") + RelTime(ParseDate(Get(raw, "created_at"))), AutoSize = true, Margin = new Padding(3, 6, 3, 8), Tag = "share-row" });
             // Rows are never shorter than 30 pixels, even when scale is below 1.
             int rowHeight = Math.Max(30, (int)(30 * scale));
-            var row = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Padding=Padding.Empty,Height=rowHeight};
+            var row = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Padding=Padding.Empty,Height=rowHeight,Tag="share-row"};
             var revoke = new Button { Text = T("Revogar", "Revoke", "取り消す"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(revoke);
             var renew = new Button { Text = T("+30 dias", "+30 days", "+30日"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(renew);
             var copy = new Button { Text = T("Renomear", "Rename", "名前を変更"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(copy); p.Controls.Add(row);
+            // Rename swaps the row for a name box and a Save button in place, which post the typed
+            // name. Like revoke and renew, a failed rename is ignored.
             copy.Click += delegate { string currentName = G(raw, "name");
-                if (test)
-                    { int index = p.Controls.IndexOf(row); row.Dispose(); var field = Input(p, currentName); p.Controls.Add(field); var save = SourceButton(p, T("Salvar", "Save", "保存")); save.Height = rowHeight; p.Controls.Add(save); save.Click += async delegate { using (var req = new HttpReq("POST", adminUrl + "/shares/" + id + "/rename", adminToken, new { name = field.Text })) await Check(req, 15000); await ShareList(p); }; p.Controls.SetChildIndex(save, index + 1); return; }
-                SourceConfirmation(new RectangleF(120, 130, 126, 26), T("Renomear compartilhamento", "Rename share", "共有名を変更"), G(raw, "name"), T("Salvar", "Save", "保存"), async delegate { using (var req = new HttpReq("POST", adminUrl + "/shares/" + id + "/rename", adminToken, new { name = G(raw, "name") })) await Check(req, 15000); await ShareList(p); }); };
+                int index = p.Controls.IndexOf(row); row.Dispose(); var field = Input(p, currentName); field.Tag = "share-row"; p.Controls.Add(field); var save = SourceButton(p, T("Salvar", "Save", "保存")); save.Tag = "share-row"; save.Height = rowHeight; p.Controls.Add(save); save.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/" + id + "/rename", adminToken, new { name = field.Text })) await Check(req, 15000); await ShareList(p); } catch { } }; p.Controls.SetChildIndex(field, index); p.Controls.SetChildIndex(save, index + 1); };
             // Revoke and renew failures are silently ignored. The list is only refreshed when the
             // request succeeds.
-            revoke.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/shares/" + id + "/revoke", adminToken, new { })) await Check(req, 15000); await ShareList(p); } catch { } };
-            renew.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/shares/" + id + "/renew", adminToken, new { expires_in_days = 30 })) await Check(req, 15000); await ShareList(p); } catch { } };
+            revoke.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/" + id + "/revoke", adminToken, new { })) await Check(req, 15000); await ShareList(p); } catch { } };
+            renew.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/" + id + "/renew", adminToken, new { expires_in_days = 30 })) await Check(req, 15000); await ShareList(p); } catch { } };
         }
-        if (shares.Count > 8) p.Controls.Add(new Label { Text = T("Mostrando 8 de ", "Showing 8 of ", "8件を表示「全") + shares.Count + T(". Gerencie os demais no feed.", ". Manage the rest in the feed.", "件。残りはフィードで管理してください。"), AutoSize = true });
+        if (shares.Count > 8) p.Controls.Add(new Label { Text = T("Mostrando 8 de ", "Showing 8 of ", "8件を表示「全") + shares.Count + T(". Gerencie os demais no feed.", ". Manage the rest in the feed.", "件。残りはフィードで管理してください。"), AutoSize = true, Tag = "share-row" });
     }
+
+    /// <summary>
+    /// A share-management request of the older panels: built here, sent by GetResponse or Check.
+    /// Disposing aborts it, which releases a connection whose answer was never read.
+    /// </summary>
+    sealed class HttpReq : IDisposable
+    {
+        internal readonly HttpWebRequest Request; internal readonly byte[] Body;
+        internal HttpReq(string method, string url, string bearer, object jsonBody)
+        {
+            Request = FeedClient.Create(new Uri(url), FeedClient.Token(bearer), method, "");
+            Body = jsonBody == null ? null : Encoding.UTF8.GetBytes(Program.Json.Serialize(jsonBody));
+        }
+        public void Dispose() => Request.Abort();
+    }
+
+    async Task<Dictionary<string, object>> GetResponse(HttpReq r, int ms) => Program.Json.DeserializeObject(await FeedClient.Send(r.Request, r.Body, ms)) as Dictionary<string, object> ?? throw new InvalidDataException("json");
+
+    // Any 2xx passes; anything else throws.
+    Task Check(HttpReq r, int ms) => FeedClient.Send(r.Request, r.Body, ms);
+
+    // A GET with the admin token; the URL may carry a query.
+    async Task<object> GetObject(string url, int ms) { using (var r = new HttpReq("GET", url, adminToken, null)) return Program.Json.DeserializeObject(await FeedClient.Send(r.Request, null, ms)); }
+
+    string G(object o, string key) => S(Get(o, key));
+
+    /// <summary>
+    /// Share dates come as epoch seconds or as ISO 8601 text, and anything else gives null. The
+    /// result is UTC.
+    /// </summary>
+    DateTime? ParseFlex(object o)
+    {
+        if (o is string text) return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out DateTime parsed) ? parsed : (DateTime?)null;
+        double seconds = N(o, 0);
+        return o == null || o is bool || seconds <= 0 || seconds > 4102444800d ? (DateTime?)null : UnixUtc(seconds);
+    }
+
+    // An unknown date becomes DateTime.MinValue, which RelTime shows as "—".
+    DateTime ParseDate(object o) => ParseFlex(o) ?? DateTime.MinValue;
+
+    string RelTime(DateTime t)
+    {
+        if (t == DateTime.MinValue) return "—";
+        TimeSpan age = DateTime.UtcNow - t;
+        if (age.TotalMinutes < 1) return T("agora", "just now", "たった今");
+        if (age.TotalHours < 1) return T("há " + (int)age.TotalMinutes + " min", (int)age.TotalMinutes + " min ago", (int)age.TotalMinutes + "分前");
+        if (age.TotalDays < 1) return T("há " + (int)age.TotalHours + " h", (int)age.TotalHours + " h ago", (int)age.TotalHours + "時間前");
+        return T("há " + (int)age.TotalDays + " d", (int)age.TotalDays + " d ago", (int)age.TotalDays + "日前");
+    }
+
+    /// <summary>
+    /// The admin address is the shares index; anything that does not normalise to one is refused.
+    /// </summary>
+    string AdminIndex(string url)
+    {
+        string index = FeedClient.Endpoint(url.Trim(), test).AbsoluteUri;
+        if (!index.EndsWith("/machines/v1/shares", StringComparison.Ordinal)) throw new InvalidDataException("url");
+        return index;
+    }
+
+    // The token is kept only after the shares index answered it.
+    async Task StoreAdmin(string url, string token) { string normalized = FeedClient.Token(token); await FeedClient.Request(url, normalized, "GET", null, test, ""); adminUrl = url; adminToken = normalized; }
+
+    void Save() => SaveSources();
+
+    // The normalised feed link in the text, or null when it holds anything else.
+    string TryNormalize(string text) { try { return FeedClient.Endpoint((text ?? "").Trim(), test).AbsoluteUri; } catch (InvalidDataException) { return null; } }
+
+    bool TryCopy(string text) { try { Clipboard.SetText(text); return true; } catch { return false; } }
 
     /// <summary>
     /// Case and surrounding spaces are ignored. English and Portuguese synonyms map to one

@@ -14,6 +14,11 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 namespace FenveBex{
 sealed partial class Dashboard:Form{
+ // The machines of the current filter: home machines and those of the matching sources.
+ readonly List<Machine> machines=new List<Machine>();
+ // The tray icon (light or dark taskbar), the window's large and small icons, the header logo, the
+ // DPI the icons were loaded for, and whether the theme event is hooked.
+ Icon trayIcon,brandApplicationIcon,brandWindowSmallIcon;Bitmap brandHeader=BrandIcon.LoadHeader();int brandDpi=96;bool brandThemeSubscribed;
  /// <summary>
  /// Converts a feed into the normalized "fenvebex-machines-feed/1" shape. Input already in that
  /// version is returned unchanged. Otherwise it needs schema 1, at most 100 machines, and a
@@ -107,7 +112,13 @@ sealed partial class Dashboard:Form{
   Map(root)["level"]="basic";machines=ParseFeed(source,Program.Json.Serialize(root));service=Arr(Get(machines[0].Data,"servicos")).First();
   FeedCheck("220_basic_service_identity_private",Arr(Get(machines[0].Data,"history_24h")).Count==1&&S(Get(service,"model")).Length==0&&Arr(Get(service,"occupants")).Count==0);
  }
- void InitializeBrandDpi(){HandleCreated+=(s,e)=>RefreshBrandDpi();DpiChanged+=(s,e)=>RefreshBrandDpi();}
+ // SendMessageW for WM_SETICON, whose message number is written as an unsigned literal.
+ [DllImport("user32.dll",EntryPoint="SendMessageW")]static extern IntPtr BrandSendMessage(IntPtr hwnd,uint message,IntPtr wParam,IntPtr lParam);
+ // Form.DpiChanged came with .NET 4.7; a runtime without it (Mono) cannot even compile a method that
+ // names it, so that subscription lives apart and runs only where the event exists.
+ void InitializeBrandDpi(){HandleCreated+=(s,e)=>RefreshBrandDpi();if(typeof(Form).GetEvent("DpiChanged")!=null)SubscribeBrandDpiChanged();}
+ [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+ void SubscribeBrandDpiChanged(){DpiChanged+=(s,e)=>RefreshBrandDpi();}
  void RefreshBrandDpi(){
   if(disposed)return;
   // Older Windows lacks GetDpiForWindow, so the DPI falls back to the graphics context. The floor
@@ -145,6 +156,26 @@ sealed partial class Dashboard:Form{
   TraceNativeLifecycle("brand-application-icon-before");if(brandApplicationIcon!=null){brandApplicationIcon.Dispose();brandApplicationIcon=null;}TraceNativeLifecycle("brand-application-icon-after");
   TraceNativeLifecycle("brand-small-icon-before");if(brandWindowSmallIcon!=null){brandWindowSmallIcon.Dispose();brandWindowSmallIcon=null;}TraceNativeLifecycle("brand-small-icon-after");
  }
+ // Window floors in logical units: width in the legacy and the house layout, and the panel height.
+ const int LegacyMinWindowWidth=800,HouseMinWindowWidth=640,NormalMinWindowHeight=440;
+ // scale is DPI/96, never below 1. panelMode is strip, panel or dashboard; compact is the strip,
+ // and dashboardFullscreen the dashboard covering the work area, with the bounds to restore.
+ // changingBounds is set while code moves the window. normalPanelSize is the logical panel size
+ // (1120 x 680 until settings say otherwise), and monitorLayouts holds it with the offset per
+ // monitor (at most 16). windowSized and previousCompact record the last real sizing;
+ // windowPreferencesMigrated marks legacy strip settings, which DashboardShown resizes and saves.
+ float scale;string panelMode="panel";bool compact,dashboardFullscreen,changingBounds,windowSized,previousCompact,windowPreferencesMigrated;
+ Rectangle dashboardRestore;Size normalPanelSize=new Size(1120,680);readonly Dictionary<string,object> monitorLayouts=new Dictionary<string,object>();
+ /// <summary>
+ /// The working area of the screen the window is mostly on, in pixels. It is found from the
+ /// bounds, so the constructor can use it before a handle exists.
+ /// </summary>
+ Rectangle WorkArea{get{return Screen.FromRectangle(Bounds).WorkingArea;}}
+ /// <summary>
+ /// Moves the window fully inside that working area. A window larger than the area keeps its
+ /// left and top edges inside.
+ /// </summary>
+ void ClampBounds(){Rectangle work=WorkArea;Location=new Point(Math.Max(work.Left,Math.Min(Left,work.Right-Width)),Math.Max(work.Top,Math.Min(Top,work.Bottom-Height)));}
  int PanelMinWindowWidth{get{return qaLegacyLayout?LegacyMinWindowWidth:HouseMinWindowWidth;}}
  /// <summary>
  /// Returns WM_NCHITTEST codes: 1 client, 10/11 left/right, 12/15 top/bottom, 13/14/16/17 corners.
@@ -162,6 +193,8 @@ sealed partial class Dashboard:Form{
   if(bottom)return left?16:right?17:15;
   return left?10:right?11:1;
  }
+ // POINT, as MINMAXINFO holds its sizes and positions.
+ struct NativePoint{public int X,Y;}
  bool NativeWindowMessage(ref Message message){
   // In fullscreen, double-clicking the caption (0xA3 with HTCAPTION) returns to panel mode instead
   // of maximizing.
@@ -243,7 +276,7 @@ sealed partial class Dashboard:Form{
  }
  void AddWindowSettings(Dictionary<string,object> data){data["panel_mode"]=compact?"strip":panelMode;data["panel_width"]=normalPanelSize.Width;data["panel_height"]=normalPanelSize.Height;data["monitor_layouts"]=monitorLayouts;}
  Task BeginShownLoad(Func<Task> firstFetch){ResizeDashboard();return firstFetch();}
- void ResizeWindow220(){
+ void ResizeDashboard(){
   if(Iconic||WindowState==FormWindowState.Maximized||changingBounds)return;
   if(test){
    float testWidth=Math.Min(compact?Math.Max(934,330+Math.Min(4,machines.Count)*140):1120,Math.Max(640f,(WorkArea.Width-24)/scale));

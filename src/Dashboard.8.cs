@@ -14,6 +14,17 @@ namespace FenveBex
 {
     sealed partial class Dashboard : Form
     {
+        // What the last history graph drew, for the self-check: its time window, and per graph the
+        // line segments and the gaps that broke them. The telemetry digest of the last repaint and
+        // how many repaints it asked for. MaximizeBoxStyle is WS_MAXIMIZEBOX.
+        double renderedHistoryStart, renderedHistoryEnd; readonly int[] renderedHistorySegments = new int[3], renderedHistoryGaps = new int[3];
+        string telemetryFingerprint; int telemetryInvalidations;
+        const int MaximizeBoxStyle = 0x10000;
+        // MINMAXINFO, which WM_GETMINMAXINFO points to.
+        struct NativeMinMax { public NativePoint Reserved, MaxSize, MaxPosition, MinTrackSize, MaxTrackSize; }
+        // The home feed's dashboard section {queue, alerts, history, agents_hourly, claude}, and
+        // the open task-report popover.
+        object dashboardData; DesktopDropDown reportPopover;
         void Qa220()
         {
             QaStage("220-matrix");
@@ -398,6 +409,15 @@ namespace FenveBex
                 return hasher.Fingerprint(value);
         }
 
+        // Return labels count down from this clock, which QA can move.
+        double ReturnNow { get { return qaReturnNow ?? Now; } }
+
+        /// <summary>
+        /// The minute the return countdowns show, or 0 while no account shows one, so the digest
+        /// changes with the countdowns only when they are on screen.
+        /// </summary>
+        long AccountClockKey(double now) { return OrderedAccounts().Exists(ShowAccountReturn) ? (long)(now / 60) : 0; }
+
         bool InvalidateTelemetry()
         {
             var page = new List<object>(); bool activity = false;
@@ -426,11 +446,15 @@ namespace FenveBex
             return true;
         }
 
+        // The current self-test stage, stamped on focus events; qa220 starts true because Check220
+        // only ever clears it.
+        string qaFocusStage = ""; bool qa220 = true;
         /// <summary>
         /// TickCount turns negative after about 24.9 days. The unchecked cast to uint keeps stage
         /// ticks as non-negative counts.
         /// </summary>
         void QaStage(string value) { qaFocusStage = value; qaFocusStages.Add(new { stage = value, tick = unchecked((uint)Environment.TickCount) }); }
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern int GetClassName(IntPtr hwnd, StringBuilder name, int capacity);
         /// <summary>
         /// Class names longer than the 160-character buffer are cut off.
         /// </summary>

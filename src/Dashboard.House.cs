@@ -13,6 +13,16 @@ using System.Windows.Forms;
 
 namespace FenveBex {
   internal sealed partial class Dashboard : Form {
+    private string houseView = "summary", houseHovered = "";
+    private int houseScrollMax;
+    private RectangleF houseViewport;
+    private bool houseSlimMachines;
+    // The house state filter of the machine cards: "" (all), working, idle, braked or offline.
+    private string houseMachineFilter = "";
+    // A selected source is any filter other than all sources and home.
+    private bool HouseSourceSelected { get { return sourceFilter != "all" && sourceFilter != "home"; } }
+    private List<Machine> HouseViewMachines { get { return HouseSourceSelected ? DistinctHouseCards(machines) : homeMachines; } }
+    private string HouseUnknown { get { return T("Sem leitura", "No reading", "未計測"); } }
     private static int HouseCandidateRank(Machine machine, string canonical) {
       string id = S(Get(machine.Data, "id"));
       // An exact id, or an id ending in ":" plus the canonical name, ranks 2. Any machine with a
@@ -20,6 +30,33 @@ namespace FenveBex {
       if (string.Equals(id, canonical, StringComparison.OrdinalIgnoreCase) ||
         id.EndsWith(":" + canonical, StringComparison.OrdinalIgnoreCase)) return 2;
       return S(Get(machine.Data, "hostname")).Length > 0 ? 1 : 0;
+    }
+    private static string HousePhysicalId(object data) {
+      // Atlas and Kumo are known by their home ids and by the names their copies carry in a
+      // source, whatever the source prefix: "desktop" or a "DESKTOP-…" hostname is Atlas, and
+      // "msi" or a "…NOTEMSI" notebook name is Kumo. Any other machine gives "".
+      foreach (string key in new[] { "id", "hostname", "nome" }) {
+        string value = S(Get(data, key));
+        string token = value.Substring(value.LastIndexOf(':') + 1).ToLowerInvariant();
+        if (token == "desktop" || token.StartsWith("desktop-", StringComparison.Ordinal)) return "desktop";
+        if (token == "msi" || token.EndsWith("notemsi", StringComparison.Ordinal)) return "msi";
+      }
+      return "";
+    }
+    private static List<Machine> DistinctHouseCards(List<Machine> list) {
+      // Copies of one physical machine fold into the best-ranked of them: "desktop-qa4r8tz" goes
+      // when "desktop" is present. Equally ranked cards stay, so two machines that each carry
+      // the exact id are not merged across sources, and machines with no physical id all stay.
+      Dictionary<string, int> best = new Dictionary<string, int>();
+      foreach (Machine machine in list) {
+        string physical = HousePhysicalId(machine.Data);
+        int rank = HouseCandidateRank(machine, physical), known;
+        if (physical.Length > 0 && (!best.TryGetValue(physical, out known) || rank > known)) best[physical] = rank;
+      }
+      return list.FindAll(machine => {
+        string physical = HousePhysicalId(machine.Data);
+        return physical.Length == 0 || HouseCandidateRank(machine, physical) == best[physical];
+      });
     }
     private string HouseHostname(Machine machine) {
       string hostname = SafeLabel(Get(machine.Data, "hostname"), "");

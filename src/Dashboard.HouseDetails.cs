@@ -11,6 +11,15 @@ namespace FenveBex
 {
 internal sealed partial class Dashboard : Form
 {
+    private readonly System.Diagnostics.Stopwatch houseClock = System.Diagnostics.Stopwatch.StartNew();
+    private readonly Dictionary<string, HouseListOptions> houseListOptions = new Dictionary<string, HouseListOptions>();
+    // Row-arrival highlight: the new row ids with the houseClock time they arrived, and the ids
+    // seen on the last pass of houseSeenView.
+    private readonly System.Windows.Forms.Timer houseRowTimer = new System.Windows.Forms.Timer();
+    private readonly Dictionary<string, long> houseNewRows = new Dictionary<string, long>();
+    private readonly HashSet<string> houseSeenRows = new HashSet<string>();
+    private string houseSeenView = "";
+
     /// <summary>
     /// When both sides carry an id, the ids alone decide. Otherwise only an "agente" activity on
     /// the same engine matches, and only by a non-empty task name equal to its rotulo or tarefa.
@@ -364,6 +373,8 @@ internal sealed partial class Dashboard : Form
         }
         return false;
     }
+    // The tray's "reduce effects" check item, null until the tray menu exists.
+    private ToolStripMenuItem reduceEffectsItem;
     private void ToggleHouseEffects()
     {
         reduceHouseEffects = !reduceHouseEffects;

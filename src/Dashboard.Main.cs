@@ -66,7 +66,7 @@ namespace FenveBex {
       object row; if (!reportRows.TryGetValue(id, out row)) return; if (reportPopover != null) reportPopover.Dispose();
       // Kept invisible while self-checks run.
       reportPopover = new DesktopDropDown { AutoClose = true, Padding = Padding.Empty, Opacity = test ? 0 : 1 };
-      string[] lines = { S(Get(row, "name")), TaskState(S(Get(row, "status"))), T("Motor: ", "Engine: ", "エンジン: ") + S(Get(row, "engine")), T("Conta: ", "Account: ", "アカウント: ") + S(Get(row, "account")), T("Máquina: ", "Machine: ", "マシン: ") + MachineName(Get(row, "machine")), T("Concluída: ", "Finished: ", "完了: ") + (LocalReset(N(Get(row, "finished_epoch"), 0))?.ToString("dd/MM HH:mm") ?? "—"), TaskSummary(row), T("Relatório operacional · somente leitura", "Operational report · read only", "運用レポート · 読み取り専用") };
+      string[] lines = { S(Get(row, "name")), TaskState(S(Get(row, "status"))), T("Motor: ", "Engine: ", "エンジン: ") + S(Get(row, "engine")), T("Conta: ", "Account: ", "アカウント: ") + S(Get(row, "account")), T("Máquina: ", "Machine: ", "マシン: ") + MachineName(Get(row, "machine")), T("Concluída: ", "Finished: ", "完了: ") + (LocalReset(N(Get(row, "finished_epoch"), 0))?.ToString("dd/MM HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? "—"), TaskSummary(row), T("Relatório operacional · somente leitura", "Operational report · read only", "運用レポート · 読み取り専用") };
       var report = new ReadOnlyReportCard(this, lines, (int)Math.Min(430, LW - 40));
       // The extra scrollbar width keeps the scrollbar off the card. Height is capped at min(330,
       // LH - 60) scaled, and taller reports scroll.

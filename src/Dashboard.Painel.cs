@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -8,6 +9,17 @@ using System.Threading.Tasks;
 namespace FenveBex {
   sealed partial class Dashboard {
     enum UpdateStatus { None, Current, Available, Downloading, Verifying, Ready, Waiting, Installing, Error }
+    // The banner state; the published version, its SHA-256 and the version the user skipped; the
+    // token source of the running download; the install deadline and the last check (UTC).
+    // updating is set while a check, a download or a launch runs.
+    UpdateStatus updateStatus;
+    string updateVersion = "", updateHash = "", updateSkipped = "";
+    CancellationTokenSource updateCancel;
+    DateTime updateLaunchDeadline, lastUpdateCheck;
+    bool updating;
+    // The painel host type loaded from the pack, and the start in progress.
+    Type painelType;
+    bool painelStarting;
     async Task CheckUpdate(bool manual) {
       if (updating || disposed || test || updateStatus == UpdateStatus.Waiting ||
           updateStatus == UpdateStatus.Installing) return;
@@ -61,14 +73,10 @@ namespace FenveBex {
           Directory.CreateDirectory(Path.GetDirectoryName(UpdatePackage));
           using (CancellationTokenSource cancel = new CancellationTokenSource()) {
             updateCancel = cancel;
+            // Progress reports that arrive after cancellation are dropped, so a cancelled
+            // transfer does not redraw a stale measurement.
             Progress<AtualizacaoMedicao> progress = new Progress<AtualizacaoMedicao>(
-                measurement => {
-                  // Progress reports that arrive after cancellation are dropped, so a cancelled
-                  // transfer does not redraw a stale measurement.
-                  if (!cancel.IsCancellationRequested) {
-                    updateMeasurement = measurement; Invalidate();
-                  }
-                });
+                measurement => UpdateDownloadProgress(cancel, measurement));
             try {
               await AtualizacaoTransferencia.Baixar(url, UpdatePackage, hash, 2097152,
                                                     cancel.Token, progress, 20000);
@@ -118,6 +126,33 @@ namespace FenveBex {
           ShowUpdateStatus(UpdateStatus.Error);
         }
       } finally { updating = false; }
+    }
+    /// <summary>
+    /// The updater is the scheduled task "FenveBex Widget Update" that the installer registers
+    /// beside the startup task; it reads widget-request.json. schtasks /Run only starts it, so the
+    /// exit code tells whether the start was accepted. A start still pending after 15 s is killed
+    /// and counts as refused (-1).
+    /// </summary>
+    Task<int> LaunchUpdaterTask() {
+      return Task.Run(() => {
+        using (Process process = Process.Start(new ProcessStartInfo(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.System), "schtasks.exe"),
+            "/Run /TN \"FenveBex Widget Update\"") { UseShellExecute = false, CreateNoWindow = true })) {
+          if (process.WaitForExit(15000)) return process.ExitCode;
+          try { process.Kill(); } catch { }
+          return -1;
+        }
+      });
+    }
+    /// <summary>
+    /// The file goes beside the settings and is replaced whole, so a reader never sees half of it.
+    /// A value whose JSON is longer than maxBytes is refused and nothing is written.
+    /// </summary>
+    void WritePrivateJson(string fileName, object value, int maxBytes) {
+      string json = Program.Json.Serialize(value);
+      if (Encoding.UTF8.GetByteCount(json) > maxBytes) throw new InvalidDataException("size");
+      Directory.CreateDirectory(Path.GetDirectoryName(settingsPath));
+      Program.WriteJsonAtomic(Path.Combine(Path.GetDirectoryName(settingsPath), fileName), json);
     }
     async void UpdateAction() {
       switch (updateStatus) {

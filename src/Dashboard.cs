@@ -5,6 +5,7 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Threading;
@@ -29,6 +30,16 @@ namespace FenveBex
         float LW { get { return ClientSize.Width / scale; } }
         float LH { get { return ClientSize.Height / scale; } }
         PointF Logical(Point point) { return new PointF(point.X / scale, point.Y / scale); }
+        // The window messages WndProc watches, by their Win32 numbers.
+        const int WM_SETTINGCHANGE = 0x1A, WM_CLOSE = 0x10, WM_DESTROY = 0x02, WM_NCDESTROY = 0x82;
+        [DllImport("user32.dll")] static extern uint GetDpiForWindow(IntPtr hwnd);
+        [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr hwnd, out uint pid);
+        [DllImport("user32.dll")] static extern bool IsIconic(IntPtr hwnd);
+        // MARGINS: how far the frame reaches into the client area on each side.
+        struct Margins { public int Left, Right, Top, Bottom; }
+        [DllImport("dwmapi.dll")] static extern int DwmSetWindowAttribute(IntPtr hwnd, int attribute, ref int value, int size);
+        [DllImport("dwmapi.dll")] static extern int DwmIsCompositionEnabled(out bool enabled);
+        [DllImport("dwmapi.dll")] static extern int DwmExtendFrameIntoClientArea(IntPtr hwnd, ref Margins margins);
         /// <summary>
         /// GetDpiForWindow is missing on older Windows, which surfaces as
         /// EntryPointNotFoundException; then the device context DPI is used instead. Scale never
@@ -64,6 +75,8 @@ namespace FenveBex
         /// </summary>
         string Lang { get { string lang = PreferredLanguage.Length > 0 ? PreferredLanguage : CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; return lang == "pt" || lang == "ja" ? lang : "en"; } }
         string T(string pt, string en, string ja) { return Lang == "pt" ? pt : (Lang == "ja" ? ja : en); }
+        // The synthetic QA clock behind Now: an epoch base and the monotonic time since it was set.
+        static double? qaMemoryEpochBase; static Stopwatch qaMemoryEpochClock;
         /// <summary>
         /// The synthetic clock needs isolated test mode and a finite, positive epoch below a fixed
         /// upper bound.
@@ -141,10 +154,64 @@ namespace FenveBex
             finally { TraceNativeLifecycle("handle-destroyed-after"); }
         }
         /// <summary>
+        /// The house shell is the layout unless the legacy self-test layout is on or the settings
+        /// page is open.
+        /// </summary>
+        bool ShowHouse { get { return !qaLegacyLayout && !settingsOpen; } }
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            // Hits, tips and the layout records describe the last paint only, so every paint
+            // rebuilds them. A paint asked for by PaintHouseAnimation is counted for the self-test.
+            hits.Clear(); tips.Clear(); houseAnimated.Clear(); ringBounds.Clear(); valueBounds.Clear(); titleBounds.Clear(); groupBounds.Clear();
+            if (houseAnimationPaint) qaHouseAnimationPaints++;
+            Graphics g = e.Graphics; g.SmoothingMode = SmoothingMode.AntiAlias; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
+            // While the web panel opens, or its pack is retried, its splash covers the drawn
+            // layout in device pixels. A runtime failure instead shows the layout with the fallback
+            // bar, and test mode never starts the panel.
+            bool startup = !test && !painelOn && !painelFallback && !string.IsNullOrEmpty(painelStage);
+            if (startup) DrawPainelStartup(g);
+            g.ScaleTransform(scale, scale);
+            if (!startup)
+            {
+                if (ShowHouse) DrawHouse(g);
+                else if (settingsOpen) DrawSettingsShell(g);
+                else
+                {
+                    // Legacy layout: the summary tiles sit in the header and, outside strip mode,
+                    // the account strip (y 64–124), the source toolbar at y 130 and the panel follow.
+                    DrawSummary(g, new RectangleF(157, 8, Math.Max(1, LW - 157 - 197), 40));
+                    if (!compact) { DrawFlow(g, new RectangleF(Pad, Header, LW - Pad * 2, FlowHeight)); DrawSourceToolbar(g); DrawPanel220(g); }
+                }
+            }
+            // Drawn last so their hits win over the layout's.
+            DrawChrome(g); DrawUpdateBanner(g); DrawReleaseNotice(g); DrawPainelFallback(g);
+        }
+        protected override void Dispose(bool disposing)
+        {
+            // disposed is set first, so async work that resumes later and SaveSettings see a closed
+            // form. A second call only reaches the base.
+            if (disposing && !disposed)
+            {
+                disposed = true;
+                refresh.Dispose(); stopTimer.Dispose();
+                foreach (EventWaitHandle handle in new[] { stopEvent, captureEvent, taskbarCaptureEvent, shellCaptureEvent }) if (handle != null) handle.Dispose();
+                // Disposing the NotifyIcon removes it from the notification area.
+                if (tray != null) tray.Dispose();
+                DisposeInteraction(); DisposeHouse(); DisposeBrand(); if (trayIcon != null) trayIcon.Dispose();
+                tooltip.Dispose(); small.Dispose(); normal.Dispose(); bold.Dispose(); title.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+        /// <summary>
         /// exiting must be set before Close so that OnFormClosing does not turn the close into a
         /// hide.
         /// </summary>
         void Exit() { exiting = true; Close(); }
+        // test is the isolated self-test mode, fixed at construction. exiting lets Exit() close
+        // for real, and disposed is set by Dispose.
+        readonly bool test;
+        bool exiting, disposed;
 
         public Dashboard(bool testMode) : base()
         {
@@ -153,8 +220,8 @@ namespace FenveBex
             this.Text = "GeControl " + Program.VersionString;
             FormBorderStyle = FormBorderStyle.None; AutoScaleMode = AutoScaleMode.None; DoubleBuffered = true; BackColor = Color.FromArgb(16, 21, 31);
             StartPosition = FormStartPosition.Manual; scale = 1; selected = "summary:all"; detailTab = "running";
-            brandApplicationIcon = MakeIcon(); Icon = brandApplicationIcon; trayIcon = BrandIcon.LoadTray(BrandIcon.LightTaskbar(), Math.Max(16, SystemInformation.SmallIconSize.Width)); InitializeBrandDpi(); InitializeHouseRows(); if (!test) RefreshLocalConfig();
-            LoadSettings(); LoadSources(null); selected = SummarySelection(sourceFilter); ShowInTaskbar = taskbar && !test; Size = new Size(934, 354);
+            brandApplicationIcon = BrandIcon.LoadApplication(); Icon = brandApplicationIcon; trayIcon = BrandIcon.LoadTray(BrandIcon.LightTaskbar(), Math.Max(16, SystemInformation.SmallIconSize.Width)); InitializeBrandDpi(); InitializeHouseRows(); if (!test) RefreshLocalConfig();
+            LoadSettings(); LoadSources(null); if (GroupSummarySelected) selected = SummarySelection(sourceFilter); ShowInTaskbar = taskbar && !test; Size = new Size(934, 354);
             // Test mode puts the window far off-screen and fully transparent, so it is never seen.
             if (test) { Location = new Point(-24000, -24000); Opacity = 0; }
             else ClampBounds();
@@ -162,8 +229,8 @@ namespace FenveBex
             // programmatic or pending-restore moves are skipped, as are moves while style bit
             // 0x01000000 is set.
             lastNormal = Location; LocationChanged += delegate { if (!Iconic && WindowState == FormWindowState.Normal && !dashboardFullscreen && !changingBounds && !nativeRestorePending && !nativeRestoreApplying) { if (!IsHandleCreated || (GetWindowLong(Handle, -16) & 0x01000000) == 0) lastNormal = Location; } };
-            ApplyRefreshInterval(); refresh.Tick += async delegate { await RefreshAsync(); }; stopTimer.Interval = 1000; stopTimer.Tick += async delegate { if (!test) await ControlAsync("stop"); };
-            Shown += async delegate { if (!test) await ControlAsync("summary"); };
+            ApplyRefreshInterval(); refresh.Tick += RefreshTick; stopTimer.Interval = 1000; stopTimer.Tick += StopTimerTick; flowAnimation.Tick += delegate { AdvanceAccountScroll(); };
+            Shown += DashboardShown;
             if (!test) {
                 // These named Global events are auto-reset, so each signal releases one waiter.
                 // They are only created outside test mode, so a test instance never shares them.
@@ -206,6 +273,8 @@ namespace FenveBex
             KeyDown += delegate(object sender, KeyEventArgs e) { if (e.KeyCode == Keys.F11) { ToggleFullScreen(); e.Handled = true; } else if (e.KeyCode == Keys.Escape && dashboardFullscreen) { SetPanelMode("panel"); e.Handled = true; } };
         }
         void ToggleFullScreen() { SetPanelMode(dashboardFullscreen ? "panel" : "dashboard"); }
+        // The tray's check items for pin and taskbar button, null until the tray menu exists.
+        ToolStripMenuItem pinItem, taskbarItem;
         void SetPinned(bool value)
         {
             pinned = value;
@@ -227,6 +296,17 @@ namespace FenveBex
         {
             if (!taskbar && !test) { Hide(); return; }
             ShowWindow(Handle, test ? 7 : 6);
+        }
+        /// <summary>
+        /// A left click on the icon brings the window back, and a balloon click opens the route of
+        /// the notice it showed. The menu is built by RebuildLocalizedTray.
+        /// </summary>
+        void CreateTray()
+        {
+            tray = new NotifyIcon { Icon = trayIcon, Text = "GeControl", Visible = true };
+            tray.MouseClick += delegate(object sender, MouseEventArgs e) { if (e.Button == MouseButtons.Left) ShowWindowFromTray(true); };
+            tray.BalloonTipClicked += delegate { OpenPainelNotice(); };
+            RebuildLocalizedTray(); SubscribeBrandTheme();
         }
         void ShowWindowFromTray(bool activate)
         {
@@ -256,6 +336,10 @@ namespace FenveBex
             }
             catch { }
         }
+        // Header is the height of the top band: the drag zone and the glass frame. glass records
+        // whether the frame extension worked, with the HRESULTs of the backdrop and the frame.
+        const int Header = 64;
+        bool glass; int materialResult, frameResult;
         protected override void OnHandleCreated(EventArgs e)
         {
             // DPI is read before RoundedRegion because the corner radius is 18 × scale. SetPinned
@@ -278,6 +362,12 @@ namespace FenveBex
             // The previous region is disposed only after the new one is assigned.
             using (GraphicsPath path = Round(new RectangleF(0, 0, Width, Height), 18 * scale)) { Region old = Region; Region = new Region(path); if (old != null) old.Dispose(); }
         }
+        // The settings file; its folder also holds the vault, the log, updates and captures.
+        string settingsPath = Path.Combine(PainelPack.Base, "widget-v2.json");
+        // The detail tab, the last normal window position and the navigation scroll of the
+        // legacy layout. A missing barra_tarefas means a taskbar button, so taskbar starts on.
+        string detailTab; Point lastNormal; int navScroll;
+        bool pinned, taskbar = true, reduceHouseEffects;
         void LoadSettings()
         {
             // This default stays when test mode returns early or when reading settings fails.
@@ -303,6 +393,15 @@ namespace FenveBex
             if (test || disposed) return;
             try { Directory.CreateDirectory(Path.GetDirectoryName(settingsPath)); File.WriteAllText(settingsPath, Program.Json.Serialize(SettingsData())); }
             catch { }
+        }
+        /// <summary>
+        /// Writes every key LoadSettings reads. x and y are the last normal position, so a window
+        /// closed while full screen or maximized reopens where the user left it.
+        /// </summary>
+        Dictionary<string, object> SettingsData()
+        {
+            var data = new Dictionary<string, object> { { "x", lastNormal.X }, { "y", lastNormal.Y }, { "selected_machine", selected }, { "detail_tab", detailTab }, { "sempre_na_frente", pinned }, { "barra_tarefas", taskbar }, { "reduzir_efeitos", reduceHouseEffects }, { "compact", compact } };
+            AddWindowSettings(data); AddPreferences(data); return data;
         }
     }
 }

@@ -13,6 +13,13 @@ using System.Windows.Forms;
 
 namespace FenveBex {
 sealed partial class Dashboard : Form {
+ // The status counts the machines shown, or the home ones while the chosen view shows none.
+ int StatusMachineCount{get{return machines.Count>0?machines.Count:homeMachines.Count;}}
+ string houseOpen="";bool houseSystemMotion,houseAnimateInQa,houseFeedV3;
+ /// <summary>
+ /// A tooltip point (logical units) the pointer can reach: inside the window's client area.
+ /// </summary>
+ bool SafePoint(PointF p){return p.X>=0&&p.Y>=0&&p.X*scale<ClientSize.Width&&p.Y*scale<ClientSize.Height;}
  /// <summary>
  /// Snapshots every field the test overwrites so the finally block can put them back. The local
  /// machines is a copy of homeMachines and all is a copy of this.machines; the two names are easy

@@ -22,6 +22,10 @@ namespace FenveBex
 {
     internal sealed partial class Dashboard : Form
     {
+        // The home feed's machines, and the filter the account strip was last built for.
+        readonly List<Machine> homeMachines = new List<Machine>();
+        string lastAccountFilter = "";
+
         /// <summary>
         /// Replays the pre-generated home and remote feeds for profile.Cycles polls, sampling
         /// memory and CPU and counting repaints. It always writes memory232.json and restores the
@@ -380,6 +384,194 @@ namespace FenveBex
             }
         }
 
+        // Results of the memory replay, read back by the cold-start report in Qa232Memory.
+        private bool qa232MemoryPass, qa232MemoryTls;
+        private int qa232MemoryProcessId;
+        private long qa232MemoryPeak, qa232MemoryDurationMs;
+        private double qa232MemoryCpu = double.NaN;
+        private object qa232MemoryResult;
+        private readonly List<object> qa232MemoryChecks = new List<object>();
+
+        private sealed class MemoryCounters
+        {
+            public long Peak, WorkingSet, Private;
+            public TimeSpan CPUTime;
+        }
+
+        /// <summary>
+        /// Reads the process counters through the managed Process API: the lifetime peak and the
+        /// current working set, private bytes, and the CPU time of all threads.
+        /// </summary>
+        private static MemoryCounters Memory232ReadCounters()
+        {
+            using (Process current = Process.GetCurrentProcess())
+            {
+                return new MemoryCounters { Peak = current.PeakWorkingSet64, WorkingSet = current.WorkingSet64, Private = current.PrivateMemorySize64, CPUTime = current.TotalProcessorTime };
+            }
+        }
+
+        /// <summary>
+        /// The replay runs with the profile's defaults.
+        /// </summary>
+        private Memory232Profile Memory232Configuration()
+        {
+            return new Memory232Profile();
+        }
+
+        /// <summary>
+        /// Writes the home and remote feed of every cycle into memory232-corpus in the QA folder
+        /// before the replay starts, then a manifest of their SHA-256 hashes. The content depends
+        /// only on the profile and the cycle, so every run writes the same bytes. Cycle c is stamped
+        /// c intervals after the pinned QA clock of 1700000000.
+        /// </summary>
+        private Memory232Corpus Memory232LoadCorpus(Memory232Profile profile)
+        {
+            var corpus = new Memory232Corpus { Directory = Path.Combine(qaDirectory, "memory232-corpus"), Files = new Dictionary<string, object>() };
+            Directory.CreateDirectory(corpus.Directory);
+            for (int cycle = 0; cycle < profile.Cycles; cycle++)
+            {
+                double at = 1700000000.0 + cycle * profile.IntervalMs / 1000.0;
+                foreach (string kind in new[] { "home", "remote" })
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(Program.Json.Serialize(kind == "home" ? Memory232HomeFeed(profile, cycle, at) : Memory232RemoteFeed(cycle, at)));
+                    string name = kind + "-" + cycle + ".json";
+                    File.WriteAllBytes(Path.Combine(corpus.Directory, name), bytes);
+                    corpus.Files[name] = Memory232Hash(bytes);
+                }
+            }
+            byte[] manifest = Encoding.UTF8.GetBytes(Program.Json.Serialize(new { schema = 1, cycles = profile.Cycles, interval_ms = profile.IntervalMs, files = corpus.Files }));
+            File.WriteAllBytes(Path.Combine(corpus.Directory, "manifest.json"), manifest);
+            corpus.ManifestHash = Memory232Hash(manifest);
+            return corpus;
+        }
+
+        /// <summary>
+        /// A template whose bytes no longer match the manifest throws InvalidDataException.
+        /// </summary>
+        private string Memory232ReadTemplate(Memory232Corpus corpus, string kind, int cycle)
+        {
+            string name = kind + "-" + cycle + ".json";
+            object expected;
+            byte[] bytes = File.ReadAllBytes(Path.Combine(corpus.Directory, name));
+            if (!corpus.Files.TryGetValue(name, out expected) || Memory232Hash(bytes) != (string)expected)
+            {
+                throw new InvalidDataException(name);
+            }
+            return Encoding.UTF8.GetString(bytes);
+        }
+
+        private static string Memory232Hash(byte[] bytes)
+        {
+            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
+        }
+
+        /// <summary>
+        /// Home feed of one cycle: 5 machines with 289 + 181 + 30 history points of the 7 fields
+        /// HistoryPoint compacts and 30, 2, 4, 1 and 0 activities, 9 accounts, and the profile's queue,
+        /// history and alert rows. The values move with the cycle, so every poll changes what is shown.
+        /// </summary>
+        private static object Memory232HomeFeed(Memory232Profile profile, int cycle, double at)
+        {
+            int[] activities = { 30, 2, 4, 1, 0 };
+            var machines = new List<object>();
+            for (int m = 0; m < 5; m++)
+            {
+                Func<int, double, object[]> history = (count, step) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object> { { "t", at - (count - 1 - i) * step }, { "cpu", (i * 7 + cycle + m) % 100 }, { "ram", 40 + (i + cycle) % 30 }, { "gpu", (i * 3 + m) % 100 }, { "gpu_c", 45 + (i + m) % 30 }, { "vram_used_gb", 4 + (i + cycle) % 8 }, { "vram_total_gb", 16 } }).ToArray();
+                machines.Add(new Dictionary<string, object>
+                {
+                    { "id", "memory-" + m }, { "nome", "Memória " + (m + 1) }, { "online", true }, { "visto_epoch", at },
+                    { "cpu_pct", (cycle * 11 + m * 17) % 100 }, { "ram_pct", 30 + (cycle + m) % 50 }, { "gpu_pct", (cycle * 5 + m) % 100 },
+                    { "history_24h", history(289, 300) }, { "history_30m", history(181, 10) }, { "historico", history(30, 60) },
+                    { "atividades", Enumerable.Range(0, activities[m]).Select(i => (object)new Dictionary<string, object> { { "tipo", "agente" }, { "nome", "Tarefa " + i }, { "motor", i % 2 == 0 ? "codex" : "claude" }, { "estado", "rodando" }, { "inicio", at - 60 * (i + 1) } }).ToArray() }
+                });
+            }
+            object[] accounts = Enumerable.Range(0, 9).Select(i => (object)new Dictionary<string, object> { { "id", "memory-account-" + i }, { "apelido", "Conta " + (i + 1) }, { "provedor", i % 3 == 0 ? "codex" : "claude" }, { "estado", "ok" }, { "medido_epoch", at }, { "janelas", new Dictionary<string, object> { { "h5", new Dictionary<string, object> { { "restante_pct", (i * 9 + cycle) % 100 }, { "renova_epoch", at + 3600 } } }, { "d7", new Dictionary<string, object> { { "restante_pct", 50 + i }, { "renova_epoch", at + 86400 } } } } } }).ToArray();
+            Func<int, string, object[]> tasks = (count, status) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object> { { "id", status + "-" + i }, { "name", "Tarefa " + i }, { "engine", i % 2 == 0 ? "codex" : "claude" }, { "account", "Conta " + (i % 9 + 1) }, { "machine", "memory-" + (i % 5) }, { "status", status }, { "elapsed_s", 30 * i + cycle }, { "finished_epoch", at - 120 * i } }).ToArray();
+            object[] alerts = Enumerable.Range(0, profile.Alerts).Select(i => (object)new Dictionary<string, object> { { "id", "alert-" + i }, { "type", "long_task" }, { "severity", i % 3 == 0 ? "error" : "warning" }, { "machine", "memory-" + (i % 5) }, { "label", "Alerta " + i } }).ToArray();
+            return new Dictionary<string, object>
+            {
+                { "gerado_epoch", at }, { "maquinas", machines }, { "fluxo_ia", new Dictionary<string, object> { { "contas", accounts } } },
+                { "dashboard", new Dictionary<string, object> { { "queue", tasks(profile.QueueRows, "queued") }, { "history", tasks(profile.HistoryRows, "completed") }, { "alerts", alerts } } }
+            };
+        }
+
+        /// <summary>
+        /// Remote feed v1 of one cycle: 5 machines with 25 history points each.
+        /// </summary>
+        private static object Memory232RemoteFeed(int cycle, double at)
+        {
+            return new Dictionary<string, object>
+            {
+                { "version", "fenvebex-machines-feed/1" }, { "level", "detailed" }, { "name", "QA remote group" }, { "generated_at", at },
+                { "machines", Enumerable.Range(0, 5).Select(m => (object)new Dictionary<string, object> { { "id", "remote-" + m }, { "name", "Remota " + (m + 1) }, { "online", true }, { "cpu_percent", (cycle * 13 + m) % 100 }, { "ram_percent", 20 + (cycle + m) % 60 },
+                    { "history", Enumerable.Range(0, 25).Select(i => (object)new Dictionary<string, object> { { "at", at - (24 - i) * 60 }, { "cpu_percent", (i * 5 + cycle) % 100 }, { "ram_percent", 30 + i % 40 }, { "gpu_percent", (i + m) % 100 } }).ToArray() } }).ToArray() }
+            };
+        }
+
+        /// <summary>
+        /// Counts the home history points that are held as compact HistoryPoint records.
+        /// </summary>
+        private int Memory232CompactedHistoryCount()
+        {
+            int count = 0;
+            foreach (Machine machine in homeMachines)
+                foreach (string key in compactHomeHistoryKeys)
+                    foreach (object point in Get(machine.Data, key) as System.Collections.IList ?? new object[0])
+                        if (point is HistoryPoint) count++;
+            return count;
+        }
+
+        /// <summary>
+        /// True when no history array is shared between two machines, home or remote, so each
+        /// feed's parse owns its arrays.
+        /// </summary>
+        private bool Memory232Independent()
+        {
+            var seen = new List<object>();
+            foreach (Machine machine in homeMachines.Concat(sources.SelectMany(source => source.Machines)))
+                foreach (string key in compactHomeHistoryKeys)
+                {
+                    object rows = Get(machine.Data, key);
+                    if (rows == null) continue;
+                    if (seen.Exists(other => ReferenceEquals(other, rows))) return false;
+                    seen.Add(rows);
+                }
+            return true;
+        }
+
+        private static int Memory232ListCount(object value)
+        {
+            var list = value as System.Collections.IList;
+            return list == null ? 0 : list.Count;
+        }
+
+        /// <summary>
+        /// Every check is recorded, and any failure keeps the replay's pass false.
+        /// </summary>
+        private void Memory232Check(string name, bool pass)
+        {
+            qa232MemoryPass &= pass;
+            qa232MemoryChecks.Add(new { name, pass });
+        }
+
+        /// <summary>
+        /// Failures of the connection itself, which a second attempt can get past. TLS trust,
+        /// HTTP status and protocol errors are not retried.
+        /// </summary>
+        private static bool MemoryTransientNetworkFailure(WebExceptionStatus status)
+        {
+            switch (status)
+            {
+                case WebExceptionStatus.ConnectFailure: case WebExceptionStatus.NameResolutionFailure: case WebExceptionStatus.ReceiveFailure: case WebExceptionStatus.SendFailure:
+                case WebExceptionStatus.ConnectionClosed: case WebExceptionStatus.KeepAliveFailure: case WebExceptionStatus.Timeout: case WebExceptionStatus.RequestCanceled:
+                    return true;
+                default:
+                    return false;
+            }
+        }
+
+        private string houseRepairResult = "";
+
         private async Task RepairHouseConnection()
         {
             // Repair is skipped while a repair or fetch is in flight, or in test mode. This also
@@ -434,6 +626,40 @@ namespace FenveBex
         private async void StartHouseRepair()
         {
             await RepairHouseConnection();
+        }
+
+        /// <summary>
+        /// The replay's sampler: each sample records the working set, private and managed bytes and
+        /// keeps the peaks; the paint and heartbeat handlers count the message-loop turns.
+        /// </summary>
+        private sealed class hq
+        {
+            public Dashboard byn;
+            public List<object> samples;
+            public long peakWs, peakPrivate, peakManaged, lifetimePeakEnd;
+            public int paints, heartbeats;
+            public Stopwatch window;
+            public Action<string> sample;
+            public hq() { }
+            public void byo(string stage)
+            {
+                MemoryCounters counters = Memory232ReadCounters();
+                long managed = GC.GetTotalMemory(false);
+                peakWs = Math.Max(peakWs, counters.WorkingSet);
+                peakPrivate = Math.Max(peakPrivate, counters.Private);
+                peakManaged = Math.Max(peakManaged, managed);
+                // The lifetime peak is read each time, so the last sample holds it at the end.
+                lifetimePeakEnd = counters.Peak;
+                samples.Add(new { stage, elapsed_ms = window.ElapsedMilliseconds, working_set_bytes = counters.WorkingSet, private_bytes = counters.Private, managed_bytes = managed, scale = byn.scale, paints, heartbeats });
+            }
+            public void byp(object sender, PaintEventArgs e)
+            {
+                paints++;
+            }
+            public void byq(object sender, EventArgs e)
+            {
+                heartbeats++;
+            }
         }
 
         private sealed class ix

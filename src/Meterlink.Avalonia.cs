@@ -13,6 +13,8 @@ namespace FenveBex
 {
     internal sealed partial class Dashboard : global::System.Windows.Forms.Form
     {
+        // Task-report rows by id, rebuilt on every paint of the history cards.
+        private readonly Dictionary<string, object> reportRows = new Dictionary<string, object>();
         private void SetPanelMode(string mode)
         {
             bool detachedFromMaximized = false;
@@ -74,7 +76,8 @@ namespace FenveBex
         private void ChoosePanelMode(RectangleF anchor)
         {
             ContextMenuStrip m = NewMenu(false);
-            AddMenu(m, T("Faixa", "Strip", "コンパクト"),
+            // Strip exists only in the legacy layout; elsewhere SetPanelMode would give a panel.
+            if (qaLegacyLayout) AddMenu(m, T("Faixa", "Strip", "コンパクト"),
                     delegate { SetPanelMode("strip"); });
             AddMenu(m, T("Painel", "Panel", "パネル"),
                     delegate { SetPanelMode("panel"); });
@@ -146,6 +149,14 @@ namespace FenveBex
                 : string.Join(" · ", parts.ToArray());
         }
 
+        private string Number(object value, string unit)
+        {
+            // A missing value is the "—" placeholder. Others are whole numbers in the invariant
+            // culture plus the unit: 36.4 with "%" gives "36%".
+            if (value == null) return "—";
+            return N(value, 0).ToString("0", CultureInfo.InvariantCulture) + unit;
+        }
+
         private string ShortMemory(object used, object total)
         {
             // If either side is missing, this returns the dash placeholder that NavigationValue
@@ -179,6 +190,15 @@ namespace FenveBex
                    (B(Get(c, "codex_routed")) ? T(" · fila → Codex", " · queue → Codex",
                                                   " · キュー → Codex") : "");
         }
+
+        // Columns of the last legacy paint in logical units; the wheel routing reads them. The work
+        // column shows workView (queue, history, alerts or agents_hourly) with its filters and
+        // scroll, and workFocused puts it in place of the detail. graph24h switches the history
+        // graphs from 30 minutes to 24 hours.
+        private RectangleF navBounds, detailBounds, workBounds;
+        private string workView = "queue", queueFilter = "all", queueEngine = "all";
+        private int workScroll;
+        private bool workFocused, graph24h;
 
         private void DrawPanel220(Graphics g)
         {
@@ -451,9 +471,9 @@ namespace FenveBex
                         DateTime? finished = LocalReset(N(Get(row, "finished_epoch"), 0));
                         LabelVar(g, (finished != null ? finished.Value.ToString("HH:mm") + " · " : "") +
                                  TaskState(state) + " · " + TaskSummary(row), small, c, r.X + 10, r.Y + 48, r.Width - 112);
-                        LabelVar(g, T("Relatório ↗", "Report ↗", "詳細 ↗"), small, cyan, r.Right - 92, r.Y + 48, 82);
                         string report = S(Get(row, "report_url"));
                         string rowId = S(Get(row, "id"));
+                        if (rowId.Length > 0 || SafeReport(report)) LabelVar(g, T("Relatório ↗", "Report ↗", "詳細 ↗"), small, cyan, r.Right - 92, r.Y + 48, 82);
                         if (rowId.Length > 0)
                         {
                             // Only rows with an id can open the operational report. The report
@@ -494,9 +514,9 @@ namespace FenveBex
                 return;
             }
             // The maximum starts at 1, so an all-zero day never divides by zero. Each bar is
-            // scaled against the largest row total.
+            // scaled against the largest row total or stacked Claude + Codex sum.
             double max = 1;
-            foreach (object row in rows) max = Math.Max(max, N(Get(row, "total"), 0));
+            foreach (object row in rows) max = Math.Max(max, Math.Max(N(Get(row, "total"), 0), N(Get(row, "claude"), 0) + N(Get(row, "codex"), 0)));
             float plotH = Math.Max(45, Math.Min(240, b.Height - 100));
             // Slots are sized for at least 24 columns, so a short history does not stretch its
             // bars across the full width.
@@ -516,7 +536,8 @@ namespace FenveBex
                 Fill(g,new RectangleF(x,b.Y+plotH+48-ch-cx,Math.Max(2,cell-3),cx),purple,1);
                 tips.Add(new TipHit{Bounds=new RectangleF(x,b.Y+40,cell,plotH+12),Text=(LocalReset(N(Get(row,"hour_epoch"),0))!=null?LocalReset(N(Get(row,"hour_epoch"),0)).Value.ToString("HH:mm"):"—")+" · "+T("Pico observado","Observed peak","観測ピーク")+" · Claude "+S(Get(row,"claude"))+" · Codex "+S(Get(row,"codex"))});
             }
-            LabelVar(g, "Claude · Codex", small, cyan, b.X, b.Y + plotH + 64, b.Width);
+            float legend = g.MeasureString("Claude · Codex", small).Width - g.MeasureString("Codex", small).Width;
+            Label(g, "Claude ·", small, cyan, b.X, b.Y + plotH + 64, legend); LabelVar(g, "Codex", small, purple, b.X + legend, b.Y + plotH + 64, b.Width - legend);
         }
 
         private bool HandlePanelClick(Hit hit)

@@ -6,6 +6,18 @@ using System.Windows.Forms;
 
 namespace FenveBex {
     internal sealed partial class Dashboard : Form {
+        // The last download measurement for the banner. Desktop alerts (notificacoes) and the alert
+        // keys already announced; null means no baseline yet.
+        private AtualizacaoMedicao updateMeasurement;
+        private bool desktopAlerts;
+        private HashSet<string> previousDesktopAlerts;
+        // Start with Windows as Task Scheduler last reported it (null until read), and whether
+        // that read failed.
+        private bool? settingsStartup;
+        private bool settingsStartupError;
+        // The painel theme (dark, light or system) and its preferences (painel_prefs).
+        private string painelTheme = "dark";
+        private readonly Dictionary<string, object> painelPrefs = new Dictionary<string, object>();
         private void UpdateAlertNotifications() {
             if (test || disposed || !desktopAlerts || tray == null || Stale) return;
             var current = new HashSet<string>(StringComparer.Ordinal);
@@ -18,6 +30,9 @@ namespace FenveBex {
                 // Rows without an id fall back to type/machine/task_id, so the same alert keeps
                 // one key across passes.
                 if (id.Length == 0) id = S(Get(row, "type")) + "/" + S(Get(row, "machine")) + "/" + S(Get(row, "task_id"));
+                // The source prefix keeps equal ids from different sources apart, as HouseAlertKey
+                // does.
+                id = S(Get(item, "source")) + ":" + id;
                 // An id seen twice in one pass is counted only once.
                 if (!current.Add(id)) continue;
                 // A null baseline means this is the first pass since start or since alerts were
@@ -39,6 +54,9 @@ namespace FenveBex {
                 tray.ShowBalloonTip(5000, "IxvoMex · " + T("Alertas", "Alerts", "警告"), text, ToolTipIcon.Warning);
             } catch (System.ComponentModel.Win32Exception) { }
         }
+        // The settings page's scrolling viewport from the last paint, and its scroll and range.
+        private RectangleF settingsViewport;
+        private int settingsScroll, settingsScrollMax;
         private Color SettingsMuted { get { return graphiteTheme ? Color.FromArgb(182, 172, 204) : muted; } }
         private Color SettingsTrack { get { return graphiteTheme ? Color.FromArgb(57, 50, 76) : HouseTrack; } }
         private void DrawSettings(Graphics g, RectangleF area) {
@@ -217,7 +235,7 @@ namespace FenveBex {
                 // Effects and startup return here and skip the shared SaveSettings and Invalidate
                 // at the end.
                 case "effects": ToggleHouseEffects(); return true;
-                case "startup": ChangeSettingsStartup(); return true;
+                case "startup": UpdateAfterTransfer(this, EventArgs.Empty); return true;
                 case "alerts":
                     desktopAlerts = !desktopAlerts;
                     // Clearing the baseline makes the next pass treat the alerts already present
@@ -317,7 +335,8 @@ namespace FenveBex {
         private string UpdatePackage { get { return Path.Combine(Path.GetDirectoryName(settingsPath), "widget-update.zip"); } }
         private void ShowUpdateStatus(UpdateStatus status) { updateStatus = status; if (!disposed) Invalidate(); }
         private void DrawUpdateBanner(Graphics g) {
-            if (updateStatus == UpdateStatus.None) return;
+            // Nothing to report before a check, nor after one that found this version current.
+            if (updateStatus == UpdateStatus.None || updateStatus == UpdateStatus.Current) return;
             string text; string action = "";
             switch (updateStatus) {
                 case UpdateStatus.Available:

@@ -7,6 +7,7 @@ using System.IO;
 using System.Net;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -14,6 +15,9 @@ using System.Windows.Forms;
 namespace FenveBex
 {
 sealed partial class Dashboard:Form{
+// What the developer share did in test mode instead of touching the clipboard, the browser or a
+// save dialog: copied text, opened URL, and the loopback schema download with its target file.
+string qaTechnicalClipboard="",qaTechnicalOpened="",qaSchemaUrl="",qaSchemaPath="";bool qaSchemaFinished;
 async Task TechnicalShareQa(Size viewport,float renderer)
 {
  const string readToken="synthetic-read-token-gecontrol-230-only";
@@ -107,6 +111,9 @@ async Task TechnicalShareQa(Size viewport,float renderer)
  adminUrl="";adminToken="";qaTechnicalClipboard="";qaTechnicalOpened="";qaSchemaUrl="";qaSchemaPath="";
 }
 
+// The public read-share endpoint, and the cap of four feed requests in flight at once.
+const string PublicFeed="https://feed.example/machines/v1/feed";
+readonly SemaphoreSlim feedConnections=new SemaphoreSlim(4);
 async Task RefreshSources()
 {
  // This is a snapshot, so changes to sources during the awaits cannot disturb the refresh set.
