@@ -378,7 +378,9 @@ internal sealed partial class Dashboard : Form {
             LabelVar(g, (closed ? "▸ " : "▾ ") + SummaryName(group), bold, color,
                 header.X + 8, header.Y + 6, header.Width - 28);
             Label(g, "⋮⋮", small, color, header.Right - 20, header.Y + 6, 18);
-            hits.Add(new Hit { Bounds = RectangleF.Intersect(header, bounds), Kind = "group:" + group });
+            // A click on the header folds the group (FinishGroupDrag), so the hit names its source and
+            // that action.
+            hits.Add(new Hit { Bounds = RectangleF.Intersect(header, bounds), Kind = "group:" + group, Source = source, Action = "collapse" });
             tips.Add(new TipHit { Bounds = RectangleF.Intersect(header, bounds),
                 Text = source == null ? (Stale ? T("Offline", "Offline", "オフライン") :
                     T("Ao vivo", "Live", "ライブ")) : SourceState(source) });

@@ -56,6 +56,13 @@ internal sealed partial class Dashboard : Form {
    for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(width2+OsIconSize),Machines.Y,width2,Machines.Height));
   }
  }
+ /// <summary>
+ /// The legacy strip: up to four machine cells between the brand block and the window buttons,
+ /// each with the machine's name over its group and rings for agents and builds.
+ /// </summary>
+ private void DrawStrip(Graphics g){var grid=new Grid(LW,LH,Math.Min(4,machines.Count));for(int i=0;i<grid.Cells.Count;i++){Machine m=machines[i];RectangleF cell=grid.Cells[i],name=new RectangleF(cell.X,cell.Y,cell.Width,20),group=new RectangleF(cell.X,cell.Y+20,cell.Width,16);float cx=cell.X+cell.Width/2,cy=cell.Bottom-21;
+  CenterLabel(g,S(Get(m.Data,"nome")),bold,ink,name);titleBounds.Add(name);CenterLabel(g,m.Source==null?HomeName:m.Source.Name,small,m.Source==null?cyan:GroupColor(m.Source.ColorHex),group);groupBounds.Add(group);
+  Ring(g,cx-24,cy,Current(m)?Get(m.Data,"agentes"):UnknownCapacity(Get(m.Data,"agentes")),"agent",cyan);Ring(g,cx+24,cy,Current(m)?Get(m.Data,"builds"):UnknownCapacity(Get(m.Data,"builds")),"build",purple);}}
  private class Hit {public RectangleF Bounds;public string Kind;public Machine Machine;public string Id,Text,Action;public object Observation;public Source Source;public SettingHit Setting;}
  private sealed class SettingHit {public string Key;}
  private class TipHit {public RectangleF Bounds;public string Text;public PointF Point{get{return new PointF(Bounds.X+Bounds.Width/2,Bounds.Y+Bounds.Height/2);}}public string Help{get{return Text;}}}

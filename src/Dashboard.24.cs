@@ -443,12 +443,13 @@ namespace FenveBex
         /// <summary>
         /// The time left until BlockingReset, counted from now, then the local reset time, as in
         /// "volta em 1d 14h · 12/03 09:00". With no known reset it reads "volta: sem previsão".
+        /// Minutes are rounded, so epoch seconds that differ by a float's last bit still read alike.
         /// </summary>
         string ReturnLabelAt(object account, double now)
         {
             double reset = BlockingReset(account);
             if (reset <= 0) return T("volta: sem previsão", "return: unknown", "再開時刻不明");
-            int minutes = (int)Math.Max(0, (reset - now) / 60), days = minutes / 1440, hours = minutes / 60 % 24;
+            int minutes = (int)Math.Max(0, Math.Round((reset - now) / 60)), days = minutes / 1440, hours = minutes / 60 % 24;
             string left = days > 0 ? T(days + "d " + hours + "h", days + "d " + hours + "h", days + "日 " + hours + "時間")
                 : hours > 0 ? T(hours + "h " + minutes % 60 + "min", hours + "h " + minutes % 60 + "min", hours + "時間 " + minutes % 60 + "分")
                 : T(minutes + " min", minutes + " min", minutes + "分");

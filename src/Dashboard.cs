@@ -178,10 +178,10 @@ namespace FenveBex
                 else if (settingsOpen) DrawSettingsShell(g);
                 else
                 {
-                    // Legacy layout: the summary tiles sit in the header and, outside strip mode,
-                    // the account strip (y 64–124), the source toolbar at y 130 and the panel follow.
-                    DrawSummary(g, new RectangleF(157, 8, Math.Max(1, LW - 157 - 197), 40));
-                    if (!compact) { DrawFlow(g, new RectangleF(Pad, Header, LW - Pad * 2, FlowHeight)); DrawSourceToolbar(g); DrawPanel220(g); }
+                    // Legacy layout: the strip, or the summary tiles in the header, then the account
+                    // strip (y 64–124), the source toolbar at y 130 and the panel.
+                    if (compact) DrawStrip(g);
+                    else { DrawSummary(g, new RectangleF(157, 8, Math.Max(1, LW - 157 - 197), 40)); DrawFlow(g, new RectangleF(Pad, Header, LW - Pad * 2, FlowHeight)); DrawSourceToolbar(g); DrawPanel220(g); }
                 }
             }
             // Drawn last so their hits win over the layout's.
@@ -356,11 +356,21 @@ namespace FenveBex
             catch (DllNotFoundException) { }
             catch (EntryPointNotFoundException) { }
         }
+        /// <summary>
+        /// WM_NCCALCSIZE gives the whole window to the client area (NativeWindowMessage), so a client
+        /// size is the window size. The base would add the frame of the sizing styles in CreateParams.
+        /// </summary>
+        protected override void SetClientSizeCore(int x, int y) { Size = new Size(x, y); }
         void RoundedRegion()
         {
             if (Width < 1 || Height < 1) return;
+            // The corners are rounded with rectangles: a full-width band between them, then one row
+            // per pixel of the 18 × scale arc. Mono's libgdiplus turns a region made from a path into
+            // a bitmap of at most about 2 million pixels, so a larger window could no longer paint.
+            int radius = (int)Math.Min(18 * scale, Math.Min(Width, Height) / 2f); Region next = new Region(new Rectangle(0, radius, Width, Height - 2 * radius));
+            for (int row = 0; row < radius; row++) { int inset = (int)Math.Ceiling(radius - Math.Sqrt(radius * radius - (radius - row - .5) * (radius - row - .5))); next.Union(new Rectangle(inset, row, Width - 2 * inset, 1)); next.Union(new Rectangle(inset, Height - 1 - row, Width - 2 * inset, 1)); }
             // The previous region is disposed only after the new one is assigned.
-            using (GraphicsPath path = Round(new RectangleF(0, 0, Width, Height), 18 * scale)) { Region old = Region; Region = new Region(path); if (old != null) old.Dispose(); }
+            Region old = Region; Region = next; if (old != null) old.Dispose();
         }
         // The settings file; its folder also holds the vault, the log, updates and captures.
         string settingsPath = Path.Combine(PainelPack.Base, "widget-v2.json");

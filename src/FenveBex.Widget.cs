@@ -476,22 +476,55 @@ namespace FenveBex
             var machines = new List<object>();
             for (int m = 0; m < 5; m++)
             {
-                Func<int, double, object[]> history = (count, step) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object> { { "t", at - (count - 1 - i) * step }, { "cpu", (i * 7 + cycle + m) % 100 }, { "ram", 40 + (i + cycle) % 30 }, { "gpu", (i * 3 + m) % 100 }, { "gpu_c", 45 + (i + m) % 30 }, { "vram_used_gb", 4 + (i + cycle) % 8 }, { "vram_total_gb", 16 } }).ToArray();
+                // count points, step seconds apart, ending at the cycle's time.
+                Func<int, double, object[]> history = (count, step) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object>
+                {
+                    { "t", at - (count - 1 - i) * step }, { "cpu", (i * 7 + cycle + m) % 100 }, { "ram", 40 + (i + cycle) % 30 },
+                    { "gpu", (i * 3 + m) % 100 }, { "gpu_c", 45 + (i + m) % 30 }, { "vram_used_gb", 4 + (i + cycle) % 8 }, { "vram_total_gb", 16 }
+                }).ToArray();
+                object[] tasks = Enumerable.Range(0, activities[m]).Select(i => (object)new Dictionary<string, object>
+                {
+                    { "tipo", "agente" }, { "nome", "Tarefa " + i }, { "motor", i % 2 == 0 ? "codex" : "claude" }, { "estado", "rodando" },
+                    { "inicio", at - 60 * (i + 1) }
+                }).ToArray();
                 machines.Add(new Dictionary<string, object>
                 {
                     { "id", "memory-" + m }, { "nome", "Memória " + (m + 1) }, { "online", true }, { "visto_epoch", at },
                     { "cpu_pct", (cycle * 11 + m * 17) % 100 }, { "ram_pct", 30 + (cycle + m) % 50 }, { "gpu_pct", (cycle * 5 + m) % 100 },
                     { "history_24h", history(289, 300) }, { "history_30m", history(181, 10) }, { "historico", history(30, 60) },
-                    { "atividades", Enumerable.Range(0, activities[m]).Select(i => (object)new Dictionary<string, object> { { "tipo", "agente" }, { "nome", "Tarefa " + i }, { "motor", i % 2 == 0 ? "codex" : "claude" }, { "estado", "rodando" }, { "inicio", at - 60 * (i + 1) } }).ToArray() }
+                    { "atividades", tasks }
                 });
             }
-            object[] accounts = Enumerable.Range(0, 9).Select(i => (object)new Dictionary<string, object> { { "id", "memory-account-" + i }, { "apelido", "Conta " + (i + 1) }, { "provedor", i % 3 == 0 ? "codex" : "claude" }, { "estado", "ok" }, { "medido_epoch", at }, { "janelas", new Dictionary<string, object> { { "h5", new Dictionary<string, object> { { "restante_pct", (i * 9 + cycle) % 100 }, { "renova_epoch", at + 3600 } } }, { "d7", new Dictionary<string, object> { { "restante_pct", 50 + i }, { "renova_epoch", at + 86400 } } } } } }).ToArray();
-            Func<int, string, object[]> tasks = (count, status) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object> { { "id", status + "-" + i }, { "name", "Tarefa " + i }, { "engine", i % 2 == 0 ? "codex" : "claude" }, { "account", "Conta " + (i % 9 + 1) }, { "machine", "memory-" + (i % 5) }, { "status", status }, { "elapsed_s", 30 * i + cycle }, { "finished_epoch", at - 120 * i } }).ToArray();
-            object[] alerts = Enumerable.Range(0, profile.Alerts).Select(i => (object)new Dictionary<string, object> { { "id", "alert-" + i }, { "type", "long_task" }, { "severity", i % 3 == 0 ? "error" : "warning" }, { "machine", "memory-" + (i % 5) }, { "label", "Alerta " + i } }).ToArray();
+            object[] accounts = Enumerable.Range(0, 9).Select(i => (object)new Dictionary<string, object>
+            {
+                { "id", "memory-account-" + i }, { "apelido", "Conta " + (i + 1) }, { "provedor", i % 3 == 0 ? "codex" : "claude" },
+                { "estado", "ok" }, { "medido_epoch", at },
+                { "janelas", new Dictionary<string, object>
+                    {
+                        { "h5", new Dictionary<string, object> { { "restante_pct", (i * 9 + cycle) % 100 }, { "renova_epoch", at + 3600 } } },
+                        { "d7", new Dictionary<string, object> { { "restante_pct", 50 + i }, { "renova_epoch", at + 86400 } } }
+                    }
+                }
+            }).ToArray();
+            Func<int, string, object[]> rows = (count, status) => Enumerable.Range(0, count).Select(i => (object)new Dictionary<string, object>
+            {
+                { "id", status + "-" + i }, { "name", "Tarefa " + i }, { "engine", i % 2 == 0 ? "codex" : "claude" },
+                { "account", "Conta " + (i % 9 + 1) }, { "machine", "memory-" + (i % 5) }, { "status", status },
+                { "elapsed_s", 30 * i + cycle }, { "finished_epoch", at - 120 * i }
+            }).ToArray();
+            object[] alerts = Enumerable.Range(0, profile.Alerts).Select(i => (object)new Dictionary<string, object>
+            {
+                { "id", "alert-" + i }, { "type", "long_task" }, { "severity", i % 3 == 0 ? "error" : "warning" },
+                { "machine", "memory-" + (i % 5) }, { "label", "Alerta " + i }
+            }).ToArray();
             return new Dictionary<string, object>
             {
                 { "gerado_epoch", at }, { "maquinas", machines }, { "fluxo_ia", new Dictionary<string, object> { { "contas", accounts } } },
-                { "dashboard", new Dictionary<string, object> { { "queue", tasks(profile.QueueRows, "queued") }, { "history", tasks(profile.HistoryRows, "completed") }, { "alerts", alerts } } }
+                { "dashboard", new Dictionary<string, object>
+                    {
+                        { "queue", rows(profile.QueueRows, "queued") }, { "history", rows(profile.HistoryRows, "completed") }, { "alerts", alerts }
+                    }
+                }
             };
         }
 
@@ -500,11 +533,20 @@ namespace FenveBex
         /// </summary>
         private static object Memory232RemoteFeed(int cycle, double at)
         {
+            object[] machines = Enumerable.Range(0, 5).Select(m => (object)new Dictionary<string, object>
+            {
+                { "id", "remote-" + m }, { "name", "Remota " + (m + 1) }, { "online", true },
+                { "cpu_percent", (cycle * 13 + m) % 100 }, { "ram_percent", 20 + (cycle + m) % 60 },
+                { "history", Enumerable.Range(0, 25).Select(i => (object)new Dictionary<string, object>
+                    {
+                        { "at", at - (24 - i) * 60 }, { "cpu_percent", (i * 5 + cycle) % 100 }, { "ram_percent", 30 + i % 40 }, { "gpu_percent", (i + m) % 100 }
+                    }).ToArray()
+                }
+            }).ToArray();
             return new Dictionary<string, object>
             {
                 { "version", "fenvebex-machines-feed/1" }, { "level", "detailed" }, { "name", "QA remote group" }, { "generated_at", at },
-                { "machines", Enumerable.Range(0, 5).Select(m => (object)new Dictionary<string, object> { { "id", "remote-" + m }, { "name", "Remota " + (m + 1) }, { "online", true }, { "cpu_percent", (cycle * 13 + m) % 100 }, { "ram_percent", 20 + (cycle + m) % 60 },
-                    { "history", Enumerable.Range(0, 25).Select(i => (object)new Dictionary<string, object> { { "at", at - (24 - i) * 60 }, { "cpu_percent", (i * 5 + cycle) % 100 }, { "ram_percent", 30 + i % 40 }, { "gpu_percent", (i + m) % 100 } }).ToArray() } }).ToArray() }
+                { "machines", machines }
             };
         }
 
@@ -523,7 +565,8 @@ namespace FenveBex
 
         /// <summary>
         /// True when no history array is shared between two machines, home or remote, so each
-        /// feed's parse owns its arrays.
+        /// feed's parse owns its arrays. Empty arrays hold nothing to share, and the serializer
+        /// hands out one empty array for every [].
         /// </summary>
         private bool Memory232Independent()
         {
@@ -532,7 +575,7 @@ namespace FenveBex
                 foreach (string key in compactHomeHistoryKeys)
                 {
                     object rows = Get(machine.Data, key);
-                    if (rows == null) continue;
+                    if (Memory232ListCount(rows) == 0) continue;
                     if (seen.Exists(other => ReferenceEquals(other, rows))) return false;
                     seen.Add(rows);
                 }

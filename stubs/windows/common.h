@@ -76,10 +76,11 @@ static inline int process_ended(Process *process)
 /* resources.c: a PE file read whole, and its resources by type and integer id (or by position
    when id is -1), the way FindResource and LoadResource see a loaded module. */
 typedef struct { uint8_t *data; size_t size; const uint8_t *sections; unsigned count; uint32_t root; } Pe;
-int pe_load(const char *path, Pe *pe);
-const uint8_t *pe_find(const Pe *pe, unsigned type, long id, unsigned index);
-const uint8_t *pe_data(const Pe *pe, const uint8_t *resource, uint32_t *size);
+#define INTERNAL __attribute__((visibility("hidden")))
+INTERNAL int pe_load(const char *path, Pe *pe);
+INTERNAL const uint8_t *pe_find(const Pe *pe, unsigned type, long id, unsigned index);
+INTERNAL const uint8_t *pe_data(const Pe *pe, const uint8_t *resource, uint32_t *size);
 
 /* icons.c: an icon handle is a libgdiplus GpBitmap, which Mono's Icon.FromHandle takes. */
-HANDLE icon_from_image(const uint8_t *image, uint32_t size);
-BOOL icon_destroy(HANDLE icon);
+INTERNAL HANDLE icon_from_image(const uint8_t *image, uint32_t size);
+INTERNAL BOOL icon_destroy(HANDLE icon);

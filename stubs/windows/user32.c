@@ -1,9 +1,10 @@
 /* Stand-in for Windows' user32.dll on Linux, built as libuser32.so beside the exe. On Linux the
    windows belong to Mono's System.Windows.Forms (its Hwnd table over X11), so the window calls
    read and change them there, through Mono's embedding API: styles from the CreateParams each
-   window was made with, visibility, owner, text, topmost, position, messages (XplatUI.SendMessage)
-   and the minimized/maximized state that ShowWindow sets (kept where Mono caches the window
-   manager's state, with the normal bounds kept here). Desktops are names: the process runs on the
+   window was made with, visibility, owner, text, topmost, bounds, messages (XplatUI.SendMessage)
+   and the minimized/maximized state. With no window manager under Xvfb, ShowWindow does a window
+   manager's part: it records the state where Mono reads it (its cached state and the form's own)
+   and moves the window to the work area and back. Desktops are names: the process runs on the
    desktop its parent gave it in STANDIN_DESKTOP (see kernel32.c), else on "Default", which is also
    the input desktop. No input is seen here (the last input is when the library was loaded), the
    DPI is 96, and icons are libgdiplus bitmaps (icons.c). */
@@ -26,14 +27,14 @@ enum { NORMAL = 0, MINIMIZED = 1, MAXIMIZED = 2 };
     X(void *, runtime_invoke, (void *, void *, void **, void **)) X(void, field_get_value, (void *, void *, void *)) \
     X(void, field_set_value, (void *, void *, void *)) X(void, field_static_get_value, (void *, void *, void *)) \
     X(void *, class_vtable, (void *, void *)) X(void *, domain_get, (void)) X(void *, object_get_class, (void *)) \
-    X(void *, object_unbox, (void *)) X(void *, array_new, (void *, void *, uintptr_t)) \
+    X(void *, object_unbox, (void *)) X(void *, object_isinst, (void *, void *)) X(void *, array_new, (void *, void *, uintptr_t)) \
     X(char *, array_addr_with_size, (void *, int, uintptr_t)) X(void *, get_object_class, (void)) \
     X(const char *, class_get_name, (void *)) X(WCHAR *, string_chars, (void *)) X(int, string_length, (void *)) \
     X(void *, threads_enter_gc_unsafe_region, (void **)) X(void, threads_exit_gc_unsafe_region, (void *, void **))
 #define DECLARE(type, name, parameters) static type (*mono_##name) parameters;
 #define RESOLVE(type, name, parameters) mono_##name = dlsym(RTLD_DEFAULT, "mono_" #name);
 MONO_API(DECLARE)
-static void *forms, *hwnd_class, *xplat_class, *control_class;
+static void *forms, *hwnd_class, *xplat_class, *control_class, *form_class;
 static pthread_once_t resolved = PTHREAD_ONCE_INIT;
 static void resolve(void) { MONO_API(RESOLVE) }
 
@@ -45,6 +46,7 @@ static int mono(void)
         hwnd_class = mono_class_from_name(forms, "System.Windows.Forms", "Hwnd");
         xplat_class = mono_class_from_name(forms, "System.Windows.Forms", "XplatUI");
         control_class = mono_class_from_name(forms, "System.Windows.Forms", "Control");
+        form_class = mono_class_from_name(forms, "System.Windows.Forms", "Form");
     }
     return forms != NULL;
 }
@@ -67,22 +69,38 @@ static void *window(HWND handle)
 }
 static void get(void *hwnd, const char *field, void *value) { mono_field_get_value(hwnd, mono_class_get_field_from_name(hwnd_class, field), value); }
 static int integer(void *boxed) { return boxed ? *(int *)mono_object_unbox(boxed) : -1; }
-static int window_state(HWND handle)
+static void *control(HWND handle)
 {
     void *arguments[] = { &handle };
-    int state = integer(invoke(xplat_class, "GetWindowState", 1, NULL, arguments));
+    return invoke(control_class, "FromHandle", 1, NULL, arguments);
+}
+/* The bounds as WinForms sees them (a control's Bounds), else as Mono's Hwnd holds them. */
+static void bounds(void *hwnd, HWND handle, int *out)
+{
+    void *owner = control(handle), *rectangle = owner ? invoke(control_class, "get_Bounds", 0, owner, NULL) : NULL;
+    if (rectangle) memcpy(out, mono_object_unbox(rectangle), 4 * sizeof(int));
+    else { get(hwnd, "x", &out[0]); get(hwnd, "y", &out[1]); get(hwnd, "width", &out[2]); get(hwnd, "height", &out[3]); }
+}
+/* The state as WinForms sees it: a Form through its WindowState (Mono keeps a tool window's state
+   in the form itself), any other window through XplatUI. */
+static int window_state(HWND handle)
+{
+    void *form = control(handle), *arguments[] = { &handle };
+    form = form ? mono_object_isinst(form, form_class) : NULL;
+    int state = integer(form ? invoke(form_class, "get_WindowState", 0, form, NULL) : invoke(xplat_class, "GetWindowState", 1, NULL, arguments));
     return state < 0 ? NORMAL : state;
+}
+/* What a window manager's notice would change: Mono's cached state, and the form's own. */
+static void set_window_state(void *hwnd, HWND handle, int state)
+{
+    void *form = control(handle);
+    mono_field_set_value(hwnd, mono_class_get_field_from_name(hwnd_class, "cached_window_state"), &state);
+    if (form && mono_object_isinst(form, form_class)) mono_field_set_value(form, mono_class_get_field_from_name(form_class, "window_state"), &state);
 }
 static void place(HWND handle, const int *bounds)
 {
     void *arguments[] = { &handle, (void *)&bounds[0], (void *)&bounds[1], (void *)&bounds[2], (void *)&bounds[3] };
     invoke(xplat_class, "SetWindowPos", 5, NULL, arguments);
-}
-static void bounds(void *hwnd, int *out) { get(hwnd, "x", &out[0]); get(hwnd, "y", &out[1]); get(hwnd, "width", &out[2]); get(hwnd, "height", &out[3]); }
-static void *control(HWND handle)
-{
-    void *arguments[] = { &handle };
-    return invoke(control_class, "FromHandle", 1, NULL, arguments);
 }
 
 /* What Windows keeps per window and Mono does not: the normal bounds while minimized or
@@ -212,7 +230,7 @@ BOOL SetWindowPos(HWND handle, HWND after, int x, int y, int width, int height, 
     }
     if (hwnd && (flags & (SWP_NOMOVE | SWP_NOSIZE)) != (SWP_NOMOVE | SWP_NOSIZE)) {
         int current[4], target[4] = { x, y, width, height };
-        bounds(hwnd, current);
+        bounds(hwnd, handle, current);
         if (flags & SWP_NOMOVE) target[0] = current[0], target[1] = current[1];
         if (flags & SWP_NOSIZE) target[2] = current[2], target[3] = current[3];
         place(handle, target);
@@ -239,9 +257,9 @@ BOOL ShowWindow(HWND handle, int command)
         case 9: next = was == MINIMIZED && p->to_maximized ? MAXIMIZED : NORMAL; break;
         }
         if (next != was) {
-            if (was == NORMAL) bounds(hwnd, p->normal);
+            if (was == NORMAL) bounds(hwnd, handle, p->normal);
             if (next == MINIMIZED) p->to_maximized = was == MAXIMIZED;
-            mono_field_set_value(hwnd, mono_class_get_field_from_name(hwnd_class, "cached_window_state"), &next);
+            set_window_state(hwnd, handle, next);
             if (next == MAXIMIZED) {
                 void *area = invoke(xplat_class, "get_WorkingArea", 0, NULL, NULL);
                 if (area) place(handle, mono_object_unbox(area));
@@ -271,7 +289,7 @@ BOOL GetWindowRect(HWND handle, RECT *rect)
     void *hwnd = NULL;
     if (!mono()) return 0;
     ENTER;
-    if ((hwnd = window(handle))) bounds(hwnd, b);
+    if ((hwnd = window(handle))) bounds(hwnd, handle, b);
     LEAVE;
     if (hwnd) { rect->left = b[0]; rect->top = b[1]; rect->right = b[0] + b[2]; rect->bottom = b[1] + b[3]; }
     return hwnd != NULL;
@@ -299,7 +317,9 @@ int GetWindowTextW(HWND handle, WCHAR *buffer, int room)
     if (room > 0) buffer[0] = 0;
     if (!mono()) return 0;
     ENTER;
-    void *owner = control(handle), *text = owner ? invoke(mono_object_get_class(owner), "get_Text", 0, owner, NULL) : NULL;
+    /* get_Text is looked up where WinForms declares it (Form or Control): a class derived from them
+       does not declare it again, and the lookup does not search base classes. */
+    void *owner = control(handle), *text = owner ? invoke(mono_object_isinst(owner, form_class) ? form_class : control_class, "get_Text", 0, owner, NULL) : NULL;
     if (text) length = copy_text(buffer, room, mono_string_chars(text), mono_string_length(text));
     LEAVE;
     return length;

@@ -1,0 +1,86 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Xunit;
+
+namespace FenveBex.Tests
+{
+    public class ResourcesTests
+    {
+        // A Dashboard with no constructor run: enough for members that only read resources and files.
+        static Dashboard Bare()
+        {
+            var dashboard = (Dashboard)FormatterServices.GetUninitializedObject(typeof(Dashboard));
+            GC.SuppressFinalize(dashboard);
+            return dashboard;
+        }
+
+        static object Call(object target, string name, params object[] args)
+        {
+            return typeof(Dashboard).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
+        }
+
+        [Fact]
+        public void TrayIconsLoadForBothTaskbarThemes()
+        {
+            using (Icon dark = BrandIcon.LoadTray(false, 16), light = BrandIcon.LoadTray(true, 20))
+            {
+                Assert.Equal(16, dark.Width);
+                Assert.Equal(20, light.Width);
+            }
+        }
+
+        [Fact]
+        public void HeaderLoadsAt256WithTransparentCorner()
+        {
+            using (Bitmap header = BrandIcon.LoadHeader())
+            {
+                Assert.Equal(new Size(256, 256), header.Size);
+                Assert.Equal(0, header.GetPixel(0, 0).A);
+                Assert.True(header.GetPixel(128, 128).A > 200);
+            }
+        }
+
+        [Fact]
+        public void HouseListDrawsTheFallbackStateCellFromTheSprite()
+        {
+            Dashboard dashboard = Bare();
+            int cell = (int)Call(dashboard, "HouseStateMark", "desconhecido");
+            using (var bitmap = new Bitmap(24, 24))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                Assert.True((bool)Call(dashboard, "DrawHouseMark", g, cell, new RectangleF(0, 0, 24, 24)));
+                Assert.True(bitmap.GetPixel(12, 12).A > 200);
+            }
+        }
+
+        [Theory]
+        [InlineData("pt", "página Casa")]
+        [InlineData("en", "House page")]
+        [InlineData("ja", "ホーム画面")]
+        public void ReleaseNotesAreReadInTheChosenLanguage(string language, string words)
+        {
+            Dashboard dashboard = Bare();
+            typeof(Dashboard).GetField("preferredLanguage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dashboard, language);
+            string notes = (string)Call(dashboard, "PainelNotes");
+            Assert.StartsWith("GeControl 5.2.0", notes);
+            Assert.Contains(words, notes);
+        }
+
+        [Fact]
+        public void QaBrandPassesOnTheBuiltExecutable()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenveBex.Widget.exe"), dir = Path.Combine(Path.GetTempPath(), "brand-" + Guid.NewGuid().ToString("N"));
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            using (Process run = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--qa-brand \"" + dir + "\"") { UseShellExecute = false }))
+            {
+                Assert.True(run.WaitForExit(60000));
+                Assert.True(run.ExitCode == 0, File.Exists(Path.Combine(dir, "brand.json")) ? File.ReadAllText(Path.Combine(dir, "brand.json")) : "no brand.json");
+            }
+            Assert.True(File.Exists(Path.Combine(dir, "brand-contact.png")));
+        }
+    }
+}
