@@ -13,7 +13,8 @@ namespace FenveBex
 {
 internal sealed partial class Dashboard : Form {
     // The selected machine id, or "summary:<group>" for a group summary. Slim machine rows advance
-    // SlimMachineStep. RailWidth is the width of the house rail, also the blue of the rows' inset.
+    // SlimMachineStep. RailWidth is the room the house rail takes at the left; the drawing code also
+    // uses the value as a colour channel.
     private string selected;
     private const int SlimMachineStep = 44, RailWidth = 54;
     // The "Updated to X" note and its expiry (UTC).

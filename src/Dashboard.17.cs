@@ -116,9 +116,6 @@ namespace FenveBex {
         hits.Add(new Hit{Bounds=bounds,Kind="rail:alerts"});tips.Add(new TipHit{Bounds=bounds,Text=label});
     }
     /// <summary>
-    /// Work-area bounds are emptied so areas from the house view do not stay active under settings.
-    /// </summary>
-    /// <summary>
     /// The header band of every layout: the logo and name on the left and the window buttons on
     /// the right, 30 square with 6 between them at y 17, like the banner beside them, or centred in
     /// the strip as its Grid places them. The strip button is drawn only in the legacy layout, the
@@ -127,6 +124,9 @@ namespace FenveBex {
     void DrawChrome(Graphics g){BrandIcon.DrawHeader(g,brandHeader,18,20);Label(g,"GeControl",title,ink,54,21,100);var kinds=new List<string>{"pin","minimize","maximize","hide"};if(qaLegacyLayout)kinds.Insert(1,"compact");float x=LW-12-kinds.Count*36+6,top=compact?(LH-30)/2:17;
         foreach(string kind in kinds){var bind=new RectangleF(x,top,30,30);bool active=kind=="pin"&&pinned;Color tone=SettingsAccent;if(active||hoveredChrome==kind)Fill(g,bind,Color.FromArgb(active?40:21,tone),7);ChromeIcon(g,kind,bind.X+15,bind.Y+15,active?tone:ink);
             hits.Add(new Hit{Bounds=bind,Kind=kind});tips.Add(new TipHit{Bounds=bind,Text=kind=="pin"?T("Sempre no topo","Always on top","常に手前に表示"):kind=="compact"?T("Faixa ou painel","Strip or panel","コンパクト / パネル"):kind=="minimize"?T("Minimizar","Minimize","最小化"):kind=="maximize"?T("Maximizar","Maximize","最大化"):T("Ocultar","Hide","隠す")});x+=36;}}
+    /// <summary>
+    /// Work-area bounds are emptied so areas from the house view do not stay active under settings.
+    /// </summary>
     void DrawSettingsShell(Graphics g){navBounds=detailBounds=workBounds=houseViewport=RectangleF.Empty;int alerts=HouseAlerts(true).Count;DrawHouseRail(g,alerts);DrawHouseAlertTag(g,new RectangleF(LW-Pad-112,74,112,27),alerts);DrawSettings(g,new RectangleF(66,70,LW-54-24,Math.Max(1,LH-64-12-6)));}
     /// <summary>
     /// The early return skips repaints while the pointer stays on the same item. Only rail hits and

@@ -194,7 +194,7 @@ namespace FenveBex {
         if (!PainelPack.Ensure().GetAwaiter().GetResult()) return 3;
         Application.EnableVisualStyles();
         return (int)PainelPack.HostType().GetMethod("Qa").Invoke(null, new Object[] { root, args[2], PainelPack.Web, PainelPack.Loader,
-          Path.Combine(PainelPack.Base, "painel-webview"), Program.VersionString, "7fb05c2bddc697ca426b9aa750e1793b13a4e3a2f832735da8b44faef07c9ac8" });
+          Path.Combine(PainelPack.Base, "painel-webview"), Program.VersionString, PainelPin.Sha256 });
       } catch (Exception error) { try { File.WriteAllText(Path.Combine(args[1], "painel-qa-erro.txt"), error.ToString()); } catch {} return 1; }
     }
 

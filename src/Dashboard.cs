@@ -366,7 +366,7 @@ namespace FenveBex
             if (Width < 1 || Height < 1) return;
             // The corners are rounded with rectangles: a full-width band between them, then one row
             // per pixel of the 18 × scale arc. Mono's libgdiplus turns a region made from a path into
-            // a bitmap of at most about 2 million pixels, so a larger window could no longer paint.
+            // a bitmap of at most about 2 million pixels, which a larger window would exceed.
             int radius = (int)Math.Min(18 * scale, Math.Min(Width, Height) / 2f); Region next = new Region(new Rectangle(0, radius, Width, Height - 2 * radius));
             for (int row = 0; row < radius; row++) { int inset = (int)Math.Ceiling(radius - Math.Sqrt(radius * radius - (radius - row - .5) * (radius - row - .5))); next.Union(new Rectangle(inset, row, Width - 2 * inset, 1)); next.Union(new Rectangle(inset, Height - 1 - row, Width - 2 * inset, 1)); }
             // The previous region is disposed only after the new one is assigned.

@@ -436,12 +436,12 @@ namespace FenveBex
                     byte[] bytes = Encoding.UTF8.GetBytes(Program.Json.Serialize(kind == "home" ? Memory232HomeFeed(profile, cycle, at) : Memory232RemoteFeed(cycle, at)));
                     string name = kind + "-" + cycle + ".json";
                     File.WriteAllBytes(Path.Combine(corpus.Directory, name), bytes);
-                    corpus.Files[name] = Memory232Hash(bytes);
+                    corpus.Files[name] = PainelPack.Sha(bytes);
                 }
             }
             byte[] manifest = Encoding.UTF8.GetBytes(Program.Json.Serialize(new { schema = 1, cycles = profile.Cycles, interval_ms = profile.IntervalMs, files = corpus.Files }));
             File.WriteAllBytes(Path.Combine(corpus.Directory, "manifest.json"), manifest);
-            corpus.ManifestHash = Memory232Hash(manifest);
+            corpus.ManifestHash = PainelPack.Sha(manifest);
             return corpus;
         }
 
@@ -453,16 +453,11 @@ namespace FenveBex
             string name = kind + "-" + cycle + ".json";
             object expected;
             byte[] bytes = File.ReadAllBytes(Path.Combine(corpus.Directory, name));
-            if (!corpus.Files.TryGetValue(name, out expected) || Memory232Hash(bytes) != (string)expected)
+            if (!corpus.Files.TryGetValue(name, out expected) || PainelPack.Sha(bytes) != (string)expected)
             {
                 throw new InvalidDataException(name);
             }
             return Encoding.UTF8.GetString(bytes);
-        }
-
-        private static string Memory232Hash(byte[] bytes)
-        {
-            using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(bytes)).Replace("-", "").ToLowerInvariant();
         }
 
         /// <summary>

@@ -204,6 +204,8 @@ namespace FenveBex.Tests
                 SetField(d, "qaReturnNow", (double?)(Now + 3601));
                 Call(d, "RefreshAccountClock");
                 Assert.Equal(before + 1, (int)Field(d, "accountClockInvalidations"));
+                // The popover is a window of its own, unowned: it outlives the Dashboard unless closed.
+                ((ToolStripDropDown)Field(d, "quotaPopover")).Close();
             }
         }
 

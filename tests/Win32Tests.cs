@@ -258,6 +258,36 @@ namespace FenveBex.Tests
         }
 
         [Fact]
+        public void CaptionDoubleClickAndRestoreCommandReachTheDefaultWindowProcedure()
+        {
+            using (var dashboard = new Dashboard(true))
+            {
+                dashboard.Show(); Application.DoEvents();
+                dashboard.Location = new Point(40, 30);
+                IntPtr handle = dashboard.Handle; Rectangle normal = dashboard.Bounds, area = Screen.FromHandle(handle).WorkingArea;
+                Point point = dashboard.PointToScreen(new Point(200, 22));
+                object[] doubleClick = { handle, 0xA3, (IntPtr)2, (IntPtr)(point.Y << 16 | point.X) };
+                // The window procedure leaves a caption double-click to the default one: maximize, then restore.
+                Native("SendMessage", doubleClick);
+                Assert.True(dashboard.WindowState == FormWindowState.Maximized && (bool)Native("IsZoomed", handle));
+                Assert.Equal(area, dashboard.Bounds);
+                Native("SendMessage", doubleClick);
+                Assert.Equal(FormWindowState.Normal, dashboard.WindowState);
+                Assert.Equal(normal, dashboard.Bounds);
+                Native("ShowWindow", handle, 7);
+                Native("SendMessage", handle, 0x112, (IntPtr)0xF120, IntPtr.Zero);
+                Assert.False(Iconic(dashboard));
+                Assert.Equal(normal, dashboard.Bounds);
+                // Filling the monitor, the widget answers the double-click itself (back to the
+                // panel) and nothing maximizes after it.
+                Call(dashboard, "SetPanelMode", "dashboard");
+                Native("SendMessage", doubleClick);
+                Assert.Equal(FormWindowState.Normal, dashboard.WindowState);
+                Assert.Equal(normal, dashboard.Bounds);
+            }
+        }
+
+        [Fact]
         public void WidgetFollowsADpiChangeSentToItsWindow()
         {
             using (var dashboard = new Dashboard(true))

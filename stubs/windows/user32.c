@@ -4,10 +4,11 @@
    window was made with, visibility, owner, text, topmost, bounds, messages (XplatUI.SendMessage)
    and the minimized/maximized state. With no window manager under Xvfb, ShowWindow does a window
    manager's part: it records the state where Mono reads it (its cached state and the form's own)
-   and moves the window to the work area and back. Desktops are names: the process runs on the
-   desktop its parent gave it in STANDIN_DESKTOP (see kernel32.c), else on "Default", which is also
-   the input desktop. No input is seen here (the last input is when the library was loaded), the
-   DPI is 96, and icons are libgdiplus bitmaps (icons.c). */
+   and moves the window to the work area and back; SendMessageW does the default window
+   procedure's share of it (caption double-click, SC_MINIMIZE/MAXIMIZE/RESTORE). Desktops are
+   names: the process runs on the desktop its parent gave it in STANDIN_DESKTOP (see kernel32.c),
+   else on "Default", which is also the input desktop. No input is seen here (the last input is
+   when the library was loaded), the DPI is 96, and icons are libgdiplus bitmaps (icons.c). */
 #define _GNU_SOURCE
 #include <dlfcn.h>
 #include <pthread.h>
@@ -18,7 +19,10 @@
 typedef void *HWND;
 typedef BOOL (*WindowCallback)(HWND, intptr_t);
 enum { GWL_EXSTYLE = -20, GWL_STYLE = -16, WS_MAXIMIZE = 0x01000000, WS_MINIMIZE = 0x20000000,
-       WS_VISIBLE = 0x10000000, WS_CHILD = 0x40000000, WS_EX_TOPMOST = 8, SWP_NOSIZE = 1, SWP_NOMOVE = 2, SWP_NOZORDER = 4 };
+       WS_VISIBLE = 0x10000000, WS_CHILD = 0x40000000, WS_MAXIMIZEBOX = 0x10000, WS_EX_TOPMOST = 8,
+       SWP_NOSIZE = 1, SWP_NOMOVE = 2, SWP_NOZORDER = 4 };
+enum { WM_WINDOWPOSCHANGED = 0x47, WM_NCLBUTTONDBLCLK = 0xA3, WM_SYSCOMMAND = 0x112, HTCAPTION = 2,
+       SC_MINIMIZE = 0xF020, SC_MAXIMIZE = 0xF030, SC_RESTORE = 0xF120 };
 enum { NORMAL = 0, MINIMIZED = 1, MAXIMIZED = 2 };
 
 /* ---- Mono's embedding API, found in the running mono. */
@@ -139,6 +143,11 @@ static int top_level(HWND *out, int room)
         get(hwnd, "parent", &parent); get(hwnd, "zombie", &zombie); get(hwnd, "handle", &handle); get(hwnd, "initial_style", &style);
         /* Mono keeps some windows of its own with no parent but the child style: not top-level. */
         int seen = parent || zombie || !handle || (style & WS_CHILD);
+        /* Windows destroys the windows a window owns along with it; Mono leaves them shown. */
+        for (void *owner = hwnd; owner && !seen; ) {
+            get(owner, "owner", &owner);
+            if (owner) { get(owner, "zombie", &zombie); seen = zombie; }
+        }
         for (int j = 0; j < found && !seen; j++) seen = out[j] == handle;
         if (!seen) out[found++] = handle;
     }
@@ -239,6 +248,7 @@ BOOL SetWindowPos(HWND handle, HWND after, int x, int y, int width, int height, 
     return hwnd != NULL;
 }
 
+intptr_t SendMessageW(HWND handle, unsigned message, intptr_t w, intptr_t l);
 BOOL ShowWindow(HWND handle, int command)
 {
     uint8_t visible = 0;
@@ -257,7 +267,9 @@ BOOL ShowWindow(HWND handle, int command)
         case 9: next = was == MINIMIZED && p->to_maximized ? MAXIMIZED : NORMAL; break;
         }
         if (next != was) {
-            if (was == NORMAL) bounds(hwnd, handle, p->normal);
+            int before[4], after[4];
+            bounds(hwnd, handle, before);
+            if (was == NORMAL) memcpy(p->normal, before, sizeof before);
             if (next == MINIMIZED) p->to_maximized = was == MAXIMIZED;
             set_window_state(hwnd, handle, next);
             if (next == MAXIMIZED) {
@@ -265,20 +277,56 @@ BOOL ShowWindow(HWND handle, int command)
                 if (area) place(handle, mono_object_unbox(area));
             }
             if (next == NORMAL) place(handle, p->normal);
+            /* Windows tells the window of every change of state (a minimized window is moved off
+               screen and back); Mono's SetWindowPos says nothing when the bounds stay. */
+            bounds(hwnd, handle, after);
+            if (!memcmp(before, after, sizeof before)) SendMessageW(handle, WM_WINDOWPOSCHANGED, 0, 0);
         }
     }
     LEAVE;
     return visible;
 }
 
+/* What a window procedure's own answer to a message would change: state, bounds, visibility. */
+typedef struct { int state, bounds[4]; uint8_t visible; } Look;
+static int look(HWND handle, Look *out)
+{
+    void *hwnd = window(handle);
+    memset(out, 0, sizeof *out);
+    if (hwnd) { out->state = window_state(handle); bounds(hwnd, handle, out->bounds); get(hwnd, "visible", &out->visible); }
+    return hwnd != NULL;
+}
+
+/* The part of DefWindowProc that Windows does and Mono's X11 driver leaves to a window manager:
+   a double-click on the caption asks the window (WM_SYSCOMMAND) to maximize or restore, and
+   SC_MINIMIZE/SC_MAXIMIZE/SC_RESTORE show it so. */
+static void default_procedure(HWND handle, unsigned message, intptr_t w, intptr_t l)
+{
+    if (message == WM_NCLBUTTONDBLCLK && w == HTCAPTION && (GetWindowLongW(handle, GWL_STYLE) & WS_MAXIMIZEBOX))
+        SendMessageW(handle, WM_SYSCOMMAND, IsZoomed(handle) ? SC_RESTORE : SC_MAXIMIZE, l);
+    if (message == WM_SYSCOMMAND) switch (w & 0xFFF0) {
+    case SC_MINIMIZE: ShowWindow(handle, 6); break;
+    case SC_MAXIMIZE: ShowWindow(handle, 3); break;
+    case SC_RESTORE: ShowWindow(handle, 9); break;
+    }
+}
+
 intptr_t SendMessageW(HWND handle, unsigned message, intptr_t w, intptr_t l)
 {
     intptr_t result = 0;
+    int watched = message == WM_NCLBUTTONDBLCLK || message == WM_SYSCOMMAND, unanswered = 0;
+    Look before, after;
     if (!mono()) return 0;
     ENTER;
+    watched = watched && look(handle, &before);
     void *arguments[] = { &handle, &message, &w, &l }, *boxed = invoke(xplat_class, "SendMessage", 4, NULL, arguments);
     if (boxed) result = *(intptr_t *)mono_object_unbox(boxed);
+    /* Mono's default procedure is managed code that answers these with 0 and does nothing, and a
+       window procedure that handles one itself also answers 0: the window procedure left the
+       message to the default one when the window is still as it was. */
+    if (watched) unanswered = look(handle, &after) && !memcmp(&before, &after, sizeof before);
     LEAVE;
+    if (unanswered) default_procedure(handle, message, w, l);
     return result;
 }
 
