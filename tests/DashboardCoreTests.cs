@@ -8,6 +8,8 @@ using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     /// <summary>
@@ -17,16 +19,7 @@ namespace FenveBex.Tests
     /// </summary>
     public class DashboardCoreTests
     {
-        const BindingFlags Member = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
 
-        static object Field(object target, string name) { return typeof(Dashboard).GetField(name, Member).GetValue(target); }
-        static void SetField(object target, string name, object value) { typeof(Dashboard).GetField(name, Member).SetValue(target, value); }
-        static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = typeof(Dashboard).GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
         static T Of<T>(object item, string name) { return (T)item.GetType().GetField(name, Member).GetValue(item); }
 
         static Dashboard Window(int width = 1120, int height = 680)

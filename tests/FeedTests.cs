@@ -15,6 +15,8 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     /// <summary>
@@ -23,18 +25,8 @@ namespace FenveBex.Tests
     /// </summary>
     public class FeedTests
     {
-        const BindingFlags Member = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         static double Now { get { return (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds; } }
 
-        static object Field(object target, string name) { return target.GetType().GetField(name, Member).GetValue(target); }
-        static void SetField(object target, string name, object value) { target.GetType().GetField(name, Member).SetValue(target, value); }
-        static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = target.GetType().GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
         static object Property(object target, string name) { return target.GetType().GetProperty(name, Member).GetValue(target); }
         static void Pump(Func<bool> done, int seconds = 20)
         {

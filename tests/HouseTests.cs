@@ -10,6 +10,8 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     /// <summary>
@@ -19,18 +21,8 @@ namespace FenveBex.Tests
     /// </summary>
     public class HouseTests
     {
-        const BindingFlags Member = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
-        static object Field(object target, string name) { return typeof(Dashboard).GetField(name, Member).GetValue(target); }
-        static void SetField(object target, string name, object value) { typeof(Dashboard).GetField(name, Member).SetValue(target, value); }
         static object Property(object target, string name) { return typeof(Dashboard).GetProperty(name, Member).GetValue(target); }
-        static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = typeof(Dashboard).GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
         static T Of<T>(object item, string name)
         {
             Type type = item.GetType();

@@ -6,6 +6,8 @@ using System.Reflection;
 using System.Runtime.Serialization;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     public class ResourcesTests
@@ -18,10 +20,6 @@ namespace FenveBex.Tests
             return dashboard;
         }
 
-        static object Call(object target, string name, params object[] args)
-        {
-            return typeof(Dashboard).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, args);
-        }
 
         [Fact]
         public void TrayIconsLoadForBothTaskbarThemes()

@@ -18,6 +18,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     /// <summary>
@@ -26,19 +28,7 @@ namespace FenveBex.Tests
     /// </summary>
     public class UpdateTrayTests
     {
-        const BindingFlags Member = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-        static string Root([CallerFilePath] string source = "") { return Path.GetDirectoryName(Path.GetDirectoryName(source)); }
-        static string NewDirectory() { string dir = Path.Combine(Path.GetTempPath(), "fenvebex-update-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(dir); return dir; }
 
-        static object Field(object target, string name) { return typeof(Dashboard).GetField(name, Member).GetValue(target); }
-        static void SetField(object target, string name, object value) { typeof(Dashboard).GetField(name, Member).SetValue(target, value); }
-        static object Call(object target, string name, params object[] args)
-        {
-            MethodInfo method = typeof(Dashboard).GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
         static string Status(Dashboard widget) { return Field(widget, "updateStatus").ToString(); }
         static void SetStatus(Dashboard widget, string status) { SetField(widget, "updateStatus", Enum.Parse(Field(widget, "updateStatus").GetType(), status)); }
         static object Hit(string kind) { object hit = Activator.CreateInstance(typeof(Dashboard).GetNestedType("Hit", Member), true); hit.GetType().GetField("Kind").SetValue(hit, kind); return hit; }

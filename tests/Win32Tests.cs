@@ -12,6 +12,8 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
+using static FenveBex.Tests.Harness;
+
 namespace FenveBex.Tests
 {
     // The window tests count and inspect every window of the process, so they run alone.
@@ -25,36 +27,10 @@ namespace FenveBex.Tests
     [Collection("Win32")]
     public class Win32Tests
     {
-        const BindingFlags Member = BindingFlags.Static | BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         const int WS_MAXIMIZE = 0x01000000, WS_EX_TOPMOST = 8;
-        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
 
-        static string Root([CallerFilePath] string source = "") { return Path.GetDirectoryName(Path.GetDirectoryName(source)); }
 
-        static string NewDirectory()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "fenvebex-win32-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
 
-        /// <summary>
-        /// Runs stubs/run with the exe this test project was built with; returns the exit code.
-        /// </summary>
-        static int Run(params string[] args)
-        {
-            var start = new ProcessStartInfo(Path.Combine(Root(), "stubs", "run")) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.Arguments = string.Join(" ", Array.ConvertAll(args, a => "\"" + a + "\""));
-            start.EnvironmentVariables["FENVEBEX_EXE"] = typeof(Dashboard).Assembly.Location;
-            using (Process process = Process.Start(start))
-            {
-                process.OutputDataReceived += delegate { }; process.ErrorDataReceived += delegate { };
-                process.BeginOutputReadLine(); process.BeginErrorReadLine();
-                if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(string.Join(" ", args)); }
-                process.WaitForExit();
-                return process.ExitCode;
-            }
-        }
 
         static Dictionary<string, object> Report(string path) { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)); }
 
@@ -88,18 +64,18 @@ namespace FenveBex.Tests
         {
             string link = Path.Combine(NewDirectory(), "GeControl.lnk");
             File.WriteAllBytes(link, ShellLink());
-            Assert.Equal(1, Run("--shortcut-identity-check", link));
-            Assert.Equal(0, Run("--shortcut-identity", link));
-            Assert.Equal(0, Run("--shortcut-identity-check", link));
+            Assert.Equal(1, Run(2, "--shortcut-identity-check", link));
+            Assert.Equal(0, Run(2, "--shortcut-identity", link));
+            Assert.Equal(0, Run(2, "--shortcut-identity-check", link));
             byte[] written = File.ReadAllBytes(link);
             // Writing again replaces the identity block rather than adding a second one.
-            Assert.Equal(0, Run("--shortcut-identity", link));
+            Assert.Equal(0, Run(2, "--shortcut-identity", link));
             Assert.Equal(written, File.ReadAllBytes(link));
             Assert.Equal(ShellLink().Take(76), written.Take(76));
             // Another application's identity does not pass.
             string text = BitConverter.ToString(written), mark = BitConverter.ToString(Encoding.Unicode.GetBytes("GeControl"));
             File.WriteAllBytes(link, Array.ConvertAll(text.Replace(mark, BitConverter.ToString(Encoding.Unicode.GetBytes("GeControX"))).Split('-'), b => Convert.ToByte(b, 16)));
-            Assert.Equal(1, Run("--shortcut-identity-check", link));
+            Assert.Equal(1, Run(2, "--shortcut-identity-check", link));
         }
 
         [Fact]
@@ -107,11 +83,11 @@ namespace FenveBex.Tests
         {
             string dir = NewDirectory(), plain = Path.Combine(dir, "notes.txt"), missing = Path.Combine(dir, "missing.lnk");
             File.WriteAllText(plain, "not a shortcut");
-            Assert.Equal(1, Run("--shortcut-identity", plain));
-            Assert.Equal(1, Run("--shortcut-identity-check", plain));
+            Assert.Equal(1, Run(2, "--shortcut-identity", plain));
+            Assert.Equal(1, Run(2, "--shortcut-identity-check", plain));
             Assert.Equal("not a shortcut", File.ReadAllText(plain));
-            Assert.Equal(1, Run("--shortcut-identity", missing));
-            Assert.Equal(1, Run("--shortcut-identity-check", missing));
+            Assert.Equal(1, Run(2, "--shortcut-identity", missing));
+            Assert.Equal(1, Run(2, "--shortcut-identity-check", missing));
             Assert.False(File.Exists(missing));
         }
 
@@ -127,7 +103,7 @@ namespace FenveBex.Tests
         {
             int pid = Process.GetCurrentProcess().Id;
             string report = Path.Combine(NewDirectory(), "legacy", "receipt.json");
-            int code = Run("--prepare-interaction-legacy", pid.ToString(), report);
+            int code = Run(2, "--prepare-interaction-legacy", pid.ToString(), report);
             var receipt = Report(report);
             // This process is no 2.3.0 widget, so the observer refuses it (2 or 3) and says so.
             Assert.Contains(code, new[] { 2, 3 });
@@ -141,19 +117,19 @@ namespace FenveBex.Tests
         public void LegacyObserverRefusesBadAndVanishedProcesses()
         {
             string dir = NewDirectory(), report = Path.Combine(dir, "receipt.json");
-            Assert.Equal(2, Run("--prepare-interaction-legacy", "abc", report));
-            Assert.Equal(2, Run("--prepare-interaction-legacy", "0", report));
+            Assert.Equal(2, Run(2, "--prepare-interaction-legacy", "abc", report));
+            Assert.Equal(2, Run(2, "--prepare-interaction-legacy", "0", report));
             Assert.False(File.Exists(report));
             int gone;
             using (Process exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })) { exited.WaitForExit(); gone = exited.Id; }
-            Assert.Equal(3, Run("--prepare-interaction-legacy", gone.ToString(), report));
+            Assert.Equal(3, Run(2, "--prepare-interaction-legacy", gone.ToString(), report));
             Assert.Equal("probe-failed", Report(report)["reason"]);
         }
 
         [Fact]
         public void CaptureModesExitTwoWhenNoWidgetRuns()
         {
-            foreach (string mode in new[] { "--capture", "--capture-taskbar", "--capture-shell" }) Assert.Equal(2, Run(mode));
+            foreach (string mode in new[] { "--capture", "--capture-taskbar", "--capture-shell" }) Assert.Equal(2, Run(2, mode));
         }
 
         [Fact]
@@ -216,12 +192,6 @@ namespace FenveBex.Tests
             }
         }
 
-        static object Call(Dashboard dashboard, string name, params object[] args)
-        {
-            MethodInfo method = typeof(Dashboard).GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(dashboard, args); }
-            catch (TargetInvocationException error) { throw error.InnerException; }
-        }
 
         static bool Iconic(Dashboard dashboard) { return (bool)typeof(Dashboard).GetProperty("Iconic", Member).GetValue(dashboard); }
 
