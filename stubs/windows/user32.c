@@ -4,8 +4,8 @@
    window was made with, visibility, owner, text, topmost, bounds, messages (XplatUI.SendMessage)
    and the minimized/maximized state. With no window manager under Xvfb, ShowWindow does a window
    manager's part: it records the state where Mono reads it (its cached state and the form's own)
-   and moves the window to the work area and back; SendMessageW does the default window
-   procedure's share of it (caption double-click, SC_MINIMIZE/MAXIMIZE/RESTORE). Desktops are
+   and moves the window to the work area or out of sight and back; SendMessageW does the default
+   window procedure's share of it (caption double-click, SC_MINIMIZE/MAXIMIZE/RESTORE). Desktops are
    names: the process runs on the desktop its parent gave it in STANDIN_DESKTOP (see kernel32.c),
    else on "Default", which is also the input desktop. No input is seen here (the last input is
    when the library was loaded), the DPI is 96, and icons are libgdiplus bitmaps (icons.c). */
@@ -277,6 +277,8 @@ BOOL ShowWindow(HWND handle, int command)
                 if (area) place(handle, mono_object_unbox(area));
             }
             if (next == NORMAL) place(handle, p->normal);
+            /* Windows keeps a minimized window at -32000, -32000, out of sight. */
+            if (next == MINIMIZED) { int away[4] = { -32000, -32000, before[2], before[3] }; place(handle, away); }
             /* Windows tells the window of every change of state (a minimized window is moved off
                screen and back); Mono's SetWindowPos says nothing when the bounds stay. */
             bounds(hwnd, handle, after);
