@@ -199,6 +199,8 @@ namespace FenveBex
                 // Disposing the NotifyIcon removes it from the notification area.
                 if (tray != null) tray.Dispose();
                 DisposeInteraction(); DisposeHouse(); DisposeBrand(); if (trayIcon != null) trayIcon.Dispose();
+                // A popover left to the finalizer would dispose its controls after the window system.
+                foreach (ToolStripDropDown popover in new ToolStripDropDown[] { sourcePopover, quotaPopover, reportPopover }) if (popover != null) popover.Dispose();
                 tooltip.Dispose(); small.Dispose(); normal.Dispose(); bold.Dispose(); title.Dispose();
             }
             base.Dispose(disposing);

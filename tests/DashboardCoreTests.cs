@@ -283,7 +283,11 @@ namespace FenveBex.Tests
             Dashboard dashboard = Window();
             SetField(dashboard, "settingsPath", path);
             SetField(dashboard, "test", false);
+            // An open popover goes with the window, not later with the finalizer.
+            Call(dashboard, "ShowReleaseNews", new RectangleF(10, 10, 100, 20));
+            var popover = (ToolStripDropDown)Field(dashboard, "sourcePopover");
             dashboard.Dispose();
+            Assert.True(popover.IsDisposed);
             Assert.True((bool)Field(dashboard, "disposed"));
             Call(dashboard, "SaveSettings");
             Assert.False(File.Exists(path));
