@@ -11,7 +11,6 @@ server on port 443 routes by Host and answers only from a data folder (--data, d
                       history.json
   files/<host>/<path> static files (manifest, release package, docs, schema, painel pack);
                       a folder answers with its index.html
-  limits.json         optional {"reads_per_minute": 60, "management_per_minute": 30}
   state.json          written here: the shares created through the administration API
 
 Strings "now", "now-N" and "now+N" anywhere in the feed data become epoch seconds when served.
@@ -52,6 +51,12 @@ class BadRequest(Exception):
     pass
 
 
+def share_name(request):
+    """A share's name as sent, trimmed; empty when missing or longer than 80 characters."""
+    name = str(request.get("name") or "").strip()
+    return name if len(name) <= 80 else ""
+
+
 class Data:
     """The data folder, read again on every request so the runner can change it while serving."""
 
@@ -63,9 +68,6 @@ class Data:
         path = os.path.join(self.root, *parts)
         if not os.path.exists(path): return default
         with open(path, encoding="utf-8") as f: return json.load(f)
-
-    def limit(self, key, fallback):
-        return int((self.load("limits.json", default={}) or {}).get(key, fallback))
 
     def lists(self, folder):
         return {k: self.load(*folder, k + ".json", default=[]) for k in ("machines", "accounts", "queue", "alerts", "history")}
@@ -115,6 +117,15 @@ class Handler(BaseHTTPRequestHandler):
 
     def error(self, status, code, headers=()):
         self.send(status, {"error": code}, headers=headers)
+
+    def refused(self):
+        self.error(401, "token", [("WWW-Authenticate", "Bearer")])
+
+    def limited(self, key, per_minute):
+        """Answers 429 and returns True when the token has used up its minute."""
+        wait = self.server.data.rate(key, per_minute)
+        if wait: self.error(429, "limited", [("Retry-After", str(wait))])
+        return bool(wait)
 
     def bearer(self):
         value = self.headers.get("Authorization", "")
@@ -167,7 +178,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def feed(self, data):
         token, now = self.bearer(), time.time()
-        if token is None: return self.error(401, "token", [("WWW-Authenticate", "Bearer")])
+        if token is None: return self.refused()
         sources, found, share = data.sources(), None, None
         for name, config in sources.items():
             if token in (config.get("tokens") or {}): found = (name, config["tokens"][token])
@@ -177,9 +188,8 @@ class Handler(BaseHTTPRequestHandler):
                 share = next((s for s in state["shares"] if s["token_sha256"] == digest(token)), None)
                 if share and (share["expires_at"] is None or share["expires_at"] > now) and share["source"] in sources:
                     found = (share["source"], share["level"])
-            if found is None: return self.error(401, "token", [("WWW-Authenticate", "Bearer")])
-            wait = data.rate("read:" + digest(token), data.limit("reads_per_minute", 60))
-            if wait: return self.error(429, "limited", [("Retry-After", str(wait))])
+            if found is None: return self.refused()
+            if self.limited("read:" + digest(token), 60): return
             if share: share["last_seen_at"] = round(now); data.save(state)
         name, level = found
         lists, basic = data.lists(("sources", name)), level != "detailed"
@@ -195,9 +205,8 @@ class Handler(BaseHTTPRequestHandler):
     def shares(self, data, rest, query):
         token = self.bearer()
         source = next((n for n, c in data.sources().items() if token and c.get("admin_token") == token), None)
-        if source is None: return self.error(401, "token", [("WWW-Authenticate", "Bearer")])
-        wait = data.rate("admin:" + digest(token), data.limit("management_per_minute", 30))
-        if wait: return self.error(429, "limited", [("Retry-After", str(wait))])
+        if source is None: return self.refused()
+        if self.limited("admin:" + digest(token), 30): return
         parts, now = rest.split("/") if rest else [], round(time.time())
         if parts and not re.match(r"\A[a-f0-9]{24}\Z", parts[0]): return self.error(404, "share")
         with data.lock:
@@ -209,8 +218,8 @@ class Handler(BaseHTTPRequestHandler):
                 return self.send(200, {"shares": [self.public(s) for s in mine][:int(limit)]})
             if not parts and self.command == "POST":
                 request = self.body()
-                name, level, days = str(request.get("name") or "").strip(), request.get("level"), request.get("days")
-                if not 0 < len(name) <= 80 or level not in ("basic", "detailed") or days not in (0, 7, 30):
+                name, level, days = share_name(request), request.get("level"), request.get("days")
+                if not name or level not in ("basic", "detailed") or days not in (0, 7, 30):
                     return self.error(400, "request")
                 if len(mine) >= 100: return self.error(409, "limit")
                 token = secrets.token_urlsafe(32)
@@ -227,8 +236,8 @@ class Handler(BaseHTTPRequestHandler):
             if parts[1] == "revoke":
                 state["shares"].remove(share)
             elif parts[1] == "rename":
-                name = str(request.get("name") or "").strip()
-                if not 0 < len(name) <= 80: return self.error(400, "request")
+                name = share_name(request)
+                if not name: return self.error(400, "request")
                 share["name"] = name
             elif parts[1] == "renew":
                 days = request.get("expires_in_days")
@@ -244,16 +253,12 @@ class Handler(BaseHTTPRequestHandler):
     def public(share):
         return {k: share[k] for k in ("id", "name", "level", "created_at", "expires_at", "last_seen_at")}
 
-    @staticmethod
-    def static_path(data, host, path):
-        parts = [p for p in path.split("/") if p]
-        if not re.match(r"\A[a-z0-9.-]+\Z", host) or any(p in (".", "..") or "\\" in p for p in parts): return None
-        full = os.path.join(data.root, "files", host, *parts)
-        return os.path.join(full, "index.html") if os.path.isdir(full) else full
-
     def static(self, data, host, path):
-        full = self.static_path(data, host, path)
-        if not full or not os.path.isfile(full): return self.error(404, "not found")
+        parts = [p for p in path.split("/") if p]
+        if not re.match(r"\A[a-z0-9.-]+\Z", host) or any(p in (".", "..") or "\\" in p for p in parts): return self.error(404, "not found")
+        full = os.path.join(data.root, "files", host, *parts)
+        if os.path.isdir(full): full = os.path.join(full, "index.html")
+        if not os.path.isfile(full): return self.error(404, "not found")
         with open(full, "rb") as f: content = f.read()
         kind = {".json": "application/json; charset=utf-8", ".zip": "application/zip",
                 ".html": "text/html; charset=utf-8"}.get(os.path.splitext(full)[1], "application/octet-stream")
@@ -269,15 +274,12 @@ def main():
     here = os.path.dirname(os.path.abspath(__file__))
     options = argparse.ArgumentParser(description=__doc__.split("\n\n")[0])
     options.add_argument("--data", default=os.path.join(here, "data"), help="data folder (default: data/ beside this file)")
-    options.add_argument("--cert", default=os.path.join(here, "tls", "server.pem"))
-    options.add_argument("--key", default=os.path.join(here, "tls", "server.key"))
-    options.add_argument("--bind", default="127.0.0.1")
     options.add_argument("--port", type=int, default=443)
     args = options.parse_args()
     context = ssl.SSLContext(ssl.PROTOCOL_TLS_SERVER)
-    context.load_cert_chain(args.cert, args.key)
+    context.load_cert_chain(os.path.join(here, "tls", "server.pem"), os.path.join(here, "tls", "server.key"))
     ThreadingHTTPServer.request_queue_size = 32
-    server = ThreadingHTTPServer((args.bind, args.port), Handler)
+    server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     server.daemon_threads = True
     server.data = Data(os.path.abspath(args.data))
     # The handshake runs in the request's thread, so one slow client never holds up accept().

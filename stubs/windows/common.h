@@ -1,6 +1,6 @@
 /* Shared by the native stand-ins for the Windows DLLs the widget imports (user32.c, kernel32.c,
-   shell32.c, dwmapi.c): Win32 types, error codes, UTF-16 text, process handles, PE resources and
-   icons. */
+   shell32.c, dwmapi.c) and their helpers (icons.c, resources.c): Win32 types, error codes, UTF-16
+   text, process handles, PE resources and icons. */
 #include <errno.h>
 #include <signal.h>
 #include <stdint.h>
@@ -22,11 +22,18 @@ enum { ERROR_FILE_NOT_FOUND = 2, ERROR_INVALID_HANDLE = 6, ERROR_INVALID_DATA = 
        ERROR_INVALID_WINDOW_HANDLE = 1400 };
 #define STILL_ACTIVE 259
 
+/* Little-endian fields of Windows file formats. */
+static inline uint32_t u16(const uint8_t *p) { return p[0] | p[1] << 8; }
+static inline uint32_t u32(const uint8_t *p) { return u16(p) | u16(p + 2) << 16; }
+
+/* UTF-16 text: its length in characters, and a malloc'd copy. */
+static inline size_t wide_length(const WCHAR *text) { size_t n = 0; while (text[n]) n++; return n; }
+static inline WCHAR *wide_copy(const WCHAR *text) { size_t size = 2 * (wide_length(text) + 1); return memcpy(malloc(size), text, size); }
+
 /* UTF-16 (what Windows passes) to UTF-8 (what Linux takes), and back; both return malloc'd text. */
 static inline char *utf8(const WCHAR *text)
 {
-    size_t n = 0, at = 0;
-    while (text[n]) n++;
+    size_t n = wide_length(text), at = 0;
     char *out = malloc(3 * n + 1);
     for (size_t i = 0; i < n; i++) {
         uint32_t c = text[i];

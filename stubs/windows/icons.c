@@ -37,7 +37,6 @@ static int started(int status)
     return status == NOT_INITIALIZED && startup(&token, &input, NULL) == 0;
 }
 
-static uint32_t u32(const uint8_t *p) { return p[0] | p[1] << 8 | p[2] << 16 | (uint32_t)p[3] << 24; }
 
 HANDLE icon_from_image(const uint8_t *image, uint32_t size)
 {

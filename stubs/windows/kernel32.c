@@ -131,17 +131,14 @@ BOOL CloseHandle(HANDLE handle)
 static Pe self;
 static void load_self(void)
 {
-    char arguments[8192] = "", path[4096] = "";
+    char line[8192] = "";
     FILE *file = fopen("/proc/self/cmdline", "rb");
-    size_t length = file ? fread(arguments, 1, sizeof arguments - 1, file) : 0;
+    size_t length = file ? fread(line, 1, sizeof line - 1, file) : 0;
     if (file) fclose(file);
-    for (size_t at = 0; at < length; at += strlen(arguments + at) + 1) {
-        size_t n = strlen(arguments + at);
-        if (n > 4 && !strcasecmp(arguments + at + n - 4, ".exe") && !access(arguments + at, R_OK)) {
-            if (pe_load(arguments + at, &self)) return;
-        }
+    for (size_t at = 0; at < length; at += strlen(line + at) + 1) {
+        size_t n = strlen(line + at);
+        if (n > 4 && !strcasecmp(line + at + n - 4, ".exe") && pe_load(line + at, &self)) return;
     }
-    if (readlink("/proc/self/exe", path, sizeof path - 1) > 0) pe_load(path, &self);
 }
 
 /* Only integer ids (MAKEINTRESOURCE) are looked up; the module is always the exe. */

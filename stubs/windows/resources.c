@@ -3,8 +3,6 @@
 #include <stdio.h>
 #include "common.h"
 
-static uint32_t u16(const uint8_t *p) { return p[0] | p[1] << 8; }
-static uint32_t u32(const uint8_t *p) { return u16(p) | u16(p + 2) << 16; }
 
 /* The file offset of an address in the loaded image, or 0 outside every section. */
 static uint32_t offset(const Pe *pe, uint32_t rva)

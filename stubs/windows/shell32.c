@@ -16,9 +16,6 @@
 #define VT_EMPTY 0
 #define VT_LPWSTR 31
 
-static uint32_t u16(const uint8_t *p) { return p[0] | p[1] << 8; }
-static uint32_t u32(const uint8_t *p) { return u16(p) | u16(p + 2) << 16; }
-static size_t wide_length(const WCHAR *text) { size_t n = 0; while (text[n]) n++; return n; }
 
 /* ---- The process's explicit AppUserModelID (at most 128 characters, as on Windows). */
 static WCHAR app_id[129];
@@ -37,9 +34,7 @@ HRESULT SetCurrentProcessExplicitAppUserModelID(const WCHAR *id)
 HRESULT GetCurrentProcessExplicitAppUserModelID(WCHAR **id)
 {
     pthread_mutex_lock(&app_id_lock);
-    size_t size = 2 * (wide_length(app_id) + 1);
-    *id = app_id[0] ? malloc(size) : NULL;
-    if (*id) memcpy(*id, app_id, size);
+    *id = app_id[0] ? wide_copy(app_id) : NULL;
     pthread_mutex_unlock(&app_id_lock);
     return *id ? S_OK : E_FAIL;
 }
@@ -191,9 +186,7 @@ static HRESULT get_value(Store *store, const PROPERTYKEY *key, PROPVARIANT *valu
 {
     memset(value, 0, sizeof *value);
     if (app_model_key(key) && store->id) {
-        size_t size = 2 * (wide_length(store->id) + 1);
-        value->type = VT_LPWSTR; value->value = malloc(size);
-        memcpy(value->value, store->id, size);
+        value->type = VT_LPWSTR; value->value = wide_copy(store->id);
     }
     return S_OK;
 }
@@ -203,11 +196,7 @@ static HRESULT set_value(Store *store, const PROPERTYKEY *key, const PROPVARIANT
     if (!app_model_key(key) || (value->type != VT_LPWSTR && value->type != VT_EMPTY)) return E_INVALIDARG;
     free(store->id);
     store->id = NULL;
-    if (value->type == VT_LPWSTR && value->value) {
-        size_t size = 2 * (wide_length(value->value) + 1);
-        store->id = malloc(size);
-        memcpy(store->id, value->value, size);
-    }
+    if (value->type == VT_LPWSTR && value->value) store->id = wide_copy(value->value);
     return S_OK;
 }
 static HRESULT commit(Store *store)

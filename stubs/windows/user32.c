@@ -154,7 +154,7 @@ static int top_level(HWND *out, int room)
     return found;
 }
 
-static BOOL enumerate(WindowCallback callback, intptr_t data)
+BOOL EnumWindows(WindowCallback callback, intptr_t data)
 {
     HWND handles[512];
     int count = 0;
@@ -162,8 +162,6 @@ static BOOL enumerate(WindowCallback callback, intptr_t data)
     for (int i = 0; i < count && callback(handles[i], data); i++) {}
     return 1;
 }
-
-BOOL EnumWindows(WindowCallback callback, intptr_t data) { return enumerate(callback, data); }
 
 DWORD GetWindowThreadProcessId(HWND handle, DWORD *process)
 {
@@ -384,8 +382,7 @@ int GetClassNameW(HWND handle, WCHAR *buffer, int room)
     void *owner = control(handle);
     if (owner) {
         WCHAR *name = utf16(mono_class_get_name(mono_object_get_class(owner)));
-        for (length = 0; name[length]; length++) {}
-        length = copy_text(buffer, room, name, length);
+        length = copy_text(buffer, room, name, wide_length(name));
         free(name);
     } else errno = ERROR_INVALID_WINDOW_HANDLE;
     LEAVE;
@@ -399,9 +396,7 @@ static Desktop own = { DESKTOP_MAGIC };
 static void name_desktop(Desktop *desktop, const char *name)
 {
     WCHAR *wide = utf16(name);
-    int length = 0;
-    while (wide[length]) length++;
-    copy_text(desktop->name, 256, wide, length);
+    copy_text(desktop->name, 256, wide, wide_length(wide));
     free(wide);
 }
 static void own_desktop(void) { const char *name = getenv("STANDIN_DESKTOP"); name_desktop(&own, name && *name ? name : "Default"); }
@@ -442,8 +437,7 @@ BOOL GetUserObjectInformationW(HANDLE handle, int index, WCHAR *information, DWO
     Desktop *desktop = handle;
     if (!desktop || desktop->magic != DESKTOP_MAGIC) { errno = ERROR_INVALID_HANDLE; return 0; }
     if (index != 2) { errno = ERROR_INVALID_PARAMETER; return 0; }
-    DWORD size = 2;
-    while (desktop->name[size / 2 - 1]) size += 2;
+    DWORD size = 2 * (wide_length(desktop->name) + 1);
     if (needed) *needed = size;
     if (!information || length < size) { errno = ERROR_INSUFFICIENT_BUFFER; return 0; }
     memcpy(information, desktop->name, size);
@@ -457,7 +451,7 @@ BOOL EnumDesktopWindows(HANDLE desktop, WindowCallback callback, intptr_t data)
     size_t i = 0;
     while (d->name[i] && d->name[i] == mine->name[i]) i++;
     /* The process's windows are on its own desktop; any other desktop shows none of them. */
-    return d->name[i] == mine->name[i] ? enumerate(callback, data) : 1;
+    return d->name[i] == mine->name[i] ? EnumWindows(callback, data) : 1;
 }
 
 /* ---- Waiting: process handles (kernel32.c) are the waitable objects; with wake flags the wait
