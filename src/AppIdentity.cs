@@ -17,7 +17,6 @@ namespace FenveBex
         // GPS_READWRITE opens a property store for writing; 31 is VT_LPWSTR.
         private const int GPS_READWRITE = 2;
         private const ushort VT_LPWSTR = 31;
-        private static readonly Guid PropertyStoreId = new Guid("886d8eeb-8cf2-4446-8d02-cdba1dbdcf99");
 
         [StructLayout(LayoutKind.Sequential)]
         private struct PropertyKey { public Guid Format; public int Id; }
@@ -71,7 +70,7 @@ namespace FenveBex
 
         private static IPropertyStore Open(string shortcut, int flags)
         {
-            Guid iid = PropertyStoreId; IPropertyStore store;
+            Guid iid = typeof(IPropertyStore).GUID; IPropertyStore store;
             Marshal.ThrowExceptionForHR(SHGetPropertyStoreFromParsingName(shortcut, IntPtr.Zero, flags, ref iid, out store));
             return store;
         }

@@ -317,7 +317,7 @@ internal sealed partial class Dashboard : Form {
   /// </summary>
   private async void ConnAdd(string req, object m, bool testOnly) {
     try {
-      if (testOnly) { var part = FeedClient.Parse(S(Get(m, "url")), S(Get(m, "token"))); ParseFeed(new Source(), await FeedClient.Request(FeedClient.Endpoint(part.Key, test).AbsoluteUri, part.Value, "GET", null, test, S(Get(m, "pin")))); }
+      if (testOnly) { var part = FeedClient.Parse(S(Get(m, "url")), S(Get(m, "token"))); ParseFeed(new Source(), await FeedClient.Request(part.Key, part.Value, "GET", null, test, S(Get(m, "pin")))); }
       else { await AddSource(S(Get(m, "url")), S(Get(m, "token")), S(Get(m, "name")), IsNotDisposed, FeedClient.Pin(S(Get(m, "pin")))); RebuildGroups(); }
       Result(req, true, null, null); if (!testOnly) PushPainel();
     } catch (Exception e) { Result(req, false, ErrorCode(e), null); }
@@ -329,7 +329,7 @@ internal sealed partial class Dashboard : Form {
       // Ready clears the fallback, the failure count and the retry time, so the next failure
       // starts its backoff again from 10 s.
       switch (t) { case "ready": painelOn = painelReady = true; painelFallback = false; painelFalhas = 0; painelRetry = DateTime.MinValue; UpdateHouseTimer();
-          PainelArea(); Invalidate(); PainelLog("painel: pronto " + Program.VersionString); Post(D("t", "hello", "version", Program.VersionString, "lang", Lang, "settings", PainelSettings(),
+          PainelArea(); Invalidate(); PainelLog("painel: pronto 5.2.0"); Post(D("t", "hello", "version", Program.VersionString, "lang", Lang, "settings", PainelSettings(),
             "startup", settingsStartup,
             "workspace", sourceFilter == "home" ? "casa" : sourceFilter, "notes", PainelNotes(), "panel_problem", lastPanelProblem));
           Post(D("t", "perfil.estado", "sessao", D("tipo", "local")));
@@ -403,7 +403,7 @@ internal sealed partial class Dashboard : Form {
   /// The log is copied as it is to the file the user picks.
   /// </summary>
   private void ExportPainelLog() {
-    using (var save = new SaveFileDialog { FileName = "ixvomex.log", Filter = "Log|*.log", OverwritePrompt = true })
+    using (var save = new SaveFileDialog { FileName = Path.GetFileName(LogPath), Filter = "Log|*.log", OverwritePrompt = true })
       if (File.Exists(LogPath) && save.ShowDialog(this) == DialogResult.OK) File.Copy(LogPath, save.FileName, true); }
   /// <summary>
   /// The menu is built again in the current language and the old one is disposed.

@@ -404,7 +404,8 @@ internal sealed partial class Dashboard : Form
     }
 
     /// <summary>
-    /// A share-management request of the older panels: built here, sent by GetResponse or Check.
+    /// A share-management request (ShareList's rename, revoke and renew, SharePanelWithGrantee's
+    /// create): built here, sent by GetResponse or Check.
     /// Disposing aborts it, which releases a connection whose answer was never read.
     /// </summary>
     sealed class HttpReq : IDisposable

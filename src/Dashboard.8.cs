@@ -416,7 +416,7 @@ namespace FenveBex
         /// The minute the return countdowns show, or 0 while no account shows one, so the digest
         /// changes with the countdowns only when they are on screen.
         /// </summary>
-        long AccountClockKey(double now) { return OrderedAccounts().Exists(ShowAccountReturn) ? (long)(now / 60) : 0; }
+        long AccountClockKey(double now) { return Arr(Get(flow, "contas")).Exists(ShowAccountReturn) ? (long)(now / 60) : 0; }
 
         bool InvalidateTelemetry()
         {
