@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,27 +18,10 @@ namespace FenveBex.Tests
     /// </summary>
     public class DashboardCoreTests
     {
-
-        static T Of<T>(object item, string name) { return (T)item.GetType().GetField(name, Member).GetValue(item); }
-
-        static Dashboard Window(int width = 1120, int height = 680)
-        {
-            var dashboard = new Dashboard(true) { ClientSize = new Size(width, height) };
-            SetField(dashboard, "preferredLanguage", "en");
-            return dashboard;
-        }
-        static List<string> Paint(Dashboard dashboard, Bitmap into = null)
-        {
-            using (var bitmap = new Bitmap(dashboard.ClientSize.Width, dashboard.ClientSize.Height))
-            using (Graphics g = Graphics.FromImage(into ?? bitmap))
-                Call(dashboard, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, bitmap.Size)));
-            return ((IList)Field(dashboard, "hits")).Cast<object>().Select(h => Of<string>(h, "Kind")).ToList();
-        }
         static object NewMachine(Dictionary<string, object> data)
         {
-            Type type = typeof(Dashboard).GetNestedType("Machine", Member);
-            object machine = Activator.CreateInstance(type, true);
-            type.GetField("Data").SetValue(machine, data);
+            object machine = New("Machine");
+            SetField(machine, "Data", data);
             return machine;
         }
         static void Wheel(Dashboard dashboard, float x, float y, int delta)
@@ -53,7 +35,7 @@ namespace FenveBex.Tests
             using (Dashboard dashboard = Window())
             using (var bitmap = new Bitmap(1120, 680))
             {
-                List<string> kinds = Paint(dashboard, bitmap);
+                List<string> kinds = Kinds(dashboard, bitmap);
                 Assert.Subset(new HashSet<string>(kinds), new HashSet<string> { "rail:summary", "rail:settings", "share", "pin", "minimize", "maximize", "hide" });
                 // Strip mode belongs to the legacy layout only, so the house header has no strip button.
                 Assert.DoesNotContain("compact", kinds);
@@ -125,7 +107,7 @@ namespace FenveBex.Tests
                 SetField(dashboard, "qaLegacyLayout", true);
                 Call(dashboard, "SetPanelMode", "strip");
                 Assert.True((bool)Field(dashboard, "compact"));
-                Assert.Contains("compact", Paint(dashboard));
+                Assert.Contains("compact", Kinds(dashboard));
             }
         }
 
@@ -158,11 +140,10 @@ namespace FenveBex.Tests
                 Wheel(dashboard, 100, 200, 120);
                 Assert.Equal(0, Field(dashboard, "navScroll"));
                 object machine = NewMachine(new Dictionary<string, object> { { "id", "vps" } });
-                Type hitType = typeof(Dashboard).GetNestedType("Hit", Member);
-                object body = Activator.CreateInstance(hitType, true);
-                hitType.GetField("Kind").SetValue(body, "activity-body");
-                hitType.GetField("Bounds").SetValue(body, new RectangleF(300, 70, 400, 400));
-                hitType.GetField("Machine").SetValue(body, machine);
+                object body = New("Hit");
+                SetField(body, "Kind", "activity-body");
+                SetField(body, "Bounds", new RectangleF(300, 70, 400, 400));
+                SetField(body, "Machine", machine);
                 ((IList)Field(dashboard, "hits")).Add(body);
                 Wheel(dashboard, 400, 90, -120);
                 Assert.Equal(0, Of<int>(machine, "Scroll"));
@@ -200,7 +181,7 @@ namespace FenveBex.Tests
             using (Dashboard dashboard = Window(1400, 820))
             {
                 SetField(dashboard, "qaLegacyLayout", true);
-                List<string> kinds = Paint(dashboard);
+                List<string> kinds = Kinds(dashboard);
                 Assert.Subset(new HashSet<string>(kinds), new HashSet<string> { "share", "add-source", "source-filter", "work-focus", "mode-menu", "pin", "compact", "minimize", "maximize", "hide" });
                 Assert.Equal(164f, ((RectangleF)Field(dashboard, "navBounds")).Top);
                 // The header buttons sit on one row, 30 square and 6 apart.
@@ -209,7 +190,7 @@ namespace FenveBex.Tests
                 Assert.All(header.Skip(1).Zip(header, (b, a) => b.Left - a.Right), gap => Assert.Equal(6f, gap));
                 // The settings page replaces the layout, and the animation counter follows the flag.
                 SetField(dashboard, "settingsOpen", true);
-                kinds = Paint(dashboard);
+                kinds = Kinds(dashboard);
                 Assert.Contains("settings:interval:30", kinds);
                 Assert.DoesNotContain("mode-menu", kinds);
                 SetField(dashboard, "houseAnimationPaint", true);
@@ -221,11 +202,11 @@ namespace FenveBex.Tests
                 SetField(dashboard, "settingsOpen", false);
                 SetField(dashboard, "test", false);
                 SetField(dashboard, "painelStage", "pack-error");
-                kinds = Paint(dashboard);
+                kinds = Kinds(dashboard);
                 Assert.DoesNotContain("share", kinds);
                 Assert.Contains("pin", kinds);
                 SetField(dashboard, "painelFallback", true);
-                Assert.Contains("share", Paint(dashboard));
+                Assert.Contains("share", Kinds(dashboard));
                 SetField(dashboard, "test", true);
             }
         }
@@ -240,13 +221,12 @@ namespace FenveBex.Tests
                 Assert.Equal("2/4", Call(dashboard, "Ratio", (object)new object[] { 2, 4 }));
                 Assert.Equal("—/4", Call(dashboard, "Ratio", (object)new object[] { null, 4 }));
                 Assert.Equal("—/—", Call(dashboard, "Ratio", (object)null));
-                Func<Dictionary<string, object>, object> machine = data => NewMachine(data);
-                object feedText = machine(new Dictionary<string, object> { { "so", "Ubuntu 22.04 LTS" } });
-                object fixture = machine(new Dictionary<string, object> { { "so", new Dictionary<string, object> { { "familia", "windows" }, { "nome", "Windows 11 Home" }, { "versao", "10.0.26300" } } } });
-                object role = machine(new Dictionary<string, object> { { "config", new Dictionary<string, object> { { "tipo", "principal" } } } });
-                object bios = machine(new Dictionary<string, object> { { "config", new Dictionary<string, object> { { "tipo", "BIOS 1.2" } } } });
-                object phone = machine(new Dictionary<string, object> { { "so", "iOS 18.1" } });
-                object gpu = machine(new Dictionary<string, object> { { "tipo", "gpu" }, { "so", new Dictionary<string, object> { { "familia", "linux" } } } });
+                object feedText = NewMachine(new Dictionary<string, object> { { "so", "Ubuntu 22.04 LTS" } });
+                object fixture = NewMachine(new Dictionary<string, object> { { "so", new Dictionary<string, object> { { "familia", "windows" }, { "nome", "Windows 11 Home" }, { "versao", "10.0.26300" } } } });
+                object role = NewMachine(new Dictionary<string, object> { { "config", new Dictionary<string, object> { { "tipo", "principal" } } } });
+                object bios = NewMachine(new Dictionary<string, object> { { "config", new Dictionary<string, object> { { "tipo", "BIOS 1.2" } } } });
+                object phone = NewMachine(new Dictionary<string, object> { { "so", "iOS 18.1" } });
+                object gpu = NewMachine(new Dictionary<string, object> { { "tipo", "gpu" }, { "so", new Dictionary<string, object> { { "familia", "linux" } } } });
                 Assert.Equal("linux", Call(dashboard, "OsIconKind", feedText));
                 Assert.Equal("Ubuntu 22.04 LTS", Call(dashboard, "OsTooltip", feedText));
                 Assert.Equal("windows", Call(dashboard, "OsIconKind", fixture));
@@ -265,7 +245,7 @@ namespace FenveBex.Tests
         {
             using (Dashboard dashboard = Window(400, 300))
             {
-                Rectangle work = (Rectangle)typeof(Dashboard).GetProperty("WorkArea", Member).GetValue(dashboard);
+                Rectangle work = (Rectangle)Property(dashboard, "WorkArea");
                 dashboard.Location = new Point(work.Right - 100, work.Bottom + 500);
                 Call(dashboard, "ClampBounds");
                 Assert.Equal(new Point(work.Right - dashboard.Width, work.Bottom - dashboard.Height), dashboard.Location);

@@ -6,12 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -27,24 +24,10 @@ namespace FenveBex.Tests
     {
         static double Now { get { return (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds; } }
 
-        static object Property(object target, string name) { return target.GetType().GetProperty(name, Member).GetValue(target); }
-        static void Pump(Func<bool> done, int seconds = 20)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done()) { Assert.True(DateTime.UtcNow < until, "timed out"); Application.DoEvents(); Thread.Sleep(5); }
-        }
-        static object Await(object task) { var t = (Task)task; Pump(() => t.IsCompleted); t.GetAwaiter().GetResult(); return t.GetType().GetProperty("Result")?.GetValue(t); }
-
-        static Dashboard Window()
-        {
-            var dashboard = new Dashboard(true) { ClientSize = new Size(1120, 680) };
-            SetField(dashboard, "preferredLanguage", "en");
-            return dashboard;
-        }
         static IList Sources(Dashboard d) { return (IList)Field(d, "sources"); }
         static object NewSource(Dashboard d, string name, string url, string token)
         {
-            object source = Activator.CreateInstance(typeof(Dashboard).GetNestedType("Source", Member), true);
+            object source = New("Source");
             SetField(source, "Name", name); SetField(source, "Url", url); SetField(source, "Token", token);
             Sources(d).Add(source);
             return source;

@@ -4,9 +4,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -21,20 +19,11 @@ namespace FenveBex.Tests
     /// </summary>
     public class HouseTests
     {
-
-        static object Property(object target, string name) { return typeof(Dashboard).GetProperty(name, Member).GetValue(target); }
-        static T Of<T>(object item, string name)
-        {
-            Type type = item.GetType();
-            FieldInfo field = type.GetField(name, Member);
-            return (T)(field != null ? field.GetValue(item) : type.GetProperty(name, Member).GetValue(item));
-        }
-
         /// <summary>
         /// A home feed of four machines (one of them offline), a queue, three alerts, a history and
         /// agents per hour, read through the program's own feed path.
         /// </summary>
-        static Dashboard House(int width = 1280, int height = 820, Action<Dictionary<string, object>> change = null)
+        static Dashboard House()
         {
             double now = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds;
             Func<string, string, string, Dictionary<string, object>> machine = (id, name, state) => new Dictionary<string, object> {
@@ -58,21 +47,10 @@ namespace FenveBex.Tests
                         new Dictionary<string, object> { { "id", "a3" }, { "type", "no_heartbeat" }, { "severity", "error" }, { "machine", "mac-mini" } } } },
                     { "history", new object[] { new Dictionary<string, object> { { "id", "h1" }, { "name", "Publicar" }, { "status", "completed" }, { "machine", "vps" }, { "finished_epoch", now - 600 } } } },
                     { "agents_hourly", new object[] { new Dictionary<string, object> { { "hour_epoch", Math.Floor(now / 3600) * 3600 }, { "claude", 5 }, { "codex", 5 }, { "total", 5 } } } } } } };
-            change?.Invoke(feed);
-            var dashboard = new Dashboard(true) { ClientSize = new Size(width, height) };
-            SetField(dashboard, "preferredLanguage", "en");
+            Dashboard dashboard = Window(1280, 820);
             Call(dashboard, "ApplyHomeFeed", Json.Serialize(feed));
             return dashboard;
         }
-
-        static List<object> Paint(Dashboard dashboard)
-        {
-            using (var bitmap = new Bitmap(dashboard.ClientSize.Width, dashboard.ClientSize.Height))
-            using (Graphics g = Graphics.FromImage(bitmap))
-                Call(dashboard, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, bitmap.Size)));
-            return ((IList)Field(dashboard, "hits")).Cast<object>().ToList();
-        }
-        static List<string> Kinds(Dashboard dashboard) { return Paint(dashboard).ConvertAll(h => Of<string>(h, "Kind")); }
 
         /// <summary>Paints, then presses the left button inside the last hit of that kind.</summary>
         static void Click(Dashboard dashboard, string kind)
@@ -87,12 +65,11 @@ namespace FenveBex.Tests
 
         static object NewMachine(string id, object source = null, string hostname = null)
         {
-            Type type = typeof(Dashboard).GetNestedType("Machine", Member);
-            object machine = Activator.CreateInstance(type, true);
+            object machine = New("Machine");
             var data = new Dictionary<string, object> { { "id", id }, { "nome", id } };
             if (hostname != null) data["hostname"] = hostname;
-            type.GetField("Data").SetValue(machine, data);
-            type.GetField("Source").SetValue(machine, source);
+            SetField(machine, "Data", data);
+            SetField(machine, "Source", source);
             return machine;
         }
         static IList MachineList(params object[] items)
@@ -226,7 +203,7 @@ namespace FenveBex.Tests
         [Fact]
         public void DistinctHouseCards_FoldsPhysicalCopiesIntoTheBestRankedCard()
         {
-            var source = Activator.CreateInstance(typeof(Dashboard).GetNestedType("Source", Member), true);
+            var source = New("Source");
             object[] home = { NewMachine("vps"), NewMachine("desktop", null, "DESKTOP-QA4R8TZ"), NewMachine("msi"), NewMachine("mac-mini") };
             object alias = NewMachine("src:desktop-qa4r8tz", source), notebook = NewMachine("src:limanotemsi", source), exact = NewMachine("src:desktop", source);
             var cards = (IList)Call(null, "DistinctHouseCards", MachineList(home.Concat(new[] { alias, notebook, exact }).ToArray()));
@@ -242,10 +219,9 @@ namespace FenveBex.Tests
             using (Dashboard house = House())
             {
                 var sources = (IList)Field(house, "sources");
-                Type sourceType = typeof(Dashboard).GetNestedType("Source", Member);
-                object source = Activator.CreateInstance(sourceType, true);
-                sourceType.GetField("Id", Member).SetValue(source, "office");
-                var owned = (IList)sourceType.GetField("Machines", Member).GetValue(source);
+                object source = New("Source");
+                SetField(source, "Id", "office");
+                var owned = (IList)Field(source, "Machines");
                 owned.Add(NewMachine("office:desktop", source)); owned.Add(NewMachine("office:desktop-x1", source)); owned.Add(NewMachine("office:pc", source));
                 sources.Add(source);
                 foreach (string filter in new[] { "all", "home" })
@@ -327,7 +303,7 @@ namespace FenveBex.Tests
                 data["alerts"] = new object[0];
                 ((Dictionary<string, object>)((object[])data["queue"])[1])["status"] = "completed";
                 Paint(house);
-                double departed = Of<double>(quota, "Departed"), fade = (double)typeof(Dashboard).GetField("SignalTransition", Member).GetValue(null);
+                double departed = Of<double>(quota, "Departed"), fade = (double)Field(null, "SignalTransition");
                 Assert.Equal("Resolved", Of<object>(quota, "Phase").ToString());
                 Assert.True(departed >= 0 && fade > 0 && fade <= 1);
                 Call(house, "PruneHouseSignals", departed + fade / 2);

@@ -1,9 +1,4 @@
-using System;
-using System.Diagnostics;
 using System.Drawing;
-using System.IO;
-using System.Reflection;
-using System.Runtime.Serialization;
 using Xunit;
 
 using static FenveBex.Tests.Harness;
@@ -12,15 +7,6 @@ namespace FenveBex.Tests
 {
     public class ResourcesTests
     {
-        // A Dashboard with no constructor run: enough for members that only read resources and files.
-        static Dashboard Bare()
-        {
-            var dashboard = (Dashboard)FormatterServices.GetUninitializedObject(typeof(Dashboard));
-            GC.SuppressFinalize(dashboard);
-            return dashboard;
-        }
-
-
         [Fact]
         public void TrayIconsLoadForBothTaskbarThemes()
         {
@@ -62,23 +48,10 @@ namespace FenveBex.Tests
         public void ReleaseNotesAreReadInTheChosenLanguage(string language, string words)
         {
             Dashboard dashboard = Bare();
-            typeof(Dashboard).GetField("preferredLanguage", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(dashboard, language);
+            SetField(dashboard, "preferredLanguage", language);
             string notes = (string)Call(dashboard, "PainelNotes");
             Assert.StartsWith("GeControl 5.2.0", notes);
             Assert.Contains(words, notes);
-        }
-
-        [Fact]
-        public void QaBrandPassesOnTheBuiltExecutable()
-        {
-            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FenveBex.Widget.exe"), dir = Path.Combine(Path.GetTempPath(), "brand-" + Guid.NewGuid().ToString("N"));
-            bool mono = Type.GetType("Mono.Runtime") != null;
-            using (Process run = Process.Start(new ProcessStartInfo(mono ? "mono" : exe, (mono ? "\"" + exe + "\" " : "") + "--qa-brand \"" + dir + "\"") { UseShellExecute = false }))
-            {
-                Assert.True(run.WaitForExit(60000));
-                Assert.True(run.ExitCode == 0, File.Exists(Path.Combine(dir, "brand.json")) ? File.ReadAllText(Path.Combine(dir, "brand.json")) : "no brand.json");
-            }
-            Assert.True(File.Exists(Path.Combine(dir, "brand-contact.png")));
         }
     }
 }

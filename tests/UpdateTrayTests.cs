@@ -8,12 +8,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -28,19 +25,9 @@ namespace FenveBex.Tests
     /// </summary>
     public class UpdateTrayTests
     {
-
         static string Status(Dashboard widget) { return Field(widget, "updateStatus").ToString(); }
         static void SetStatus(Dashboard widget, string status) { SetField(widget, "updateStatus", Enum.Parse(Field(widget, "updateStatus").GetType(), status)); }
-        static object Hit(string kind) { object hit = Activator.CreateInstance(typeof(Dashboard).GetNestedType("Hit", Member), true); hit.GetType().GetField("Kind").SetValue(hit, kind); return hit; }
-        static Dictionary<string, object> ReadJson(string path) { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)); }
-
-        /// <summary>Pumps the UI thread until done holds, as the widget's own message loop would.</summary>
-        static void Pump(Func<bool> done, int seconds = 30)
-        {
-            DateTime until = DateTime.UtcNow.AddSeconds(seconds);
-            while (!done()) { Assert.True(DateTime.UtcNow < until, "timed out"); Application.DoEvents(); Thread.Sleep(5); }
-        }
-        static void Await(object task) { var t = (Task)task; Pump(() => t.IsCompleted); t.GetAwaiter().GetResult(); }
+        static object Hit(string kind) { object hit = New("Hit"); SetField(hit, "Kind", kind); return hit; }
 
         /// <summary>
         /// A test-mode widget whose settings folder is new, with the stand-ins of stubs/bin first on
@@ -50,9 +37,8 @@ namespace FenveBex.Tests
         static Dashboard Widget(out string dir, out string state)
         {
             state = Stubs(); dir = NewDirectory();
-            var widget = new Dashboard(true) { ClientSize = new Size(1280, 820) };
+            Dashboard widget = Window(1280, 820);
             SetField(widget, "settingsPath", Path.Combine(dir, "widget-v2.json"));
-            SetField(widget, "preferredLanguage", "en");
             return widget;
         }
         static string Stubs()
@@ -80,7 +66,7 @@ namespace FenveBex.Tests
             ((IList)Field(widget, "hits")).Clear(); ((IList)Field(widget, "tips")).Clear();
             using (var bitmap = new Bitmap(1280, 820)) using (Graphics g = Graphics.FromImage(bitmap)) Call(widget, "DrawUpdateBanner", g);
             object tip = ((IList)Field(widget, "tips")).Cast<object>().LastOrDefault();
-            return tip == null ? null : (string)tip.GetType().GetField("Text").GetValue(tip);
+            return tip == null ? null : (string)Field(tip, "Text");
         }
 
         /// <summary>
@@ -193,8 +179,7 @@ namespace FenveBex.Tests
         [Fact]
         public void UpdateDue_HourlyNeverWhileBusyAndAtOnceBeforeTheFirstCheck()
         {
-            var widget = (Dashboard)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Dashboard));
-            GC.SuppressFinalize(widget);
+            Dashboard widget = Bare();
             DateTime now = DateTime.UtcNow;
             Assert.True((bool)Call(widget, "UpdateDue", DateTime.MinValue, now, false));
             Assert.False((bool)Call(widget, "UpdateDue", DateTime.MinValue, now, true));
@@ -205,8 +190,8 @@ namespace FenveBex.Tests
         [Fact]
         public void ReleaseNotice_AnnouncedOnceAndExpiresOnTheHeartbeat()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            string dir;
+            using (Dashboard widget = Widget(out dir, out _))
             {
                 SetField(widget, "test", false);
                 Call(widget, "ShowReleaseNotice");
@@ -225,8 +210,7 @@ namespace FenveBex.Tests
         [Fact]
         public void Tray_MenuItemsActAndFollowTheTaskbarTheme()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            using (Dashboard widget = Widget(out _, out _))
             {
                 Call(widget, "CreateTray");
                 var tray = (NotifyIcon)Field(widget, "tray");
@@ -263,8 +247,8 @@ namespace FenveBex.Tests
         [Fact]
         public void StartWithWindows_FromSettingsAndTrayThroughTaskScheduler()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            string state;
+            using (Dashboard widget = Widget(out _, out state))
             {
                 SetField(widget, "test", false);
                 object hit = Hit("settings:startup");
@@ -297,8 +281,7 @@ namespace FenveBex.Tests
         [Fact]
         public void StartupState_ParsesTaskSchedulerXml()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            using (Dashboard widget = Widget(out _, out _))
             {
                 SetField(widget, "test", false);
                 string fake = NewDirectory(), path = Environment.GetEnvironmentVariable("PATH");
@@ -334,8 +317,7 @@ namespace FenveBex.Tests
         [Fact]
         public void Notifications_AlertsAfterTheBaselineOutsideQuietHours()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            using (Dashboard widget = Widget(out _, out _))
             {
                 Call(widget, "CreateTray");
                 int balloons = 0; ((NotifyIcon)Field(widget, "tray")).BalloonTipShown += delegate { balloons++; };
@@ -368,8 +350,7 @@ namespace FenveBex.Tests
         [Fact]
         public void QuietHours_WindowAroundNowWrapsAndEqualEndsAreOff()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            using (Dashboard widget = Widget(out _, out _))
             {
                 var prefs = (Dictionary<string, object>)Field(widget, "painelPrefs");
                 DateTime local = DateTime.UtcNow.AddHours(-3);
@@ -393,8 +374,8 @@ namespace FenveBex.Tests
         [Fact]
         public void Painel_UnavailablePackFailsIntoTheNativeScreenAndRetriesLater()
         {
-            string dir, state;
-            using (Dashboard widget = Widget(out dir, out state))
+            string dir;
+            using (Dashboard widget = Widget(out dir, out _))
             {
                 PainelPack.BaseOverride = NewDirectory();
                 try
@@ -413,7 +394,7 @@ namespace FenveBex.Tests
                     using (Graphics g = Graphics.FromImage(bitmap))
                     {
                         Call(widget, "OnPaint", new PaintEventArgs(g, new Rectangle(Point.Empty, bitmap.Size)));
-                        Assert.DoesNotContain(((IList)Field(widget, "hits")).Cast<object>(), h => ((string)h.GetType().GetField("Kind").GetValue(h)).StartsWith("house", StringComparison.Ordinal));
+                        Assert.DoesNotContain(((IList)Field(widget, "hits")).Cast<object>(), h => ((string)Field(h, "Kind")).StartsWith("house", StringComparison.Ordinal));
                         Assert.Equal(Color.FromArgb(10, 17, 31).ToArgb(), bitmap.GetPixel(4, bitmap.Height / 2).ToArgb());
                     }
                     // Before the retry time nothing starts again.

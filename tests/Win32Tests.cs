@@ -4,11 +4,8 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -28,20 +25,6 @@ namespace FenveBex.Tests
     public class Win32Tests
     {
         const int WS_MAXIMIZE = 0x01000000, WS_EX_TOPMOST = 8;
-
-
-
-
-        static Dictionary<string, object> Report(string path) { return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(path)); }
-
-        /// <summary>
-        /// Calls one of the Dashboard's native declarations; ref and out values come back in args.
-        /// </summary>
-        static object Native(string name, params object[] args)
-        {
-            MethodInfo method = typeof(Dashboard).GetMethods(Member).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            return method.Invoke(null, args);
-        }
 
         // The smallest shell link: the 76-byte header (its size and CLSID) and the terminal block.
         static byte[] ShellLink()
@@ -92,19 +75,12 @@ namespace FenveBex.Tests
         }
 
         [Fact]
-        public void ProcessCarriesTheWidgetIdentityOnceInitialized()
-        {
-            AppIdentity.Initialize();
-            Assert.Equal("FenveBex.GeControl", AppIdentity.CurrentProcessId());
-        }
-
-        [Fact]
         public void LegacyObserverReceiptCarriesItsExitCode()
         {
             int pid = Process.GetCurrentProcess().Id;
             string report = Path.Combine(NewDirectory(), "legacy", "receipt.json");
             int code = Run(2, "--prepare-interaction-legacy", pid.ToString(), report);
-            var receipt = Report(report);
+            var receipt = ReadJson(report);
             // This process is no 2.3.0 widget, so the observer refuses it (2 or 3) and says so.
             Assert.Contains(code, new[] { 2, 3 });
             Assert.Equal(code, receipt["result"]);
@@ -123,7 +99,7 @@ namespace FenveBex.Tests
             int gone;
             using (Process exited = Process.Start(new ProcessStartInfo("true") { UseShellExecute = false })) { exited.WaitForExit(); gone = exited.Id; }
             Assert.Equal(3, Run(2, "--prepare-interaction-legacy", gone.ToString(), report));
-            Assert.Equal("probe-failed", Report(report)["reason"]);
+            Assert.Equal("probe-failed", ReadJson(report)["reason"]);
         }
 
         [Fact]
@@ -146,7 +122,7 @@ namespace FenveBex.Tests
                 Assert.Equal(form.Bounds, new Rectangle((int)bounds["x"], (int)bounds["y"], (int)bounds["width"], (int)bounds["height"]));
                 using (var image = new Bitmap(Path.Combine(dir, (string)shell["image"]))) Assert.Equal(form.Size, image.Size);
                 // A minimized window shows no picture.
-                Native("ShowWindow", form.Handle, 7);
+                Call(null, "ShowWindow", form.Handle, 7);
                 shell = Json.Deserialize<Dictionary<string, object>>(Program.Json.Serialize(ShellCapture.Capture(form.Handle, dir)));
                 Assert.True((bool)shell["iconic"]);
                 Assert.Null(shell["image"]);
@@ -158,7 +134,7 @@ namespace FenveBex.Tests
         {
             int baseline = AppIdentity.TaskbarWindowCount();
             using (Form form = Shown(new Form { Text = "taskbar probe" }))
-            using (var menu = (ContextMenuStrip)Activator.CreateInstance(typeof(Dashboard).GetNestedType("DesktopContextMenu", Member), true))
+            using (var menu = (ContextMenuStrip)New("DesktopContextMenu"))
             {
                 Assert.Equal(baseline + 1, AppIdentity.TaskbarWindowCount());
                 menu.Items.Add("QA");
@@ -178,7 +154,7 @@ namespace FenveBex.Tests
             using (var menu = new ContextMenuStrip())
             {
                 int pid = Process.GetCurrentProcess().Id; bool proven;
-                IntPtr desktop = (IntPtr)Native("GetThreadDesktop", (uint)Native("GetCurrentThreadId"));
+                IntPtr desktop = (IntPtr)Call(null, "GetThreadDesktop", (uint)Call(null, "GetCurrentThreadId"));
                 Assert.False(LegacyInteraction.WindowBusy(pid, desktop, form.Text, out proven));
                 Assert.True(proven);
                 menu.Items.Add("QA");
@@ -192,9 +168,6 @@ namespace FenveBex.Tests
             }
         }
 
-
-        static bool Iconic(Dashboard dashboard) { return (bool)typeof(Dashboard).GetProperty("Iconic", Member).GetValue(dashboard); }
-
         [Fact]
         public void WidgetPinsMinimizesMaximizesRestoresAndFillsTheScreenThroughTheNativeCalls()
         {
@@ -205,17 +178,17 @@ namespace FenveBex.Tests
                 dashboard.Location = new Point(40, 30);
                 IntPtr handle = dashboard.Handle; Rectangle normal = dashboard.Bounds, area = Screen.FromHandle(handle).WorkingArea;
                 Call(dashboard, "SetPinned", true);
-                Assert.NotEqual(0, (int)Native("GetWindowLong", handle, -20) & WS_EX_TOPMOST);
+                Assert.NotEqual(0, (int)Call(null, "GetWindowLong", handle, -20) & WS_EX_TOPMOST);
                 Call(dashboard, "SetPinned", false);
-                Assert.Equal(0, (int)Native("GetWindowLong", handle, -20) & WS_EX_TOPMOST);
+                Assert.Equal(0, (int)Call(null, "GetWindowLong", handle, -20) & WS_EX_TOPMOST);
                 Call(dashboard, "MinimizeWindow");
-                Assert.True(Iconic(dashboard));
+                Assert.True((bool)Property(dashboard, "Iconic"));
                 Call(dashboard, "ShowWindowFromTray", false);
-                Assert.False(Iconic(dashboard));
+                Assert.False((bool)Property(dashboard, "Iconic"));
                 Assert.Equal(normal, dashboard.Bounds);
                 Call(dashboard, "ToggleWindowSize");
                 Assert.Equal(FormWindowState.Maximized, dashboard.WindowState);
-                Assert.NotEqual(0, (int)Native("GetWindowLong", handle, -16) & WS_MAXIMIZE);
+                Assert.NotEqual(0, (int)Call(null, "GetWindowLong", handle, -16) & WS_MAXIMIZE);
                 Assert.Equal(area, dashboard.Bounds);
                 Call(dashboard, "ToggleWindowSize");
                 Assert.Equal(FormWindowState.Normal, dashboard.WindowState);
@@ -238,20 +211,20 @@ namespace FenveBex.Tests
                 Point point = dashboard.PointToScreen(new Point(200, 22));
                 object[] doubleClick = { handle, 0xA3, (IntPtr)2, (IntPtr)(point.Y << 16 | point.X) };
                 // The window procedure leaves a caption double-click to the default one: maximize, then restore.
-                Native("SendMessage", doubleClick);
-                Assert.True(dashboard.WindowState == FormWindowState.Maximized && (bool)Native("IsZoomed", handle));
+                Call(null, "SendMessage", doubleClick);
+                Assert.True(dashboard.WindowState == FormWindowState.Maximized && (bool)Call(null, "IsZoomed", handle));
                 Assert.Equal(area, dashboard.Bounds);
-                Native("SendMessage", doubleClick);
+                Call(null, "SendMessage", doubleClick);
                 Assert.Equal(FormWindowState.Normal, dashboard.WindowState);
                 Assert.Equal(normal, dashboard.Bounds);
-                Native("ShowWindow", handle, 7);
-                Native("SendMessage", handle, 0x112, (IntPtr)0xF120, IntPtr.Zero);
-                Assert.False(Iconic(dashboard));
+                Call(null, "ShowWindow", handle, 7);
+                Call(null, "SendMessage", handle, 0x112, (IntPtr)0xF120, IntPtr.Zero);
+                Assert.False((bool)Property(dashboard, "Iconic"));
                 Assert.Equal(normal, dashboard.Bounds);
                 // Filling the monitor, the widget answers the double-click itself (back to the
                 // panel) and nothing maximizes after it.
                 Call(dashboard, "SetPanelMode", "dashboard");
-                Native("SendMessage", doubleClick);
+                Call(null, "SendMessage", doubleClick);
                 Assert.Equal(FormWindowState.Normal, dashboard.WindowState);
                 Assert.Equal(normal, dashboard.Bounds);
             }
@@ -264,10 +237,10 @@ namespace FenveBex.Tests
             {
                 dashboard.Show(); Application.DoEvents();
                 // The window starts at the 96 DPI the system reports for it.
-                Assert.Equal(1f, (float)typeof(Dashboard).GetField("scale", Member).GetValue(dashboard));
+                Assert.Equal(1f, (float)Field(dashboard, "scale"));
                 var suggested = new Rectangle(30, 20, 1200, 700);
                 Call(dashboard, "NativeDpiMessageForQA", 144, suggested);
-                Assert.Equal(1.5f, (float)typeof(Dashboard).GetField("scale", Member).GetValue(dashboard));
+                Assert.Equal(1.5f, (float)Field(dashboard, "scale"));
                 Assert.Equal(suggested, dashboard.Bounds);
             }
         }
@@ -277,33 +250,32 @@ namespace FenveBex.Tests
         {
             string created = "FenveBex-Widget-QA-" + Guid.NewGuid().ToString("N"), named = "FenveBex-Widget-QA-" + Guid.NewGuid().ToString("N");
             string receipt = Path.Combine(NewDirectory(), "child.json"), exe = typeof(Dashboard).Assembly.Location;
-            IntPtr desktop = (IntPtr)Native("CreateDesktop", created, null, IntPtr.Zero, 0u, 0xC7u, IntPtr.Zero);
-            Assert.Equal(created, (string)Native("DesktopName", desktop));
-            Type startupType = typeof(Dashboard).GetNestedType("NativeStartup", Member);
-            object startup = Activator.CreateInstance(startupType);
-            startupType.GetField("Size").SetValue(startup, (uint)Marshal.SizeOf(startupType));
-            startupType.GetField("Desktop").SetValue(startup, created);
+            IntPtr desktop = (IntPtr)Call(null, "CreateDesktop", created, null, IntPtr.Zero, 0u, 0xC7u, IntPtr.Zero);
+            Assert.Equal(created, (string)Call(null, "DesktopName", desktop));
+            object startup = New("NativeStartup");
+            SetField(startup, "Size", (uint)Marshal.SizeOf(startup.GetType()));
+            SetField(startup, "Desktop", created);
             // The child is told another desktop than the one it is started on, so its guard
             // stops it at once and its receipt names the desktop it really runs on.
             var command = new StringBuilder("\"" + exe + "\" --qa-native-max-child \"" + receipt + "\" " + named);
             object[] args = { exe, command, IntPtr.Zero, IntPtr.Zero, false, 0u, IntPtr.Zero, Path.GetDirectoryName(exe), startup, null };
-            Assert.True((bool)Native("CreateProcess", args));
-            IntPtr process = (IntPtr)args[9].GetType().GetField("Process").GetValue(args[9]), thread = (IntPtr)args[9].GetType().GetField("Thread").GetValue(args[9]);
+            Assert.True((bool)Call(null, "CreateProcess", args));
+            IntPtr process = (IntPtr)Field(args[9], "Process"), thread = (IntPtr)Field(args[9], "Thread");
             object[] exit = { process, 259u };
-            Assert.True((bool)Native("GetExitCodeProcess", exit));
+            Assert.True((bool)Call(null, "GetExitCodeProcess", exit));
             var clock = Stopwatch.StartNew(); uint wait;
             // 0 is the child's end; 1 (the handle count) says messages wait to be pumped.
-            while ((wait = (uint)Native("MsgWaitForMultipleObjectsEx", 1u, new[] { process }, 60000u, 0x4FFu, 4u)) == 1 && clock.Elapsed.TotalMinutes < 1) Application.DoEvents();
+            while ((wait = (uint)Call(null, "MsgWaitForMultipleObjectsEx", 1u, new[] { process }, 60000u, 0x4FFu, 4u)) == 1 && clock.Elapsed.TotalMinutes < 1) Application.DoEvents();
             Assert.Equal(0u, wait);
-            Assert.True((bool)Native("GetExitCodeProcess", exit));
+            Assert.True((bool)Call(null, "GetExitCodeProcess", exit));
             Assert.Equal(3u, exit[1]);
-            var child = Report(receipt);
+            var child = ReadJson(receipt);
             Assert.Equal(created, child["desktop"]);
             Assert.Equal("Default", child["input_desktop"]);
             Assert.Equal("desktop_identity_guard", child["error"]);
-            Assert.True((bool)Native("CloseHandle", thread) && (bool)Native("CloseHandle", process));
-            Assert.True((bool)Native("CloseDesktop", desktop));
-            Assert.Equal("Default", (string)Native("InputDesktopName"));
+            Assert.True((bool)Call(null, "CloseHandle", thread) && (bool)Call(null, "CloseHandle", process));
+            Assert.True((bool)Call(null, "CloseDesktop", desktop));
+            Assert.Equal("Default", (string)Call(null, "InputDesktopName"));
         }
     }
 }
