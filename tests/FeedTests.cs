@@ -46,7 +46,9 @@ namespace FenveBex.Tests
                 maquinas = new object[] { new Dictionary<string, object> { { "id", "atlas" }, { "nome", "Atlas" }, { "online", true }, { "history_24h", new object[] { point, point } } } },
                 fluxo_ia = new { contas = new object[] {
                     new { id = "bia", apelido = "Bia", provedor = "claude", estado = "ok", posicao_cascata = 2, medido_epoch = generated, janelas = new { h5 = new { restante_pct = 70 }, d7 = new { restante_pct = 60 } } },
-                    new { id = "davi", apelido = "Davi", provedor = "claude", estado = "estourada", posicao_cascata = 1, medido_epoch = generated, janelas = new { h5 = new { restante_pct = 0, renova_epoch = generated + 7200 } } } } },
+                    new { id = "davi", apelido = "Davi", provedor = "claude", estado = "estourada", posicao_cascata = 1, medido_epoch = generated, janelas = new { h5 = new { restante_pct = 0, renova_epoch = generated + 7200 } } },
+                    new { id = "kk", apelido = "KK", provedor = "codex", estado = "ok", medido_epoch = generated, janelas = new { h5 = new { restante_pct = 70 }, d7 = new { restante_pct = 82 } } },
+                    new { id = "zen", apelido = "Zen", provedor = "glm", estado = "ok", medido_epoch = generated, janelas = new { h5 = new { restante_pct = 8 }, d7 = new { restante_pct = 92 } } } } },
                 dashboard = new { queue = new object[0], alerts = new object[0], history = new object[0] }
             });
         }
@@ -165,14 +167,21 @@ namespace FenveBex.Tests
                 Call(d, "RebuildGroups");
                 string id = (string)Field(source, "Id");
                 var ordered = ((IEnumerable)Call(d, "OrderedAccounts")).Cast<object>().Select(a => S(a, "id")).ToList();
-                Assert.Equal(new[] { "davi", "bia", id + ":account-1", id + ":account-2" }, ordered);
+                Assert.Equal(new[] { "davi", "bia", "kk", "zen", id + ":account-1", id + ":account-2" }, ordered);
 
                 Call(d, "DrawFlow", g, new RectangleF(12, 0, 1096, 60));
                 var kinds = ((IEnumerable)Field(d, "hits")).Cast<object>().Select(h => (string)Field(h, "Kind")).ToList();
                 Assert.Contains("account:" + id + ":account-2", kinds);
 
-                Call(d, "OpenQuota", new RectangleF(12, 64, 118, 30), "davi");
-                Assert.True(((ToolStripDropDown)Field(d, "quotaPopover")).Visible);
+                // A codex account reads its weekly window only; a glm account the tighter of its two.
+                Func<string, object> account = key => ((IEnumerable)Call(d, "OrderedAccounts")).Cast<object>().Single(a => S(a, "id") == key);
+                Assert.Equal("18%", Call(d, "ShortAccountStatus", account("kk")));
+                Assert.Equal("5h 92%", Call(d, "ShortAccountStatus", account("zen")));
+                Call(d, "OpenQuota", new RectangleF(12, 64, 118, 30), "kk");
+                var popover = (ToolStripDropDown)Field(d, "quotaPopover");
+                Assert.True(popover.Visible);
+                string card = ((ToolStripControlHost)popover.Items[0]).Control.Controls[0].AccessibleName;
+                Assert.Contains("7d · used 18%", card); Assert.DoesNotContain("5h", card);
 
                 Call(d, "RefreshAccountClock");
                 int before = (int)Field(d, "accountClockInvalidations");
@@ -180,7 +189,7 @@ namespace FenveBex.Tests
                 Call(d, "RefreshAccountClock");
                 Assert.Equal(before + 1, (int)Field(d, "accountClockInvalidations"));
                 // The popover is a window of its own, unowned: it outlives the Dashboard unless closed.
-                ((ToolStripDropDown)Field(d, "quotaPopover")).Close();
+                popover.Close();
             }
         }
 
