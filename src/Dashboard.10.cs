@@ -13,10 +13,9 @@ namespace FenveBex
 {
 internal sealed partial class Dashboard : Form {
     // The selected machine id, or "summary:<group>" for a group summary. Slim machine rows advance
-    // SlimMachineStep. RailWidth is the room the house rail takes at the left; the drawing code also
-    // uses the value as a colour channel.
+    // SlimMachineStep.
     private string selected;
-    private const int SlimMachineStep = 44, RailWidth = 54;
+    private const int SlimMachineStep = 44;
     // The "Updated to X" note and its expiry (UTC).
     private string releaseNotice = "";
     private DateTime releaseNoticeUntil;
@@ -401,7 +400,7 @@ internal sealed partial class Dashboard : Form {
         // Red means offline, amber means config.freio_ativo is set, and green covers everything
         // else.
         Color dot = !on ? red : B(Get(Get(m.Data, "config"), "freio_ativo")) ? amber : green;
-        Color inset = active ? Color.FromArgb(34, 65, 79) : Color.FromArgb(28, 38, RailWidth);
+        Color inset = active ? Color.FromArgb(34, 65, 79) : Color.FromArgb(28, 38, 54);
         Fill(g, row, inset, 6);
         Fill(g, new RectangleF(row.X, row.Y, 2, row.Height), groupColor, 1);
         RectangleF badge = DrawOsIcon(g, m, row.X + 9, row.Y + 5, on, inset);

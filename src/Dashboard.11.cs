@@ -297,7 +297,7 @@ namespace FenveBex {
                 {"cpu_nucleos_total", gpu ? null : (object)cores}, {"cpu_nucleos_usados", gpu ? null : (object)used}, {"cpu_pct", gpu ? null : (object)(100 * used / cores)},
                 {"ram_total_gb", gpu ? null : (object)ram}, {"ram_usada_gb", gpu ? null : (object)(ram / 2)}, {"ram_pct", gpu ? null : (object)50},
                 {"disco_total_gb", gpu ? null : (object)disk}, {"disco_livre_gb", gpu ? null : (object)(disk / 2)},
-                {"tipo", gpu ? "gpu" : "pc"}, {"gpu_pct", gpu ? (object)SlimMachineHeight : null},
+                {"tipo", gpu ? "gpu" : "pc"}, {"gpu_pct", gpu ? (object)40 : null},
                 {"gpu_vram_total_gb", gpu ? (object)24 : null}, {"gpu_vram_usada_gb", gpu ? (object)10 : null},
                 {"gpu_c", gpu ? (object)68 : null}, {"agentes", new Dictionary<string, object> {
                     {"claude", new object[]{used, cores}}, {"codex", new object[]{1, 2}}}},

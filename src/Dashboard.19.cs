@@ -230,7 +230,7 @@ internal sealed partial class Dashboard : Form {
   private void DrawPainelFallback(Graphics g) {
     if (!painelFallback || test) return;
     var rectangle = new RectangleF(0, LH - 31, LW, 31);
-    Fill(g, rectangle, Color.FromArgb(108, RailWidth, 19), 0f);
+    Fill(g, rectangle, Color.FromArgb(108, 54, 19), 0f);
     string label = painelStage == "runtime-missing" ? T("WebView2 indisponível", "WebView2 unavailable", "WebView2 が利用できません") :
       painelStage == "runtime-timeout" ? T("WebView2 sem resposta", "WebView2 did not respond", "WebView2 が応答しません") :
       painelStage == "load-failed" ? T("Página não carregou", "Page failed to load", "ページを読み込めません") :

@@ -39,7 +39,7 @@ namespace FenveBex
   {
    internal void Draw(string kind,float angle,double elapsed)
    {
-    var dark=live?Color.FromArgb(18,31,48):Color.FromArgb(23,30,SlimMachineHeight);
+    var dark=live?Color.FromArgb(18,31,48):Color.FromArgb(23,30,40);
     using(var rim=new Pen(edge,1)) switch(kind)
     {
      case "tower":

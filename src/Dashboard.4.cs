@@ -188,7 +188,7 @@ namespace FenveBex
      downloadStatus.Text=T("Baixando…","Downloading…","ダウンロード中…");await DownloadTechnicalSchema(dialog.FileName);saved=true;
     }
     catch(Exception ex){if(!downloadStatus.IsDisposed)downloadStatus.Text=ex is UnauthorizedAccessException?T("Sem permissão para salvar neste local.","Permission denied for this location.","この場所に保存する権限がありません。"):(ex is IOException?T("Não foi possível concluir o download.","Could not finish the download.","ダウンロードを完了できませんでした。"):T("Falha ao baixar o schema.","Schema download failed.","スキーマをダウンロードできませんでした。"));}
-    finally{if(saved){try{Invoke(new Action(()=>downloadStatus.Text=T("Schema salvo.","Schema saved.","スキーマを保存しました。")));}catch{} }}
+    finally{dialog?.Dispose();if(saved){try{Invoke(new Action(()=>downloadStatus.Text=T("Schema salvo.","Schema saved.","スキーマを保存しました。")));}catch{} }}
    }).Name="technical-download";
    // This is added after the download button, so the status shows just below it.
    content.Controls.Add(downloadStatus);
@@ -271,7 +271,7 @@ namespace FenveBex
    var gpu=machine(new Dictionary<string,object>{{"tipo","gpu"},{"so",new Dictionary<string,object>{{"familia","linux"}}}});
    var central=machine(new Dictionary<string,object>{{"tipo","central"},{"so",new Dictionary<string,object>{{"familia","linux"},{"nome","Ubuntu 24.04.4 LTS"},{"versao","24.04"}}}});
    Check230("234_os_type_gpu_server",OsIconKind(gpu)=="gpu"&&OsIconKind(central)=="server"&&OsTooltip(central).Contains("Ubuntu 24.04.4 LTS")&&OsTooltip(gpu).Contains("Linux"));
-   bool rendered=true;Color cardColor=Color.FromArgb(28,38,RailWidth);
+   bool rendered=true;Color cardColor=Color.FromArgb(28,38,54);
    foreach(var item in new[]{windows,gpu,central,machine(os("Ubuntu")),machine(os("Android")),machine(os("iOS")),machine(os("macOS")),machine(os(""))})
    using(var bitmap=new Bitmap(SlimMachineHeight,SlimMachineHeight))
    using(var g=Graphics.FromImage(bitmap)){g.Clear(cardColor);g.ScaleTransform(2,2);var icon=DrawOsIcon(g,item,2,2,true,cardColor);int painted=0;for(int y=0;y<SlimMachineHeight;y++)for(int x=0;x<SlimMachineHeight;x++)if(bitmap.GetPixel(x,y).ToArgb()!=cardColor.ToArgb())painted++;rendered&=painted>=24&&icon.Width>=OsIconSize;}

@@ -92,10 +92,10 @@ namespace FenveBex
                 machines.Add(gpu);
                 // Top up to at least five machines, so the strip's four-title limit is exercised
                 // and the count check further down holds.
-                if (machines.Count < 5)
+                while (machines.Count < 5)
                 {
                     var media = new Machine { Data = Map(Program.Json.DeserializeObject(Program.Json.Serialize(gpu.Data))) };
-                    media.Data["id"] = "qa220media"; media.Data["nome"] = "RTX PRO 5000 · " + T("Mídia", "Media", "メディア");
+                    media.Data["id"] = "qa220media" + machines.Count; media.Data["nome"] = "RTX PRO 5000 · " + T("Mídia", "Media", "メディア");
                     machines.Add(media);
                 }
                 selected = "qa220gpu";

@@ -56,7 +56,7 @@ namespace FenveBex {
         float actual=r.X+((end>start&&t>0)?(float)((t-start)/(end-start)):(float)i/Math.Max(1,h30.Count-1))*r.Width;PointF pt=new PointF(actual,r.Bottom-(float)(Math.Max(0,Math.Min(max,value))/max)*r.Height);if((int)actual==(int)lastX&&points.Count>0){points[points.Count-1]=pt;}else{points.Add(pt);}lastX=actual;lastT=t;
       }
       // DrawLines needs two points, so a lone point is drawn as a 3 px dot.
-      if (points.Count > 1) { using (Pen returnedPen = new Pen(Current(m) ? e : muted, 1.5f)) g.DrawLines(returnedPen, points.ToArray()); renderedHistorySegments[index]++; } else if (points.Count == 1) using (SolidBrush dot = new SolidBrush(e)) g.FillEllipse(dot, points[0].X - 1.5f, points[0].Y - 1.5f, 3, 3);
+      if (points.Count > 1) { using (Pen returnedPen = new Pen(Current(m) ? e : muted, 1.5f)) g.DrawLines(returnedPen, points.ToArray()); renderedHistorySegments[index]++; } else if (points.Count == 1) using (SolidBrush dot = new SolidBrush(Current(m) ? e : muted)) g.FillEllipse(dot, points[0].X - 1.5f, points[0].Y - 1.5f, 3, 3);
       if (!drawn) LabelVar(g, T("Sem amostras", "No samples", "サンプルなし"), small, muted, r.X, r.Y, r.Width);
       string raw30 = gpu && index == 1 ? VramAbsolute(m) : (!gpu && index == 1 ? RamAbsolute(m) : p);
       tips.Add(new TipHit { Bounds = bounds, Text = h + " " + Number(Get(m.Data, c), o) + " · " + raw30 + " · " + (graph24h ? "24 h" : "30 min") + " · " + h30.Count + T(" amostras", " samples", " サンプル") });

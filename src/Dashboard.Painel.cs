@@ -69,7 +69,7 @@ namespace FenveBex {
           // first.
           if (version == updateSkipped || failedBefore && !manual) return;
           updateMeasurement = null;
-          ShowUpdateStatus(UpdateStatus.Available);
+          ShowUpdateStatus(UpdateStatus.Downloading);
           Directory.CreateDirectory(Path.GetDirectoryName(UpdatePackage));
           using (CancellationTokenSource cancel = new CancellationTokenSource()) {
             updateCancel = cancel;

@@ -192,7 +192,8 @@ namespace FenveBex
                     // The plaintext key XML is zeroed even when the write fails.
                     try { File.WriteAllBytes(Path.Combine(root, "key.dpapi"), ProtectedData.Protect(privateXml, null, DataProtectionScope.LocalMachine)); }
                     finally { Array.Clear(privateXml, 0, privateXml.Length); }
-                    var state = new { nonce = nonce, expires_utc = expires, sid = WindowsIdentity.GetCurrent().User.Value };
+                    string sid; using (WindowsIdentity current = WindowsIdentity.GetCurrent()) sid = current.User.Value;
+                    var state = new { nonce = nonce, expires_utc = expires, sid = sid };
                     File.WriteAllText(Path.Combine(root, "state.json"), Program.Json.Serialize(state));
                     // GetFullPath lets a bare file name resolve to the working directory instead
                     // of an empty directory name.
@@ -213,7 +214,8 @@ namespace FenveBex
             var state = Program.Json.DeserializeObject(File.ReadAllText(Path.Combine(root, "state.json"))) as Dictionary<string, object>;
             // The state must belong to the same Windows account and be unexpired. The "o" format
             // round-trips, so the parsed time converts back to the same UTC instant.
-            if (state == null || Convert.ToString(state["sid"]) != WindowsIdentity.GetCurrent().User.Value ||
+            string sid; using (WindowsIdentity current = WindowsIdentity.GetCurrent()) sid = current.User.Value;
+            if (state == null || Convert.ToString(state["sid"]) != sid ||
                 DateTime.Parse(Convert.ToString(state["expires_utc"])).ToUniversalTime() < DateTime.UtcNow)
                 throw new InvalidDataException("expired");
             byte[] xml = ProtectedData.Unprotect(File.ReadAllBytes(Path.Combine(root, "key.dpapi")), null,

@@ -114,8 +114,9 @@ namespace FenveBex.Tests
                 SetField(widget, "test", false);
                 Await(Call(widget, "CheckUpdate", false));
                 Assert.Equal(package, File.ReadAllBytes(Path.Combine(dir, "widget-update.zip")));
-                // Each status change repaints the banner: progress shows, then the check.
-                Assert.Equal(new[] { "Available", "Downloading", "Verifying", "Ready" }, seen.ToArray());
+                // Each status change repaints the banner: the download shows from its start, so it
+                // can be cancelled before its first progress report, then the check.
+                Assert.Equal(new[] { "Downloading", "Verifying", "Ready" }, seen.ToArray());
                 Assert.Equal("Restart and update", BannerAction(widget));
                 // The hand-over waits for 10 s without input; in test mode only the widget's own
                 // input counts, and there was none.
