@@ -111,8 +111,8 @@ namespace FenveBex {
         /// </summary>
         private string AccountDetails(object account) { var text = new System.Text.StringBuilder(); text.AppendLine(ProviderName(account) + " · " + S(Get(account, "apelido"))); text.AppendLine(CascadeLabel(account) + " · " + QuotaState(account)); if (ShowAccountReturn(account)) text.AppendLine(ReturnLabel(account)); foreach (string id in AccountWindows(account)) { object window = Get(Get(account, "janelas"), id); object left = Percent(Get(window, "restante_pct")); if (left == null) continue; text.AppendLine((id == "h5" ? "5h" : id == "mes" ? T("Mês", "Month", "月") : "7d") + T(" · usado ", " · used ", " · 使用 ") + Number(100 - N(left, 0), "%") + T(" · resta ", " · remaining ", " · 残り ") + Number(left, "%") + T(" · renova ", " · resets ", " · 更新 ") + ResetTime(Get(window, "renova_epoch"))); } text.AppendLine(T("Motores: ", "Engines: ", "エンジン: ") + EngineNames(account)); text.AppendLine(T("Agentes: ", "Agents: ", "エージェント: ") + N(Get(account, "agentes_rodando"), 0) + T(" · fila por cota: ", " · quota queue: ", " · 枠待ち: ") + N(Get(account, "fila_cota"), 0)); text.AppendLine(T("Último limite: ", "Last limit: ", "最終制限: ") + ResetTime(Get(account, "ultimo_limite_epoch"))); text.Append(T("Medição: ", "Measured: ", "計測: ") + ResetTime(Get(account, "medido_epoch"))); return text.ToString(); }
         /// <summary>
-        /// The windows read for the account's provider: the week for codex, the week and 5 hours for glm,
-        /// else 5 hours, 7 days, then the month.
+        /// The windows read for the account's provider: the week for codex, the week and 5 hours
+        /// for glm, else 5 hours, 7 days, then the month.
         /// </summary>
         private IEnumerable<string> AccountWindows(object account) { string provider = S(Get(account, "provedor")); Dictionary<string, object> windows = Map(Get(account, "janelas")); return Array.FindAll(provider == "codex" ? WeeklyWindow : provider == "glm" ? GlmWindows : new[] { "h5", "d7", "mes" }, windows.ContainsKey); }
         /// <summary>

@@ -114,8 +114,8 @@ namespace FenveBex.Tests
                 SetField(widget, "test", false);
                 Await(Call(widget, "CheckUpdate", false));
                 Assert.Equal(package, File.ReadAllBytes(Path.Combine(dir, "widget-update.zip")));
-                // Each status change repaints the banner: the download shows from its start, so it
-                // can be cancelled before its first progress report, then the check.
+                // Each status change repaints the banner: the download shows from its start, with
+                // its Cancel, then the check.
                 Assert.Equal(new[] { "Downloading", "Verifying", "Ready" }, seen.ToArray());
                 Assert.Equal("Restart and update", BannerAction(widget));
                 // The hand-over waits for 10 s without input; in test mode only the widget's own
