@@ -1,4 +1,4 @@
-# GeControl uninstaller, embedded as FenveBex.Desinstalar.ps1. ConfirmUninstall (Dashboard.20.cs) copies it to
+# GeControl uninstaller, embedded as FenveBex.Desinstalar.ps1. ConfirmUninstall (Dashboard.PainelRequests.cs) copies it to
 # %TEMP% and runs it elevated with:
 #   -Dados     the data folder (preferences, encrypted connections, log, painel pack)
 #   -Atalhos   "<Programs>|<Startup>|<Desktop>", the folders searched for the app's shortcuts

@@ -22,7 +22,7 @@ from urllib.parse import urlsplit, parse_qs
 
 FEED = "https://feed.example/machines/v1/feed"
 MIB = 1024 * 1024
-# The list caps the widget's parsers check (Dashboard.5.cs ParseFeed, Dashboard.10.cs
+# The list caps the widget's parsers check (Dashboard.Sources.cs ParseFeed, Dashboard.SummaryNavigation.cs
 # RememberSummaryTelemetry): a longer list is cut, never sent. Basic level withholds the details.
 CAPS = {"machines": 100, "ai_accounts": 24, "queue": 300, "alerts": 350, "history": 300}
 MACHINE_CAPS = {"history": 30, "history_24h": 1440, "history_30m": 360, "services": 24, "occupants": 24,
