@@ -52,7 +52,7 @@ namespace FenveBex
                     var qaHome = new Machine{Data=new Dictionary<string,object>{
                         {"id","qa230-home"},{"nome","Casa QA"},{"online",true},
                         {"so",new Dictionary<string,object>{{"familia","windows"},{"nome","Windows 11 QA"},{"versao","10.0.26300"}}},
-                        {"estado","ocioso"},{"cpu_pct",20},{"ram_pct",SlimMachineHeight},{"atividades",new object[0]}}};
+                        {"estado","ocioso"},{"cpu_pct",20},{"ram_pct",40},{"atividades",new object[0]}}};
                     homeMachines.Add(qaHome);
                     var qaGroup = new Source { Name = "Harbor", Error = "", Stamp = Now, ColorHex = palette[0] };
                     qaGroup.Machines.Add(new Machine { Source = qaGroup, Data = new Dictionary<string, object> {
@@ -61,7 +61,7 @@ namespace FenveBex
                     sources.Add(qaGroup);
                     var resetAt = Now; var fiveResetAt = resetAt + 3600; var weekResetAt = resetAt + 136800;
                     var limit = Qa230Account("limit","estourada",0,0,fiveResetAt,weekResetAt,weekResetAt+86400,resetAt,1,false,"claude");
-                    var fresh = Qa230Account("fresh","ok",75,FlowHeight,fiveResetAt,weekResetAt,null,resetAt,2,false,"claude");
+                    var fresh = Qa230Account("fresh","ok",75,60,fiveResetAt,weekResetAt,null,resetAt,2,false,"claude");
                     var reserve = Qa230Account("reserve","ok",null,null,null,null,null,null,0,true,"claude");
                     var codex = Qa230Account("codex","creditos",null,null,null,null,null,null,null,false,"codex");
                     homeFlow = new Dictionary<string,object>{{"contas",new object[]{reserve,codex,fresh,limit}}};

@@ -71,7 +71,7 @@ namespace FenveBex
     }
     gx+=width+Pad;
    }g.Restore(state);
-   foreach(int direction in new[]{-1,1}){var arrow=new RectangleF(bounds.Right-30,bounds.Y+(direction<0?3:SummaryGroupStep),24,25);Fill(g,arrow,Color.FromArgb(38,51,70),6);CenterLabel(g,direction<0?"‹":"›",bold,cyan,arrow);hits.Add(new Hit{Bounds=arrow,Kind=direction<0?"flow-prev":"flow-next"});tips.Add(new TipHit{Bounds=arrow,Text=T("Rolar contas","Scroll accounts","アカウントをスクロール")});}
+   foreach(int direction in new[]{-1,1}){var arrow=new RectangleF(bounds.Right-30,bounds.Y+(direction<0?3:32),24,25);Fill(g,arrow,Color.FromArgb(38,51,70),6);CenterLabel(g,direction<0?"‹":"›",bold,cyan,arrow);hits.Add(new Hit{Bounds=arrow,Kind=direction<0?"flow-prev":"flow-next"});tips.Add(new TipHit{Bounds=arrow,Text=T("Rolar contas","Scroll accounts","アカウントをスクロール")});}
   }
   // A group block gives each chip AccountWidth; its header spans them.
   private int AccountGroupWidth(List<object> group){return Math.Max(1,group.Count)*AccountWidth;}
@@ -151,7 +151,7 @@ namespace FenveBex
   private const string FeedDocs="https://feed.example/machines/v1/docs",FeedSchema="https://feed.example/machines/v1/schema.json";
   private void AddTechnicalShare(FlowLayoutPanel parent,ReadShareSession session)
   {
-   int width=parent.ClientSize.Width-SlimMachineHeight;var toggle=ActionButton(parent,T("Para desenvolvedores ▾","For developers ▾","開発者向け ▾"),delegate{});toggle.Name="technical-expand";
+   int width=parent.ClientSize.Width-40;var toggle=ActionButton(parent,T("Para desenvolvedores ▾","For developers ▾","開発者向け ▾"),delegate{});toggle.Name="technical-expand";
    var content=new FlowLayoutPanel{FlowDirection=FlowDirection.TopDown,WrapContents=false,AutoSize=true,AutoSizeMode=AutoSizeMode.GrowAndShrink,Width=width,MaximumSize=new Size(width,0),Margin=Padding.Empty,Visible=false};
    parent.Controls.Add(content);technicalContent=content;
    // The popover is refitted so its size follows the expanded or collapsed content.
@@ -273,8 +273,8 @@ namespace FenveBex
    Check230("234_os_type_gpu_server",OsIconKind(gpu)=="gpu"&&OsIconKind(central)=="server"&&OsTooltip(central).Contains("Ubuntu 24.04.4 LTS")&&OsTooltip(gpu).Contains("Linux"));
    bool rendered=true;Color cardColor=Color.FromArgb(28,38,54);
    foreach(var item in new[]{windows,gpu,central,machine(os("Ubuntu")),machine(os("Android")),machine(os("iOS")),machine(os("macOS")),machine(os(""))})
-   using(var bitmap=new Bitmap(SlimMachineHeight,SlimMachineHeight))
-   using(var g=Graphics.FromImage(bitmap)){g.Clear(cardColor);g.ScaleTransform(2,2);var icon=DrawOsIcon(g,item,2,2,true,cardColor);int painted=0;for(int y=0;y<SlimMachineHeight;y++)for(int x=0;x<SlimMachineHeight;x++)if(bitmap.GetPixel(x,y).ToArgb()!=cardColor.ToArgb())painted++;rendered&=painted>=24&&icon.Width>=OsIconSize;}
+   using(var bitmap=new Bitmap(40,40))
+   using(var g=Graphics.FromImage(bitmap)){g.Clear(cardColor);g.ScaleTransform(2,2);var icon=DrawOsIcon(g,item,2,2,true,cardColor);int painted=0;for(int y=0;y<40;y++)for(int x=0;x<40;x++)if(bitmap.GetPixel(x,y).ToArgb()!=cardColor.ToArgb())painted++;rendered&=painted>=24&&icon.Width>=OsIconSize;}
    Check230("234_os_icons_render_hidpi",rendered);
    object used=AccountChipUsed(healthy,out string window);
    Check230("234_chip_shows_weekly_use",window=="d7"&&Math.Abs(N(used,0)-40)<.01&&ShortAccountStatus(healthy)=="40%");
@@ -345,9 +345,9 @@ namespace FenveBex
      using(var image=new Bitmap(Path.Combine(qaDirectory,png)))
      {
       bool painted=false;Color first=image.GetPixel(0,0);
-      // This samples a grid of about SummaryGroupStep steps per axis. The capture counts as
+      // This samples a grid of about 32 steps per axis. The capture counts as
       // painted once any sample differs from the top-left pixel.
-      for(int y=0;y<height&&!painted;y+=Math.Max(1,height/SummaryGroupStep))for(int x=0;x<width&&!painted;x+=Math.Max(1,width/SummaryGroupStep))painted=image.GetPixel(x,y)!=first;
+      for(int y=0;y<height&&!painted;y+=Math.Max(1,height/32))for(int x=0;x<width&&!painted;x+=Math.Max(1,width/32))painted=image.GetPixel(x,y)!=first;
       captured=image.Width==width&&image.Height==height&&image.PixelFormat!=System.Drawing.Imaging.PixelFormat.Undefined&&painted;
      }
     }
@@ -368,8 +368,8 @@ namespace FenveBex
    // Exactly five perimeter controls must be present, and none may overlap another.
    var perimeter=hits.FindAll(h=>h.Kind=="share"||h.Kind=="add-source"||h.Kind=="source-filter"||h.Kind=="work-focus"||h.Kind=="mode-menu");bool nonOverlapping=perimeter.Count==5;
    for(int i=0;i<perimeter.Count;i++)for(int j=i+1;j<perimeter.Count;j++)nonOverlapping&=!perimeter[i].Bounds.IntersectsWith(perimeter[j].Bounds);
-   foreach(var chip in accountChipBounds)nonOverlapping&=chip.Height==30&&chip.Bottom<=124;
-   foreach(var h in perimeter)nonOverlapping&=h.Bounds.Y>=124&&h.Bounds.Bottom<navBounds.Top;
+   foreach(var chip in accountChipBounds)nonOverlapping&=chip.Height==30&&chip.Bottom<=Header+FlowHeight;
+   foreach(var h in perimeter)nonOverlapping&=h.Bounds.Y>=Header+FlowHeight&&h.Bounds.Bottom<navBounds.Top;
    // Each label must fit its button with 4 px to spare. source-filter has no text and is skipped.
    using(var g=CreateGraphics()){foreach(var h in perimeter){string text=h.Kind=="share"?T("Compartilhar","Share","共有"):h.Kind=="add-source"?T("+ Adicionar fonte","+ Add source","＋接続先"):h.Kind=="work-focus"?T("Fila e atividades","Queue and activity","キュー・履歴"):h.Kind=="mode-menu"?T("Painel ▾","Panel ▾","パネル ▾"):"";if(text.Length>0)nonOverlapping&=g.MeasureString(text,small).Width<=h.Bounds.Width-4;}}
       return noHit&&nonOverlapping&&detailBounds.Width>300&&navBounds.Top==164&&navBounds.Bottom<=LH;

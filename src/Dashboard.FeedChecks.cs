@@ -54,9 +54,9 @@ namespace FenveBex
                 FeedCheck("encrypted_transfer_roundtrip", Encoding.UTF8.GetString(await Task.Run(() => FeedVault.Unprotect(portable,"synthetic-passphrase-211"))) == Encoding.UTF8.GetString(plain));
                 bool wrong=false,tampered=false;
                 try { await Task.Run(() => FeedVault.Unprotect(portable,"wrong-passphrase")); } catch(CryptographicException) { wrong=true; }
-                // Flips one bit at the FlowHeight offset. This only works while that offset is
+                // Flips one bit at offset 60. This only works while that offset is
                 // inside the blob; otherwise the index error lands in the outer catch.
-                portable[FlowHeight] ^= 1;
+                portable[60] ^= 1;
                 try { await Task.Run(() => FeedVault.Unprotect(portable,"synthetic-passphrase-211")); } catch(CryptographicException) { tampered=true; }
                 FeedCheck("transfer_wrong_password_and_tamper",wrong && tampered);
                 // A plain-HTTP endpoint that is not loopback must throw InvalidDataException

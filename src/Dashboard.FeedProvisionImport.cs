@@ -43,7 +43,7 @@ namespace FenveBex {
    /// <summary>
    /// The 1000x600 size here is the size that sizeMatches checks for in the callback.
    /// </summary>
-   public void ApplyInitialBounds() { childScope.child.Size=new Size(1000,600); childScope.child.Location=new Point(initialWorkarea.Left+SlimMachineHeight,initialWorkarea.Top+SlimMachineHeight); }
+   public void ApplyInitialBounds() { childScope.child.Size=new Size(1000,600); childScope.child.Location=new Point(initialWorkarea.Left+40,initialWorkarea.Top+40); }
    /// <summary>
    /// Stops first so the tick fires only once. Exceptions from closing are logged and then
    /// rethrown.
@@ -65,9 +65,9 @@ namespace FenveBex {
      bool sizeMatches=before.Size==new Size(1000,600) && initialClient==before.Size, normalInsideWorkarea=initialWorkarea.Contains(before);
      Point normalBefore=child.lastNormal;
      Point initialScreen=child.PointToScreen(new Point(200,22));
-     // Packs the screen point into LPARAM with X in the low bits and Y shifted by Gap. The masks
+     // Packs the screen point into LPARAM with X in the low bits and Y shifted by 16. The masks
      // keep negative coordinates to 16 bits.
-     IntPtr lp=new IntPtr(((initialScreen.Y & 65535)<<Gap)|(initialScreen.X & 65535));
+     IntPtr lp=new IntPtr(((initialScreen.Y & 65535)<<16)|(initialScreen.X & 65535));
      // An empty input-desktop name means the query failed, and that is accepted. Otherwise the
      // test must run on a desktop other than the input one.
      bool childEnabled=child.Enabled && Dashboard.IsWindowEnabled(child.Handle); bool identityMatches=expectedDesktop==diagnostics.expectedDesktop && (actualDesktop.Length==0 || actualDesktop!=expectedDesktop);
@@ -108,14 +108,14 @@ namespace FenveBex {
      bool panelIconic=child.Iconic;
      // WM_SYSCOMMAND with SC_RESTORE. Dashboard mode must survive it with its fullscreen flag,
      // mode and bounds unchanged.
-     diagnostics.step("dashboard-sysrestore",()=>Dashboard.SendMessage(child.Handle,0x112,new IntPtr(0xF120),IntPtr.Zero));
+     diagnostics.step("dashboard-sysrestore",()=>Dashboard.SendMessage(child.Handle,WM_SYSCOMMAND,new IntPtr(0xF120),IntPtr.Zero));
      bool panelRestoreOk=panelIconic && !child.Iconic && child.dashboardFullscreen && child.panelMode=="dashboard" && child.Bounds==panelBefore;
      diagnostics.step("dashboard-exit",()=>child.SetPanelMode("panel"));
      restoreOk=restoreOk && child.Bounds==before;
      // Moving 24000 px beyond the virtual screen's top-left puts the window outside every monitor.
      Rectangle offscreenRequested=new Rectangle(SystemInformation.VirtualScreen.Left-24000,SystemInformation.VirtualScreen.Top-24000,before.Width,before.Height);
      // The flags are SWP_NOZORDER and SWP_NOACTIVATE.
-     diagnostics.step("offscreen-position",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,offscreenRequested.X,offscreenRequested.Y,offscreenRequested.Width,offscreenRequested.Height,0x0010|0x0004));
+     diagnostics.step("offscreen-position",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,offscreenRequested.X,offscreenRequested.Y,offscreenRequested.Width,offscreenRequested.Height,SWP_NOACTIVATE|SWP_NOZORDER));
      Rectangle beforeOffscreenMinimize=child.Bounds;
      // Both expected values are taken before minimizing, from the offscreen rect itself.
      Rectangle expectedOffscreenRestore=child.ClampNativeRestoreRect(beforeOffscreenMinimize);
@@ -127,9 +127,9 @@ namespace FenveBex {
      // The first term proves the window really stood offscreen, so a pass shows that the restore
      // brought it back.
      bool offscreenMinimizeOk=beforeOffscreenMinimize==offscreenRequested && offscreenIconic && !child.Iconic && offscreenActual==expectedOffscreenRestore && expectedOffscreenMonitor.Contains(offscreenActual);
-     diagnostics.step("final-return-monitor",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,before.X,before.Y,before.Width,before.Height,0x0010|0x0004));
+     diagnostics.step("final-return-monitor",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,before.X,before.Y,before.Width,before.Height,SWP_NOACTIVATE|SWP_NOZORDER));
      bool finalMonitorOk=Screen.FromHandle(child.Handle).WorkingArea==initialWorkarea;
-     diagnostics.step("final-normal-size",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,before.X,before.Y,before.Width,before.Height,0x0010|0x0004));
+     diagnostics.step("final-normal-size",()=>Dashboard.SetWindowPos(child.Handle,IntPtr.Zero,before.X,before.Y,before.Width,before.Height,SWP_NOACTIVATE|SWP_NOZORDER));
      restoreOk=restoreOk && finalMonitorOk && child.ActualWindowRect()==before && child.Bounds==before; bool sizeRestored=sizeMatches && child.ClientSize==before.Size && child.Bounds.Size==before.Size;
      bool ok=identityMatches && childEnabled && normalInsideWorkarea && allMax && restoreOk && metricsStable && normalRestoreOk && minMaxRestoreOk && panelRestoreOk && sizeRestored && dpiRestored && offscreenMinimizeOk;
      diagnostics.checkpoint("receipt-write-before");

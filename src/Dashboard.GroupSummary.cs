@@ -205,8 +205,8 @@ namespace FenveBex {
                 // activities, one queued job and no alerts give 132 + 62 + 34 + 86 + 38 + 0 + 58 =
                 // 410.
                 int contentHeight = rows * 66 + 62 + 34 + Math.Max(1, activities.Count) * 43 + queue.Count * 38 + alerts.Count * 38 + 58;
-                // The panel keeps at least OsIconSize of height even when the bounds are short.
-                RectangleF panelRect = new RectangleF(bounds.X + 12, bounds.Y + 64, bounds.Width - 24, Math.Max(OsIconSize, bounds.Height - 76));
+                // The panel keeps at least 16 of height even when the bounds are short.
+                RectangleF panelRect = new RectangleF(bounds.X + 12, bounds.Y + 64, bounds.Width - 24, Math.Max(16, bounds.Height - 76));
                 int maximum = Math.Max(0, contentHeight - (int)panelRect.Height);
                 // Scroll is kept within [0, maximum]. If the content shrank since the last paint,
                 // the panel is not left scrolled past its end.

@@ -150,7 +150,7 @@ bool fits;
 using(var measure=this.CreateGraphics())fits=SummaryFixedLabelsFit(measure,detailBounds.Width);
 Check230("231_real_viewport_and_fixed_labels_"+size.Width+"_"+(int)(factor*100),Math.Abs(LW-size.Width)>=1||Math.Abs(LH-size.Height)>=1?false:fits);
 var slim=hits.FindAll(h=>h.Kind=="select");
-bool compactRows=slim.Count>0&&slim.TrueForAll(h=>h.Bounds.Height<=40&&h.Bounds.Width>0);
+bool compactRows=slim.Count>0&&slim.TrueForAll(h=>h.Bounds.Height<=SlimMachineHeight&&h.Bounds.Width>0);
 bool hasHome=hits.Exists(h=>h.Kind==SummarySelection("all"))&&hits.Exists(h=>h.Kind==SummarySelection("home"));
 Check230("231_slim_and_summary_rows_"+size.Width+"_"+(int)(factor*100),compactRows&&hasHome);
 var homeHit=hits.Find(h=>h.Kind==SummarySelection("home"));

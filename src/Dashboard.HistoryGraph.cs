@@ -20,14 +20,14 @@ namespace FenveBex {
       string h = gpu?(new[] { "GPU", "VRAM", T("Temp.", "Temp.", "温度") })[index]:(new[] { "CPU", "RAM", "GPU" })[index];
       string o = gpu&&index==2||zero?" °C":((gpu&&index==1)?" GB":"%");
       string p = gpu?(index==1?ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")):""):(index==1?ShortMemory(Get(m.Data,"ram_usada_gb"),Get(m.Data,"ram_total_gb")):index==0?CpuAbsolute(m):ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")));
-      Fill(g, bounds, Color.FromArgb(19, 28, 41), 8); LabelVar(g, h + " " + Number(Get(m.Data, c), o), bold, Current(m) ? e : muted, bounds.X + 8, bounds.Y + 5, bounds.Width - OsIconSize); LabelVar(g, p, small, ink, bounds.X + 8, bounds.Y + 5 + 20, bounds.Width - OsIconSize);
+      Fill(g, bounds, Color.FromArgb(19, 28, 41), 8); LabelVar(g, h + " " + Number(Get(m.Data, c), o), bold, Current(m) ? e : muted, bounds.X + 8, bounds.Y + 5, bounds.Width - 16); LabelVar(g, p, small, ink, bounds.X + 8, bounds.Y + 5 + 20, bounds.Width - 16);
       // Only the 30-minute view falls back to "historico" when its own history is empty; the
       // 24-hour view never does.
       List<object> h30 = Arr(Get(m.Data, graph24h ? "history_24h" : "history_30m")); bool sideFallback = false;
       if (h30.Count == 0 && !graph24h) { h30 = Arr(Get(m.Data, "historico")); sideFallback = true; }
       // Fallback samples store VRAM under "vram", not "vram_used_gb".
       if (sideFallback) { if (gpu && index == 1) d = "vram"; }
-      RectangleF r = new RectangleF(bounds.X + 8, bounds.Y + 47, Math.Max(8, bounds.Width - OsIconSize), Math.Max(12, bounds.Height - 55));
+      RectangleF r = new RectangleF(bounds.X + 8, bounds.Y + 47, Math.Max(8, bounds.Width - 16), Math.Max(12, bounds.Height - 55));
       // The window spans 86400 s (24 h) or 1800 s (30 min) ending now. Samples further apart than
       // minGap break the line. Segment and gap counters restart for this graph index.
       double end = Now, start = end - (graph24h ? 86400 : 1800), minGap = HistoryGap(h30); renderedHistoryStart = start; renderedHistoryEnd = end; renderedHistorySegments[index] = 0; renderedHistoryGaps[index] = 0;
@@ -85,7 +85,7 @@ namespace FenveBex {
       Rectangle oldBounds = Bounds, oldRestore = dashboardRestore; bool oldCompact = compact, oldFullscreen = dashboardFullscreen; string oldMode = panelMode; Point oldLast = lastNormal;
       try {
         foreach (string mode in new[] { "strip", "panel", "dashboard" }) {
-          if (dashboardFullscreen) SetPanelMode("panel"); compact = mode == "strip"; panelMode = mode; Size = new Size(800, NormalMinWindowHeight);
+          if (dashboardFullscreen) SetPanelMode("panel"); compact = mode == "strip"; panelMode = mode; Size = new Size(LegacyMinWindowWidth, NormalMinWindowHeight);
           var response = new System.Threading.Tasks.TaskCompletionSource<bool>(); bool called = false, ready = false;
           // Ready means a 120-high strip, a dashboard filling the screen's working area, or a
           // non-compact panel at least 440 high.
@@ -99,7 +99,7 @@ namespace FenveBex {
       var oldSize = normalPanelSize; var oldLast = lastNormal; bool oldCompact = compact; string oldMode = panelMode; var oldLayouts = new Dictionary<string, object>(monitorLayouts);
       try {
         normalPanelSize = new Size(1260, 710); lastNormal = new Point(2090, 140); monitorLayouts.Clear();
-        monitorLayouts["QA-MONITOR-A"] = new Dictionary<string, object> { ["left"]=SlimMachineHeight, ["top"]=50, ["width"]=1260, ["height"]=710 };
+        monitorLayouts["QA-MONITOR-A"] = new Dictionary<string, object> { ["left"]=40, ["top"]=50, ["width"]=1260, ["height"]=710 };
         monitorLayouts["QA-MONITOR-B"] = new Dictionary<string, object> { ["left"]=20, ["top"]=30, ["width"]=980, ["height"]=620 };
         foreach (string mode in new[] { "strip", "panel", "dashboard" }) {
           panelMode = mode; compact = mode == "strip"; object s = Program.Json.DeserializeObject(Program.Json.Serialize(SettingsData()));
@@ -107,7 +107,7 @@ namespace FenveBex {
           // restore them.
           normalPanelSize = new Size(LegacyMinWindowWidth, NormalMinWindowHeight); panelMode = "panel"; compact = false; LoadWindowSettings(s);
           object a = Get(monitorLayouts, "QA-MONITOR-A"), b = Get(monitorLayouts, "QA-MONITOR-B");
-          Check220("monitor_position_size_mode_roundtrip_" + mode, normalPanelSize == new Size(1260, 710) && SettingsPosition(s) == new Point(2090, 140) && panelMode == mode && compact == (mode == "strip") && MonitorPanelSize(a) == new Size(1260, 710) && MonitorPanelSize(b) == new Size(980, 620) && N(Get(a, "left"), 0) == SlimMachineHeight && N(Get(b, "top"), 0) == 30);
+          Check220("monitor_position_size_mode_roundtrip_" + mode, normalPanelSize == new Size(1260, 710) && SettingsPosition(s) == new Point(2090, 140) && panelMode == mode && compact == (mode == "strip") && MonitorPanelSize(a) == new Size(1260, 710) && MonitorPanelSize(b) == new Size(980, 620) && N(Get(a, "left"), 0) == 40 && N(Get(b, "top"), 0) == 30);
         }
         // A saved 1 x 5 size must come back as the minimum window size.
         Check220("invalid_saved_monitor_size_clamped", MonitorPanelSize(new Dictionary<string, object> { ["width"]=1, ["height"]=5 }) == new Size(LegacyMinWindowWidth, NormalMinWindowHeight));

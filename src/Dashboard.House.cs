@@ -467,7 +467,7 @@ namespace FenveBex {
         return;
       }
       int columns = HouseGridColumns(area.Width);
-      float cardGap = 12, cardW = (area.Width - 6 - ((columns - 1) * Pad)) / columns;
+      float cardGap = 12, cardW = (area.Width - 6 - ((columns - 1) * cardGap)) / columns;
       float totalHeight = 0;
       // First pass: the total height must be known before drawing so that HouseBeginScroll can
       // clamp the scroll offset. Each row is as tall as its tallest card, and never less than 255.
@@ -500,7 +500,7 @@ namespace FenveBex {
           HouseFrame(g, details, HouseCard, HouseStateColor(HouseState(machine)), 8);
           DrawHouseDetails(g, machine, details, details.Y, HouseActivities(machine), area);
         }
-        y += rowExpanded + 12;
+        y += rowExpanded + cardGap;
       }
       g.Restore(state); HouseScrollbar(g, area);
     }

@@ -184,7 +184,7 @@ namespace FenveBex
             // (0,0), which centres the guardian's eyes.
             var normalized = houseAlertScene.Contains(point) ? new PointF((point.X - houseAlertScene.Left) / houseAlertScene.Width * 2 - 1, (point.Y - houseAlertScene.Top) / houseAlertScene.Height * 2 - 1) : PointF.Empty;
             var hover = hits.FindLast(h => h.Kind.StartsWith("house-alert:", StringComparison.Ordinal) && h.Bounds.Contains(point));
-            var id = hover == null ? "" : hover.Kind.Substring(Pad);
+            var id = hover == null ? "" : hover.Kind.Substring(12);
             // Repaint is skipped when the hover is unchanged and the pointer moved under .025,
             // which is 1.25% of the scene width or height.
             if (houseAlertHovered == id && Math.Abs(houseAlertPointer.X - normalized.X) < .025f && Math.Abs(houseAlertPointer.Y - normalized.Y) < .025f) return;
@@ -200,7 +200,7 @@ namespace FenveBex
             using (var brush = new LinearGradientBrush(area, Color.FromArgb(11, 21, 39), Color.FromArgb(25, 47, 67), 28)) g.FillRectangle(brush, area);
             using (var line = new Pen(Color.FromArgb(24, 101, 177, 203)))
             {
-                for (var x = area.X + OsIconSize; x < area.Right; x += 30) g.DrawLine(line, x, area.Y, x, area.Bottom);
+                for (var x = area.X + 16; x < area.Right; x += 30) g.DrawLine(line, x, area.Y, x, area.Bottom);
                 for (var y = area.Y + 12; y < area.Bottom; y += 24) g.DrawLine(line, area.X, y, area.Right, y);
             }
             // The guardian is at most 2.1 times as wide as it is tall, and it fits between the
@@ -208,7 +208,7 @@ namespace FenveBex
             var height = area.Height; var width = Math.Min(height * 2.1f, area.Width * (.69f - gutter));
             // The guardian is drawn in a 310 by 180 design space and scaled to fit.
             var guardian = g.Save(); g.TranslateTransform(area.X + area.Width * .69f - width, area.Y); g.ScaleTransform(width / 310, height / 180); DrawHouseGuardian(g, time); g.Restore(guardian);
-            Label(g, T("Guardião FenveBex", "FenveBex Guardian", "FenveBex ガーディアン"), bold, Color.FromArgb(205, 235, 248), area.X + 12, area.Y + OsIconSize, area.Width * gutter - 14);
+            Label(g, T("Guardião FenveBex", "FenveBex Guardian", "FenveBex ガーディアン"), bold, Color.FromArgb(205, 235, 248), area.X + 12, area.Y + 16, area.Width * gutter - 14);
             var message = !houseAlertKnown ? T("Aguardando leitura", "Waiting for data", "計測待ち") : houseSignalOrder.Count == 0 ? T("Sem alertas ativos", "No active alerts", "アクティブな警告はありません") : T("Sinais ativos", "Active signals", "アクティブな信号");
             Label(g, message, small, muted, area.X + 12, area.Y + 39, area.Width * gutter - 14);
             var first = houseAlertPage * 4;
@@ -244,11 +244,11 @@ namespace FenveBex
             GuardianPlate(g, dark, light, 68, 39, 108, 10, 203, 10, 244, 40, 229, 112, 190, 141, 113, 137, 77, 105);
             GuardianPlate(g, Color.FromArgb(80, 132, 151), dark, 68, 39, 108, 10, 203, 10, 220, 23, 107, 29, 84, 49);
             GuardianPlate(g, outline, light, 88, 53, 115, 38, 201, 38, 226, 53, 213, 104, 189, 122, 117, 118, 95, 97);
-            GuardianPlate(g, Color.FromArgb(Pad, 25, SlimMachineStep), dark, 98, 64, 122, 57, 198, 57, 215, 65, 208, 93, 199, 98, 112, 98, 101, 90);
+            GuardianPlate(g, Color.FromArgb(12, 25, 44), dark, 98, 64, 122, 57, 198, 57, 215, 65, 208, 93, 199, 98, 112, 98, 101, 90);
             GuardianPlate(g, beacon, light, 158, 19, 168, 29, 158, 40, 148, 29);
             for (var eye = 0; eye < 2; eye++)
             {
-                var x = ToolWindow + eye * 59 + tracking; var y = 77 + looking;
+                var x = 128 + eye * 59 + tracking; var y = 77 + looking;
                 HouseGlow(g, beacon, 155, x, y, 24, 15); GuardianPlate(g, beacon, Color.FromArgb(176, 255, 255), x - 13, y - 3, x + 12, y - 7, x + 13, y + 2, x - 10, y + 6);
             }
             for (var toe = 0; toe < 5; toe++)
@@ -261,7 +261,7 @@ namespace FenveBex
             var lift = HouseReduceMotion || houseSignalOrder.Count == 0 ? 0 : (float)Math.Sin(time * 2) * 3;
             GuardianPlate(g, outline, light, 192, 148, 205, 125, 242, 112 + lift, 258, 118 + lift, 292, 101 + lift, 297, 107 + lift, 264, 130, 238, 131, 218, 151);
             GuardianPlate(g, dark, beacon, 211, 127, 249, 116 + lift, 253, 124 + lift, 227, 137, 207, 141);
-            HouseGlow(g, beacon, ToolWindow, 293, 105 + lift, 14, 13);
+            HouseGlow(g, beacon, 128, 293, 105 + lift, 14, 13);
         }
         static void GuardianPlate(Graphics g, Color fill, Color stroke, params float[] coordinates)
         {
@@ -303,8 +303,8 @@ namespace FenveBex
             HouseSignal signal;
             // If the signal was pruned after the draw, the click is still consumed but no popover
             // opens.
-            if (!houseSignals.TryGetValue(hit.Kind.Substring(Pad), out signal)) return true;
-            var panel = Popover(hit.Bounds, Math.Min(398, (int)LW - 70), NormalMinWindowHeight); houseAlertPopover = sourcePopover;
+            if (!houseSignals.TryGetValue(hit.Kind.Substring(12), out signal)) return true;
+            var panel = Popover(hit.Bounds, Math.Min(398, (int)LW - 70), 440); houseAlertPopover = sourcePopover;
             Caption(panel, HouseIncidentType(signal.Row)); Caption(panel, signal.Place + " · " + HouseAlertPhase(signal.Phase));
             var label = SafeLabel(Get(signal.Task, "name"), SafeLabel(Get(signal.Row, "label"), "")); if (label.Length > 0) Caption(panel, label);
             var activity = S(Get(signal.Row, "task_id")); if (activity.Length > 0) Caption(panel, T("Tarefa ", "Task ", "タスク ") + activity);

@@ -35,11 +35,11 @@ sealed partial class Dashboard : Form {
    var house=new List<Machine>();double now=Now;
    var qaJob=new Dictionary<string,object>{["tipo"]="build",["rotulo"]="Windows release",["projeto"]="GeControl",["conta"]="Codex KK",["motor"]="codex",["etapa"]="Empacotando",["progresso_pct"]=63,["id_job"]="qa-job-300",["estado"]="rodando",["inicio"]=now-157,["eta_epoch"]=now+420};
    for(int i=0;i<ids.Length;i++){
-    var machine=QaSummaryMachine(ids[i],names[i],null,24,9,ids[i]=="desktop"?Header:SummaryGroupStep,2000,i>=4);
+    var machine=QaSummaryMachine(ids[i],names[i],null,24,9,ids[i]=="desktop"?64:32,2000,i>=4);
     // The offline machine (index 3) was last seen 1500 s ago, which is the "25m" the offline check
     // expects. The braked machine's "wsl" reason is the source of the "WSL" text the brake-filter
     // check looks for.
-    machine.Data["cpu_pct"]=23;machine.Data["cpu_nucleos_total"]=24;machine.Data["cpu_nucleos_usados"]=5.5;machine.Data["ram_pct"]=25;machine.Data["ram_usada_gb"]=ids[i]=="desktop"?Gap:8;machine.Data["ram_total_gb"]=ids[i]=="desktop"?Header:SummaryGroupStep;machine.Data["gpu_pct"]=i==1?17:74;machine.Data["gpu_vram_usada_gb"]=i>=4?21:5;machine.Data["gpu_vram_total_gb"]=i>=4?48:Pad;machine.Data["gpu_c"]=i==2?85:Header;machine.Data["gpu_w"]=123;machine.Data["rede_rx_bps"]=1250000;machine.Data["rede_tx_bps"]=45600;machine.Data["uptime_s"]=36000;machine.Data["quente"]=i==4;machine.Data["pausa_pessoal"]=false;machine.Data["usuario_ativo"]=i==1;machine.Data["online"]=i!=3;machine.Data["visto_epoch"]=i==3?now-1500:now;machine.Data["offline_motivo"]=i==3?"ssh_indisponivel":null;machine.Data["estado_visual"]=states[i];machine.Data["freio_motivo"]=i==2?"wsl":null;
+    machine.Data["cpu_pct"]=23;machine.Data["cpu_nucleos_total"]=24;machine.Data["cpu_nucleos_usados"]=5.5;machine.Data["ram_pct"]=25;machine.Data["ram_usada_gb"]=ids[i]=="desktop"?16:8;machine.Data["ram_total_gb"]=ids[i]=="desktop"?64:32;machine.Data["gpu_pct"]=i==1?17:74;machine.Data["gpu_vram_usada_gb"]=i>=4?21:5;machine.Data["gpu_vram_total_gb"]=i>=4?48:12;machine.Data["gpu_c"]=i==2?85:64;machine.Data["gpu_w"]=123;machine.Data["rede_rx_bps"]=1250000;machine.Data["rede_tx_bps"]=45600;machine.Data["uptime_s"]=36000;machine.Data["quente"]=i==4;machine.Data["pausa_pessoal"]=false;machine.Data["usuario_ativo"]=i==1;machine.Data["online"]=i!=3;machine.Data["visto_epoch"]=i==3?now-1500:now;machine.Data["offline_motivo"]=i==3?"ssh_indisponivel":null;machine.Data["estado_visual"]=states[i];machine.Data["freio_motivo"]=i==2?"wsl":null;
     // Only vps and msi carry qaJob, which is why the activities check expects exactly two running
     // entries.
     machine.Data["atividades"]=i==0||i==2?new object[]{qaJob}:new object[0];
@@ -63,7 +63,7 @@ sealed partial class Dashboard : Form {
    // fold into existing home cards and not appear on their own.
    Check230("400_physical_aliases_collapse_without_cross_source_data",distinct.Count==house.Count+1&&distinct.Contains(house[1])&&distinct.Contains(house[2])&&distinct.Contains(machineKumo)&&!distinct.Contains(machinesA)&&!distinct.Contains(machinesB));
    var task=new Dictionary<string,object>{["name"]="Verificar pacote",["status"]="queued",["engine"]="claude",["account"]="Bia",["machine"]="desktop",["product"]="GeControl",["requester"]="dono",["elapsed_s"]=150};
-   var accounts=new object[]{Qa230Account("Bia","ok",Header,52,now+3600,now+86400,null,now,1,false,"claude"),Qa230Account("Davi","estourada",0,33,now+3600,now+86400,null,now,2,false,"claude"),Qa230Account("Codex Lima","ok",84,88,now+3600,now+86400,null,now,null,false,"codex"),Qa230Account("Codex KK","ok",70,82,now+3600,now+86400,null,now,null,false,"codex")};
+   var accounts=new object[]{Qa230Account("Bia","ok",64,52,now+3600,now+86400,null,now,1,false,"claude"),Qa230Account("Davi","estourada",0,33,now+3600,now+86400,null,now,2,false,"claude"),Qa230Account("Codex Lima","ok",84,88,now+3600,now+86400,null,now,null,false,"codex"),Qa230Account("Codex KK","ok",70,82,now+3600,now+86400,null,now,null,false,"codex")};
    // The fixture goes through JSON serialization so the view reads it through the same path as a
    // real feed.
    ApplyHomeFeed(Program.Json.Serialize(new{casa_ui=3,gerado_epoch=now,maquinas=house.ConvertAll(m=>m.Data),fluxo_ia=new{contas=accounts},dashboard=new{queue=new[]{task},alerts=new object[0]}}));

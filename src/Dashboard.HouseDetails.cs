@@ -343,7 +343,7 @@ internal sealed partial class Dashboard : Form
             Label(g, HouseQuotaUse(account), houseValue, purple, row.Right - 102, row.Y + 10, 94);
             string accountId = S(Get(account, "id")); if (accountId.Length > 0) hits.Add(new Hit { Bounds = RectangleF.Intersect(row, area), Kind = "account:" + accountId });
         }
-        if (accounts.Count == 0) Label(g, HouseUnknown, normal, muted, area.X + 8, area.Y + 9, area.Width - OsIconSize);
+        if (accounts.Count == 0) Label(g, HouseUnknown, normal, muted, area.X + 8, area.Y + 9, area.Width - 16);
         g.Restore(state);
         HouseScrollbar(g, area);
     }

@@ -332,7 +332,7 @@ namespace FenveBex
             float contentHeight = 0;
             // Content height must be known before HouseBeginScroll. A folded group adds only its
             // 30-pixel header.
-            foreach (var group0 in groups) contentHeight += (options.Group.Length > 0 ? 30 : 0) + (options.Collapsed.Contains(group0.Key) ? 0 : SlimMachineStep * group0.Value.Count);
+            foreach (var group0 in groups) contentHeight += (options.Group.Length > 0 ? 30 : 0) + (options.Collapsed.Contains(group0.Key) ? 0 : 44 * group0.Value.Count);
             HouseBeginScroll(contentHeight, area);
             System.Drawing.Drawing2D.GraphicsState state = g.Save();
             g.SetClip(area, System.Drawing.Drawing2D.CombineMode.Intersect);
@@ -348,7 +348,7 @@ namespace FenveBex
                     if (headerBox.IntersectsWith(area))
                     {
                         Fill(g, headerBox, HouseCard, 6);
-                        LabelVar(g, (folded ? "›  " : "⌄  ") + group.Key + " · " + group.Value.Count, bold, cyan, headerBox.X + 8, headerBox.Y + 4, headerBox.Width - OsIconSize);
+                        LabelVar(g, (folded ? "›  " : "⌄  ") + group.Key + " · " + group.Value.Count, bold, cyan, headerBox.X + 8, headerBox.Y + 4, headerBox.Width - 16);
                         hits.Add(new Hit { Bounds = RectangleF.Intersect(headerBox, area), Kind = "house-list-fold:" + group.Key });
                     }
                     y += 30;
@@ -361,7 +361,7 @@ namespace FenveBex
                     y += 44;
                 }
             }
-            if (rows.Count == 0) Label(g, T("Nenhum registro encontrado", "No matching records", "該当する記録がありません"), normal, muted, area.X + 8, area.Y + 9, area.Width - OsIconSize);
+            if (rows.Count == 0) Label(g, T("Nenhum registro encontrado", "No matching records", "該当する記録がありません"), normal, muted, area.X + 8, area.Y + 9, area.Width - 16);
             g.Restore(state);
 
             HouseScrollbar(g, area);
@@ -595,10 +595,10 @@ namespace FenveBex
             // 5, laid out in rows of chartColumns; at width 700 with hours 0 that is 2 columns, 3
             // rows, 38 + 3 × 116 = 386. Hardware: 208 plus 35 per disk. Other tabs reserve at
             // least one row even when history is empty.
-            float panel = houseProfileTab == "charts" ? 38 + 116 * (int)Math.Ceiling((houseProfileHours == 0 ? 6d : 5d) / chartColumns) : houseProfileTab == "hardware" ? 208 + disks.Count * 35 : 23 + Math.Max(1, history.Count) * SlimMachineStep;
+            float panel = houseProfileTab == "charts" ? 38 + 116 * (int)Math.Ceiling((houseProfileHours == 0 ? 6d : 5d) / chartColumns) : houseProfileTab == "hardware" ? 208 + disks.Count * 35 : 23 + Math.Max(1, history.Count) * 44;
             // The running tab adds a running section and a finished-today section, each taking at
             // least one row.
-            if (running != null) panel += 46 + (Math.Max(1, running.Count) + Math.Max(1, finished.Count)) * SlimMachineStep;
+            if (running != null) panel += 46 + (Math.Max(1, running.Count) + Math.Max(1, finished.Count)) * 44;
             // Total height is hero + 11 gap + 37 tab strip + panel, the same steps contentY
             // advances by below.
             HouseBeginScroll(hero + 11 + 37 + panel, area);

@@ -231,16 +231,16 @@ namespace FenveBex {
                     box.Y + (index / 2) * 38, width, 34);
                 if (!rect.IntersectsWith(clip)) continue;
                 Fill(g, rect, HouseCard, 6);
-                Label(g, labels[index], small, muted, rect.X + 8, rect.Y + 1, rect.Width - OsIconSize);
+                Label(g, labels[index], small, muted, rect.X + 8, rect.Y + 1, rect.Width - 16);
                 LabelVar(g, values[index], bold, ink, rect.X + 8, rect.Y + 15,
-                    rect.Width - OsIconSize);
+                    rect.Width - 16);
             }
             for (int index = 0; index < disks.Count; index++) {
                 object disk = disks[index];
                 RectangleF rect = new RectangleF(box.X, box.Y + 192 + index * 35, box.Width, 31);
                 if (!rect.IntersectsWith(clip)) continue;
                 Fill(g, rect, HouseCard, 6);
-                LabelVar(g, ProfileKnown(Get(disk, "nome")) + " · " + HouseSize(Get(disk, "livre_gb"), Get(disk, "total_gb"), " GB"), normal, ink, rect.X + 8, rect.Y + 7, rect.Width - OsIconSize);
+                LabelVar(g, ProfileKnown(Get(disk, "nome")) + " · " + HouseSize(Get(disk, "livre_gb"), Get(disk, "total_gb"), " GB"), normal, ink, rect.X + 8, rect.Y + 7, rect.Width - 16);
             }
         }
 
@@ -313,7 +313,7 @@ namespace FenveBex {
                 y += 23;
                 if (running.Count == 0) {
                     Label(g, T("Sem atividade registrada", "No reported activity", "記録された稼働なし"), normal, muted,
-                        body.X + 8, y + 8, body.Width - OsIconSize);
+                        body.X + 8, y + 8, body.Width - 16);
                     y += 44;
                 }
                 foreach (object row in running) {
@@ -329,7 +329,7 @@ namespace FenveBex {
             y += 23;
             if (rows.Count == 0) {
                 Label(g, T("Nenhum registro no momento", "No records at this time", "現在の記録なし"), normal, muted, body.X + 8,
-                    y + 8, body.Width - OsIconSize);
+                    y + 8, body.Width - 16);
                 y += 44;
             }
             foreach (object row in rows) {
@@ -354,7 +354,7 @@ namespace FenveBex {
             y += 23;
             if (finished.Count == 0)
                 Label(g, T("Nenhum registro no momento", "No records at this time", "現在の記録なし"), normal, muted, body.X + 8, y + 8,
-                    body.Width - OsIconSize);
+                    body.Width - 16);
             foreach (object row in finished) {
                 RectangleF rect = new RectangleF(body.X, y, body.Width, 39F);
                 if (rect.IntersectsWith(clip))

@@ -121,14 +121,14 @@ namespace FenveBex {
         private string EngineNames(object account) { var list = Arr(Get(account, "motores")); var names = list.ConvertAll(item => S(item)); string joined = string.Join(", ", names.ToArray()); return joined.Length > 0 ? joined : "—"; }
 
         private void PaintQuota(Graphics g, object account, float width, float height) {
-            Color color = AccountColor(account); float x = OsIconSize; float innerWidth = width - 32;
+            Color color = AccountColor(account); float x = 16; float innerWidth = width - 32;
             Fill(g, new RectangleF(16, 16, 32, 32), Color.FromArgb(40, 55, 75), 9); CenterLabel(g, ProviderGlyph(account), title, color, new RectangleF(16, 16, 32, 32));
             Label(g, ProviderName(account) + " · " + S(Get(account, "apelido")), bold, ink, 58, 15, width - 76); Label(g, QuotaState(account) + " · " + CascadeLabel(account), small, color, 58, 34, width - 76);
             float y = 62; if (ShowAccountReturn(account)) { Fill(g, new RectangleF(x, y, innerWidth, 28), Color.FromArgb(64, 36, 48), 6); Label(g, ReturnLabel(account), bold, red, x + 10, y + 6, innerWidth - 20); y += 38; }
             // The fill width is clamped to 0–100% of the track, so out-of-range percentages never
             // overdraw the card.
-            foreach (string id in AccountWindows(account)) { object window = Get(Get(account, "janelas"), id); if (Percent(Get(window, "restante_pct")) == null) continue; Label(g, id == "h5" ? T("Janela de 5 horas", "5 hour window", "5時間枠") : id == "mes" ? T("Mês", "Month", "月") : T("Semana", "Weekly window", "週間枠"), normal, ink, x, y, innerWidth - 140); TextAt(g, Number(Get(window, "restante_pct"), "%") + T(" restante", " remaining", " 残り"), bold, color, new RectangleF(width - 154, y, 138, 20)); Fill(g, new RectangleF(x, y + 24, innerWidth, 6), Color.FromArgb(47, FlowHeight, 78), 3); if (Get(window, "restante_pct") != null) Fill(g, new RectangleF(x, y + 24, innerWidth * (float)Math.Max(0, Math.Min(100, N(Get(window, "restante_pct"), 0))) / 100, 6), color, 3); Label(g, T("Renova em ", "Resets ", "更新 ") + ResetTime(Get(window, "renova_epoch")), small, muted, x, y + 37, innerWidth); y += 65; }
-            using (var divider = new Pen(Color.FromArgb(49, Header, 83))) g.DrawLine(divider, x, y, width - x, y); y += 13;
+            foreach (string id in AccountWindows(account)) { object window = Get(Get(account, "janelas"), id); if (Percent(Get(window, "restante_pct")) == null) continue; Label(g, id == "h5" ? T("Janela de 5 horas", "5 hour window", "5時間枠") : id == "mes" ? T("Mês", "Month", "月") : T("Semana", "Weekly window", "週間枠"), normal, ink, x, y, innerWidth - 140); TextAt(g, Number(Get(window, "restante_pct"), "%") + T(" restante", " remaining", " 残り"), bold, color, new RectangleF(width - 154, y, 138, 20)); Fill(g, new RectangleF(x, y + 24, innerWidth, 6), Color.FromArgb(47, 60, 78), 3); if (Get(window, "restante_pct") != null) Fill(g, new RectangleF(x, y + 24, innerWidth * (float)Math.Max(0, Math.Min(100, N(Get(window, "restante_pct"), 0))) / 100, 6), color, 3); Label(g, T("Renova em ", "Resets ", "更新 ") + ResetTime(Get(window, "renova_epoch")), small, muted, x, y + 37, innerWidth); y += 65; }
+            using (var divider = new Pen(Color.FromArgb(49, 64, 83))) g.DrawLine(divider, x, y, width - x, y); y += 13;
             // The 48-character threshold and the 42/24 advance are also assumed by the card height
             // in OpenQuota.
             Label(g, T("MODELOS / MOTORES", "MODELS / ENGINES", "モデル / エンジン"), small, muted, x, y, innerWidth); y += 20; string names = EngineNames(account); using (var brush = new SolidBrush(ink)) g.DrawString(names, normal, brush, new RectangleF(x, y, innerWidth, 40)); y += names.Length > 48 ? 42 : 24;
@@ -153,9 +153,9 @@ namespace FenveBex {
             // characters. Changing either side alone clips or pads the card.
             int cardHeight = 370 + (ShowAccountReturn(account) ? 38 : 0) + (EngineNames(account).Length > 48 ? 18 : 0);
             var card = new QuotaCard(this, account, 380, cardHeight);
-            // The height is capped to the work area less SummaryGroupStep, with a floor of 120.
+            // The height is capped to the work area less 32, with a floor of 120.
             // Taller cards scroll instead of leaving the screen.
-            var host = new Panel { Size = new Size(card.Width, Math.Min(card.Height, Math.Max(120, WorkArea.Height - SummaryGroupStep))), AutoScroll = true, BackColor = card.BackColor };
+            var host = new Panel { Size = new Size(card.Width, Math.Min(card.Height, Math.Max(120, WorkArea.Height - 32))), AutoScroll = true, BackColor = card.BackColor };
             // Widened so the vertical scrollbar does not cover the right edge of the card.
             host.Controls.Add(card); if (card.Height > host.Height) host.Width += SystemInformation.VerticalScrollBarWidth;
             quotaPopover.Items.Add(new ToolStripControlHost(host) { AutoSize = false, Size = host.Size, Margin = Padding.Empty, Padding = Padding.Empty });
@@ -230,7 +230,7 @@ namespace FenveBex {
         /// The bar is clamped to 0–100, but the tooltip shows the raw percentage plus the absolute
         /// text when given.
         /// </summary>
-        private void MiniMetric(Graphics g, float x, float y, float width, string name, object value, Color color, string absolute) { string label = name + " " + (absolute ?? Number(value, "%")); LabelVar(g, label, small, muted, x, y, width); Fill(g, new RectangleF(x, y + 15, width, 2), Color.FromArgb(47, FlowHeight, 78), 1); if (value != null) Fill(g, new RectangleF(x, y + 15, width * (float)Math.Max(0, Math.Min(100, N(value, 0))) / 100, 2), color, 1); tips.Add(new TipHit { Bounds = new RectangleF(x, y, width, 18), Text = name + " " + Number(value, "%") + (absolute == null ? "" : " · " + absolute) }); }
+        private void MiniMetric(Graphics g, float x, float y, float width, string name, object value, Color color, string absolute) { string label = name + " " + (absolute ?? Number(value, "%")); LabelVar(g, label, small, muted, x, y, width); Fill(g, new RectangleF(x, y + 15, width, 2), Color.FromArgb(47, 60, 78), 1); if (value != null) Fill(g, new RectangleF(x, y + 15, width * (float)Math.Max(0, Math.Min(100, N(value, 0))) / 100, 2), color, 1); tips.Add(new TipHit { Bounds = new RectangleF(x, y, width, 18), Text = name + " " + Number(value, "%") + (absolute == null ? "" : " · " + absolute) }); }
         private void NavigationMetrics(Graphics g, Machine m, RectangleF row) {
             float width = (row.Width - 36) / 2, x = row.X + 12, y = row.Y + 50; bool gpu = IsGpu(m);
             string cpuLabel = NavigationValue(m, "cpu"), ramLabel = NavigationValue(m, "ram"), vramLabel = ShortMemory(Get(m.Data, "gpu_vram_usada_gb"), Get(m.Data, "gpu_vram_total_gb"));

@@ -248,7 +248,7 @@ namespace FenveBex
                     // the lifetime peak at the end must both stay under it.
                     Memory232Check("memory232_sampled_working_set_below_75mib", probe.peakWs < 78643200L && probe.lifetimePeakEnd < 78643200L);
                     Memory232Check("memory232_poll_cpu_below_1pct", !double.IsNaN(cpuPercent) && cpuPercent >= 0d && cpuPercent < 1d);
-                    Memory232Check("memory232_sha_linked_receipt", exeHash.Length == Header);
+                    Memory232Check("memory232_sha_linked_receipt", exeHash.Length == 64);
                 }
                 catch (Exception failure)
                 {

@@ -49,11 +49,11 @@ internal sealed partial class Dashboard : Form {
    Brand=new RectangleF(12,12,132,height-24);
    // The controls block is 174x30, right-aligned 12 from the edge and centered vertically.
    Controls=new RectangleF(width-12-174,(height-30)/2,174,30);
-   Machines=new RectangleF(Brand.Right+OsIconSize,12,Math.Max(0,Controls.Left-OsIconSize-(Brand.Right+OsIconSize)),height-24);
+   Machines=new RectangleF(Brand.Right+Gap,12,Math.Max(0,Controls.Left-Gap-(Brand.Right+Gap)),height-24);
    // Math.Max(1,count) avoids dividing by zero; with count 0 no cells are added. Machines width is
    // clamped at 0 when the brand and controls leave no room.
    float width2=(Machines.Width-Gap*Math.Max(0,count-1))/Math.Max(1,count);
-   for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(width2+OsIconSize),Machines.Y,width2,Machines.Height));
+   for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(width2+Gap),Machines.Y,width2,Machines.Height));
   }
  }
  /// <summary>
@@ -89,7 +89,7 @@ internal sealed partial class Dashboard : Form {
    // units with Width/dpi.
    owner=dashboard;account=value;dpi=owner.scale;
    contentHeight=height;
-   DoubleBuffered=true;BackColor=Color.FromArgb(23,SummaryGroupStep,47);Font=owner.normal;
+   DoubleBuffered=true;BackColor=Color.FromArgb(23,32,47);Font=owner.normal;
    Size=new Size((int)(width*dpi),(int)(height*dpi));
    AccessibleName=owner.AccountDetails(value);
   }
@@ -122,7 +122,7 @@ internal sealed partial class Dashboard : Form {
    DoubleBuffered=true;TabStop=false;SetStyle(ControlStyles.Selectable,false);
    BackColor=Color.FromArgb(25,35,49);
    AccessibleName=string.Join("\n",lines);
-   float y=OsIconSize;
+   float y=16;
    // Measured at the same width-24 wrap width that OnPaint uses, so the computed height matches
    // the drawn lines.
    using(Graphics measure=owner.CreateGraphics())
@@ -248,7 +248,7 @@ internal sealed partial class Dashboard : Form {
   private void Write(object value,bool exclude,int depth){
    // Each nested value adds one level. A self-referencing object therefore ends here with an
    // exception instead of overflowing the stack.
-   if(depth>Header) throw new InvalidDataException("Telemetry nesting exceeded");
+   if(depth>64) throw new InvalidDataException("Telemetry nesting exceeded");
    VisualTelemetryValue immutable=value as VisualTelemetryValue;
    // Marks this subtree as visual. Map keys listed in NonVisualTelemetry are left out below it,
    // except inside reflected object members, which reset the flag.
@@ -375,7 +375,7 @@ internal sealed partial class Dashboard : Form {
   protected override void OnPaint(PaintEventArgs e) {
    Graphics g=e.Graphics;g.SmoothingMode=SmoothingMode.AntiAlias;
    // Filling with the parent color hides the square corners outside the rounded path.
-   g.Clear(Parent==null?Color.FromArgb(24,SummaryGroupStep,46):Parent.BackColor);
+   g.Clear(Parent==null?Color.FromArgb(24,32,46):Parent.BackColor);
    // Width-1 and Height-1 keep the border inside the control. The minimum of 1 keeps the path
    // non-empty when the button is tiny.
    Rectangle r=new Rectangle(0,0,Math.Max(1,Width-1),Math.Max(1,Height-1));

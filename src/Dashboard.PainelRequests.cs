@@ -210,7 +210,7 @@ namespace FenveBex {
       if (!Iconic && WindowState == FormWindowState.Normal && !dashboardFullscreen && !changingBounds && !nativeRestorePending && !nativeRestoreApplying) {
         // GetWindowLong(-16) reads the window style (GWL_STYLE), and 0x01000000 is WS_MAXIMIZE. A
         // maximized style keeps the last normal location unchanged.
-        if (!IsHandleCreated || (GetWindowLong(Handle, -16) & 0x01000000) == 0) lastNormal = Location;
+        if (!IsHandleCreated || (GetWindowLong(Handle, GWL_STYLE) & WS_MAXIMIZE) == 0) lastNormal = Location;
       }
     }
     void HouseMouseLeave(object sender, EventArgs e) {
@@ -236,7 +236,7 @@ namespace FenveBex {
       }
       // The 64–124 band is the account strip. It scrolls only when focused or in test mode, but it
       // consumes the wheel either way.
-      if (!compact && point.Y >= 64f && point.Y < 124f) {
+      if (!compact && point.Y >= Header && point.Y < Header + FlowHeight) {
         if (test || ContainsFocus) ScrollAccounts(-e.Delta);
         return;
       }

@@ -263,8 +263,8 @@ namespace FenveBex
     // Only samples from tick 3 onward count toward the steady peak.
     if(qaTicks>=3)qaSteadyMaxMemory=Math.Max(qaSteadyMaxMemory,counters.WorkingSet);
     qaMemorySamples.Add(new{tick=qaTicks,bytes=counters.WorkingSet,warm=qaTicks>=3});
-    // Full mode runs until Pad ticks; otherwise it stops after tick 3.
-    if(qaTicks<(qaFull?Pad:3))return;
+    // Full mode runs until 12 ticks; otherwise it stops after tick 3.
+    if(qaTicks<(qaFull?12:3))return;
     qaTimer.Stop();
     var final=Memory232ReadCounters();
     // This is a share of the whole machine, e.g. 400 ms of CPU over 10,000 ms on 4 cores gives 1%.

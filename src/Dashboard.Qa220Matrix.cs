@@ -71,12 +71,12 @@ namespace FenveBex
                 // 289 samples 300 s apart span 288 × 300 = 86400 s, exactly 24 h with both ends
                 // included.
                 for (int i = 0; i < 289; i++)
-                    gpuHistory.Add(new Dictionary<string, object> { { "t", Now - (288 - i) * 300 }, { "cpu", 20 + i % 50 }, { "ram", SlimMachineHeight + i % 20 }, { "gpu", 25 + i % FlowHeight }, { "gpu_c", 45 + i % 20 }, { "vram_used_gb", 50 + i % SlimMachineHeight }, { "vram_total_gb", 95.8 } });
+                    gpuHistory.Add(new Dictionary<string, object> { { "t", Now - (288 - i) * 300 }, { "cpu", 20 + i % 50 }, { "ram", 40 + i % 20 }, { "gpu", 25 + i % 60 }, { "gpu_c", 45 + i % 20 }, { "vram_used_gb", 50 + i % 40 }, { "vram_total_gb", 95.8 } });
                 gpu.Data["history_24h"] = gpuHistory;
                 var gpuShortHistory = new List<object>();
                 // 181 samples 10 s apart span 180 × 10 = 1800 s, or 30 minutes.
                 for (int i = 0; i < 181; i++)
-                    gpuShortHistory.Add(new Dictionary<string, object> { { "t", Now - (180 - i) * 10 }, { "cpu", i % 100 }, { "ram", SlimMachineHeight + i % 20 }, { "gpu", i % 80 }, { "gpu_c", SlimMachineHeight + i % 20 }, { "vram_used_gb", SlimMachineHeight + i % 50 }, { "vram_total_gb", 95.8 } });
+                    gpuShortHistory.Add(new Dictionary<string, object> { { "t", Now - (180 - i) * 10 }, { "cpu", i % 100 }, { "ram", 40 + i % 20 }, { "gpu", i % 80 }, { "gpu_c", 40 + i % 20 }, { "vram_used_gb", 40 + i % 50 }, { "vram_total_gb", 95.8 } });
                 gpu.Data["history_30m"] = gpuShortHistory;
                 machines.Clear();
                 foreach (Machine old in oldMachines)
@@ -150,7 +150,7 @@ namespace FenveBex
                 // Native dispositions are preserved while the WinForms side receives
                 // manual resize still, full drag/double-click, monitor limits and
                 // active DPI suggested geometry.
-                Check220("native_resize_style", (GetWindowLong(Handle, -16) & 0x40000) != 0 && (GetWindowLong(Handle, -16) & MaximizeBoxStyle) != 0);
+                Check220("native_resize_style", (GetWindowLong(Handle, GWL_STYLE) & 0x40000) != 0 && (GetWindowLong(Handle, GWL_STYLE) & MaximizeBoxStyle) != 0);
                 // Probes sit 1 px inside each corner and at y = 100 on each side. They expect
                 // 13/14/16/17 for the corners and 10/11 for the left and right edges.
                 Check220("native_resize_edges_and_corners", ResizeHit(new Point(1, 1)) == 13
@@ -173,16 +173,16 @@ namespace FenveBex
                 }
                 finally { Marshal.FreeHGlobal(minMaxMemory); }
                 var beforeResize = ClientSize;
-                // The outer size grows by 90 and SlimMachineHeight. The client area must grow by
+                // The outer size grows by 90 and 40. The client area must grow by
                 // exactly the same amounts.
-                Size = new Size(beforeResize.Width + 90, beforeResize.Height + SlimMachineHeight);
-                Check220("resize_changes_client_area", ClientSize.Width == beforeResize.Width + 90 && ClientSize.Height == beforeResize.Height + SlimMachineHeight);
+                Size = new Size(beforeResize.Width + 90, beforeResize.Height + 40);
+                Check220("resize_changes_client_area", ClientSize.Width == beforeResize.Width + 90 && ClientSize.Height == beforeResize.Height + 40);
                 Point captionPoint = PointToScreen(new Point(200, 22));
                 // WM_NCHITTEST packs screen Y into the high 16 bits and X into the low 16 bits.
                 // Masking keeps negative coordinates on monitors left of or above the primary
                 // within their 16-bit field.
                 IntPtr captionLParam = new IntPtr(((captionPoint.Y & 0xffff) << 16) | (captionPoint.X & 0xffff));
-                Message captionMessage = Message.Create(Handle, 0x84, IntPtr.Zero, captionLParam);
+                Message captionMessage = Message.Create(Handle, WM_NCHITTEST, IntPtr.Zero, captionLParam);
                 WndProc(ref captionMessage);
                 // A result of 2 (HTCAPTION) hands dragging and double-click maximizing to Windows
                 // instead of handling them in client code.
@@ -208,7 +208,7 @@ namespace FenveBex
                     && Bounds == Screen.FromHandle(Handle).WorkingArea && lastNormal == beforeDashboardDesktop);
                 Rectangle dashboardRect = Bounds;
                 // SC_MOVE while the dashboard fills the monitor must leave the bounds unchanged.
-                SendMessage(Handle, 0x0112, new IntPtr(0xf010), IntPtr.Zero); // SC_MOVE
+                SendMessage(Handle, WM_SYSCOMMAND, new IntPtr(0xf010), IntPtr.Zero); // SC_MOVE
                 Check220("dashboard_native_move_command_stays_in_monitor", Bounds == dashboardRect);
                 // 7 minimizes without activation. Iconic is read at once, before 4 restores the
                 // window, again without activation.
@@ -243,7 +243,7 @@ namespace FenveBex
                     // wParam carries the Y DPI in the high word and the X DPI in the low word. 144
                     // is 1.5 × 96, so the handler is expected to set scale to 1.5f and apply the
                     // suggested 1200×700 rectangle as given.
-                    var dpiMessage = Message.Create(Handle, 0x2E0, new IntPtr((144 << 16) | 144), dpiRect);
+                    var dpiMessage = Message.Create(Handle, WM_DPICHANGED, new IntPtr((144 << 16) | 144), dpiRect);
                     WndProc(ref dpiMessage);
                     Check220("native_per_monitor_dpi_uses_suggested_bounds", scale == 1.5f && Bounds.Width == 1200 && Bounds.Height == 700);
                 }
@@ -274,7 +274,7 @@ namespace FenveBex
                 // 26.3/185.4 rounds to "26/185 GB". A missing used value gives "—" whatever the
                 // total is.
                 Check220("short_ram_vram_units", ShortMemory(26.3, 185.4) == "26/185 GB"
-                    && ShortMemory(93.3, 95.8) == "93/96 GB" && ShortMemory(null, SummaryGroupStep) == "—");
+                    && ShortMemory(93.3, 95.8) == "93/96 GB" && ShortMemory(null, 32) == "—");
                 Check220("claude_all_limited_and_codex_route", ClaudeWarning().Contains("Claude")
                     && ClaudeWarning().Contains("Codex") && ClaudeWarning().Contains(ResetText(Get(Get(dashboardData, "claude"), "reset_epoch"))));
                 queueFilter = "quota"; queueEngine = "all";
@@ -315,9 +315,9 @@ namespace FenveBex
                     // Three samples 300 s apart, with the middle one missing. No segment may be
                     // drawn, and gaps must be counted on the first two series.
                     gpu.Data["history_24h"] = new object[] {
-                        new Dictionary<string, object> { { "t", Now - 600 }, { "gpu", 20 }, { "gpu_c", 50 }, { "vram_used_gb", SlimMachineHeight } },
+                        new Dictionary<string, object> { { "t", Now - 600 }, { "gpu", 20 }, { "gpu_c", 50 }, { "vram_used_gb", 40 } },
                         new Dictionary<string, object> { { "t", Now - 300 }, { "gpu", double.NaN }, { "gpu_c", null }, { "vram_used_gb", null } },
-                        new Dictionary<string, object> { { "t", Now }, { "gpu", SlimMachineHeight }, { "gpu_c", FlowHeight }, { "vram_used_gb", 50 } }
+                        new Dictionary<string, object> { { "t", Now }, { "gpu", 40 }, { "gpu_c", 60 }, { "vram_used_gb", 50 } }
                     };
                     CapturePanel("220-gpu-lacuna");
                     Check220("history_nan_and_null_break_lines", renderedHistorySegments[0] == 0 && renderedHistoryGaps[0] > 0

@@ -121,7 +121,7 @@ namespace FenveBex {
     /// the strip as its Grid places them. The strip button is drawn only in the legacy layout, the
     /// only one with a strip mode.
     /// </summary>
-    void DrawChrome(Graphics g){BrandIcon.DrawHeader(g,brandHeader,18,20);Label(g,"GeControl",title,ink,54,21,100);var kinds=new List<string>{"pin","minimize","maximize","hide"};if(qaLegacyLayout)kinds.Insert(1,"compact");float x=LW-12-kinds.Count*36+6,top=compact?(LH-30)/2:17;
+    void DrawChrome(Graphics g){BrandIcon.DrawHeader(g,brandHeader,18,20);Label(g,"GeControl",title,ink,54,21,100);var kinds=new List<string>{"pin","minimize","maximize","hide"};if(qaLegacyLayout)kinds.Insert(1,"compact");float x=LW-Pad-kinds.Count*36+6,top=compact?(LH-30)/2:17;
         foreach(string kind in kinds){var bind=new RectangleF(x,top,30,30);bool active=kind=="pin"&&pinned;Color tone=SettingsAccent;if(active||hoveredChrome==kind)Fill(g,bind,Color.FromArgb(active?40:21,tone),7);ChromeIcon(g,kind,bind.X+15,bind.Y+15,active?tone:ink);
             hits.Add(new Hit{Bounds=bind,Kind=kind});tips.Add(new TipHit{Bounds=bind,Text=kind=="pin"?T("Sempre no topo","Always on top","常に手前に表示"):kind=="compact"?T("Faixa ou painel","Strip or panel","コンパクト / パネル"):kind=="minimize"?T("Minimizar","Minimize","最小化"):kind=="maximize"?T("Maximizar","Maximize","最大化"):T("Ocultar","Hide","隠す")});x+=36;}}
     /// <summary>
@@ -132,7 +132,7 @@ namespace FenveBex {
     /// The early return skips repaints while the pointer stays on the same item. Only rail hits and
     /// hits above y 64 are repainted, each inflated by 4 and scaled from layout units to pixels.
     /// </summary>
-    void TrackChrome(PointF point){var hit=hits.FindLast(h=>h.Bounds.Contains(point)&&(h.Kind.StartsWith("rail:",StringComparison.Ordinal)||h.Kind=="pin"||h.Kind=="minimize"||h.Kind=="maximize"||h.Kind=="compact"||h.Kind=="hide"));string next=hit==null?"":hit.Kind;if(next==hoveredChrome)return;hoveredChrome=next;foreach(var item in hits){if(!item.Kind.StartsWith("rail:",StringComparison.Ordinal)&&item.Bounds.Y>=64)continue;var b=RectangleF.Inflate(item.Bounds,4,4);Invalidate(Rectangle.Ceiling(new RectangleF(b.X*scale,b.Y*scale,b.Width*scale,b.Height*scale)));}}
+    void TrackChrome(PointF point){var hit=hits.FindLast(h=>h.Bounds.Contains(point)&&(h.Kind.StartsWith("rail:",StringComparison.Ordinal)||h.Kind=="pin"||h.Kind=="minimize"||h.Kind=="maximize"||h.Kind=="compact"||h.Kind=="hide"));string next=hit==null?"":hit.Kind;if(next==hoveredChrome)return;hoveredChrome=next;foreach(var item in hits){if(!item.Kind.StartsWith("rail:",StringComparison.Ordinal)&&item.Bounds.Y>=Header)continue;var b=RectangleF.Inflate(item.Bounds,4,4);Invalidate(Rectangle.Ceiling(new RectangleF(b.X*scale,b.Y*scale,b.Width*scale,b.Height*scale)));}}
     /// <summary>
     /// Icons are drawn around (x,y) within about ±8 units. Save/Restore undoes the translation and
     /// the pin's rotation, and unknown kinds draw an X.
@@ -150,7 +150,7 @@ namespace FenveBex {
             case "compact":g.DrawRectangle(pen,-7,-5,14,10);g.DrawLine(pen,-4,compact?-1:2,4,compact?-1:2);break;case "minimize":g.DrawLine(pen,-6,3,6,3);break;
             // The stacked-window glyph shows while fullscreen or maximized, and a single square
             // otherwise.
-            case "maximize":if(dashboardFullscreen||WindowState==FormWindowState.Maximized){g.DrawLines(pen,new[]{new Point(-3,-4),new Point(-3,-7),new Point(7,-7),new Point(7,3),new Point(4,3)});g.DrawRectangle(pen,-7,-3,10,10);}else g.DrawRectangle(pen,-6,-6,Pad,Pad);break;
+            case "maximize":if(dashboardFullscreen||WindowState==FormWindowState.Maximized){g.DrawLines(pen,new[]{new Point(-3,-4),new Point(-3,-7),new Point(7,-7),new Point(7,3),new Point(4,3)});g.DrawRectangle(pen,-7,-3,10,10);}else g.DrawRectangle(pen,-6,-6,12,12);break;
             default:g.DrawLine(pen,-5,-5,5,5);g.DrawLine(pen,-5,5,5,-5);break;}}
         g.Restore(save);
     }

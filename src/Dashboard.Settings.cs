@@ -148,9 +148,9 @@ namespace FenveBex {
             // cut to the viewport.
             g.Restore(saved);
             if (settingsScrollMax > 0) {
-                // Thumb length is track² / (track + max), at least OsIconSize and at most the
+                // Thumb length is track² / (track + max), at least 16 and at most the
                 // track. For example, 380² / 443 ≈ 326.
-                float track = settingsViewport.Height, thumb = Math.Min(track, Math.Max(OsIconSize, track * track / (track + settingsScrollMax)));
+                float track = settingsViewport.Height, thumb = Math.Min(track, Math.Max(16, track * track / (track + settingsScrollMax)));
                 // Maps scroll 0..max onto 0..(track − thumb), so the thumb ends flush with the
                 // bottom at max.
                 Fill(g, new RectangleF(settingsViewport.Right - 3, settingsViewport.Y + settingsScroll * (track - thumb) / settingsScrollMax, 3, thumb), SettingsTrack, 2);
@@ -364,7 +364,7 @@ namespace FenveBex {
             Color stateColor = updateStatus == UpdateStatus.Error ? amber : SettingsAccent;
             HouseFrame(g, banner, Color.FromArgb(24, stateColor), Color.FromArgb(90, stateColor), 6);
             // The action takes at most 52% of the banner, so the status text keeps room.
-            float actionWidth = action.Length > 0 ? Math.Min(banner.Width * 0.52f, g.MeasureString(action, small).Width + OsIconSize) : 0f;
+            float actionWidth = action.Length > 0 ? Math.Min(banner.Width * 0.52f, g.MeasureString(action, small).Width + 16) : 0f;
             float textY = banner.Y + (house ? 7 : 1);
             LabelVar(g, text, small, ink, banner.X + 9, textY, Math.Max(1f, banner.Width - actionWidth - 18));
             if (actionWidth > 0f) {

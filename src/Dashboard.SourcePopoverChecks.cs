@@ -106,7 +106,7 @@ internal sealed partial class Dashboard : Form {
             && !OwnsWindow(GetForegroundWindow());
         // foregroundPass is reported in the JSON but does not decide the pass result.
         var passed = ExitCode == 0 && qa232MemoryPass && geometryPass && focusNegativePass
-            && ShowWithoutActivation && qa232MemoryProcessId == qaProcessId && qa232MemoryHash.Length == Header;
+            && ShowWithoutActivation && qa232MemoryProcessId == qaProcessId && qa232MemoryHash.Length == 64;
         if (!passed) ExitCode = 2;
         // UTF8Encoding(false) writes the report without a byte-order mark.
         File.WriteAllText(System.IO.Path.Combine(qaDirectory, "qa.json"), Program.Json.Serialize(new {

@@ -181,7 +181,7 @@ internal sealed partial class Dashboard : Form
         // The base height is 320 logical pixels, growing by the token rows when they are shown; the
         // row heights are already in device pixels. The host item is resized too, because its
         // AutoSize is off.
-        fit = delegate { int h = (int)(320 * scale); if (tokenLabel.Visible) h += tokenLabel.Height + token.Height + (int)(SlimMachineHeight * scale); p.Size = new Size(p.Width, Math.Min(h, Math.Max(190, WorkArea.Height - 24))); if (input != null && input.Items.Count > 0) input.Items[0].Size = p.Size; };
+        fit = delegate { int h = (int)(320 * scale); if (tokenLabel.Visible) h += tokenLabel.Height + token.Height + (int)(40 * scale); p.Size = new Size(p.Width, Math.Min(h, Math.Max(190, WorkArea.Height - 24))); if (input != null && input.Items.Count > 0) input.Items[0].Size = p.Size; };
         Action detect = null;
         // The separate token field appears only for a link that normalizes and does not already
         // end in /v1/status.

@@ -62,7 +62,7 @@ internal sealed partial class Dashboard : Form {
     }
 
     private void ShowReleaseNews(RectangleF anchor) {
-        FlowLayoutPanel panel = Popover(anchor, 390, NormalMinWindowHeight);
+        FlowLayoutPanel panel = Popover(anchor, 390, 440);
         Caption(panel, T("Novidades · ", "What's new · ", "新機能 · ") + Program.VersionString);
         try {
             object parsedDocument = Program.Json.DeserializeObject(
@@ -189,7 +189,7 @@ internal sealed partial class Dashboard : Form {
                 Size = new Size(1120, 680);
                 List<object> accounts = new List<object>();
                 for (int index = 1; index <= 10; index++) accounts.Add(Qa230Account(
-                    "Account" + index, "ok", 70, SlimMachineHeight, Now + 3600,
+                    "Account" + index, "ok", 70, 40, Now + 3600,
                     Now + 7200, null, Now, index, false, "claude"));
                 flow = new Dictionary<string, object> { { "contas", accounts } };
                 flowScroll = 0;
@@ -316,15 +316,15 @@ internal sealed partial class Dashboard : Form {
     /// <summary>
     /// This must stay in step with the y advances in DrawSummaryNavigation: a 32 group header plus
     /// a 44 summary row gives 76 per group. For example, filter "all" with only home expanded and 3
-    /// machines gives Pad + SlimMachineStep + 76 + 3 * SlimMachineStep.
+    /// machines gives Pad + SlimMachineStep + SummaryGroupStep + SlimMachineStep + 3 * SlimMachineStep.
     /// </summary>
     private int SummaryNavigationContent() {
         int height = Pad + (sourceFilter == "all" ? SlimMachineStep : 0);
         if (sourceFilter == "all" || sourceFilter == "home")
-            height += 76 + (homeCollapsed ? 0 : homeMachines.Count * SlimMachineStep);
+            height += SummaryGroupStep + SlimMachineStep + (homeCollapsed ? 0 : homeMachines.Count * SlimMachineStep);
         foreach (Source source in sources)
             if (sourceFilter == "all" || sourceFilter == source.Id)
-                height += 76 + (source.Collapsed ? 0 :
+                height += SummaryGroupStep + SlimMachineStep + (source.Collapsed ? 0 :
                     source.Machines.Count * SlimMachineStep);
         return height;
     }
@@ -346,10 +346,10 @@ internal sealed partial class Dashboard : Form {
     }
     private void DrawSummaryNavigationRow(Graphics g, RectangleF bounds, ref float y,
         string group, Color color) {
-        RectangleF row = new RectangleF(bounds.X + 6, y, bounds.Width - 12, 40);
+        RectangleF row = new RectangleF(bounds.X + 6, y, bounds.Width - 12, SlimMachineHeight);
         // y advances before the visibility test, so rows scrolled out of view still take their
         // space and later rows keep their positions.
-        y += 44;
+        y += SlimMachineStep;
         if (!row.IntersectsWith(bounds)) return;
         bool active = selected == SummarySelection(group);
         Fill(g, row, active ? Color.FromArgb(34, 65, 79) : Color.FromArgb(29, 42, 59), 6);
@@ -372,7 +372,7 @@ internal sealed partial class Dashboard : Form {
         Color color = source == null ? cyan : GroupColor(source.ColorHex);
         bool closed = source == null ? homeCollapsed : source.Collapsed;
         RectangleF header = new RectangleF(bounds.X + 6, y, bounds.Width - 12, 26);
-        y += 32;
+        y += SummaryGroupStep;
         if (header.IntersectsWith(bounds)) {
             Fill(g, header, Color.FromArgb(31, 41, 57), 5);
             LabelVar(g, (closed ? "▸ " : "▾ ") + SummaryName(group), bold, color,
@@ -388,8 +388,8 @@ internal sealed partial class Dashboard : Form {
         DrawSummaryNavigationRow(g, bounds, ref y, group, color);
         if (closed) return;
         foreach (Machine m in list) {
-            RectangleF row = new RectangleF(bounds.X + 6, y, bounds.Width - 12, 40);
-            y += 44;
+            RectangleF row = new RectangleF(bounds.X + 6, y, bounds.Width - 12, SlimMachineHeight);
+            y += SlimMachineStep;
             if (row.IntersectsWith(bounds)) DrawSlimMachine(g, m, row, bounds, color);
         }
     }

@@ -101,9 +101,9 @@ sealed partial class Dashboard:Form{
   Map(root)["level"]="detailed";
   // Only the first point should survive. The second is 90000 s old, past 24 h, and the third lies
   // 900 s in the future.
-  f["history_24h"]=new object[]{new{t=Now-300,cpu=SummaryGroupStep,ram=SlimMachineStep,gpu=76,gpu_c=61,vram_used_gb=62,vram_total_gb=96,secret="NEVER_EXPORT"},new{t=Now-90000,cpu=99},new{t=Now+900,cpu=99}};
+  f["history_24h"]=new object[]{new{t=Now-300,cpu=32,ram=44,gpu=76,gpu_c=61,vram_used_gb=62,vram_total_gb=96,secret="NEVER_EXPORT"},new{t=Now-90000,cpu=99},new{t=Now+900,cpu=99}};
   // cpu -1, ram 101 and VRAM used above total are all expected to become null.
-  f["history_30m"]=new object[]{new{t=Now-60,cpu=-1,ram=101,gpu=SlimMachineHeight,gpu_c=61,vram_used_gb=97,vram_total_gb=96}};
+  f["history_30m"]=new object[]{new{t=Now-60,cpu=-1,ram=101,gpu=40,gpu_c=61,vram_used_gb=97,vram_total_gb=96}};
   object serviceData=Arr(Get(first,"services")).First();Map(serviceData)["policy"]="on_demand";Map(serviceData)["state"]="online";Map(serviceData)["runtime_state"]="sleeping";Map(serviceData)["model"]="Modelo sintético";Map(serviceData)["occupants"]=new object[]{"Serviço sintético","private@example.test","Bearer SECRET"};
   machines=ParseFeed(source,Program.Json.Serialize(root));md=machines[0].Data;var history=Arr(Get(md,"history_24h"));var short_history=Arr(Get(md,"history_30m"));var service=Arr(Get(md,"servicos")).First();
   FeedCheck("220_public_histories_bounded_allowlist",history.Count==1&&N(Get(history[0],"gpu"),0)==76&&N(Get(history[0],"vram_used_gb"),0)==62&&!Program.Json.Serialize(md).Contains("NEVER_EXPORT"));
@@ -124,7 +124,7 @@ sealed partial class Dashboard:Form{
   // Older Windows lacks GetDpiForWindow, so the DPI falls back to the graphics context. The floor
   // of 96 keeps scaling at least 1.
   try{brandDpi=Math.Max(96,(int)GetDpiForWindow(Handle));}catch(EntryPointNotFoundException){using(var gr=CreateGraphics())brandDpi=Math.Max(96,(int)gr.DpiX);}
-  var large=BrandIcon.LoadApplication((int)Math.Round(SummaryGroupStep*brandDpi/96d));
+  var large=BrandIcon.LoadApplication((int)Math.Round(32*brandDpi/96d));
   // The new icon is assigned before the old one is disposed, so the form never holds a disposed
   // icon.
   var oldLarge=brandApplicationIcon;brandApplicationIcon=large;Icon=large;if(oldLarge!=null)oldLarge.Dispose();
@@ -199,17 +199,17 @@ sealed partial class Dashboard:Form{
   // In fullscreen, double-clicking the caption (0xA3 with HTCAPTION) returns to panel mode instead
   // of maximizing.
   if(dashboardFullscreen&&message.Msg==0xA3&&message.WParam.ToInt32()==2){SetPanelMode("panel");message.Result=IntPtr.Zero;return true;}
-  if(dashboardFullscreen&&message.Msg==0x112){
+  if(dashboardFullscreen&&message.Msg==WM_SYSCOMMAND){
    // The low four bits of SC_* commands are reserved by the system and must be masked off.
    int command=message.WParam.ToInt32()&0xFFF0;
    // SC_RESTORE leaves fullscreen, but not while minimized, so restore from the taskbar still
    // works. Move, size and maximize are swallowed.
    if(command==0xF120&&!Iconic){SetPanelMode("panel");message.Result=IntPtr.Zero;return true;}
-   if(command==0xF010||command==0xF000||command==0xF030){message.Result=IntPtr.Zero;return true;}
+   if(command==0xF010||command==0xF000||command==SC_MAXIMIZE){message.Result=IntPtr.Zero;return true;}
   }
   // Handling WM_NCCALCSIZE with 0 removes the system frame, so the client area fills the window.
   if(message.Msg==0x83){message.Result=IntPtr.Zero;return true;}
-  if(message.Msg==0x84){
+  if(message.Msg==WM_NCHITTEST){
    // Screen coordinates are signed 16-bit values. The short casts keep negative positions on
    // monitors left of or above the primary.
    long lp=message.LParam.ToInt64();Point client=PointToClient(new Point((short)(lp&0xFFFF),(short)(lp>>16&0xFFFF)));
@@ -217,7 +217,7 @@ sealed partial class Dashboard:Form{
    PointF logical=Logical(client);
    // The top 64 logical pixels act as a caption (HTCAPTION) for dragging, except over hit regions
    // other than cards.
-   if(logical.Y<64f&&!hits.Exists(x=>x.Bounds.Contains(logical)&&x.Kind!="card")){message.Result=new IntPtr(2);return true;}
+   if(logical.Y<Header&&!hits.Exists(x=>x.Bounds.Contains(logical)&&x.Kind!="card")){message.Result=new IntPtr(2);return true;}
   }
   if(message.Msg==0x24){
    var info=(NativeMinMax)Marshal.PtrToStructure(message.LParam,typeof(NativeMinMax));var screen=Screen.FromHandle(Handle);Rectangle work=screen.WorkingArea,bounds=screen.Bounds;
@@ -227,7 +227,7 @@ sealed partial class Dashboard:Form{
    info.MinTrackSize=painelOn?new NativePoint{X=(int)(360f*scale),Y=(int)(260f*scale)}:new NativePoint{X=(int)(PanelMinWindowWidth*scale),Y=(int)((compact?120:NormalMinWindowHeight)*scale)};
    Marshal.StructureToPtr(info,message.LParam,false);message.Result=IntPtr.Zero;return true;
   }
-  if(message.Msg==0x2E0){
+  if(message.Msg==WM_DPICHANGED){
    // WM_DPICHANGED: the low word of wParam is the new DPI. 144 DPI gives a scale of 1.5, and the
    // result is never below 1.
    float old=scale;scale=Math.Max(1f,(message.WParam.ToInt32()&0xFFFF)/96f);
@@ -243,7 +243,7 @@ sealed partial class Dashboard:Form{
    RefreshBrandDpi();RoundedRegion();Invalidate();message.Result=IntPtr.Zero;return true;
   }
   // WM_EXITSIZEMOVE: saves once the user finishes a drag or resize.
-  if(message.Msg==0x232){RememberMonitor();SaveSettings();}
+  if(message.Msg==WM_EXITSIZEMOVE){RememberMonitor();SaveSettings();}
   return false;
  }
  string MonitorKey{get{return Screen.FromPoint(Location).DeviceName;}}
@@ -261,7 +261,7 @@ sealed partial class Dashboard:Form{
  /// Width is clamped to [PanelMinWindowWidth, 2600] and height to [440, 1800]. A missing value
  /// keeps the current size.
  /// </summary>
- Size MonitorPanelSize(object layout){return new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(layout,"width"),normalPanelSize.Width))),(int)Math.Max(440d,Math.Min(1800d,N(Get(layout,"height"),normalPanelSize.Height))));}
+ Size MonitorPanelSize(object layout){return new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(layout,"width"),normalPanelSize.Width))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(layout,"height"),normalPanelSize.Height))));}
  void LoadWindowSettings(object data){
   string mode=S(Get(data,"panel_mode"));
   // Strip (compact) mode exists only in the legacy layout. Elsewhere such settings are only
@@ -272,7 +272,7 @@ sealed partial class Dashboard:Form{
   monitorLayouts.Clear();
   // At most 16 monitor layouts are loaded.
   foreach(var kv in Map(Get(data,"monitor_layouts")))if(monitorLayouts.Count<16)monitorLayouts[kv.Key]=kv.Value;
-  normalPanelSize=new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(data,"panel_width"),1120))),(int)Math.Max(440d,Math.Min(1800d,N(Get(data,"panel_height"),680))));
+  normalPanelSize=new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(data,"panel_width"),1120))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(data,"panel_height"),680))));
  }
  void AddWindowSettings(Dictionary<string,object> data){data["panel_mode"]=compact?"strip":panelMode;data["panel_width"]=normalPanelSize.Width;data["panel_height"]=normalPanelSize.Height;data["monitor_layouts"]=monitorLayouts;}
  Task BeginShownLoad(Func<Task> firstFetch){ResizeDashboard();return firstFetch();}

@@ -57,7 +57,7 @@ namespace FenveBex
                 // so the taskbar area is left uncovered.
                 Rectangle area = Screen.FromHandle(Handle).WorkingArea;
                 SetWindowPos(Handle, IntPtr.Zero, area.X, area.Y, area.Width,
-                             area.Height, 0x0014);
+                             area.Height, SWP_NOZORDER | SWP_NOACTIVATE);
             }
             else
             {
@@ -225,16 +225,16 @@ namespace FenveBex
             navBounds = new RectangleF(Pad, 164, navWanted, Math.Max(80, LH - 164 - Pad));
             DrawNavigation(g, navBounds);
 
-            float detailWidth = LW - navBounds.Right - OsIconSize - 12;
+            float detailWidth = LW - navBounds.Right - 16 - Pad;
             // The work column sits beside the detail only when the detail has at least 950 px. It
             // takes 34% of that width, clamped to 330..460; for example, 1100 px gives 374.
             bool splitWork = detailWidth >= 950;
             float workWanted = splitWork ? Math.Max(330f, Math.Min(460f, detailWidth * 0.34f)) : 0f;
-            detailBounds = new RectangleF(navBounds.Right + OsIconSize, navBounds.Y,
-                detailWidth - (splitWork ? workWanted + OsIconSize : 0), navBounds.Height);
+            detailBounds = new RectangleF(navBounds.Right + 16, navBounds.Y,
+                detailWidth - (splitWork ? workWanted + 16 : 0), navBounds.Height);
             // Without a split, the work view takes over the detail area while focused and is empty
             // otherwise.
-            workBounds = splitWork ? new RectangleF(detailBounds.Right + OsIconSize, navBounds.Y, workWanted,
+            workBounds = splitWork ? new RectangleF(detailBounds.Right + 16, navBounds.Y, workWanted,
                 navBounds.Height) : workFocused ? detailBounds : RectangleF.Empty;
             if (machines.Count > 0 || GroupSummarySelected)
             {
@@ -418,8 +418,8 @@ namespace FenveBex
                 CenterLabel(g, T("Filtrar", "Filter", "絞り込み") + " ▾ · " + rows.Count, small, cyan, filter);
                 hits.Add(new Hit { Bounds = filter, Kind = "work-filter" });
             }
-            RectangleF body = new RectangleF(b.X + 8, b.Y + 80, b.Width - OsIconSize,
-                                             Math.Max(OsIconSize, b.Height - 88));
+            RectangleF body = new RectangleF(b.X + 8, b.Y + 80, b.Width - 16,
+                                             Math.Max(16, b.Height - 88));
             // Row pitch per view. Each card is drawn 7 px shorter than this, which leaves the gap
             // between cards.
             int h = workView == "queue" ? 86 : (workView == "history" ? 84 : 72);
@@ -429,7 +429,7 @@ namespace FenveBex
             if (rows.Count == 0)
                 LabelVar(g, dashboardData == null ? T("Aguardando telemetria…", "Waiting for telemetry…", "情報を待機中…")
                          : T("Nenhum registro neste filtro", "No entries for this filter", "この条件の記録はありません"),
-                         normal, muted, body.X + 8, body.Y + 12, body.Width - OsIconSize);
+                         normal, muted, body.X + 8, body.Y + 12, body.Width - 16);
             else
             {
                 hits.Add(new Hit { Bounds = body, Kind = "work-body" });

@@ -122,7 +122,7 @@ namespace FenveBex
         }
         protected override bool ShowWithoutActivation { get { return true; } }
         protected override Size SizeFromClientSize(Size clientSize) { return clientSize; }
-        internal static int ExStyleFor(int style, bool button) { return button ? (style | 262144) & ~128 : (style | ToolWindow) & ~262144; }
+        internal static int ExStyleFor(int style, bool button) { return button ? (style | 262144) & ~ToolWindow : (style | ToolWindow) & ~262144; }
         protected override CreateParams CreateParams
         {
             get
@@ -230,7 +230,7 @@ namespace FenveBex
             // lastNormal records only user-visible normal positions. Minimized, fullscreen,
             // programmatic or pending-restore moves are skipped, as are moves while style bit
             // 0x01000000 is set.
-            lastNormal = Location; LocationChanged += delegate { if (!Iconic && WindowState == FormWindowState.Normal && !dashboardFullscreen && !changingBounds && !nativeRestorePending && !nativeRestoreApplying) { if (!IsHandleCreated || (GetWindowLong(Handle, -16) & 0x01000000) == 0) lastNormal = Location; } };
+            lastNormal = Location; LocationChanged += delegate { if (!Iconic && WindowState == FormWindowState.Normal && !dashboardFullscreen && !changingBounds && !nativeRestorePending && !nativeRestoreApplying) { if (!IsHandleCreated || (GetWindowLong(Handle, GWL_STYLE) & WS_MAXIMIZE) == 0) lastNormal = Location; } };
             ApplyRefreshInterval(); refresh.Tick += RefreshTick; stopTimer.Interval = 1000; stopTimer.Tick += StopTimerTick; flowAnimation.Tick += delegate { AdvanceAccountScroll(); };
             Shown += DashboardShown;
             if (!test) {
@@ -253,7 +253,7 @@ namespace FenveBex
                 // scroll has only a lower bound.
                 if (ShowHouse && houseViewport.Contains(point)) { houseScroll = Math.Max(0, Math.Min(houseScrollMax, houseScroll - e.Delta / 2)); Invalidate(); return; }
                 if (!workBounds.IsEmpty && workBounds.Contains(point)) { workScroll = Math.Max(0, workScroll - e.Delta / 2); Invalidate(); return; }
-                if (!compact && point.Y >= 64 && point.Y < 124) { if (test || ContainsFocus) ScrollAccounts(-e.Delta); return; }
+                if (!compact && point.Y >= Header && point.Y < Header + FlowHeight) { if (test || ContainsFocus) ScrollAccounts(-e.Delta); return; }
                 if (!compact && point.X < navBounds.Right && point.Y >= 164) { navScroll = Math.Max(0, Math.Min(Math.Max(0, NavigationContent() - (int)navBounds.Height), navScroll - e.Delta / 2)); Invalidate(); return; }
                 // Walking backwards lets the most recently added hit area win where areas overlap.
                 for (int index = hits.Count - 1; index >= 0; index--)
