@@ -162,15 +162,15 @@ namespace FenveBex
                 }
                 catch (WebException erro)
                 {
-                    HttpWebResponse resposta2 =
+                    HttpWebResponse respostaErro =
                         erro.Response as HttpWebResponse;
-                    using (resposta2)
+                    using (respostaErro)
                     {
                         // 416 on a resumed request means the saved offset is at or past the
                         // server's end. Emptying the partial file makes the next attempt start
                         // from zero.
-                        if (resposta2 != null && inicio > 0 &&
-                            resposta2.StatusCode ==
+                        if (respostaErro != null && inicio > 0 &&
+                            respostaErro.StatusCode ==
                             HttpStatusCode.RequestedRangeNotSatisfiable)
                             RecrearParcial(parcial);
                     }
@@ -229,7 +229,7 @@ namespace FenveBex
                         Stopwatch tempo = Stopwatch.StartNew();
                         long atual = inicio;
                         // Starting at -100 makes the first chunk report progress at once.
-                        long ultimoDecimo = -100;
+                        long ultimoRelatorioMs = -100;
                         while (true)
                         {
                             // Restarting the countdown before each read makes prazoMs an
@@ -247,10 +247,10 @@ namespace FenveBex
                             await arquivo.WriteAsync(
                                 dados, 0, lido, cancelar)
                                 .ConfigureAwait(false);
-                            if (tempo.ElapsedMilliseconds - ultimoDecimo >= 100 ||
+                            if (tempo.ElapsedMilliseconds - ultimoRelatorioMs >= 100 ||
                                 atual == tamanho)
                             {
-                                ultimoDecimo = tempo.ElapsedMilliseconds;
+                                ultimoRelatorioMs = tempo.ElapsedMilliseconds;
                                 medicao.Report(new AtualizacaoMedicao(
                                     EtapaTransferencia.Baixando, atual, tamanho,
                                     (atual - inicio) /

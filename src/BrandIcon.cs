@@ -194,9 +194,9 @@ namespace FenveBex
             var result = new Dictionary<string, object>(); bool pass = true; var frames = new List<object>();
             Directory.CreateDirectory(directory);
             string[] names = { ApplicationResource, DarkResource, LightResource };
-            for (int name = 0; name < names.Length; name++)
+            for (int index = 0; index < names.Length; index++)
             {
-                string resource = names[name];
+                string resource = names[index];
                 // The header must show reserved 0, type 1 (icon) and a count of 8.
                 byte[] ico = Bytes(resource); bool structure = ico.Length >= 6 && BitConverter.ToUInt16(ico, 0) == 0 &&
                     BitConverter.ToUInt16(ico, 2) == 1 && BitConverter.ToUInt16(ico, 4) == Sizes.Length;

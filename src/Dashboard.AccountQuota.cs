@@ -36,7 +36,7 @@ namespace FenveBex
             if (!test) throw new InvalidOperationException("QA requires isolated test mode");
             // The lists are copied into new lists because the fixtures Clear() the live ones. The
             // other fields are plain assignments that the finally block writes back.
-            var qa230Machines = new List<Machine>(machines); var qa230HomeMachines = new List<Machine>(homeMachines); var qa230Sources = new List<Source>(sources); var qa230Flow = flow; var qa230HomeFlow = homeFlow; var qa230Data = dashboardData; var qa230Filter = sourceFilter; var qa230Account = lastAccountFilter; var qa230Selected = selected; var qa230Mode = panelMode; var qa230Compact = compact; var qa230Failed = failed; var qa230Work = workFocused; var qa230Scale = scale; var qa230Bounds = Size; int qa230FlowPosition = flowScroll, qa230NavPosition = navScroll; double qa230Epoch = epoch; var qa230Url = adminUrl; var qa230Token = adminToken;
+            var qa230Machines = new List<Machine>(machines); var qa230HomeMachines = new List<Machine>(homeMachines); var qa230Sources = new List<Source>(sources); var qa230Flow = flow; var qa230HomeFlow = homeFlow; var qa230Data = dashboardData; var qa230Filter = sourceFilter; var qa230AccountFilter = lastAccountFilter; var qa230Selected = selected; var qa230Mode = panelMode; var qa230Compact = compact; var qa230Failed = failed; var qa230WorkFocused = workFocused; var qa230Scale = scale; var qa230Size = Size; int qa230FlowPosition = flowScroll, qa230NavPosition = navScroll; double qa230Epoch = epoch; var qa230Url = adminUrl; var qa230Token = adminToken;
             try
             {
                 // Any exception becomes a failed "exception_<Type>" check plus its stack trace, so
@@ -81,20 +81,20 @@ namespace FenveBex
                     // the label must say the return is unknown.
                     Check230("any_exhausted_window_without_reset_unknown",BlockingReset(missingReset)==0&&AccountBottom(missingReset)==T("volta: sem previsão","return: unknown","再開時刻不明"));
                     Check230("unmeasured_explicit_return_honest",ShowAccountReturn(unmeasuredReset)&&!AccountMeasurementFresh(unmeasuredReset)&&AccountBottom(unmeasuredReset).Contains(ResetTime(weekResetAt)));
-                    var latestFixture = Qa230Account("window-reset","desconhecido",null,null,null,fiveResetAt,null,null,null,false,"claude");
-                    Check230("unmeasured_window_reset_honest",Math.Abs(BlockingReset(latestFixture)-fiveResetAt)<0.001&&ShowAccountReturn(latestFixture));
+                    var windowResetAccount = Qa230Account("window-reset","desconhecido",null,null,null,fiveResetAt,null,null,null,false,"claude");
+                    Check230("unmeasured_window_reset_honest",Math.Abs(BlockingReset(windowResetAccount)-fiveResetAt)<0.001&&ShowAccountReturn(windowResetAccount));
                     Check230("return_duration_and_local_datetime",ReturnLabelAt(limit,resetAt).Contains(T("1d 14h","1d 14h","1日 14時間"))&&ReturnLabel(limit).Contains(ResetTime(weekResetAt)));
                     // The thread culture is swapped to use "-" as the date separator and restored
                     // in finally, so a failing call cannot leave it changed. ResetTime is expected
                     // to still contain "/".
-                    var cultures=Thread.CurrentThread.CurrentCulture; bool qaCulture=false;
+                    var originalCulture=Thread.CurrentThread.CurrentCulture; bool qaCulture=false;
                     try
                     {
-                        var dateCulture=(CultureInfo)cultures.Clone(); dateCulture.DateTimeFormat.DateSeparator="-";
+                        var dateCulture=(CultureInfo)originalCulture.Clone(); dateCulture.DateTimeFormat.DateSeparator="-";
                         Thread.CurrentThread.CurrentCulture=dateCulture;
                         qaCulture=ResetTime(weekResetAt).Contains("/")&&ReturnLabel(limit).Contains(ResetTime(weekResetAt));
                     }
-                    finally{Thread.CurrentThread.CurrentCulture=cultures;}
+                    finally{Thread.CurrentThread.CurrentCulture=originalCulture;}
                     Check230("date_format_consistent_with_os_separator_override",qaCulture);
                     // 3601 s later the label must differ with no new feed, so the countdown comes
                     // from the clock alone.
@@ -127,13 +127,13 @@ namespace FenveBex
                     Check230("chosen_order_after_home",AccountGroupId(ordered[0])=="home"&&AccountGroupId(ordered[4])==secondGroup.Id&&AccountGroupId(ordered[5])==qaGroup.Id);
                     sources.Remove(secondGroup);
                     RebuildGroups();
-                    var legacyFlow=flow;
+                    var savedFlow=flow;
                     // A flow with no source metadata must still sort into limit, fresh, codex,
                     // then reserve last. The original flow is put back right after.
                     flow=new Dictionary<string,object>{{"contas",new object[]{reserve,fresh,codex,limit}}};
                     ordered=OrderedAccounts();
                     Check230("old_fixture_without_sources_metadata",Object.ReferenceEquals(ordered[0],limit)&&Object.ReferenceEquals(ordered[1],fresh)&&Object.ReferenceEquals(ordered[2],codex)&&IsReserve(ordered[3]));
-                    flow=legacyFlow;
+                    flow=savedFlow;
                     var creditsZero=Qa230Account("credits-zero","creditos",0,0,fiveResetAt,weekResetAt,weekResetAt,resetAt,null,false,"codex");
                     Check230("credits_zero_windows_remain_usable",!AccountExhausted(creditsZero)&&!ShowAccountReturn(creditsZero)&&QuotaState(creditsZero)==T("Créditos","Credits","クレジット"));
                     Map(creditsZero)["estado"]="estourada";
@@ -155,7 +155,7 @@ namespace FenveBex
                     Map(fresh)["medido_epoch"]=resetAt;
                     Check230("quota_freshness_1200s_matches_collector",freshness);
                     Check230("unmeasured_return_has_measurement_note",AccountMeasurementNote(unmeasuredReset)==T("sem medição","not measured","未計測"));
-                    var offlineHomeFlow=homeFlow;
+                    var savedHomeFlow=homeFlow;
                     // Home holds only fresh and Harbor is marked offline, so the lowest headroom
                     // of 60 must come from fresh alone. Harbor's accounts are excluded while Error
                     // is set.
@@ -163,7 +163,7 @@ namespace FenveBex
                     qaGroup.Error="offline";
                     RebuildGroups();
                     Check230("offline_group_excluded_from_current_headroom",N(Get(flow,"menor_folga_pct"),-1)==60);
-                    homeFlow=offlineHomeFlow;
+                    homeFlow=savedHomeFlow;
                     qaGroup.Error="";
                     RebuildGroups();
                     // Schema-1 feed: "exhausted" must map to "estourada" and "not_measured" to
@@ -206,7 +206,7 @@ namespace FenveBex
                         curlSession.Endpoint="https://example.invalid/$(synthetic)`synthetic`/quote'";
                         Check230("curl_endpoint_is_shell_quoted",ShareCurl(curlSession).EndsWith(ShellQuote(curlSession.Endpoint),StringComparison.Ordinal)&&ShellQuote("a'b")=="'a'\\''b'");
                     }
-                    var scrollSize=Size;
+                    var savedSize=Size;
                     // Narrows the window so the account list can scroll. The target is capped at
                     // 500 or the maximum scroll.
                     Size=new Size((int)(740f*scale),Height);
@@ -220,7 +220,7 @@ namespace FenveBex
                     int scrollSteps=0;
                     while(flowScroll!=scrollTarget&&scrollSteps++<80) AdvanceAccountScroll();
                     Check230("smooth_scroll_converges_and_stops",scrollMoving&&flowScroll==scrollTarget&&!flowAnimation.Enabled);
-                    Size=scrollSize;
+                    Size=savedSize;
                     flowScroll=0;
                     flowTarget=0;
                     // 3 viewports × 2 scales gives 6 passes. Each pass resets epoch and the Harbor
@@ -358,7 +358,7 @@ namespace FenveBex
                 sources.Clear(); sources.AddRange(qa230Sources);
                 // flowTarget is set to the restored scroll position so no animation starts toward
                 // a QA target.
-                flow=qa230Flow; homeFlow=qa230HomeFlow; dashboardData=qa230Data; sourceFilter=qa230Filter; lastAccountFilter=qa230Account; selected=qa230Selected; panelMode=qa230Mode; compact=qa230Compact; failed=qa230Failed; epoch=qa230Epoch; workFocused=qa230Work; scale=qa230Scale; flowScroll=qa230FlowPosition; flowTarget=qa230FlowPosition; navScroll=qa230NavPosition; adminUrl=qa230Url; adminToken=qa230Token; Size=qa230Bounds;
+                flow=qa230Flow; homeFlow=qa230HomeFlow; dashboardData=qa230Data; sourceFilter=qa230Filter; lastAccountFilter=qa230AccountFilter; selected=qa230Selected; panelMode=qa230Mode; compact=qa230Compact; failed=qa230Failed; epoch=qa230Epoch; workFocused=qa230WorkFocused; scale=qa230Scale; flowScroll=qa230FlowPosition; flowTarget=qa230FlowPosition; navScroll=qa230NavPosition; adminUrl=qa230Url; adminToken=qa230Token; Size=qa230Size;
                 // Lays the dashboard out again for the restored size and scale.
                 ResizeDashboard();
                 GC.Collect();
@@ -369,7 +369,7 @@ namespace FenveBex
         // The account strip's animation steps every 15 ms toward flowTarget.
         readonly System.Windows.Forms.Timer flowAnimation = new System.Windows.Forms.Timer { Interval = 15 };
         // Repaints caused by the account clock, and the countdown bucket last painted.
-        int accountClockInvalidations; long accountClock;
+        int accountClockInvalidations; long paintedClockKey;
 
         /// <summary>
         /// Groups keep the order RebuildGroups gave them: home first, then the chosen source order.
@@ -517,8 +517,8 @@ namespace FenveBex
         void RefreshAccountClock()
         {
             long key = AccountClockKey(ReturnNow);
-            if (key == accountClock) return;
-            accountClock = key; accountClockInvalidations++; InvalidateTelemetry();
+            if (key == paintedClockKey) return;
+            paintedClockKey = key; accountClockInvalidations++; InvalidateTelemetry();
         }
     }
 }

@@ -43,8 +43,8 @@ namespace FenveBex
     Fill(g,new RectangleF(gx,clip.Y+3,3,14),groupColor,1);
     // The header text is pinned to the visible left edge, so a group scrolled partly off the left
     // still shows its name.
-    float hx=Math.Max(gx+8,clip.X+8),hr=Math.Min(gx+width-8,clip.Right);
-    if(hr>hx){string headerText=AccountGroupName(group[0])+" · "+AccountTotals(group);LabelVar(g,headerText,small,groupColor,hx,clip.Y,hr-hx);}
+    float headerLeft=Math.Max(gx+8,clip.X+8),headerRight=Math.Min(gx+width-8,clip.Right);
+    if(headerRight>headerLeft){string headerText=AccountGroupName(group[0])+" · "+AccountTotals(group);LabelVar(g,headerText,small,groupColor,headerLeft,clip.Y,headerRight-headerLeft);}
     for(int i=0;i<group.Count;i++)
     {
      object account=group[i];var r=new RectangleF(gx+i*AccountWidth,clip.Y+23,118,30);

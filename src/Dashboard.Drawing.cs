@@ -12,9 +12,9 @@ internal sealed partial class Dashboard : Form {
     void DrawDetail(Graphics g,Machine m,RectangleF bounds){ if(DrawGroupSummaryDetail(g,bounds))return; Fill(g,bounds,Color.FromArgb(24,32,46),12); hits.Add(new Hit{Bounds=bounds,Kind="card",Machine=m}); LabelVar(g,S(Get(m.Data,"nome")),title,ink,bounds.X+16,bounds.Y+10,bounds.Width-32); tips.Add(new TipHit{Bounds=new RectangleF(bounds.X+16,bounds.Y+8,bounds.Width-32,28),Text=OsTooltip(m)}); List<KeyValuePair<string,object>> items=new List<KeyValuePair<string,object>>();
         // With a source, each agent pool gets its own ring and the "shared" key is relabelled.
         // Otherwise a dictionary of agents yields Claude, Codex and a queue with no total.
-        object ag=Get(m.Data,"agentes"); if(m.Source!=null){foreach(var kv in Map(ag))items.Add(new KeyValuePair<string,object>(kv.Key=="shared"?T("Agentes","Agents","エージェント"):kv.Key,kv.Value));items.Add(new KeyValuePair<string,object>("Builds",Get(m.Data,"builds")));items.Add(new KeyValuePair<string,object>(T("Emuladores","Emulators","エミュレータ"),Get(m.Data,"emuladores")));}
-        else if(ag is Dictionary<string,object>){items.Add(new KeyValuePair<string,object>("Claude",Get(ag,"claude")));items.Add(new KeyValuePair<string,object>("Codex",Get(ag,"codex")));items.Add(new KeyValuePair<string,object>(T("Fila","Queue","待機"),new object[]{Get(m.Data,"fila"),null}));}
-        else {items.Add(new KeyValuePair<string,object>(T("Agentes","Agents","エージェント"),ag));items.Add(new KeyValuePair<string,object>("Builds",Get(m.Data,"builds")));items.Add(new KeyValuePair<string,object>("Komori",Get(m.Data,"builds_komori")));items.Add(new KeyValuePair<string,object>(T("Emuladores","Emulators","エミュレータ"),Get(m.Data,"emuladores")));}
+        object agents=Get(m.Data,"agentes"); if(m.Source!=null){foreach(var kv in Map(agents))items.Add(new KeyValuePair<string,object>(kv.Key=="shared"?T("Agentes","Agents","エージェント"):kv.Key,kv.Value));items.Add(new KeyValuePair<string,object>("Builds",Get(m.Data,"builds")));items.Add(new KeyValuePair<string,object>(T("Emuladores","Emulators","エミュレータ"),Get(m.Data,"emuladores")));}
+        else if(agents is Dictionary<string,object>){items.Add(new KeyValuePair<string,object>("Claude",Get(agents,"claude")));items.Add(new KeyValuePair<string,object>("Codex",Get(agents,"codex")));items.Add(new KeyValuePair<string,object>(T("Fila","Queue","待機"),new object[]{Get(m.Data,"fila"),null}));}
+        else {items.Add(new KeyValuePair<string,object>(T("Agentes","Agents","エージェント"),agents));items.Add(new KeyValuePair<string,object>("Builds",Get(m.Data,"builds")));items.Add(new KeyValuePair<string,object>("Komori",Get(m.Data,"builds_komori")));items.Add(new KeyValuePair<string,object>(T("Emuladores","Emulators","エミュレータ"),Get(m.Data,"emuladores")));}
         // GPU machines swap every ring for one summed slot ring. Services without slots_total are
         // skipped. Used becomes null if any counted service lacks slots_usados. Total is null when
         // no service reports slots. Example: services at 2/4 and 1/3 give 3/7.
@@ -25,16 +25,16 @@ internal sealed partial class Dashboard : Form {
         for(int i=0;i<items.Count;i++){float x=bounds.X+16+i*w;if(compact){LabelVar(g,items[i].Key+" "+Ratio(Current(m)?items[i].Value:UnknownCapacity(items[i].Value)),small,cyan,x,bounds.Y+43,w-4);}else{Ring(g,x+w/2,bounds.Y+76,Current(m)?items[i].Value:UnknownCapacity(items[i].Value),i==0?"agent":"build",i==1?purple:cyan,false);CenterLabel(g,items[i].Key,small,muted,new RectangleF(x,bounds.Y+101,w,20));}}
         // Graph height grows by 0.27 pixels per pixel above a height of 480, capped at 180.
         // Example: height 700 gives 76+220×0.27 ≈ 135.
-        float gy=compact?68:134,gr=compact?72:Math.Min(180,76+Math.Max(0,bounds.Height-480)*.27f),gw=(bounds.Width-48)/3;
-        for(int i=0;i<3;i++) DrawGraph(g,m,new RectangleF(bounds.X+16+i*(gw+8),bounds.Y+gy,gw,gr),i);
-        float row2=gy+gr+8,tabsY=row2+28;
+        float graphY=compact?68:134,graphHeight=compact?72:Math.Min(180,76+Math.Max(0,bounds.Height-480)*.27f),graphWidth=(bounds.Width-48)/3;
+        for(int i=0;i<3;i++) DrawGraph(g,m,new RectangleF(bounds.X+16+i*(graphWidth+8),bounds.Y+graphY,graphWidth,graphHeight),i);
+        float metaRowY=graphY+graphHeight+8,tabsY=metaRowY+28;
         string metric=IsGpu(m)?GpuMetaLine(m,false):"CPU "+Number(Get(m.Data,"cpu_c")," °C")+" · GPU "+Number(Get(m.Data,"gpu_c")," °C")+" · "+DiskAbsolute(m);
-        RectangleF mb=new RectangleF(bounds.X+16,bounds.Y+row2,bounds.Width-110,22);
-        LabelVar(g,metric,small,muted,mb.X,mb.Y,mb.Width); if(IsGpu(m))tips.Add(new TipHit{Bounds=mb,Text=GpuMetaLine(m,true)});
-        RectangleF gr24=new RectangleF(bounds.Right-88,bounds.Y+row2-3,72,23);Fill(g,gr24,Color.FromArgb(35,49,66),5);CenterLabel(g,graph24h?"24 h ▾":"30 min ▾",small,cyan,gr24);hits.Add(new Hit{Bounds=gr24,Kind="graph-range"});
+        RectangleF metricBounds=new RectangleF(bounds.X+16,bounds.Y+metaRowY,bounds.Width-110,22);
+        LabelVar(g,metric,small,muted,metricBounds.X,metricBounds.Y,metricBounds.Width); if(IsGpu(m))tips.Add(new TipHit{Bounds=metricBounds,Text=GpuMetaLine(m,true)});
+        RectangleF rangeButton=new RectangleF(bounds.Right-88,bounds.Y+metaRowY-3,72,23);Fill(g,rangeButton,Color.FromArgb(35,49,66),5);CenterLabel(g,graph24h?"24 h ▾":"30 min ▾",small,cyan,rangeButton);hits.Add(new Hit{Bounds=rangeButton,Kind="graph-range"});
         string[] names={"running","activities","config"}; string[] labels={T("Rodando agora","Running now","実行中"),T("Atividades","Activities","アクティビティ"),T("Configuração","Configuration","設定")};
-        float tw=(bounds.Width-32-12)/3;
-        for(int i=0;i<names.Length;i++){RectangleF b=new RectangleF(bounds.X+16+i*(tw+6),bounds.Y+tabsY,tw,30);Fill(g,b,detailTab==names[i]?Color.FromArgb(38,72,88):Color.FromArgb(32,43,59),7);CenterLabel(g,labels[i],small,detailTab==names[i]?cyan:ink,b);hits.Add(new Hit{Bounds=b,Kind="tab:"+names[i],Machine=m});}
+        float tabWidth=(bounds.Width-32-12)/3;
+        for(int i=0;i<names.Length;i++){RectangleF b=new RectangleF(bounds.X+16+i*(tabWidth+6),bounds.Y+tabsY,tabWidth,30);Fill(g,b,detailTab==names[i]?Color.FromArgb(38,72,88):Color.FromArgb(32,43,59),7);CenterLabel(g,labels[i],small,detailTab==names[i]?cyan:ink,b);hits.Add(new Hit{Bounds=b,Kind="tab:"+names[i],Machine=m});}
         // Both the running and activities tabs use the activity section. The body never drops
         // below 18 pixels.
         RectangleF body=new RectangleF(bounds.X+12,bounds.Y+tabsY+40,bounds.Width-24,Math.Max(18,bounds.Height-tabsY-52)); DrawSection(g,m,body,detailTab=="config"?"config":"activity");}

@@ -40,8 +40,8 @@ namespace FenveBex
         public async Task QaFeed210() {
             // Taken before any helper runs, so the home machines and flow can be put back both
             // mid-test and on exit.
-            var saved = machines.ToList(); var flow0 = flow;
-            string selected0 = selected; float scale0 = scale; bool compact0 = compact;
+            var savedMachines = machines.ToList(); var savedFlow = flow;
+            string savedSelected = selected; float savedScale = scale; bool savedCompact = compact;
             try {
                 byte[] plain = Encoding.UTF8.GetBytes("synthetic-only-source-secret-210");
                 var secret = FeedVault.Protect(plain);
@@ -77,7 +77,7 @@ namespace FenveBex
                 await Qa231(text211);
                 // The helpers above may have changed home state. Compact is off and the scale is 1
                 // so that later hit coordinates are predictable.
-                homeMachines.Clear(); homeMachines.AddRange(saved); homeFlow=flow0; compact=false; scale=1f;
+                homeMachines.Clear(); homeMachines.AddRange(savedMachines); homeFlow=savedFlow; compact=false; scale=1f;
                 var pasted = new LocalFeedQA(text211); try {
                 // The token travels in the URL fragment. The parsed key must be the bare URL, with
                 // no token in the query.
@@ -97,7 +97,7 @@ namespace FenveBex
                 // Later steps index sources[0], so stop here if nothing was added.
                 if(sources.Count==0) throw new InvalidDataException();
                 Source source = sources[0];
-                FeedCheck("colliding_machine_ids_namespaced",source.Machines.Count==1 && S(Get(source.Machines[0].Data,"id"))!=S(Get(saved[0].Data,"id")) && source.Machines[0].Source==source);
+                FeedCheck("colliding_machine_ids_namespaced",source.Machines.Count==1 && S(Get(source.Machines[0].Data,"id"))!=S(Get(savedMachines[0].Data,"id")) && source.Machines[0].Source==source);
                 Machine machine = source.Machines[0]; object oldData = machine.Data;
                 object remote = Program.Json.DeserializeObject(text211);
                 object first = Arr(Get(remote,"machines"))[0];
@@ -155,32 +155,32 @@ namespace FenveBex
                 FeedCheck("import_updates_metadata_without_duplicates_or_admin",source.Name=="Laboratório sync" && sources.Count==1 && source.Machines.Count==1 && source.Machines[0].Source==source && adminToken==adminBefore);
                 // Moving the new group up must not move home machines from the front of the list.
                 var secondSource=new Source{Name="Segundo",Url=pasted.Url,Token=pasted.Token}; sources.Add(secondSource); MoveGroup(secondSource,-1);
-                FeedCheck("order_home_first",sources[0]==secondSource && machines[0]==saved[0]); sources.Remove(secondSource); CapturePanel("antes-recolher");
-                var button211 = hits.Find(h=>h.Source==source && h.Action=="collapse");
+                FeedCheck("order_home_first",sources[0]==secondSource && machines[0]==savedMachines[0]); sources.Remove(secondSource); CapturePanel("antes-recolher");
+                var collapseHit = hits.Find(h=>h.Source==source && h.Action=="collapse");
                 // Presses 3 px inside the hit bounds, scaled to pixels. For example, X=100 at
                 // scale 1.5 gives 154.
-                ClickHit(button211); OnMouseUp(new MouseEventArgs(MouseButtons.Left,1,(int)((button211.Bounds.X+3)*scale),(int)((button211.Bounds.Y+3)*scale),0));
+                ClickHit(collapseHit); OnMouseUp(new MouseEventArgs(MouseButtons.Left,1,(int)((collapseHit.Bounds.X+3)*scale),(int)((collapseHit.Bounds.Y+3)*scale),0));
                 RebuildGroups(); CapturePanel("grupo-recolhido");
                 // A collapsed group still offers remove but hides rename.
                 FeedCheck("collapse",hits.Exists(h=>h.Source==source && h.Action=="remove") && !hits.Exists(h=>h.Source==source && h.Action=="rename"));
                 source.Collapsed=false; sourceFilter=source.Id; RebuildGroups();
                 FeedCheck("group_summary_filter",machines.Count==1 && machines[0].Source==source && Arr(Get(flow,"contas")).Count==1);
                 // Simulates the home feed failing. The original flag is restored afterwards.
-                bool houseFailed=failed; failed=true; RebuildGroups(); CapturePanel("grupo-live-casa-offline");
+                bool savedFailed=failed; failed=true; RebuildGroups(); CapturePanel("grupo-live-casa-offline");
                 FeedCheck("optional_counter_is_unknown",tips.Exists(t=>t.Text==T("Contador opcional oculto","Optional counter hidden","任意表示は非表示")));
                 FeedCheck("live_group_summary_independent_of_home_offline",Current(source.Machines[0]) && tips.Exists(t=>t.Text==T("Codex · 72%","Codex · 72%","Codex · 72%")));
                 // A 401 must mark only this source as expired while the home machines stay
                 // current.
-                failed=houseFailed; sourceFilter="all"; pasted.Status=401; await RefreshSources(); CapturePanel("grupo-expirado");
-                FeedCheck("expired_isolated",source.Error=="expired" && !Current(source.Machines[0]) && Current(saved[0]));
+                failed=savedFailed; sourceFilter="all"; pasted.Status=401; await RefreshSources(); CapturePanel("grupo-expirado");
+                FeedCheck("expired_isolated",source.Error=="expired" && !Current(source.Machines[0]) && Current(savedMachines[0]));
                 pasted.Status=429; await RefreshSources(); FeedCheck("rate_limit_state",source.Error=="limited");
                 // Disposing the local server makes the next refresh fail as offline.
-                pasted.Dispose(); await RefreshSources(); CapturePanel("grupo-offline"); FeedCheck("offline_isolated",SourceState(source)==T("Fonte offline","Source offline","接続できません") && Current(saved[0]));
+                pasted.Dispose(); await RefreshSources(); CapturePanel("grupo-offline"); FeedCheck("offline_isolated",SourceState(source)==T("Fonte offline","Source offline","接続できません") && Current(savedMachines[0]));
                 using(var menu = GroupMenu(source.Id,new Point((int)(12*scale),(int)(64*scale)))) {
                     ((ToolStripMenuItem)menu.Items[menu.Items.Count-1]).PerformClick();
                     if(!menu.IsDisposed) menu.Close();
                 }
-                FeedCheck("native_remove_menu",sources.Count==0 && machines.Count==saved.Count);
+                FeedCheck("native_remove_menu",sources.Count==0 && machines.Count==savedMachines.Count);
                 } finally { pasted.Dispose(); }
             } catch(Exception ex) {
                 // Records the exception type and stack trace as a failed check, so the run reports
@@ -191,7 +191,7 @@ namespace FenveBex
                 // flow, selection and layout.
                 foreach(var old in sourceMenus.ToArray()) old.Dispose();
                 if(sourcePopover!=null) { sourcePopover.Close(); sourcePopover.Dispose(); sourcePopover=null; }
-                sources.Clear(); sourceFilter="all"; machines.Clear(); machines.AddRange(saved); homeMachines.Clear(); homeMachines.AddRange(saved); flow=flow0; homeFlow=flow0; selected=selected0; scale=scale0; compact=compact0; ResizeDashboard();
+                sources.Clear(); sourceFilter="all"; machines.Clear(); machines.AddRange(savedMachines); homeMachines.Clear(); homeMachines.AddRange(savedMachines); flow=savedFlow; homeFlow=savedFlow; selected=savedSelected; scale=savedScale; compact=savedCompact; ResizeDashboard();
             }
         }
     }

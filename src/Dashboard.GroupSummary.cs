@@ -85,10 +85,10 @@ namespace FenveBex {
             string group = S(Get(wrapper, "source"));
             if (group.Length == 0 || group == "home") return MachineName(raw);
             Source remote = sources.Find(delegate(Source value) { return value.Id == group; });
-            Machine original = remote == null ? null : remote.Machines.Find(delegate(Machine machine) {
+            Machine remoteMatch = remote == null ? null : remote.Machines.Find(delegate(Machine machine) {
                 return S(Get(machine.Data, "id")) == group + ":" + raw || S(Get(machine.Data, "nome")) == raw;
             });
-            if (original != null) return S(Get(original.Data, "nome"));
+            if (remoteMatch != null) return S(Get(remoteMatch.Data, "nome"));
             return raw.Length > 0 ? raw : T("A definir", "Unassigned", "未割当");
         }
         List<SummaryActivity> SummaryActivities(List<Machine> list) {
@@ -159,7 +159,7 @@ namespace FenveBex {
             if (!GroupSummarySelected) return false;
             string group = SummaryGroup;
             List<Machine> list = SummaryMachines(group);
-            Machine summaryWheelMachine = SummaryScrollMachine(group);
+            Machine summaryScrollHolder = SummaryScrollMachine(group);
             Fill(g, bounds, Color.FromArgb(24, 32, 46), 12);
             LabelVar(g, SummaryTitle(group), title, ink, bounds.X + 16, bounds.Y + 10, bounds.Width - 32);
             int live = list.FindAll(delegate(Machine machine) { return Current(machine); }).Count;
@@ -172,8 +172,8 @@ namespace FenveBex {
             SummarySum cpu = SummaryPair(list, "cpu_nucleos_usados", "cpu_nucleos_total", true, false);
             SummarySum ram = SummaryPair(list, "ram_usada_gb", "ram_total_gb", false, false);
             SummarySum disk = SummaryPair(list, "disco_livre_gb", "disco_total_gb", false, false);
-            // gpuUtil holds the VRAM used/total sums and fills the VRAM tile at index 4.
-            SummarySum gpuUtil = SummaryPair(list, "gpu_vram_usada_gb", "gpu_vram_total_gb", false, true);
+            // The VRAM used/total sums fill the VRAM tile at index 4.
+            SummarySum vram = SummaryPair(list, "gpu_vram_usada_gb", "gpu_vram_total_gb", false, true);
             SummarySum gpu = new SummarySum(), tempSum = new SummarySum();
             double tempMax = 0;
             // Every GPU machine adds to Expected, but only current, reporting ones add to Known.
@@ -210,19 +210,19 @@ namespace FenveBex {
                 int maximum = Math.Max(0, contentHeight - (int)panelRect.Height);
                 // Scroll is kept within [0, maximum]. If the content shrank since the last paint,
                 // the panel is not left scrolled past its end.
-                summaryWheelMachine.Scroll = Math.Max(0, Math.Min(summaryWheelMachine.Scroll, maximum));
-                hits.Add(new Hit{Bounds=panelRect,Kind="activity-body",Machine=summaryWheelMachine});
+                summaryScrollHolder.Scroll = Math.Max(0, Math.Min(summaryScrollHolder.Scroll, maximum));
+                hits.Add(new Hit{Bounds=panelRect,Kind="activity-body",Machine=summaryScrollHolder});
                 // firstScrolledTip marks where the tooltips that belong to the clipped, scrolled
                 // content begin.
                 GraphicsState state = g.Save(); g.SetClip(panelRect, CombineMode.Intersect); int firstScrolledTip = tips.Count;
-                float y = panelRect.Y - summaryWheelMachine.Scroll;
-                string[] captionsScroll = SummaryMetricCaptions();
-                SummarySum[] sumsScroll = {cpu, ram, disk, gpu, gpuUtil, tempSum};
-                string[] valuesScroll = {SummaryAbsolute(cpu, ""), SummaryAbsolute(ram, " GB"), SummaryAbsolute(disk, " GB"),
-                    SummaryAbsolute(gpu, "%"), SummaryAbsolute(gpuUtil, " GB"), tempSum.Any ? DecimalNumber(tempMax) + " °C" : "—"};
+                float y = panelRect.Y - summaryScrollHolder.Scroll;
+                string[] tileCaptions = SummaryMetricCaptions();
+                SummarySum[] tileSums = {cpu, ram, disk, gpu, vram, tempSum};
+                string[] tileValues = {SummaryAbsolute(cpu, ""), SummaryAbsolute(ram, " GB"), SummaryAbsolute(disk, " GB"),
+                    SummaryAbsolute(gpu, "%"), SummaryAbsolute(vram, " GB"), tempSum.Any ? DecimalNumber(tempMax) + " °C" : "—"};
                 // Tiles align to bounds + 16, which is the panel inset plus 4. The RAM and VRAM
                 // tiles (1 and 4) are purple.
-                for (int i = 0; i < 6; i++) SummaryTile(g, new RectangleF(bounds.X + 16 + i % columns * (w + gap), y + i / columns * 66, w, 60), captionsScroll[i], valuesScroll[i], SummaryCoverage(sumsScroll[i]), i == 1 || i == 4 ? purple : cyan);
+                for (int i = 0; i < 6; i++) SummaryTile(g, new RectangleF(bounds.X + 16 + i % columns * (w + gap), y + i / columns * 66, w, 60), tileCaptions[i], tileValues[i], SummaryCoverage(tileSums[i]), i == 1 || i == 4 ? purple : cyan);
                 y += rows * 66 + 6;
                 // The sixth entry is only a legend for the partial marker. It gets no count and no
                 // tooltip.
@@ -282,7 +282,7 @@ namespace FenveBex {
                 // 300 and maximum 300 give a thumb of 150. Its offset runs from 0 to track - thumb
                 // as Scroll goes from 0 to maximum.
                 float track = panelRect.Height - 8, thumb = Math.Max(16, track * track / (track + maximum));
-                Fill(g, new RectangleF(panelRect.Right - 2, panelRect.Y + 4 + (track - thumb) * summaryWheelMachine.Scroll / maximum, 2, thumb), muted, 1);
+                Fill(g, new RectangleF(panelRect.Right - 2, panelRect.Y + 4 + (track - thumb) * summaryScrollHolder.Scroll / maximum, 2, thumb), muted, 1);
             }
             return true;
         }
@@ -302,7 +302,7 @@ namespace FenveBex {
                 {"gpu_c", gpu ? (object)68 : null}, {"agentes", new Dictionary<string, object> {
                     {"claude", new object[]{used, cores}}, {"codex", new object[]{1, 2}}}},
                 {"builds", new object[]{1, 2}}, {"emuladores", new object[]{0, 2}},
-                {"atividades", gpu ? (object)new object[0] : new object[]{new Dictionary<string, object>{{"nome","Synthetic compile"},{"motor","codex"},{"estado","rodando"}}}}
+                {"atividades", gpu ? new object[0] : new object[]{new Dictionary<string, object>{{"nome","Synthetic compile"},{"motor","codex"},{"estado","rodando"}}}}
             }};
         }
         /// <summary>
@@ -312,7 +312,7 @@ namespace FenveBex {
         void QaHomePollGroupScope231(Source remote, Machine selectedRemote) {
             // homeMachines is copied because the finally block clears and refills that same list.
             var originalMachines = new List<Machine>(homeMachines); var originalFlow = homeFlow; var originalDashboard = dashboardData;
-            var originalAccounts = remote.Flow; var originalSource = sourceFilter; var originalSelection = selected;
+            var originalRemoteFlow = remote.Flow; var originalSource = sourceFilter; var originalSelection = selected;
             var originalFailed = failed; var originalEpoch = epoch;
             try {
                 remote.Flow = new Dictionary<string, object> { {"contas", new object[]{new Dictionary<string, object>{{"id","remote-only"},
@@ -346,7 +346,7 @@ namespace FenveBex {
                     machines.Exists(delegate(Machine machine) { return machine.Source == remote; }) && Arr(Get(flow, "contas")).Count == 2);
             } finally {
                 homeMachines.Clear(); homeMachines.AddRange(originalMachines); homeFlow = originalFlow; dashboardData = originalDashboard;
-                remote.Flow = originalAccounts; sourceFilter = originalSource; selected = originalSelection;
+                remote.Flow = originalRemoteFlow; sourceFilter = originalSource; selected = originalSelection;
                 // Rebuilt after restoring so that the derived lists match the restored fields.
                 failed = originalFailed; epoch = originalEpoch; RebuildGroups();
             }

@@ -12,8 +12,8 @@ var originalMachines=new List<Machine>(machines);
 var originalHome=new List<Machine>(homeMachines);
 var originalSources=new List<Source>(sources);
 var originalTelemetry=new Dictionary<string,object>(summarySourceTelemetry);
-var originalScrollMachines=new Dictionary<string,Machine>(summaryScrollStates);
-string originalSourceFilter=sourceFilter,originalSelected=selected,originalOwner=lastAccountFilter,originalMode=panelMode;
+var originalScrollStates=new Dictionary<string,Machine>(summaryScrollStates);
+string originalSourceFilter=sourceFilter,originalSelected=selected,originalAccountFilter=lastAccountFilter,originalMode=panelMode;
 object originalFlow=flow,originalHomeFlow=homeFlow,originalData=dashboardData;
 bool originalFailed=failed,originalCompact=compact,originalWorkFocused=workFocused,originalHomeCollapsed=homeCollapsed;
 double originalEpoch=epoch;
@@ -68,10 +68,10 @@ remoteMachine.Data["online"]=true;
 // changed.
 InvalidateTelemetry();
 Check230("231_summary_unchanged_does_not_repaint",!InvalidateTelemetry());
-var queueBefore=summarySourceTelemetry[remote.Id];
+var telemetryBefore=summarySourceTelemetry[remote.Id];
 RememberSummaryTelemetry(remote,"{\"schema\":1,\"waiting\":[{\"title\":\"Changed synthetic queue\"}],\"dashboard\":{\"alerts\":[]}}");
 Check230("231_summary_queue_only_delta_repaints",InvalidateTelemetry());
-summarySourceTelemetry[remote.Id]=queueBefore;
+summarySourceTelemetry[remote.Id]=telemetryBefore;
 Check230("231_agents_builds_emulators_summed",SummaryCapacity(all,"agentes","claude").Used==6&&SummaryCapacity(all,"agentes","codex").Used==2&&SummaryCapacity(all,"builds","").Used==2&&SummaryCapacity(all,"emuladores","").Used==0);
 var machineId=S(Get(remoteMachine.Data,"id"));
 // The remote machine briefly shares the home machine's local name. The row must still resolve
@@ -79,16 +79,16 @@ var machineId=S(Get(remoteMachine.Data,"id"));
 remoteMachine.Data["id"]=remote.Id+":qa-home";
 Check230("231_queue_machine_identity_is_scoped_to_its_group",SummaryRowMachine(new Dictionary<string,object>{{"source",remote.Id},{"row",new Dictionary<string,object>{{"machine","qa-home"}}}})=="Remote QA");
 remoteMachine.Data["id"]=machineId;
-bool unique;var rows=SummaryGroupRows("all","queue",out unique);
+bool complete;var rows=SummaryGroupRows("all","queue",out complete);
 // Two rows come from the home queue and the remote waiting row merges last, at index 2.
-Check230("231_waiting_schema1_preserved_and_groups_merged",unique&&rows.Count==3&&S(Get(Get(rows[2],"row"),"name"))=="Synthetic queue C");
+Check230("231_waiting_schema1_preserved_and_groups_merged",complete&&rows.Count==3&&S(Get(Get(rows[2],"row"),"name"))=="Synthetic queue C");
 var activities=SummaryActivities(all);
 Check230("231_running_list_carries_machine_identity",activities.Count==2&&object.ReferenceEquals(activities[0].Machine,home)&&object.ReferenceEquals(activities[1].Machine,remoteMachine));
-var machineActivities=remoteMachine.Data["atividades"];
-bool running=true,activeSynonyms=true;
+var originalActivities=remoteMachine.Data["atividades"];
+bool stoppedStatesExcluded=true,activeSynonyms=true;
 foreach(string state in new[]{"paused","pausado","pausada","completed","concluido","concluída","queued","waiting","quota","stale","cancelled","error","offline","failed"}){
 remoteMachine.Data["atividades"]=new object[]{new Dictionary<string,object>{{"nome","Synthetic state proof"},{"estado",state}}};
-running&=SummaryActivities(all).Count==1;
+stoppedStatesExcluded&=SummaryActivities(all).Count==1;
 }
 foreach(string state in new[]{"rodando","running","active","trabalhando","building",""}){
 remoteMachine.Data["atividades"]=new object[]{new Dictionary<string,object>{{"nome","Synthetic state proof"},{"estado",state}}};
@@ -99,23 +99,23 @@ activeSynonyms&=SummaryActivities(all).Count==2;
 // The stale and paused flags and the "state" key also exclude a task, leaving only the home
 // activity.
 remoteMachine.Data["atividades"]=new object[]{new Dictionary<string,object>{{"nome","Synthetic stale"},{"stale",true}},new Dictionary<string,object>{{"nome","Synthetic paused flag"},{"paused",true}},new Dictionary<string,object>{{"nome","Synthetic state alias"},{"state","paused"}}};
-running&=SummaryActivities(all).Count==1;
-remoteMachine.Data["atividades"]=machineActivities;
-Check230("231_running_excludes_paused_finished_queued_stale",running);
+stoppedStatesExcluded&=SummaryActivities(all).Count==1;
+remoteMachine.Data["atividades"]=originalActivities;
+Check230("231_running_excludes_paused_finished_queued_stale",stoppedStatesExcluded);
 Check230("231_running_keeps_current_legacy_and_active_states",activeSynonyms);
 
 // Telemetry with no waiting list makes the remote queue unknown. Only the two home rows remain and
-// the result is not unique.
+// the result is not complete.
 RememberSummaryTelemetry(remote,"{}");
-rows=SummaryGroupRows("all","queue",out unique);
-Check230("231_absent_remote_queue_is_partial_not_zero",!unique&&rows.Count==2);
+rows=SummaryGroupRows("all","queue",out complete);
+Check230("231_absent_remote_queue_is_partial_not_zero",!complete&&rows.Count==2);
 RememberSummaryTelemetry(remote,"{\"waiting\":[],\"dashboard\":{\"alerts\":[]}}");
 
 // At the basic level, queue, waiting and alert details are dropped even when present, and they
 // must not be kept in the cache.
 RememberSummaryTelemetry(remote,"{\"version\":\"fenvebex-machines-feed/1\",\"level\":\"basic\",\"waiting\":[{\"title\":\"PRIVATE_SYNTHETIC_BASIC_DETAIL\"}],\"dashboard\":{\"queue\":[{\"name\":\"PRIVATE_SYNTHETIC_BASIC_DETAIL\"}],\"alerts\":[{\"label\":\"PRIVATE_SYNTHETIC_BASIC_DETAIL\"}]}}");
-rows=SummaryGroupRows(remote.Id,"queue",out unique);
-Check230("231_basic_summary_never_consumes_private_details",!unique&&rows.Count==0&&!Program.Json.Serialize(summarySourceTelemetry[remote.Id]).Contains("PRIVATE_SYNTHETIC_BASIC_DETAIL"));
+rows=SummaryGroupRows(remote.Id,"queue",out complete);
+Check230("231_basic_summary_never_consumes_private_details",!complete&&rows.Count==0&&!Program.Json.Serialize(summarySourceTelemetry[remote.Id]).Contains("PRIVATE_SYNTHETIC_BASIC_DETAIL"));
 var remoteMachines=new List<Machine>(remote.Machines);
 remote.Machines.Clear();
 // An empty group with only basic telemetry cannot be called idle.
@@ -149,10 +149,10 @@ CapturePanel("231-summary-"+size.Width+"-"+(int)(factor*100));
 bool fits;
 using(var measure=this.CreateGraphics())fits=SummaryFixedLabelsFit(measure,detailBounds.Width);
 Check230("231_real_viewport_and_fixed_labels_"+size.Width+"_"+(int)(factor*100),Math.Abs(LW-size.Width)>=1||Math.Abs(LH-size.Height)>=1?false:fits);
-var slim=hits.FindAll(h=>h.Kind=="select");
-bool compactRows=slim.Count>0&&slim.TrueForAll(h=>h.Bounds.Height<=SlimMachineHeight&&h.Bounds.Width>0);
+var slimHits=hits.FindAll(h=>h.Kind=="select");
+bool slimRowsFit=slimHits.Count>0&&slimHits.TrueForAll(h=>h.Bounds.Height<=SlimMachineHeight&&h.Bounds.Width>0);
 bool hasHome=hits.Exists(h=>h.Kind==SummarySelection("all"))&&hits.Exists(h=>h.Kind==SummarySelection("home"));
-Check230("231_slim_and_summary_rows_"+size.Width+"_"+(int)(factor*100),compactRows&&hasHome);
+Check230("231_slim_and_summary_rows_"+size.Width+"_"+(int)(factor*100),slimRowsFit&&hasHome);
 var homeHit=hits.Find(h=>h.Kind==SummarySelection("home"));
 if(homeHit!=null)ClickHit(homeHit);
 Check230("231_home_click_selects_summary_"+size.Width+"_"+(int)(factor*100),selected==SummarySelection("home"));
@@ -186,8 +186,8 @@ finally{
 machines.Clear();machines.AddRange(originalMachines);homeMachines.Clear();homeMachines.AddRange(originalHome);
 sources.Clear();sources.AddRange(originalSources);
 summarySourceTelemetry.Clear();foreach(var pair in originalTelemetry)summarySourceTelemetry[pair.Key]=pair.Value;
-summaryScrollStates.Clear();foreach(var pair in originalScrollMachines)summaryScrollStates[pair.Key]=pair.Value;
-sourceFilter=originalSourceFilter;selected=originalSelected;lastAccountFilter=originalOwner;panelMode=originalMode;
+summaryScrollStates.Clear();foreach(var pair in originalScrollStates)summaryScrollStates[pair.Key]=pair.Value;
+sourceFilter=originalSourceFilter;selected=originalSelected;lastAccountFilter=originalAccountFilter;panelMode=originalMode;
 flow=originalFlow;homeFlow=originalHomeFlow;dashboardData=originalData;
 failed=originalFailed;epoch=originalEpoch;compact=originalCompact;workFocused=originalWorkFocused;homeCollapsed=originalHomeCollapsed;
 navScroll=originalNavScroll;flowScroll=originalFlowScroll;scale=originalScale;

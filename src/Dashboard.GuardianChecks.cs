@@ -33,38 +33,38 @@ namespace FenveBex {
     bool gridOk=PanelMinWindowWidth==HouseMinWindowWidth;
     for(int i=0;i<widths.Length;i++) {
      ClientSize=new Size(widths[i],768); CaptureHouseQA("400-grade-"+widths[i]);
-     var row=hits.FindAll(h2=>h2.Kind=="machine");
-     float top=row.Count>0?row[0].Bounds.Y:0;
-     var first=row.FindAll(h2=>h2.Bounds.Y==top);
+     var machineCards=hits.FindAll(h2=>h2.Kind=="machine");
+     float top=machineCards.Count>0?machineCards[0].Bounds.Y:0;
+     var firstRow=machineCards.FindAll(h2=>h2.Bounds.Y==top);
      // At the i-th width the first row must hold i+1 cards, so the minimum width shows 1 and 1920
      // shows 4. Widths may differ by under 0.01, but heights must match exactly.
-     gridOk&=first.Count==i+1&&first.TrueForAll(h2=>Math.Abs(h2.Bounds.Width-first[0].Bounds.Width)<.01f&&h2.Bounds.Height==first[0].Bounds.Height&&houseViewport.Contains(h2.Bounds)); }
-    List<Hit> machines=hits.FindAll(h=>h.Kind=="machine");
-    Hit opened=hits.Find(h=>h.Id=="atlas");
-    ClickHit(opened); CapturePanel("400-grid-open");
+     gridOk&=firstRow.Count==i+1&&firstRow.TrueForAll(h2=>Math.Abs(h2.Bounds.Width-firstRow[0].Bounds.Width)<.01f&&h2.Bounds.Height==firstRow[0].Bounds.Height&&houseViewport.Contains(h2.Bounds)); }
+    List<Hit> machineHits=hits.FindAll(h=>h.Kind=="machine");
+    Hit atlasHit=hits.Find(h=>h.Id=="atlas");
+    ClickHit(atlasHit); CapturePanel("400-grid-open");
     // The Count check short-circuits before GetRange, which would throw with fewer than four
     // cards.
-    gridOk&=houseOpen=="desktop"&&machines.Count>=4&&machines.GetRange(0,4).TrueForAll(h=>h.Observation!=null);
+    gridOk&=houseOpen=="desktop"&&machineHits.Count>=4&&machineHits.GetRange(0,4).TrueForAll(h=>h.Observation!=null);
     houseOpen="";
     Check230("400_grid_four_three_two_one_equal_cards",gridOk);
     Check230("400_idle_and_working_animate_without_pointer",houseHovered.Length==0&&houseTimer.Enabled&&houseAnimated.Exists(f=>f.Id=="idle")&&houseAnimated.Exists(f=>f.Id=="working")&&!houseAnimated.Exists(f=>f.Id=="alert"));
    await Production400IdleResourceAsync();
-   var data=new Dictionary<string,object>();
-   data["id"]="qa-guardian-task"; data["name"]="QA · leitura de telemetria"; data["status"]="queued"; data["machine"]="desktop";
+   var queueTask=new Dictionary<string,object>();
+   queueTask["id"]="qa-guardian-task"; queueTask["name"]="QA · leitura de telemetria"; queueTask["status"]="queued"; queueTask["machine"]="desktop";
    var alert=new Dictionary<string,object>();
    alert["id"]="qa-guardian-alert"; alert["type"]="long_task"; alert["task_id"]="qa-guardian-task"; alert["severity"]="critical"; alert["machine"]="desktop"; alert["label"]="QA · leitura de telemetria";
-   dashboardData=new Dictionary<string,object>{{"alerts",new object[]{alert}},{"queue",new object[]{data}},{"history",new object[0]}};
+   dashboardData=new Dictionary<string,object>{{"alerts",new object[]{alert}},{"queue",new object[]{queueTask}},{"history",new object[0]}};
    NavigateHouse("alerts");
    ClientSize=new Size(HouseMinWindowWidth,768);
    CaptureHouseQA("400-guardiao-640");
    // The indexer throws if the capture made no signal for this alert.
    signal=houseSignals["home:qa-guardian-alert"];
    bool guardianOk=signal.Phase==AlertPhase.Queued&&HouseAlertTone(alert)==red;
-   Hit flight=hits.Find(h=>h.Kind=="house-alert:"+signal.Key&&houseAlertScene.Contains(h.Bounds));
-   ClickHit(flight); guardianOk&=flight!=null&&sourcePopover!=null&&sourcePopover.Visible;
+   Hit alertHit=hits.Find(h=>h.Kind=="house-alert:"+signal.Key&&houseAlertScene.Contains(h.Bounds));
+   ClickHit(alertHit); guardianOk&=alertHit!=null&&sourcePopover!=null&&sourcePopover.Visible;
    if(sourcePopover!=null) { sourcePopover.Close(); sourcePopover.Dispose(); sourcePopover=null; }
-   data["status"]="running"; data["machine"]="msi"; ClientSize=new Size(1920,768);
-   if(flight!=null) TrackHouseAlertPointer(new PointF(flight.Bounds.X,flight.Bounds.Y));
+   queueTask["status"]="running"; queueTask["machine"]="msi"; ClientSize=new Size(1920,768);
+   if(alertHit!=null) TrackHouseAlertPointer(new PointF(alertHit.Bounds.X,alertHit.Bounds.Y));
    CaptureHouseQA("400-guardiao-1920");
    guardianOk&=signal.Phase==AlertPhase.Assigned&&signal.Place=="Kumo";
    Map(dashboardData)["alerts"]=new object[0]; CapturePanel("400-guardian-continues-on-assignment");
@@ -76,7 +76,7 @@ namespace FenveBex {
    // The epoch is restored first, so only the empty queue drives the Linked phase.
    epoch=previousEpoch;Map(dashboardData)["queue"]=new object[0]; CapturePanel("400-guardian-missing-task");
    guardianOk&=signal.Phase==AlertPhase.Linked&&signal.Departed<0;
-   data["status"]="completed"; Map(dashboardData)["history"]=new object[]{data}; CaptureHouseQA("400-guardiao-resolvido");
+   queueTask["status"]="completed"; Map(dashboardData)["history"]=new object[]{queueTask}; CaptureHouseQA("400-guardiao-resolvido");
    guardianOk&=signal.Phase==AlertPhase.Resolved&&signal.Departed>=0;
    // Pruning just past Departed must drop the resolved signal.
    PruneHouseSignals(signal.Departed+1);
@@ -96,14 +96,14 @@ namespace FenveBex {
     foreach(var machine in HouseViewMachines) { previous.Add(machine,Get(machine.Data,"estado_visual")); machine.Data["estado_visual"]="idle"; }
     try {
       ClientSize=new Size(1120,768); CapturePanel("400-idle-live"); await Task.Delay(500);
-      int before=qaHouseAnimationPaints; var c1=Memory232ReadCounters(); var sw=Stopwatch.StartNew(); await Task.Delay(5000); var c2=Memory232ReadCounters();
+      int before=qaHouseAnimationPaints; var countersBefore=Memory232ReadCounters(); var clock=Stopwatch.StartNew(); await Task.Delay(5000); var countersAfter=Memory232ReadCounters();
       // CPU percent is CPU time over wall time, spread across all cores: 400 ms of CPU in 5000 ms
       // on 4 cores gives 400/5000/4*100 = 2, which already fails the budget. The Math.Max keeps
       // the divisor at least 1.
-      double cpu=(c2.CPUTime-c1.CPUTime).TotalMilliseconds/Math.Max(1,sw.Elapsed.TotalMilliseconds)/Environment.ProcessorCount*100;
+      double cpu=(countersAfter.CPUTime-countersBefore.CPUTime).TotalMilliseconds/Math.Max(1,clock.Elapsed.TotalMilliseconds)/Environment.ProcessorCount*100;
       // 500L * 1048576 bytes is a 500 MiB working-set cap.
-      int paints=qaHouseAnimationPaints-before; Check230("400_visible_idle_motion_stays_below_cpu_budget",paints>=8&&cpu<2&&c2.WorkingSet<500L*1048576);
-      File.WriteAllText(Path.Combine(qaDirectory,"400-idle-resource.json"),Program.Json.Serialize(new{version=Program.VersionString,frames=paints,machine_cpu_pct=cpu,seconds=sw.Elapsed.TotalSeconds,working_set_bytes=c2.WorkingSet}),Encoding.UTF8);
+      int paints=qaHouseAnimationPaints-before; Check230("400_visible_idle_motion_stays_below_cpu_budget",paints>=8&&cpu<2&&countersAfter.WorkingSet<500L*1048576);
+      File.WriteAllText(Path.Combine(qaDirectory,"400-idle-resource.json"),Program.Json.Serialize(new{version=Program.VersionString,frames=paints,machine_cpu_pct=cpu,seconds=clock.Elapsed.TotalSeconds,working_set_bytes=countersAfter.WorkingSet}),Encoding.UTF8);
     } finally { foreach(var item in previous) item.Key.Data["estado_visual"]=item.Value; }
   }
 

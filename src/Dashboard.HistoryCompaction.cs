@@ -38,32 +38,32 @@ namespace FenveBex
         private void QaHistoryPoint232()
         {
             var legacy = new List<object>();
-            var rows = new Dictionary<string, object>();
-            legacy.Add(rows);
+            var row = new Dictionary<string, object>();
+            legacy.Add(row);
             foreach (string key in new[] { "history_24h", "history_30m", "historico" })
             {
                 // 289 + 181 + 30 = 500 points in total, which is the count the first compaction
                 // must report.
-                int width = key == "history_24h" ? 289 : key == "history_30m" ? 181 : 30;
-                var values = new object[width];
-                for (int i = 0; i < width; i++) values[i] = key == "history_30m" ? QaHistoryDiskV4(i) : QaHistoryMap232(i);
-                rows[key] = values;
+                int pointCount = key == "history_24h" ? 289 : key == "history_30m" ? 181 : 30;
+                var values = new object[pointCount];
+                for (int i = 0; i < pointCount; i++) values[i] = key == "history_30m" ? QaHistoryDiskV4(i) : QaHistoryMap232(i);
+                row[key] = values;
             }
             // Keep the original array reference to prove compaction replaces elements without
             // swapping the array.
-            var hot = rows["history_24h"];
+            var history24hArray = row["history_24h"];
             // Capture the JSON and fingerprint before compaction so the later checks compare
             // against the uncompacted output.
             string before = Program.Json.Serialize(legacy);
             string visual = TelemetryFingerprint(VisualTelemetry(legacy));
             int converted = CompactHomeHistories(legacy);
-            var first = (HistoryPoint)((IList)rows["history_24h"])[0];
-            var second = (HistoryPoint)((IList)rows["history_24h"])[1];
+            var first = (HistoryPoint)((IList)row["history_24h"])[0];
+            var second = (HistoryPoint)((IList)row["history_24h"])[1];
             // The array must be updated in place, each point must be its own instance, and a
             // second pass must convert nothing.
-            bool compacted = converted == 500 && ReferenceEquals(hot, rows["history_24h"])
-                && ((IList)rows["history_24h"]).Count == 289 && ((IList)rows["history_30m"]).Count == 181
-                && ((IList)rows["historico"]).Count == 30 && !ReferenceEquals(first, second)
+            bool compacted = converted == 500 && ReferenceEquals(history24hArray, row["history_24h"])
+                && ((IList)row["history_24h"]).Count == 289 && ((IList)row["history_30m"]).Count == 181
+                && ((IList)row["historico"]).Count == 30 && !ReferenceEquals(first, second)
                 && CompactHomeHistories(legacy) == 0;
             Check230("232_history_compaction_preserves_arrays_counts_and_identity", compacted);
             string compactVisual = TelemetryFingerprint(VisualTelemetry(legacy));
@@ -72,7 +72,7 @@ namespace FenveBex
             bool visitedWithoutMaterialization = first.MaterializedDictionary == null && second.MaterializedDictionary == null
                 && !((IDictionary)first).Contains("__type") && first.MaterializedDictionary == null;
             Check230("232_history_compact_hash_matches_original_without_materializing", visual == compactVisual && visitedWithoutMaterialization);
-            var disk = (HistoryPoint)((IList)rows["history_30m"])[0];
+            var diskPoint = (HistoryPoint)((IList)row["history_30m"])[0];
             // Get must return each value with its original boxed type. A key stored as null
             // differs from an absent key: disk_write_bps is present but null, and disk_read_bps is
             // absent from plain points. Equals with 0 only holds for a boxed int.
@@ -80,16 +80,16 @@ namespace FenveBex
                 && Get(first, "t") is long && Get(first, "vram_total_gb") is ulong
                 && Get(first, "vram_used_gb") is float && Get(first, "gpu") == null
                 && first.MaterializedDictionary == null && !first.Contains("disk_read_bps")
-                && disk.Contains("disk_write_bps") && Get(disk, "disk_write_bps") == null
-                && Equals(Get(disk, "disk_read_bps"), 0) && Equals(Get(disk, "cpu_c"), 53.0)
-                && disk.MaterializedDictionary == null;
+                && diskPoint.Contains("disk_write_bps") && Get(diskPoint, "disk_write_bps") == null
+                && Equals(Get(diskPoint, "disk_read_bps"), 0) && Equals(Get(diskPoint, "cpu_c"), 53.0)
+                && diskPoint.MaterializedDictionary == null;
             Check230("232_history_compact_get_preserves_null_and_boxed_types", awareFields);
             Check230("232_history_serializer_preserves_full_original_json", Program.Json.Serialize(legacy) == before && TelemetryFingerprint(VisualTelemetry(legacy)) == visual);
             var unknown = QaHistoryMap232(0); unknown["future"] = 1;
             var unknownComparer = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
             foreach (var pair in QaHistoryMap232(0)) unknownComparer[pair.Key.ToUpperInvariant()] = pair.Value;
             var complex = QaHistoryMap232(0); complex["cpu"] = new object[] { 1 };
-            var customComparer = new Dictionary<string, object>(QaHistoryMap232(0), StringComparer.Ordinal);
+            var ordinalComparer = new Dictionary<string, object>(QaHistoryMap232(0), StringComparer.Ordinal);
             var originalHistory = new[] { QaHistoryMap232(0) };
             var complexRow = new Dictionary<string, object> { { "history_24h", originalHistory } };
             // An unknown key, a case-insensitive comparer or a non-scalar value makes TryCompact
@@ -97,7 +97,7 @@ namespace FenveBex
             // point keeps its original array.
             Check230("232_history_unknown_case_complex_fallback_unchanged", HistoryPoint.TryCompact(unknown) == null
                 && HistoryPoint.TryCompact(unknownComparer) == null && HistoryPoint.TryCompact(complex) == null
-                && HistoryPoint.TryCompact(customComparer) != null && CompactHomeHistories(new object[] { complexRow }) == 0
+                && HistoryPoint.TryCompact(ordinalComparer) != null && CompactHomeHistories(new object[] { complexRow }) == 0
                 && ReferenceEquals(complexRow["history_24h"], originalHistory));
             var compact = HistoryPoint.TryCompact(QaHistoryMap232(0));
             var logical = Map(compact);
@@ -148,9 +148,9 @@ namespace FenveBex
             bool visualHistoryField = true;
             // Change the first, middle and last point, then restore each. The restored hash must
             // match again, so no stale result may be reused.
-            foreach (int interior in new[] { 0, 144, 288 })
+            foreach (int index in new[] { 0, 144, 288 })
             {
-                var changed = Map(hours[interior]);
+                var changed = Map(hours[index]);
                 var old = changed["cpu"];
                 changed["cpu"] = 101;
                 visualHistoryField = visualHistoryField && TelemetryFingerprint(VisualTelemetry(dataset)) != hotBefore;
@@ -186,21 +186,21 @@ namespace FenveBex
                 reference = reference && TelemetryFingerprint(value) == ReferenceTelemetryFingerprint232(value);
             reference = reference && TelemetryFingerprint(VisualTelemetry(dataset)) == ReferenceTelemetryFingerprint232(VisualTelemetry(dataset));
             Check230("232_telemetry_history_and_scalars_match_reference_hash", reference);
-            var unknownFields = new Dictionary<string, object> {
+            var historyFields = new Dictionary<string, object> {
                 { "cpu", 12 }, { "gpu", 3 }, { "gpu_c", 41 }, { "ram", 35 },
                 { "t", 1700000000L }, { "vram_total_gb", 8 }, { "vram_used_gb", 2 } };
-            string knownOnly = TelemetryFingerprint(unknownFields);
-            bool stableWithKnownReference = knownOnly == ReferenceTelemetryFingerprint232(unknownFields);
+            string knownOnly = TelemetryFingerprint(historyFields);
+            bool stableWithKnownReference = knownOnly == ReferenceTelemetryFingerprint232(historyFields);
             // Adding an unknown key or removing a known one must still match the reference and
             // must change the hash.
-            unknownFields["unknown_visual_field"] = true;
+            historyFields["unknown_visual_field"] = true;
             stableWithKnownReference = stableWithKnownReference
-                && TelemetryFingerprint(unknownFields) == ReferenceTelemetryFingerprint232(unknownFields)
-                && TelemetryFingerprint(unknownFields) != knownOnly;
-            unknownFields.Remove("vram_total_gb");
+                && TelemetryFingerprint(historyFields) == ReferenceTelemetryFingerprint232(historyFields)
+                && TelemetryFingerprint(historyFields) != knownOnly;
+            historyFields.Remove("vram_total_gb");
             stableWithKnownReference = stableWithKnownReference
-                && TelemetryFingerprint(unknownFields) == ReferenceTelemetryFingerprint232(unknownFields)
-                && TelemetryFingerprint(unknownFields) != knownOnly;
+                && TelemetryFingerprint(historyFields) == ReferenceTelemetryFingerprint232(historyFields)
+                && TelemetryFingerprint(historyFields) != knownOnly;
             Check230("232_telemetry_history_unknown_keys_keep_reference_hash", stableWithKnownReference);
             var ordinalHistory = new Dictionary<string, object>(StringComparer.Ordinal);
             var ignoreCaseHistory = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);

@@ -11,39 +11,39 @@ namespace FenveBex {
     void DrawHistoryGraph(Graphics g, Machine m, RectangleF bounds, int index) {
       // Third graph on a non-GPU machine with no gpu_pct reading switches to the gpu_c
       // temperature, shown in °C instead of %.
-      bool gpu = IsGpu(m), zero = !gpu && index == 2 && Get(m.Data, "gpu_pct") == null;
-      // c is the key of the current value in m.Data, and d is the key inside each history sample;
-      // index must be 0 to 2.
-      string c = gpu?(new[] { "gpu_pct", "gpu_vram_usada_gb", "gpu_c" })[index]:(new[] { "cpu_pct", "ram_pct", zero ? "gpu_c" : "gpu_pct" })[index];
-      string d = gpu?(new[] { "gpu", "vram_used_gb", "gpu_c" })[index]:(new[] { "cpu", "ram", zero ? "gpu_c" : "gpu" })[index];
-      Color e = index == 0 ? cyan : index == 1 ? purple : green;
-      string h = gpu?(new[] { "GPU", "VRAM", T("Temp.", "Temp.", "温度") })[index]:(new[] { "CPU", "RAM", "GPU" })[index];
-      string o = gpu&&index==2||zero?" °C":((gpu&&index==1)?" GB":"%");
-      string p = gpu?(index==1?ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")):""):(index==1?ShortMemory(Get(m.Data,"ram_usada_gb"),Get(m.Data,"ram_total_gb")):index==0?CpuAbsolute(m):ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")));
-      Fill(g, bounds, Color.FromArgb(19, 28, 41), 8); LabelVar(g, h + " " + Number(Get(m.Data, c), o), bold, Current(m) ? e : muted, bounds.X + 8, bounds.Y + 5, bounds.Width - 16); LabelVar(g, p, small, ink, bounds.X + 8, bounds.Y + 5 + 20, bounds.Width - 16);
+      bool gpu = IsGpu(m), gpuTempFallback = !gpu && index == 2 && Get(m.Data, "gpu_pct") == null;
+      // valueKey is the key of the current value in m.Data, and sampleKey is the key inside each
+      // history sample; index must be 0 to 2.
+      string valueKey = gpu?(new[] { "gpu_pct", "gpu_vram_usada_gb", "gpu_c" })[index]:(new[] { "cpu_pct", "ram_pct", gpuTempFallback ? "gpu_c" : "gpu_pct" })[index];
+      string sampleKey = gpu?(new[] { "gpu", "vram_used_gb", "gpu_c" })[index]:(new[] { "cpu", "ram", gpuTempFallback ? "gpu_c" : "gpu" })[index];
+      Color lineColor = index == 0 ? cyan : index == 1 ? purple : green;
+      string caption = gpu?(new[] { "GPU", "VRAM", T("Temp.", "Temp.", "温度") })[index]:(new[] { "CPU", "RAM", "GPU" })[index];
+      string unit = gpu&&index==2||gpuTempFallback?" °C":((gpu&&index==1)?" GB":"%");
+      string detail = gpu?(index==1?ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")):""):(index==1?ShortMemory(Get(m.Data,"ram_usada_gb"),Get(m.Data,"ram_total_gb")):index==0?CpuAbsolute(m):ShortMemory(Get(m.Data,"gpu_vram_usada_gb"),Get(m.Data,"gpu_vram_total_gb")));
+      Fill(g, bounds, Color.FromArgb(19, 28, 41), 8); LabelVar(g, caption + " " + Number(Get(m.Data, valueKey), unit), bold, Current(m) ? lineColor : muted, bounds.X + 8, bounds.Y + 5, bounds.Width - 16); LabelVar(g, detail, small, ink, bounds.X + 8, bounds.Y + 5 + 20, bounds.Width - 16);
       // Only the 30-minute view falls back to "historico" when its own history is empty; the
       // 24-hour view never does.
-      List<object> h30 = Arr(Get(m.Data, graph24h ? "history_24h" : "history_30m")); bool sideFallback = false;
-      if (h30.Count == 0 && !graph24h) { h30 = Arr(Get(m.Data, "historico")); sideFallback = true; }
+      List<object> samples = Arr(Get(m.Data, graph24h ? "history_24h" : "history_30m")); bool sideFallback = false;
+      if (samples.Count == 0 && !graph24h) { samples = Arr(Get(m.Data, "historico")); sideFallback = true; }
       // Fallback samples store VRAM under "vram", not "vram_used_gb".
-      if (sideFallback) { if (gpu && index == 1) d = "vram"; }
+      if (sideFallback) { if (gpu && index == 1) sampleKey = "vram"; }
       RectangleF r = new RectangleF(bounds.X + 8, bounds.Y + 47, Math.Max(8, bounds.Width - 16), Math.Max(12, bounds.Height - 55));
       // The window spans 86400 s (24 h) or 1800 s (30 min) ending now. Samples further apart than
-      // minGap break the line. Segment and gap counters restart for this graph index.
-      double end = Now, start = end - (graph24h ? 86400 : 1800), minGap = HistoryGap(h30); renderedHistoryStart = start; renderedHistoryEnd = end; renderedHistorySegments[index] = 0; renderedHistoryGaps[index] = 0;
+      // breakGap break the line. Segment and gap counters restart for this graph index.
+      double end = Now, start = end - (graph24h ? 86400 : 1800), breakGap = HistoryGap(samples); renderedHistoryStart = start; renderedHistoryEnd = end; renderedHistorySegments[index] = 0; renderedHistoryGaps[index] = 0;
       // The VRAM graph scales to total GB, at least 1, and 1 when the total is missing. Every
       // other graph scales to 100 percent.
       double max = gpu && index == 1 ? Math.Max(1, N(Get(m.Data, "gpu_vram_total_gb"), 1)) : 100; bool drawn = false;
       List<PointF> points = new List<PointF>(); using (Pen guide = new Pen(Color.FromArgb(38, 52, 70), 1)) { g.DrawLine(guide, r.Left, r.Bottom, r.Right, r.Bottom); g.DrawLine(guide, r.Left, r.Y + r.Height / 2, r.Right, r.Y + r.Height / 2); }
       // lastT of 0 means no earlier sample, so the first sample never counts as a gap.
       float lastX = -1; double lastT = 0;
-      for (int i = 0; i < h30.Count; i++) {
-        object raw = Get(h30[i], d); double t = N(Get(h30[i], "t"), 0); double val = N(raw, double.NaN);
+      for (int i = 0; i < samples.Count; i++) {
+        object raw = Get(samples[i], sampleKey); double t = N(Get(samples[i], "t"), 0); double val = N(raw, double.NaN);
         // An unusable value or a time jump ends the current segment. A jump still plots this
         // sample as the start of a new segment. A bad value is skipped, but lastT moves forward so
         // the next gap is measured from it.
-        if (raw == null || double.IsNaN(val) || double.IsInfinity(val) || (lastT > 0 && t - lastT > minGap)) {
-          if (points.Count > 1) { using (Pen returnedPen = new Pen(Current(m) ? e : muted, 1.5f)) g.DrawLines(returnedPen, points.ToArray()); renderedHistorySegments[index]++; } points.Clear(); renderedHistoryGaps[index]++; lastX = -1;
+        if (raw == null || double.IsNaN(val) || double.IsInfinity(val) || (lastT > 0 && t - lastT > breakGap)) {
+          if (points.Count > 1) { using (Pen linePen = new Pen(Current(m) ? lineColor : muted, 1.5f)) g.DrawLines(linePen, points.ToArray()); renderedHistorySegments[index]++; } points.Clear(); renderedHistoryGaps[index]++; lastX = -1;
           if (raw == null || double.IsNaN(val) || double.IsInfinity(val)) { lastT = t; continue; }
         }
         // Samples older than the window are dropped, but samples without a time (t <= 0) are kept
@@ -53,13 +53,13 @@ namespace FenveBex {
         // x comes from the time fraction: in a 30-minute window, t = start + 900 lands halfway.
         // The value is clamped to 0..max. A point in the same pixel column replaces the previous
         // one.
-        float actual=r.X+((end>start&&t>0)?(float)((t-start)/(end-start)):(float)i/Math.Max(1,h30.Count-1))*r.Width;PointF pt=new PointF(actual,r.Bottom-(float)(Math.Max(0,Math.Min(max,value))/max)*r.Height);if((int)actual==(int)lastX&&points.Count>0){points[points.Count-1]=pt;}else{points.Add(pt);}lastX=actual;lastT=t;
+        float pointX=r.X+((end>start&&t>0)?(float)((t-start)/(end-start)):(float)i/Math.Max(1,samples.Count-1))*r.Width;PointF pt=new PointF(pointX,r.Bottom-(float)(Math.Max(0,Math.Min(max,value))/max)*r.Height);if((int)pointX==(int)lastX&&points.Count>0){points[points.Count-1]=pt;}else{points.Add(pt);}lastX=pointX;lastT=t;
       }
       // DrawLines needs two points, so a lone point is drawn as a 3 px dot.
-      if (points.Count > 1) { using (Pen returnedPen = new Pen(Current(m) ? e : muted, 1.5f)) g.DrawLines(returnedPen, points.ToArray()); renderedHistorySegments[index]++; } else if (points.Count == 1) using (SolidBrush dot = new SolidBrush(Current(m) ? e : muted)) g.FillEllipse(dot, points[0].X - 1.5f, points[0].Y - 1.5f, 3, 3);
+      if (points.Count > 1) { using (Pen linePen = new Pen(Current(m) ? lineColor : muted, 1.5f)) g.DrawLines(linePen, points.ToArray()); renderedHistorySegments[index]++; } else if (points.Count == 1) using (SolidBrush dot = new SolidBrush(Current(m) ? lineColor : muted)) g.FillEllipse(dot, points[0].X - 1.5f, points[0].Y - 1.5f, 3, 3);
       if (!drawn) LabelVar(g, T("Sem amostras", "No samples", "サンプルなし"), small, muted, r.X, r.Y, r.Width);
-      string raw30 = gpu && index == 1 ? VramAbsolute(m) : (!gpu && index == 1 ? RamAbsolute(m) : p);
-      tips.Add(new TipHit { Bounds = bounds, Text = h + " " + Number(Get(m.Data, c), o) + " · " + raw30 + " · " + (graph24h ? "24 h" : "30 min") + " · " + h30.Count + T(" amostras", " samples", " サンプル") });
+      string tipDetail = gpu && index == 1 ? VramAbsolute(m) : (!gpu && index == 1 ? RamAbsolute(m) : detail);
+      tips.Add(new TipHit { Bounds = bounds, Text = caption + " " + Number(Get(m.Data, valueKey), unit) + " · " + tipDetail + " · " + (graph24h ? "24 h" : "30 min") + " · " + samples.Count + T(" amostras", " samples", " サンプル") });
     }
     void OpenTaskReport(string id, RectangleF anchor) {
       // Unknown ids are ignored, and any open report is disposed first so only one stays open.
@@ -90,7 +90,7 @@ namespace FenveBex {
           // Ready means a 120-high strip, a dashboard filling the screen's working area, or a
           // non-compact panel at least 440 high.
           var load = BeginShownLoad(delegate { called = true; ready = mode=="strip"?compact&&Math.Abs(LH-120f) < 1f:mode=="dashboard"?dashboardFullscreen&&Bounds==Screen.FromHandle(Handle).WorkingArea:!compact&&!dashboardFullscreen&&LH>=440f; return response.Task; });
-          CapturePanel("220-startup-" + mode + "-network-pending"); Check220("startup_geometry_ready_before_network_" + mode, called && (bool)ready && !load.IsCompleted && ReferenceEquals(load, response.Task) && hits.Exists(hit => hit.Kind == "pin"));
+          CapturePanel("220-startup-" + mode + "-network-pending"); Check220("startup_geometry_ready_before_network_" + mode, called && ready && !load.IsCompleted && ReferenceEquals(load, response.Task) && hits.Exists(hit => hit.Kind == "pin"));
           response.SetResult(true); Check220("startup_network_gate_completes_" + mode, load.IsCompleted);
         }
       } finally { if (dashboardFullscreen) SetPanelMode("panel"); compact = oldCompact; panelMode = oldMode; dashboardFullscreen = oldFullscreen; dashboardRestore = oldRestore; changingBounds = true; try { Bounds = oldBounds; } finally { changingBounds = false; } lastNormal = oldLast; }
@@ -121,7 +121,7 @@ namespace FenveBex {
       string[] keys = { "no_heartbeat", "brake", "quota", "long_task" };
       // Backend labels stay Portuguese; titles must come from the alert type in the current UI
       // culture, while task labels must still appear in the metadata.
-      string[] locked = { "Sem pulso recente", "Freio ativo", "QA: publicar painel", "QA: verificar histórico" };
+      string[] backendLabels = { "Sem pulso recente", "Freio ativo", "QA: publicar painel", "QA: verificar histórico" };
       string[][] expected = {
         new[] { "Sem pulso recente", "Freio ativo", "Esperando cota", "Tarefa longa · mais de 8 horas" },
         new[] { "No recent heartbeat", "Brake active", "Waiting for quota", "Long task · over 8 hours" },
@@ -134,10 +134,10 @@ namespace FenveBex {
           for (int i = 0; i < keys.Length; i++) {
             // Only the last two alerts carry a task id, and only the quota alert carries a reset
             // one hour ahead.
-            var alert = new Dictionary<string, object> { ["type"]=keys[i], ["label"]=locked[i], ["machine"]="desktop", ["task_id"]=i>1?"qa"+i:null, ["reset_epoch"]=i==2?(object)(Now+3600):null };
+            var alert = new Dictionary<string, object> { ["type"]=keys[i], ["label"]=backendLabels[i], ["machine"]="desktop", ["task_id"]=i>1?"qa"+i:null, ["reset_epoch"]=i==2?(object)(Now+3600):null };
             titles &= AlertTitle(alert) == expected[Array.IndexOf(new[]{"pt","en","ja"},culture)][i];
             metadata &= AlertMetadata(alert).Contains("Atlas");
-            if (i > 1) metadata &= AlertMetadata(alert).Contains(locked[i]);
+            if (i > 1) metadata &= AlertMetadata(alert).Contains(backendLabels[i]);
             if (i == 2) metadata &= AlertMetadata(alert).Contains(ResetText(alert["reset_epoch"]));
           }
           Check220("backend_pt_alert_titles_localized_" + culture, titles && metadata);

@@ -61,8 +61,8 @@ namespace FenveBex {
     private string HouseHostname(Machine machine) {
       string hostname = SafeLabel(Get(machine.Data, "hostname"), "");
       if (hostname.Length > 0) return hostname;
-      foreach (string source in new[] { "id", "nome" }) {
-        string value = S(Get(machine.Data, source));
+      foreach (string key in new[] { "id", "nome" }) {
+        string value = S(Get(machine.Data, key));
         string token = value
           .Substring(value.LastIndexOf(':') + 1).ToUpperInvariant();
         if (token == "DESKTOP-PC0001" || token == "NEVESNOTEMSI") return token;
@@ -362,9 +362,9 @@ namespace FenveBex {
         // current machines with per-machine agent data are added, and only when the used count is
         // present.
         if (!Current(machine) || !(agents is IDictionary) || Get(agents, "shared") != null) continue;
-        List<object> v = Arr(CombinedAgents(agents));
-        if (v.Count < 2 || v[0] == null) continue;
-        sum.Used += N(v[0], 0); sum.Known++; if (v[1] != null) sum.Total += N(v[1], 0);
+        List<object> agentCounts = Arr(CombinedAgents(agents));
+        if (agentCounts.Count < 2 || agentCounts[0] == null) continue;
+        sum.Used += N(agentCounts[0], 0); sum.Known++; if (agentCounts[1] != null) sum.Total += N(agentCounts[1], 0);
       }
       // Unknown when no machine reported. The total appears only when it is above zero, for
       // example "3/8".
@@ -434,9 +434,9 @@ namespace FenveBex {
     }
     private List<object> HouseAlerts(out bool complete, bool selectedSource = true) {
       // Passing false always reads home alerts, even while a source is selected.
-      bool selected = selectedSource && HouseSourceSelected;
-      List<object> result = SummaryGroupRows(selected ? sourceFilter : "home", "alerts", out complete);
-      AddSummaryMachineAlerts(selected ? machines : homeMachines, result); return result;
+      bool fromSource = selectedSource && HouseSourceSelected;
+      List<object> result = SummaryGroupRows(fromSource ? sourceFilter : "home", "alerts", out complete);
+      AddSummaryMachineAlerts(fromSource ? machines : homeMachines, result); return result;
     }
     private void DrawHouseFilters(Graphics g, float left, float y) {
       // One width per filter; this array needs at least as many entries as HouseMachineFilters.
@@ -472,20 +472,20 @@ namespace FenveBex {
       // First pass: the total height must be known before drawing so that HouseBeginScroll can
       // clamp the scroll offset. Each row is as tall as its tallest card, and never less than 255.
       for (int i = 0; i < visible.Count; i += columns) {
-        float expanded = 255;
+        float rowHeight = 255;
         for (int col = i; col < Math.Min(visible.Count, i + columns); col++)
-          expanded = Math.Max(expanded, HouseCardHeight(visible[col], 255));
-        totalHeight += expanded + cardGap;
+          rowHeight = Math.Max(rowHeight, HouseCardHeight(visible[col], 255));
+        totalHeight += rowHeight + cardGap;
       }
       HouseBeginScroll(totalHeight, area);
       GraphicsState state = g.Save(); g.SetClip(area, CombineMode.Intersect);
       float y = area.Y - houseScroll;
-      // Second pass repeats the same row heights; y must advance by the same rowExpanded plus 12
+      // Second pass repeats the same row heights; y must advance by the same rowHeight plus 12
       // as the first pass, or the scroll range and the drawn content drift apart.
       for (int i = 0; i < visible.Count; i += columns) {
-        float rowExpanded = 255;
+        float rowHeight = 255;
         for (int col = i; col < Math.Min(visible.Count, i + columns); col++)
-          rowExpanded = Math.Max(rowExpanded, HouseCardHeight(visible[col], 255));
+          rowHeight = Math.Max(rowHeight, HouseCardHeight(visible[col], 255));
         for (int col = i; col < Math.Min(visible.Count, i + columns); col++) {
           Machine machine = visible[col];
           RectangleF card = new RectangleF(area.X + 1 + ((col - i) * (cardW + cardGap)), y + 1,
@@ -495,12 +495,12 @@ namespace FenveBex {
           // the space HouseCardHeight added to that row.
           if (houseOpen != S(Get(machine.Data, "id"))) continue;
           RectangleF details = new RectangleF(area.X + 1, y + 255 + 1, area.Width - 8,
-            rowExpanded - 255 - 2);
+            rowHeight - 255 - 2);
           if (!details.IntersectsWith(area)) continue;
           HouseFrame(g, details, HouseCard, HouseStateColor(HouseState(machine)), 8);
           DrawHouseDetails(g, machine, details, details.Y, HouseActivities(machine), area);
         }
-        y += rowExpanded + cardGap;
+        y += rowHeight + cardGap;
       }
       g.Restore(state); HouseScrollbar(g, area);
     }

@@ -76,7 +76,7 @@ namespace FenveBex
                 houseAlertPage = 0;
                 houseAlertHovered = "";
             }
-            bool activeComplete, queueComplete, history;
+            bool activeComplete, queueComplete, historyComplete;
             var activeAlerts = HouseAlerts(out activeComplete, true);
             var source = scope == "home" ? null : sources.Find(s => s.Id == scope);
             // Home follows the global Stale flag. Any other scope needs a known source that
@@ -104,14 +104,14 @@ namespace FenveBex
             // scope already returned some alerts.
             houseAlertKnown = activeComplete || (current && activeAlerts.Count > 0);
             var rows = new Dictionary<string, object>();
-            var modeled = SummaryGroupRows(scope, "history", out history);
-            foreach (var wrapper in modeled)
+            var historyRows = SummaryGroupRows(scope, "history", out historyComplete);
+            foreach (var wrapper in historyRows)
             {
                 var row = Get(wrapper, "row"); var id = S(Get(row, "id")); if (id.Length > 0) rows[id] = row;
             }
             // Queue rows are added after history rows, so for a shared id the queue entry wins.
-            var tasks = SummaryGroupRows(scope, scope == "home" ? "queue" : "alert_queue", out queueComplete);
-            foreach (var wrapper in tasks)
+            var queueRows = SummaryGroupRows(scope, scope == "home" ? "queue" : "alert_queue", out queueComplete);
+            foreach (var wrapper in queueRows)
             {
                 var task = Get(wrapper, "row"); var id = S(Get(task, "id")); if (id.Length > 0) rows[id] = task;
             }
@@ -146,7 +146,7 @@ namespace FenveBex
                         // The phase falls back to Linked only when both the queue and history
                         // lists are complete, so the task's absence from them means it is really
                         // gone.
-                        if (queueComplete && history) { signal.Phase = AlertPhase.Linked; signal.Task = null; }
+                        if (queueComplete && historyComplete) { signal.Phase = AlertPhase.Linked; signal.Task = null; }
                         // Departed is backdated by a full SignalTransition, so the prune below
                         // removes the signal at once with no fade-out.
                         if (activeComplete && now - signal.LastEvidence > 900) signal.Departed = now - SignalTransition;
@@ -217,8 +217,8 @@ namespace FenveBex
                 var signal = houseSignalOrder[index]; var offset = index - first;
                 // Cells form a 2 by 2 grid. Columns sit at 69% and 84.3% of the width, and rows at
                 // 15% and 50% of the height.
-                var x = area.X + area.Width * (.69f + offset % 2 * .153f); var y = area.Y + area.Height * (.15f + offset / 2 * .35f); var width2 = area.Width * .15f;
-                var cell = new RectangleF(x, y, width2, Math.Min(34, area.Height * .25f));
+                var x = area.X + area.Width * (.69f + offset % 2 * .153f); var y = area.Y + area.Height * (.15f + offset / 2 * .35f); var cellWidth = area.Width * .15f;
+                var cell = new RectangleF(x, y, cellWidth, Math.Min(34, area.Height * .25f));
                 DrawHouseSignal(g, area, cell, offset, signal, time, interactive);
             }
             if (houseSignalOrder.Count > 4)
@@ -281,13 +281,13 @@ namespace FenveBex
             var opacity = (int)(255 * Math.Max(0, Math.Min(1, progress))); if (opacity <= 0) return;
             // Resolved departures turn cyan whatever their severity.
             var color = departing && signal.Phase == AlertPhase.Resolved ? cyan : HouseAlertTone(signal.Row);
-            var colorX = cell.X + 13; var colorY = cell.Y + cell.Height / 2f;
-            using (var line = new Pen(Color.FromArgb(opacity / 4, color), 1) { DashStyle = DashStyle.Dot }) g.DrawLine(line, scene.X + scene.Width * .67f, scene.Y + scene.Height * .58f, colorX, colorY);
+            var markerX = cell.X + 13; var markerY = cell.Y + cell.Height / 2f;
+            using (var line = new Pen(Color.FromArgb(opacity / 4, color), 1) { DashStyle = DashStyle.Dot }) g.DrawLine(line, scene.X + scene.Width * .67f, scene.Y + scene.Height * .58f, markerX, markerY);
             // The glow alpha pulses between .07 and .23 of the opacity. The index shifts the phase
             // so the cells do not pulse together.
-            if (!HouseReduceMotion) HouseGlow(g, color, (int)(opacity * (.15 + .08 * Math.Sin(time * 5 + index))), colorX, colorY, 17, 15);
+            if (!HouseReduceMotion) HouseGlow(g, color, (int)(opacity * (.15 + .08 * Math.Sin(time * 5 + index))), markerX, markerY, 17, 15);
             HouseFrame(g, cell, Color.FromArgb(opacity / 3, color), Color.FromArgb(opacity * 2 / 3, color), 6);
-            GuardianPlate(g, Color.FromArgb(opacity, color), Color.FromArgb(opacity, ink), colorX, colorY - 5, colorX + 5, colorY, colorX, colorY + 5, colorX - 5, colorY);
+            GuardianPlate(g, Color.FromArgb(opacity, color), Color.FromArgb(opacity, ink), markerX, markerY - 5, markerX + 5, markerY, markerX, markerY + 5, markerX - 5, markerY);
             // While leaving, a cell shows its final phase instead of its place.
             var place = departing ? HouseAlertPhase(signal.Phase) : signal.Place;
             Label(g, place, small, Color.FromArgb(opacity, ink), cell.X + 22, cell.Y + (cell.Height - small.Height) / 2, cell.Width - 25);
@@ -328,29 +328,29 @@ namespace FenveBex
         }
         void QaHouseAlertSource()
         {
-            var test = new Source { Id = "qa-guardian-source", Name = "QA Guardian", Stamp = Now, Error = "" };
-            var token = new string('t', 82) + "-token";
-            var task = new Dictionary<string, object> { { "id", token }, { "status", "running" }, { "machine", "qa-worker" } };
-            var alert = new Dictionary<string, object> { { "id", "qa-assigned" }, { "type", "overload" }, { "severity", "critical" }, { "task_id", token }, { "machine", "qa-worker" } };
-            sources.Add(test); sourceFilter = test.Id; RebuildGroups();
+            var qaSource = new Source { Id = "qa-guardian-source", Name = "QA Guardian", Stamp = Now, Error = "" };
+            var taskId = new string('t', 82) + "-token";
+            var task = new Dictionary<string, object> { { "id", taskId }, { "status", "running" }, { "machine", "qa-worker" } };
+            var alert = new Dictionary<string, object> { { "id", "qa-assigned" }, { "type", "overload" }, { "severity", "critical" }, { "task_id", taskId }, { "machine", "qa-worker" } };
+            sources.Add(qaSource); sourceFilter = qaSource.Id; RebuildGroups();
             try
             {
                 // A detailed feed must yield a running, red signal keyed as sourceId:alertId and
                 // placed on the task's machine.
-                RememberSummaryTelemetry(test, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new[] { task }, alerts = new[] { alert }, history = new object[0] } }));
+                RememberSummaryTelemetry(qaSource, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new[] { task }, alerts = new[] { alert }, history = new object[0] } }));
                 PrepareHouseAlertScene(houseAlertScene);
                 HouseSignal signal;
-                var linked = houseSignals.TryGetValue(test.Id + ":qa-assigned", out signal) && signal.Phase == AlertPhase.Assigned && signal.Place == "qa-worker" && HouseAlertTone(signal.Row) == red;
+                var linked = houseSignals.TryGetValue(qaSource.Id + ":qa-assigned", out signal) && signal.Phase == AlertPhase.Assigned && signal.Place == "qa-worker" && HouseAlertTone(signal.Row) == red;
                 // A basic-only feed must drop that signal and leave the alert state unknown.
-                RememberSummaryTelemetry(test, "{\"version\":\"fenvebex-machines-feed/1\",\"level\":\"basic\"}");
+                RememberSummaryTelemetry(qaSource, "{\"version\":\"fenvebex-machines-feed/1\",\"level\":\"basic\"}");
                 PrepareHouseAlertScene(houseAlertScene);
-                linked &= !houseSignals.ContainsKey(test.Id + ":qa-assigned") && !houseAlertKnown;
-                RememberSummaryTelemetry(test, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new[] { task }, alerts = new[] { alert }, history = new object[0] } }));
+                linked &= !houseSignals.ContainsKey(qaSource.Id + ":qa-assigned") && !houseAlertKnown;
+                RememberSummaryTelemetry(qaSource, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new[] { task }, alerts = new[] { alert }, history = new object[0] } }));
                 PrepareHouseAlertScene(houseAlertScene);
                 // After the task completes and the alert leaves the feed, the signal must be gone.
-                task["status"] = "completed"; RememberSummaryTelemetry(test, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new object[0], history = new[] { task } } })); PrepareHouseAlertScene(houseAlertScene); Check230("400_guardian_external_source_keeps_scoped_lifecycle", linked && !houseSignals.ContainsKey(test.Id + ":qa-assigned"));
+                task["status"] = "completed"; RememberSummaryTelemetry(qaSource, Program.Json.Serialize(new { version = "fenvebex-machines-feed/1", level = "detailed", dashboard = new { queue = new object[0], history = new[] { task } } })); PrepareHouseAlertScene(houseAlertScene); Check230("400_guardian_external_source_keeps_scoped_lifecycle", linked && !houseSignals.ContainsKey(qaSource.Id + ":qa-assigned"));
             }
-            finally { sources.Remove(test); summarySourceTelemetry.Remove(test.Id); sourceFilter = "all"; RebuildGroups(); }
+            finally { sources.Remove(qaSource); summarySourceTelemetry.Remove(qaSource.Id); sourceFilter = "all"; RebuildGroups(); }
         }
         void QaHouseListActions()
         {

@@ -21,12 +21,11 @@ sealed partial class Dashboard : Form {
  /// </summary>
  bool SafePoint(PointF p){return p.X>=0&&p.Y>=0&&p.X*scale<ClientSize.Width&&p.Y*scale<ClientSize.Height;}
  /// <summary>
- /// Snapshots every field the test overwrites so the finally block can put them back. The local
- /// machines is a copy of homeMachines and all is a copy of this.machines; the two names are easy
- /// to swap.
+ /// Snapshots every field the test overwrites so the finally block can put them back.
+ /// savedHomeMachines is a copy of homeMachines and savedMachines is a copy of this.machines.
  /// </summary>
- async Task QaHouseAsync(){var machines=new List<Machine>(homeMachines);var all=new List<Machine>(this.machines);var oldData=dashboardData;var oldFlow=flow;var oldHomeFlow=homeFlow;bool oldCompact=compact,houseFeedV3=this.houseFeedV3,oldFailed=failed;
-  bool reduceEffects=reduceHouseEffects,systemMotion=houseSystemMotion;
+ async Task QaHouseAsync(){var savedHomeMachines=new List<Machine>(homeMachines);var savedMachines=new List<Machine>(this.machines);var oldData=dashboardData;var oldFlow=flow;var oldHomeFlow=homeFlow;bool oldCompact=compact,savedHouseFeedV3=this.houseFeedV3,oldFailed=failed;
+  bool savedReduceEffects=reduceHouseEffects,savedSystemMotion=houseSystemMotion;
   string oldView=houseView,oldOpen=houseOpen,oldSource=sourceFilter,oldSelected=selected;var oldEpoch=epoch;var oldScale=scale;var oldSize=ClientSize;var oldScroll=houseScroll;
   // The finally block restores the saved state even when a check throws or an awaited step fails.
   try{
@@ -54,14 +53,14 @@ sealed partial class Dashboard : Form {
    // Stores the same lowercase hex SHA-256 of this computer's name that host identity uses. This
    // lets the local-machine check resolve to house[1].
    using(var sha=SHA256.Create())house[1].Data["host_hash"]=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(Environment.MachineName.ToLowerInvariant()))).Replace("-","").ToLowerInvariant();
-   var sourceAtlas=new Source{Id="qa-identified-source",Name="Synthetic source",Stamp=now,Error=""};
-   var machinesA=QaSummaryMachine("qa-identified-source:desktop-qa4r8tz","desktop-qa4r8tz",sourceAtlas,24,9,64,2000,false);
-   var machinesB=QaSummaryMachine("qa-identified-source:limanotemsi","limanotemsi",sourceAtlas,24,9,64,2000,false);
-   var machineKumo=QaSummaryMachine("qa-identified-source:desktop","Atlas",sourceAtlas,24,9,64,2000,false);
-   var distinct=DistinctHouseCards(new List<Machine>(house){machinesA,machinesB,machineKumo});
-   // Seven cards are expected: the six home cards plus machineKumo. machinesA and machinesB must
-   // fold into existing home cards and not appear on their own.
-   Check230("400_physical_aliases_collapse_without_cross_source_data",distinct.Count==house.Count+1&&distinct.Contains(house[1])&&distinct.Contains(house[2])&&distinct.Contains(machineKumo)&&!distinct.Contains(machinesA)&&!distinct.Contains(machinesB));
+   var qaSource=new Source{Id="qa-identified-source",Name="Synthetic source",Stamp=now,Error=""};
+   var atlasHostAlias=QaSummaryMachine("qa-identified-source:desktop-qa4r8tz","desktop-qa4r8tz",qaSource,24,9,64,2000,false);
+   var kumoHostAlias=QaSummaryMachine("qa-identified-source:limanotemsi","limanotemsi",qaSource,24,9,64,2000,false);
+   var atlasSourceCopy=QaSummaryMachine("qa-identified-source:desktop","Atlas",qaSource,24,9,64,2000,false);
+   var distinct=DistinctHouseCards(new List<Machine>(house){atlasHostAlias,kumoHostAlias,atlasSourceCopy});
+   // Seven cards are expected: the six home cards plus atlasSourceCopy. atlasHostAlias and
+   // kumoHostAlias must fold into existing home cards and not appear on their own.
+   Check230("400_physical_aliases_collapse_without_cross_source_data",distinct.Count==house.Count+1&&distinct.Contains(house[1])&&distinct.Contains(house[2])&&distinct.Contains(atlasSourceCopy)&&!distinct.Contains(atlasHostAlias)&&!distinct.Contains(kumoHostAlias));
    var task=new Dictionary<string,object>{["name"]="Verificar pacote",["status"]="queued",["engine"]="claude",["account"]="Bia",["machine"]="desktop",["product"]="GeControl",["requester"]="dono",["elapsed_s"]=150};
    var accounts=new object[]{Qa230Account("Bia","ok",64,52,now+3600,now+86400,null,now,1,false,"claude"),Qa230Account("Davi","estourada",0,33,now+3600,now+86400,null,now,2,false,"claude"),Qa230Account("Codex Lima","ok",84,88,now+3600,now+86400,null,now,null,false,"codex"),Qa230Account("Codex KK","ok",70,82,now+3600,now+86400,null,now,null,false,"codex")};
    // The fixture goes through JSON serialization so the view reads it through the same path as a
@@ -71,7 +70,7 @@ sealed partial class Dashboard : Form {
    // This 1120×768 capture at scale 1 is the baseline that the hover capture must differ from.
    houseView="summary";houseScroll=0;reduceHouseEffects=false;houseSystemMotion=true;scale=1.0F;ClientSize=new Size(1120,768);CaptureHouseQA("300-casa");
    Check230("300_home_marker_and_six_cards",ShowHouse&&hits.FindAll(h=>h.Kind=="house").Count==6);
-   bool oldStates=true;for(int i=0;i<states.Length;i++)oldStates&=HouseState(house[i])==states[i];Check230("300_five_operating_states",oldStates);
+   bool statesMatch=true;for(int i=0;i<states.Length;i++)statesMatch&=HouseState(house[i])==states[i];Check230("300_five_operating_states",statesMatch);
    Check230("400_real_age_network_disk_and_history_visible",HouseDevice(house[1]).Contains("DESKTOP-QA4R8TZ")&&HouseDiskSpeed(house[1].Data).Contains("KiB/s")&&HouseReadAge(house[1]).Length>0&&tips.Exists(t=>SafePoint(t.Point)&&t.Help.Contains("IP externo/SSH"))&&tips.Exists(t=>SafePoint(t.Point)&&t.Help.Contains("última leitura")));
    var qaHover=hits.Find(h=>h.Kind=="house"&&h.Machine.Id=="desktop");
    // The hover point sits 12 and 17 units inside the card's top-left corner. It is skipped when no
@@ -84,15 +83,15 @@ sealed partial class Dashboard : Form {
    ClickHit(hits.Find(h=>h.Kind=="house-filter"&&h.Text=="freada"));CaptureHouseQA("400-filter-freada");
    Check230("400_status_filter_keeps_brake_and_overload",hits.Exists(h=>h.Kind=="house")&&hits.Exists(h=>h.Kind=="brake")&&!hits.Exists(h=>h.Kind=="button"&&h.Machine!=null&&h.Machine.Id=="gpu-chat")&&HouseBrake(house[2]).Contains("WSL"));
    ClickHit(hits.Find(h=>h.Kind=="house-clear"));CapturePanel("400-clear-filter");
-   var marks=new HashSet<string>();
+   var modelHashes=new HashSet<string>();
    // Each model is drawn on a fresh 182×104 canvas and its PNG is hashed. Four distinct hashes
    // mean no two models render identically.
-   using(var sha=SHA256.Create())foreach(string mode in new[]{"tower","laptop","mini","server"}){
+   using(var sha=SHA256.Create())foreach(string model in new[]{"tower","laptop","mini","server"}){
     using(Bitmap canvas=new Bitmap(182,104))using(Graphics g=Graphics.FromImage(canvas)){
-     using(MemoryStream buffer=new MemoryStream()){new HouseModelPainter(g,HouseBlue,true,0,0).Draw(mode,0,0);canvas.Save(buffer,ImageFormat.Png);marks.Add(BitConverter.ToString(sha.ComputeHash(buffer.ToArray())));}
+     using(MemoryStream buffer=new MemoryStream()){new HouseModelPainter(g,HouseBlue,true,0,0).Draw(model,0,0);canvas.Save(buffer,ImageFormat.Png);modelHashes.Add(BitConverter.ToString(sha.ComputeHash(buffer.ToArray())));}
     }
    }
-   Check230("300_original_perspective_models",marks.Count==4);
+   Check230("300_original_perspective_models",modelHashes.Count==4);
    Check230("300_offline_age_and_reason",HouseStateText(house[3],"offline").Contains("25m")&&HouseOfflineReason(house[3]).Contains(T("respondeu","answer","応答"))&&HouseActivities(house[3]).Count==0);
    var hit=hits.Find(h=>h.Kind=="house"&&h.Machine.Id=="desktop");ClickHit(hit);CaptureHouseQA("300-atlas");
    Check230("300_atlas_capacity_and_accordion",houseOpen=="desktop"&&HouseSize(Get(house[1].Data,"ram_usada_gb"),Get(house[1].Data,"ram_total_gb")," GB")=="16/64 GB");
@@ -139,12 +138,12 @@ sealed partial class Dashboard : Form {
    NavigateHouse("summary");selected=SummarySelection("remote-fixture");this.machines.Clear();
    Check230("302_status_counts_casa_when_external_view_empty",!Stale&&StatusMachineCount==house.Count);
   }finally{
-   compact=oldCompact;this.houseFeedV3=houseFeedV3;failed=oldFailed;reduceHouseEffects=reduceEffects;houseSystemMotion=systemMotion;
+   compact=oldCompact;this.houseFeedV3=savedHouseFeedV3;failed=oldFailed;reduceHouseEffects=savedReduceEffects;houseSystemMotion=savedSystemMotion;
  // houseProfileId was never saved, so it is reset to empty rather than restored.
  houseView=oldView;houseProfileId="";houseOpen=oldOpen;sourceFilter=oldSource;selected=oldSelected;dashboardData=oldData;flow=oldFlow;homeFlow=oldHomeFlow;
    epoch=oldEpoch;scale=oldScale;ClientSize=oldSize;houseScroll=oldScroll;
-   // machines here is the local copy of homeMachines, not the field.
-   homeMachines.Clear();homeMachines.AddRange(machines);this.machines.Clear();this.machines.AddRange(all);
+   // savedHomeMachines is the copy of homeMachines; savedMachines is the copy of the field.
+   homeMachines.Clear();homeMachines.AddRange(savedHomeMachines);this.machines.Clear();this.machines.AddRange(savedMachines);
    houseMachineFilter=houseHovered="";
    houseAnimateInQa=false;houseTimer.Stop();houseAnimated.Clear();InvalidateTelemetry();
   }

@@ -26,8 +26,8 @@ internal sealed partial class Dashboard : Form
     /// </summary>
     private static bool HouseActivityMatches(object activity, object task)
     {
-        string activityTask = S(Get(activity, "task_id")), currentTask = S(Get(task, "id"));
-        if (activityTask.Length > 0 && currentTask.Length > 0) return activityTask == currentTask;
+        string activityTaskId = S(Get(activity, "task_id")), taskId = S(Get(task, "id"));
+        if (activityTaskId.Length > 0 && taskId.Length > 0) return activityTaskId == taskId;
         if (S(Get(activity, "tipo")) != "agente" || S(Get(activity, "motor")) != S(Get(task, "engine"))) return false;
         string name = S(Get(task, "name")); return name.Length > 0 && (name == S(Get(activity, "rotulo")) || name == S(Get(activity, "tarefa")));
     }
@@ -43,7 +43,6 @@ internal sealed partial class Dashboard : Form
         string state = HouseState(machine);
         Color tone = HouseStateColor(state);
         bool live = state != "offline", open = houseOpen == id, hovered = houseHovered == id;
-        RectangleF inputBounds = box;
         HouseFrame(g, box, hovered ? Color.FromArgb(28, 47, 70) : HouseCard, open || hovered ? tone : HouseBorder, 10);
         Fill(g, new RectangleF(box.X + 1, box.Y + 11, 2, 29), tone);
         RectangleF stateBox = new RectangleF(box.Right - 144, box.Y + 13, 132, 22);
@@ -100,7 +99,7 @@ internal sealed partial class Dashboard : Form
         Label(g, open ? "⌃" : "⌄", houseValue, tone, box.Right - 25, footerY + 6, 18);
         // The card hit stops 3 px above the baseline and is clipped, so rows scrolled out of view
         // take no clicks.
-        RectangleF mainBounds = RectangleF.Intersect(new RectangleF(inputBounds.X, inputBounds.Y, inputBounds.Width, baseline - 3), clip);
+        RectangleF mainBounds = RectangleF.Intersect(new RectangleF(box.X, box.Y, box.Width, baseline - 3), clip);
         if (!mainBounds.IsEmpty)
         {
             hits.Add(new Hit { Bounds = mainBounds, Kind = "house-card:" + id, Machine = machine });
@@ -136,9 +135,9 @@ internal sealed partial class Dashboard : Form
             // A network entry counts as up or down only when it is a real bool. Any other value
             // shows as unknown.
             string state = networking ? value is bool ? (B(value) ? T("Ativo", "Up", "有効") : T("Inativo", "Down", "無効")) : HouseUnknown : HouseCapacity(value);
-            string forecast = labels[i] + " " + (state == HouseUnknown ? "—" : state);
+            string chipText = labels[i] + " " + (state == HouseUnknown ? "—" : state);
             Color color = networking && value is bool ? (B(value) ? cyan : amber) : muted;
-            Fill(g, chip, Color.FromArgb(23, color), 5); CenterLabel(g, forecast, small, color, chip);
+            Fill(g, chip, Color.FromArgb(23, color), 5); CenterLabel(g, chipText, small, color, chip);
             string title = (networking && i == 0 ? T("Túnel ADB", "ADB tunnel", "ADB トンネル") : labels[i]) + " · " + state;
             // Tooltips cover only the part of the chip inside the scroll viewport.
             RectangleF visibleChip = RectangleF.Intersect(chip, houseViewport);
@@ -151,7 +150,7 @@ internal sealed partial class Dashboard : Form
     /// total exists. "No GPU" comes next, and "Unified" applies only to VRAM when a GPU is not
     /// reported absent.
     /// </summary>
-    private void HouseMetric(Graphics g, Machine machine, string label, string key, Color color, RectangleF box, bool ramTrend)
+    private void HouseMetric(Graphics g, Machine machine, string label, string key, Color color, RectangleF box, bool showTrend)
     {
         object data = machine.Data, value = Get(data, key);
         string presentation = HouseMeasure(value, "%");
@@ -168,7 +167,7 @@ internal sealed partial class Dashboard : Form
         // Index picks the history column: 1 CPU, 2 RAM, 3 GPU. VRAM maps to 0 and never gets a
         // sparkline.
         int index = key == "cpu_pct" ? 1 : key == "ram_pct" ? 2 : key == "gpu_pct" ? 3 : 0;
-        if (ramTrend && index > 0)
+        if (showTrend && index > 0)
         {
             RectangleF spark = new RectangleF(box.X, box.Bottom - 8, box.Width, 7);
             IList points = (Get(data, "history_30m") ?? Get(data, "historico")) as IList;
@@ -224,8 +223,8 @@ internal sealed partial class Dashboard : Form
         LabelVar(g, HouseBrake(machine), small, amber, box.X + 12, y + 104, colWidth);
         object agents = Get(data, "agentes");
         if (agents is Dictionary<string, object>) agents = CombinedAgents(agents);
-        string saturation = T("Agentes ", "Agents ", "エージェント ") + HouseCapacity(agents) + " · Builds " + HouseCapacity(Get(data, "builds")) + " · Emu " + HouseCapacity(Get(data, "emuladores"));
-        LabelVar(g, saturation, small, cyan, box.X + 12, y + 119, colWidth);
+        string capacityLine = T("Agentes ", "Agents ", "エージェント ") + HouseCapacity(agents) + " · Builds " + HouseCapacity(Get(data, "builds")) + " · Emu " + HouseCapacity(Get(data, "emuladores"));
+        LabelVar(g, capacityLine, small, cyan, box.X + 12, y + 119, colWidth);
         if (activities.Count == 0) Label(g, T("Sem atividade registrada", "No reported activity", "記録された稼働なし"), small, muted, box.X + 12, y + 137, colWidth);
         int row = 0;
         foreach (object activity in activities)

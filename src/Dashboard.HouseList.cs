@@ -95,10 +95,10 @@ namespace FenveBex
             }
             else if (houseView == "queue")
             {
-                bool compatible;
-                // Queue rows come from "home" unless a source is selected. The compatible flag is
+                bool complete;
+                // Queue rows come from "home" unless a source is selected. The complete flag is
                 // not used here.
-                foreach (object item in SummaryGroupRows(HouseSourceSelected ? sourceFilter : "home", "queue", out compatible))
+                foreach (object item in SummaryGroupRows(HouseSourceSelected ? sourceFilter : "home", "queue", out complete))
                 {
                     rows.Add(MakeHouseListJob(Get(item, "row"), null, SummaryRowMachine(item), false));
                 }
@@ -325,14 +325,14 @@ namespace FenveBex
                 // label share a group (on the machines view "hot" and "braked" both become
                 // Throttled). Collapsed keys are these labels.
                 string key = options.Group.Length == 0 ? "" : HouseFilterLabel(options.Group, row.Field(options.Group));
-                List<HouseListEntry> inside;
-                if (!groups.TryGetValue(key, out inside)) groups.Add(key, inside = new List<HouseListEntry>());
-                inside.Add(row);
+                List<HouseListEntry> groupRows;
+                if (!groups.TryGetValue(key, out groupRows)) groups.Add(key, groupRows = new List<HouseListEntry>());
+                groupRows.Add(row);
             }
             float contentHeight = 0;
             // Content height must be known before HouseBeginScroll. A folded group adds only its
             // 30-pixel header.
-            foreach (var group0 in groups) contentHeight += (options.Group.Length > 0 ? 30 : 0) + (options.Collapsed.Contains(group0.Key) ? 0 : 44 * group0.Value.Count);
+            foreach (var group in groups) contentHeight += (options.Group.Length > 0 ? 30 : 0) + (options.Collapsed.Contains(group.Key) ? 0 : 44 * group.Value.Count);
             HouseBeginScroll(contentHeight, area);
             System.Drawing.Drawing2D.GraphicsState state = g.Save();
             g.SetClip(area, System.Drawing.Drawing2D.CombineMode.Intersect);

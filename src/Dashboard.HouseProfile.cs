@@ -57,13 +57,13 @@ namespace FenveBex {
             } else {
                 // Tile width after two 7-pixel gaps. For example, a 400-wide info area gives three
                 // tiles of about 128.7.
-                float gap = (infoW - 14F) / 3F;
+                float tileWidth = (infoW - 14F) / 3F;
                 HouseMetric(g, machine, "CPU", "cpu_pct", HouseBlue,
-                    new RectangleF(infoX, top + 83F, gap, 34F), false);
+                    new RectangleF(infoX, top + 83F, tileWidth, 34F), false);
                 HouseMetric(g, machine, "RAM", "ram_pct", purple,
-                    new RectangleF(infoX + gap + 7F, top + 83F, gap, 34F), false);
+                    new RectangleF(infoX + tileWidth + 7F, top + 83F, tileWidth, 34F), false);
                 HouseMetric(g, machine, "GPU", "gpu_pct", cyan,
-                    new RectangleF(infoX + (gap + 7F) * 2F, top + 83F, gap, 34F), false);
+                    new RectangleF(infoX + (tileWidth + 7F) * 2F, top + 83F, tileWidth, 34F), false);
                 string age = HouseAge(N(Get(machine.Data, "uptime_s"), -1));
                 // When no uptime is known, age is empty and the "Uptime" prefix is left out as
                 // well.
@@ -256,9 +256,9 @@ namespace FenveBex {
                 rows.AddRange(Arr(Get(dashboardData, history ? "history" : "queue"))
                     .FindAll(row => S(Get(row, "machine")) == id));
             } else if (!history) {
-                bool truncated;
-                foreach (var group in SummaryGroupRows(machine.Source.Id, "queue", out truncated))
-                    if (SummaryRowMachine(group) == S(Get(machine.Data, "nome"))) rows.Add(Get(group, "row"));
+                bool complete;
+                foreach (var wrapper in SummaryGroupRows(machine.Source.Id, "queue", out complete))
+                    if (SummaryRowMachine(wrapper) == S(Get(machine.Data, "nome"))) rows.Add(Get(wrapper, "row"));
             }
             // Newest finished first. Rows without finished_epoch count as 0 and sort last.
             if (history) rows.Sort((a, b) => N(Get(b, "finished_epoch"), 0).CompareTo(N(Get(a, "finished_epoch"), 0)));
@@ -390,13 +390,13 @@ namespace FenveBex {
         // client areas.
         private const uint SPI_GETCLIENTAREAANIMATION = 0x1042;
         [System.Runtime.InteropServices.DllImport("user32.dll", EntryPoint = "SystemParametersInfoW")]
-        private static extern bool HouseSystemParameters(uint action, uint parameter, out uint value, uint update);
+        private static extern bool SystemParametersInfo(uint action, uint parameter, out uint value, uint update);
 
         private void RefreshHouseSystemMotion() {
             // Follow the system's client-area animation preference; when it
             // cannot be read, motion stays enabled.
             uint motionEnabled;
-            houseSystemMotion = !HouseSystemParameters(
+            houseSystemMotion = !SystemParametersInfo(
                 SPI_GETCLIENTAREAANIMATION, 0, out motionEnabled, 0) || motionEnabled != 0;
         }
 
@@ -454,7 +454,7 @@ namespace FenveBex {
         }
 
         private void DrawHouseArtwork(Graphics g, RectangleF area, Machine machine, string state, Color tone) {
-            using (Brush hole = new SolidBrush(HouseCard)) g.FillRectangle(hole, area);
+            using (Brush cardFill = new SolidBrush(HouseCard)) g.FillRectangle(cardFill, area);
             RectangleF scene = RectangleF.Inflate(area, -1F, -1F);
             // The artwork is drawn in a fixed 182×104 space, scaled uniformly and centered. For
             // example, a 326×78 scene gives a scale of about 0.73 and art of about 133×76.
@@ -522,12 +522,12 @@ namespace FenveBex {
             // The fan is drawn in a 20-unit local space stretched to rx by ry.
             g.TranslateTransform(x, y); g.ScaleTransform(rx / 10F, ry / 10F);
             using (Pen ring = new Pen(Color.FromArgb(alpha, tone), 1.4F))
-            using (Pen spin = new Pen(Color.FromArgb(alpha / 2, tone), 1.7F)) {
+            using (Pen bladePen = new Pen(Color.FromArgb(alpha / 2, tone), 1.7F)) {
                 // Rotation is applied after the ring, so only the blades turn.
                 g.DrawEllipse(ring, -9, -9, 18, 18); g.RotateTransform(angle);
-                spin.StartCap = LineCap.Round;
+                bladePen.StartCap = LineCap.Round;
                 // Five 33° blades spaced 72° apart.
-                for (int blade = 0; blade < 5; blade++) g.DrawArc(spin, -7, -7, 14, 14, blade * 72, 33);
+                for (int blade = 0; blade < 5; blade++) g.DrawArc(bladePen, -7, -7, 14, 14, blade * 72, 33);
             }
             g.Restore(old);
         }

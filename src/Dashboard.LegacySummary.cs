@@ -34,12 +34,12 @@ namespace FenveBex {
                 bool currentMachine = Current(item);
                 if (agents is Dictionary<string, object>) {
                 // Engines are reported independently; used and total slots are aggregated separately.
-                List<object> agentMap = Arr(Get(agents, "claude")), codexMap = Arr(Get(agents, "codex"));
+                List<object> claudeSlots = Arr(Get(agents, "claude")), codexSlots = Arr(Get(agents, "codex"));
                 // Used slots count only from current machines, but totals include every machine.
                 // An offline machine still raises the denominator while adding nothing to the
                 // numerator.
-                if (agentMap.Count > 1) { anyClaudeTotal |= agentMap[1] != null; anyClaude |= currentMachine && agentMap[0] != null; if (currentMachine) claude += (int)N(agentMap[0], 0); claudeTotal += (int)N(agentMap[1], 0); }
-                if (codexMap.Count > 1) { anyCodexTotal |= codexMap[1] != null; anyCodex |= currentMachine && codexMap[0] != null; if (currentMachine) codex += (int)N(codexMap[0], 0); codexTotal += (int)N(codexMap[1], 0); }
+                if (claudeSlots.Count > 1) { anyClaudeTotal |= claudeSlots[1] != null; anyClaude |= currentMachine && claudeSlots[0] != null; if (currentMachine) claude += (int)N(claudeSlots[0], 0); claudeTotal += (int)N(claudeSlots[1], 0); }
+                if (codexSlots.Count > 1) { anyCodexTotal |= codexSlots[1] != null; anyCodex |= currentMachine && codexSlots[0] != null; if (currentMachine) codex += (int)N(codexSlots[0], 0); codexTotal += (int)N(codexSlots[1], 0); }
                 } else {
                     // Stale or old jobs are ownerless and must not look like available Claude or Codex work.
                     if (currentMachine && item.Source == null) { anyClaude = true; anyCodex = true; }
@@ -56,9 +56,9 @@ namespace FenveBex {
                     // and the two totals together count those slots twice.
                     if (legacy.Count > 1) { anyClaudeTotal |= legacy[1] != null; anyCodexTotal |= legacy[1] != null; claudeTotal += (int)N(legacy[1], 0); codexTotal += (int)N(legacy[1], 0); }
                 }
-                List<object> buildMap = Arr(Get(item.Data, "builds")), emulatorMap = Arr(Get(item.Data, "emuladores"));
-                if (buildMap.Count > 1) { anyBuildTotal |= buildMap[1] != null; anyBuild |= currentMachine && buildMap[0] != null; if (currentMachine) builds += (int)N(buildMap[0], 0); buildTotal += (int)N(buildMap[1], 0); }
-                if (emulatorMap.Count > 1) { anyEmuTotal |= emulatorMap[1] != null; anyEmu |= currentMachine && emulatorMap[0] != null; if (currentMachine) emulators += (int)N(emulatorMap[0], 0); emulatorTotal += (int)N(emulatorMap[1], 0); }
+                List<object> buildSlots = Arr(Get(item.Data, "builds")), emulatorSlots = Arr(Get(item.Data, "emuladores"));
+                if (buildSlots.Count > 1) { anyBuildTotal |= buildSlots[1] != null; anyBuild |= currentMachine && buildSlots[0] != null; if (currentMachine) builds += (int)N(buildSlots[0], 0); buildTotal += (int)N(buildSlots[1], 0); }
+                if (emulatorSlots.Count > 1) { anyEmuTotal |= emulatorSlots[1] != null; anyEmu |= currentMachine && emulatorSlots[0] != null; if (currentMachine) emulators += (int)N(emulatorSlots[0], 0); emulatorTotal += (int)N(emulatorSlots[1], 0); }
                 if (currentMachine && Get(item.Data, "fila") != null) { anyQueue = true; queue += (int)N(Get(item.Data, "fila"), 0); }
                 // Counts once per machine, so a machine that is both offline and braked adds one
                 // alert, not two.

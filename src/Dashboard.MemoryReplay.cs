@@ -33,8 +33,8 @@ namespace FenveBex
         /// </summary>
         private async Task RunMemory232Replay()
         {
-            var probe = new hq();
-            probe.byn = this;
+            var probe = new MemoryReplayProbe();
+            probe.owner = this;
             // Runs only as a cold, memory-only QA pass on its first tick with the main timer
             // stopped. A running timer would fetch real data into the same collections during the
             // replay.
@@ -73,12 +73,11 @@ namespace FenveBex
             probe.window = Stopwatch.StartNew(); var replay = new Stopwatch(); TimeSpan cpuStart = TimeSpan.Zero;
             // These are baselines, so the report's natural_gc counts cover only this run.
             int gen0 = GC.CollectionCount(0); int gen1 = GC.CollectionCount(1); int gen2 = GC.CollectionCount(2);
-            probe.sample = probe.byo;
-            PaintEventHandler countPaint = probe.byp;
+            PaintEventHandler countPaint = probe.CountPaint;
             // The 250 ms heartbeat counts message-loop turns. The event-loop check needs at least
             // one per cycle.
             var heartbeat = new System.Windows.Forms.Timer { Interval = 250 };
-            heartbeat.Tick += probe.byq;
+            heartbeat.Tick += probe.CountHeartbeat;
             try
             {
                 try
@@ -90,7 +89,7 @@ namespace FenveBex
                     // counts, so repaints caused by the restore are not counted.
                     Paint += countPaint;
                     peakBefore = Memory232ReadCounters().Peak;
-                    probe.sample("before-public-tls");
+                    probe.Sample("before-public-tls");
                     heartbeat.Start();
                     // At most two attempts, 750 ms apart. Only a transient WebException status
                     // earns a retry. Any other failure stops at once and keeps its name in
@@ -124,7 +123,7 @@ namespace FenveBex
                         await Task.Delay(750);
                     }
 
-                    probe.sample("after-public-tls");
+                    probe.Sample("after-public-tls");
                     // The QA clock is pinned to 1700000000.0 so the fixtures' numeric epochs line
                     // up. Its advance is later compared against the stopwatch.
                     SetQaMemoryClock(1700000000.0);
@@ -162,17 +161,17 @@ namespace FenveBex
                         // Every cycle must raise the invalidation counter, or the delta-repaint
                         // check fails.
                         int invalidationsBefore = telemetryInvalidations;
-                        probe.sample("before-home-" + cycle);
+                        probe.Sample("before-home-" + cycle);
                         TimeSpan ingestStart = Memory232ReadCounters().CPUTime;
                         ApplyHomeFeed(homeJson);
-                        probe.sample("after-home-" + cycle);
+                        probe.Sample("after-home-" + cycle);
                         group.Machines = ParseFeed(group, remoteJson);
                         group.Error = "";
-                        probe.sample("after-remote-" + cycle);
+                        probe.Sample("after-remote-" + cycle);
                         RebuildGroups();
                         InvalidateTelemetry();
                         ingestCpu += (Memory232ReadCounters().CPUTime - ingestStart).TotalMilliseconds;
-                        probe.sample("after-fetch-" + cycle);
+                        probe.Sample("after-fetch-" + cycle);
                         int compacted = Memory232CompactedHistoryCount();
                         // Cycle 0 seeds the minimum. Otherwise the starting 0 would always win.
                         minCompacted = cycle == 0 ? compacted : Math.Min(minCompacted, compacted);
@@ -217,7 +216,7 @@ namespace FenveBex
                         // The delay yields to the message loop, so paints and heartbeats run
                         // between polls.
                         await Task.Delay(profile.IntervalMs);
-                        probe.sample("after-yield-" + cycle);
+                        probe.Sample("after-yield-" + cycle);
                     }
 
                     replay.Stop();
@@ -227,7 +226,7 @@ namespace FenveBex
                     // 60000 ms replay on 8 cores gives 300 / 60000 / 8 * 100 = 0.0625%.
                     double processorMilliseconds = Math.Max(1d, replay.Elapsed.TotalMilliseconds);
                     cpuPercent = cpuMilliseconds / processorMilliseconds / Environment.ProcessorCount * 100d;
-                    probe.sample("complete");
+                    probe.Sample("complete");
                     // This is the lowercase hex SHA-256 of the running executable, with no dashes.
                     // It ties the report to the binary.
                     using (var sha = System.Security.Cryptography.SHA256.Create()) { exeHash = BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Application.ExecutablePath))).Replace("-", "").ToLowerInvariant(); }
@@ -670,16 +669,14 @@ namespace FenveBex
         /// The replay's sampler: each sample records the working set, private and managed bytes and
         /// keeps the peaks; the paint and heartbeat handlers count the message-loop turns.
         /// </summary>
-        private sealed class hq
+        private sealed class MemoryReplayProbe
         {
-            public Dashboard byn;
+            public Dashboard owner;
             public List<object> samples;
             public long peakWs, peakPrivate, peakManaged, lifetimePeakEnd;
             public int paints, heartbeats;
             public Stopwatch window;
-            public Action<string> sample;
-            public hq() { }
-            public void byo(string stage)
+            public void Sample(string stage)
             {
                 MemoryCounters counters = Memory232ReadCounters();
                 long managed = GC.GetTotalMemory(false);
@@ -688,32 +685,31 @@ namespace FenveBex
                 peakManaged = Math.Max(peakManaged, managed);
                 // The lifetime peak is read each time, so the last sample holds it at the end.
                 lifetimePeakEnd = counters.Peak;
-                samples.Add(new { stage, elapsed_ms = window.ElapsedMilliseconds, working_set_bytes = counters.WorkingSet, private_bytes = counters.Private, managed_bytes = managed, scale = byn.scale, paints, heartbeats });
+                samples.Add(new { stage, elapsed_ms = window.ElapsedMilliseconds, working_set_bytes = counters.WorkingSet, private_bytes = counters.Private, managed_bytes = managed, scale = owner.scale, paints, heartbeats });
             }
-            public void byp(object sender, PaintEventArgs e)
+            public void CountPaint(object sender, PaintEventArgs e)
             {
                 paints++;
             }
-            public void byq(object sender, EventArgs e)
+            public void CountHeartbeat(object sender, EventArgs e)
             {
                 heartbeats++;
             }
         }
 
-        private sealed class ix
+        private sealed class HoverJobMatcher
         {
             public Dictionary<string, object> job;
             public Hit hover;
-            public Dashboard cec;
-            public ix() { }
-            public bool ced(Hit h)
+            public Dashboard owner;
+            public bool MatchesHover(Hit h)
             {
                 // A hit matches on kind and bounds only.
                 return h.Kind == hover.Kind && h.Bounds == hover.Bounds;
             }
-            public bool cee(TipHit t)
+            public bool TipShowsEta(TipHit t)
             {
-                return t.Text.Contains(cec.HouseJobEta(job));
+                return t.Text.Contains(owner.HouseJobEta(job));
             }
         }
     }

@@ -52,8 +52,8 @@ internal sealed partial class Dashboard : Form {
    Machines=new RectangleF(Brand.Right+Gap,12,Math.Max(0,Controls.Left-Gap-(Brand.Right+Gap)),height-24);
    // Math.Max(1,count) avoids dividing by zero; with count 0 no cells are added. Machines width is
    // clamped at 0 when the brand and controls leave no room.
-   float width2=(Machines.Width-Gap*Math.Max(0,count-1))/Math.Max(1,count);
-   for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(width2+Gap),Machines.Y,width2,Machines.Height));
+   float cellWidth=(Machines.Width-Gap*Math.Max(0,count-1))/Math.Max(1,count);
+   for(int i=0;i<count;i++)Cells.Add(new RectangleF(Machines.X+i*(cellWidth+Gap),Machines.Y,cellWidth,Machines.Height));
   }
  }
  /// <summary>
@@ -126,7 +126,7 @@ internal sealed partial class Dashboard : Form {
    // Measured at the same width-24 wrap width that OnPaint uses, so the computed height matches
    // the drawn lines.
    using(Graphics measure=owner.CreateGraphics())
-    foreach(string line in lines)y+=(float)measure.MeasureString(line,owner.normal,width-24).Height+13f;
+    foreach(string line in lines)y+=measure.MeasureString(line,owner.normal,width-24).Height+13f;
    Size=new Size((int)(width*dpi),(int)((y+12)*dpi));
   }
   protected override void OnPaint(PaintEventArgs e) {
@@ -249,10 +249,10 @@ internal sealed partial class Dashboard : Form {
    // Each nested value adds one level. A self-referencing object therefore ends here with an
    // exception instead of overflowing the stack.
    if(depth>64) throw new InvalidDataException("Telemetry nesting exceeded");
-   VisualTelemetryValue immutable=value as VisualTelemetryValue;
+   VisualTelemetryValue visualValue=value as VisualTelemetryValue;
    // Marks this subtree as visual. Map keys listed in NonVisualTelemetry are left out below it,
    // except inside reflected object members, which reset the flag.
-   if(immutable!=null){Write(immutable.Value,true,depth+1);return;}
+   if(visualValue!=null){Write(visualValue.Value,true,depth+1);return;}
    if(value==null){Byte(0);return;}
    string text=value as string;if(text!=null){Text(text);return;}
    Dictionary<string,object> map=value as Dictionary<string,object>;
@@ -263,16 +263,16 @@ internal sealed partial class Dashboard : Form {
     }
     Byte(0);return;
    }
-   HistoryPoint visual=value as HistoryPoint;
-   if(visual!=null){
-    Dictionary<string,object> compatibility=visual.MaterializedDictionary;
+   HistoryPoint point=value as HistoryPoint;
+   if(point!=null){
+    Dictionary<string,object> materialized=point.MaterializedDictionary;
     // Passed on at the same depth, so a materialized point costs no extra nesting level.
-    if(compatibility!=null){Write(compatibility,exclude,depth);return;}
+    if(materialized!=null){Write(materialized,exclude,depth);return;}
     Byte(2);
     // These key lists are ordinal-sorted, so a HistoryPoint hashes in the same key order as an
     // equivalent dictionary. The twelve-key list is chosen only when Count is exactly twelve.
-    foreach(string key in visual.Count==extendedHistoryKeys.Length?extendedHistoryKeys:historyKeys){
-     Byte(1);Text(key);Write(visual.Get(key),exclude,depth+1);
+    foreach(string key in point.Count==extendedHistoryKeys.Length?extendedHistoryKeys:historyKeys){
+     Byte(1);Text(key);Write(point.Get(key),exclude,depth+1);
     }
     Byte(0);return;
    }
@@ -384,9 +384,9 @@ internal sealed partial class Dashboard : Form {
     using(SolidBrush fill=new SolidBrush(!Enabled?Color.FromArgb(36,63,73):hovered?Color.FromArgb(38,106,119):Color.FromArgb(29,85,100)))
     {g.FillPath(fill,path);using(Pen border=new Pen(Color.FromArgb(59,139,153)))g.DrawPath(border,path);}
    }
-   Color txt=Enabled?ForeColor:Color.FromArgb(139,161,173);
-   TextRenderer.DrawText(g,Text,Font,new Rectangle(Primary?7:0,2,Math.Max(1,Width-(Primary?14:0)),Height-4),txt,TextFormatFlags.VerticalCenter|TextFormatFlags.WordBreak|(Primary?TextFormatFlags.HorizontalCenter:TextFormatFlags.Left));
-   if(Focused&&ShowFocusCues) ControlPaint.DrawFocusRectangle(g,new Rectangle(3,3,Math.Max(1,Width-7),Math.Max(1,Height-7)),txt,BackColor);
+   Color textColor=Enabled?ForeColor:Color.FromArgb(139,161,173);
+   TextRenderer.DrawText(g,Text,Font,new Rectangle(Primary?7:0,2,Math.Max(1,Width-(Primary?14:0)),Height-4),textColor,TextFormatFlags.VerticalCenter|TextFormatFlags.WordBreak|(Primary?TextFormatFlags.HorizontalCenter:TextFormatFlags.Left));
+   if(Focused&&ShowFocusCues) ControlPaint.DrawFocusRectangle(g,new Rectangle(3,3,Math.Max(1,Width-7),Math.Max(1,Height-7)),textColor,BackColor);
   }
  }
  private sealed class Memory232Profile {internal int Cycles=8,IntervalMs=5000,QueueRows=80,HistoryRows=200,Alerts=12;}

@@ -206,10 +206,10 @@ namespace FenveBex {
         // Set before the reflection calls, so any failure from here on is reported as
         // runtime-start.
         startAttempted = true;
-        object loaderMissing = painelType
+        object runtimeVersion = painelType
             .GetMethod("RuntimeVersion")
             .Invoke(null, new object[] { PainelPack.Loader });
-        if (loaderMissing == null) {
+        if (runtimeVersion == null) {
           PainelFailed("runtime-missing", true);
           return;
         }

@@ -65,11 +65,11 @@ internal sealed partial class Dashboard : Form {
         result.Add(new QueueNotice {
           Kind = kind, Task = task, Body = body, At = at });
     };
-    var root_d = Get(root, "dashboard"); bool published = false;
+    var dashboard = Get(root, "dashboard"); bool published = false;
     string current = SafeLabel(Get(Get(root, "widget"), "versao"), "");
     var waiting = new HashSet<string>(StringComparer.Ordinal);
     foreach (string state in new[] { "queue", "history" })
-      foreach (object row in Arr(Get(root_d, state))) {
+      foreach (object row in Arr(Get(dashboard, state))) {
         double queued = N(Get(row, "queued_epoch"), 0);
         double started = N(Get(row, "started_epoch"), 0);
         double finished = N(Get(row, "finished_epoch"), 0);
@@ -100,11 +100,11 @@ internal sealed partial class Dashboard : Form {
           // If the machine id is not found, the machine label is left out of the body.
           Machine machine = homeMachines.Find(delegate(Machine x) {
             return S(Get(x.Data, "id")) == S(Get(row, "machine")); });
-          var p = new List<string> { name };
+          var parts = new List<string> { name };
           foreach (string value in new[] { machine == null ? "" : SafeLabel(Get(machine.Data, "nome"), ""), SafeLabel(Get(row, "engine"), ""), SafeLabel(Get(row, "account"), "") })
-            if (value.Length > 0) p.Add(value);
+            if (value.Length > 0) parts.Add(value);
           // Expose only operational labels. Do not read or relay source output here.
-          add("taskStarted", task, string.Join(" · ", p.ToArray()), started);
+          add("taskStarted", task, string.Join(" · ", parts.ToArray()), started);
         }
         if (finished >= earliest && (status == "completed" || status == "error")) {
           string summary = S(Get(row, "notification_summary"));
@@ -175,28 +175,28 @@ internal sealed partial class Dashboard : Form {
     // one notice. At 107 the queued key repeats and only the start at 105 appears. At 112 the
     // completion and release appear, and version 5.0.4 matches the widget, so no fallback notice
     // is added.
-    var q = D("id", "qa-task", "name", "Fila QA", "status", "queued", "queued_epoch", 102);
-    var ru = D("id", "qa-task", "name", "Fila QA", "status", "running", "queued_epoch", 102, "started_epoch", 105, "engine", "Codex", "account", "KK");
+    var queuedRow = D("id", "qa-task", "name", "Fila QA", "status", "queued", "queued_epoch", 102);
+    var runningRow = D("id", "qa-task", "name", "Fila QA", "status", "running", "queued_epoch", 102, "started_epoch", 105, "engine", "Codex", "account", "KK");
     var done = D("id", "qa-task", "name", "Fila QA", "status", "completed", "queued_epoch", 102, "started_epoch", 105, "finished_epoch", 111, "notification_summary", "Primeira frase segura.",
       "release", D("product", "GeControl", "version", "5.0.4"));
     Func<object[], object> root = delegate(object[] rows) {
       return D("dashboard", D("queue", rows), "widget", D("versao", "5.0.4")); };
     Check211("queue_notice_starts_silently_without_renderer", painel == null && QueueNotices(root(new object[0]), 100, 100).Count == 0);
-    var ja = QueueNotices(root(new object[] { q }), 103, 103);
-    var bj = QueueNotices(root(new object[] { ru }), 107, 107);
-    var jj = QueueNotices(root(new object[] { done }), 112, 112);
-    Check211("queue_notice_lifecycle_renderer_independent", ja.Count == 1 && ja[0].Kind == "taskQueued" &&
-      bj.Count == 1 && bj[0].Body.Contains("Codex · KK") && jj.Count == 2 && jj.Exists(delegate(QueueNotice item) {
+    var queuedNotices = QueueNotices(root(new object[] { queuedRow }), 103, 103);
+    var startedNotices = QueueNotices(root(new object[] { runningRow }), 107, 107);
+    var completedNotices = QueueNotices(root(new object[] { done }), 112, 112);
+    Check211("queue_notice_lifecycle_renderer_independent", queuedNotices.Count == 1 && queuedNotices[0].Kind == "taskQueued" &&
+      startedNotices.Count == 1 && startedNotices[0].Body.Contains("Codex · KK") && completedNotices.Count == 2 && completedNotices.Exists(delegate(QueueNotice item) {
         return item.Kind == "taskCompleted" && item.Body.Contains("Primeira frase segura."); }) &&
-      jj.Exists(delegate(QueueNotice item) { return item.Kind == "releasePublished"; }));
+      completedNotices.Exists(delegate(QueueNotice item) { return item.Kind == "releasePublished"; }));
     painelPrefs["taskFailed"] = false;
     var fail = D("id", "qa-fail", "name", "Falha QA", "status", "error", "finished_epoch", 114);
-    Map(q)["requeued"] = true;
+    Map(queuedRow)["requeued"] = true;
     // At 115 the requeue is keyed at 115, and the failure at 114 is recorded but muted by its
     // preference. At 116 the task is already in noticeWaiting, so nothing fires.
-    var qj = QueueNotices(root(new object[] { q, fail }), 115, 115);
-    Check211("queue_notice_filters_requeue_and_deduplicates", qj.Count == 1 && qj[0].Kind == "taskRequeued" &&
-      QueueNotices(root(new object[] { q, fail }), 116, 116).Count == 0);
+    var requeuedNotices = QueueNotices(root(new object[] { queuedRow, fail }), 115, 115);
+    Check211("queue_notice_filters_requeue_and_deduplicates", requeuedNotices.Count == 1 && requeuedNotices[0].Kind == "taskRequeued" &&
+      QueueNotices(root(new object[] { queuedRow, fail }), 116, 116).Count == 0);
     // Reset all notice state so that later checks start from a fresh baseline.
     painelPrefs.Remove("taskFailed"); noticeVersion = null; noticeWatermark = 0; noticeSeen.Clear(); noticeWaiting.Clear();
   }
@@ -290,10 +290,10 @@ internal sealed partial class Dashboard : Form {
   private void PostSettings() { Post(D("t", "settings", "settings", PainelSettings())); }
   private void PostConnections() {
     var list = new List<object>();
-    foreach (var w in sources) { Uri u; Uri.TryCreate(w.Url, UriKind.Absolute, out u);
-      list.Add(D("id", w.Id, "name", w.Name, "color", w.ColorHex, "host", u == null ? "" : u.Host + (u.IsDefaultPort ? "" : ":" + u.Port),
-        "state", SourceCurrent(w) ? "live" : (w.Error.Length > 0 ? "error" : "stale"), "error", w.Error.Length > 0 ? w.Error : null,
-        "last_ok_at", w.Stamp > 0 ? (object)w.Stamp : null, "machines", w.Machines.Count, "pinned", w.Pin.Length > 0)); }
+    foreach (var source in sources) { Uri uri; Uri.TryCreate(source.Url, UriKind.Absolute, out uri);
+      list.Add(D("id", source.Id, "name", source.Name, "color", source.ColorHex, "host", uri == null ? "" : uri.Host + (uri.IsDefaultPort ? "" : ":" + uri.Port),
+        "state", SourceCurrent(source) ? "live" : (source.Error.Length > 0 ? "error" : "stale"), "error", source.Error.Length > 0 ? source.Error : null,
+        "last_ok_at", source.Stamp > 0 ? (object)source.Stamp : null, "machines", source.Machines.Count, "pinned", source.Pin.Length > 0)); }
     Post(D("t", "connections", "list", list)); }
   private void PushPainel() { try { PushPainelCore(); } catch (Exception e) { PainelLog("painel: retrato recusado " + e.GetType().Name); } }
   private void PushPainelCore() {
@@ -304,8 +304,8 @@ internal sealed partial class Dashboard : Form {
     // head is left open on purpose, because PostRaw appends "data" and closes it.
     string head = "{\"t\":\"casa\",\"ws\":\"casa\",\"name\":" + PainelJson.Serialize(HomeName) + ",\"at\":" + (long)homeAt + ",\"api_ms\":" + homeApiMs + ",\"error\":" + (failed ? "\"offline\"" : "null");
     PostRaw(head, homeRaw ?? "null");
-    foreach (var w in sources) { string h = "{\"t\":\"feed\",\"ws\":\"" + w.Id + "\",\"name\":" + PainelJson.Serialize(w.Name) + ",\"color\":\"" + w.ColorHex + "\",\"at\":" + (long)w.Stamp + ",\"api_ms\":" + w.ApiMs +
-      ",\"error\":" + (w.Error.Length > 0 ? PainelJson.Serialize(w.Error) : "null"); PostRaw(h, w.Root == null ? "null" : PainelJson.Serialize(w.Root)); }
+    foreach (var source in sources) { string sourceHead = "{\"t\":\"feed\",\"ws\":\"" + source.Id + "\",\"name\":" + PainelJson.Serialize(source.Name) + ",\"color\":\"" + source.ColorHex + "\",\"at\":" + (long)source.Stamp + ",\"api_ms\":" + source.ApiMs +
+      ",\"error\":" + (source.Error.Length > 0 ? PainelJson.Serialize(source.Error) : "null"); PostRaw(sourceHead, source.Root == null ? "null" : PainelJson.Serialize(source.Root)); }
     PostConnections();
     PostUpdate();
   }
@@ -315,20 +315,20 @@ internal sealed partial class Dashboard : Form {
   /// conn.add and conn.test from the painel, {url, token, name, pin}: the link is tested like the
   /// add-source popover does, and only conn.add keeps the source. The reply carries an ErrorCode.
   /// </summary>
-  private async void ConnAdd(string req, object m, bool testOnly) {
+  private async void ConnAdd(string req, object message, bool testOnly) {
     try {
-      if (testOnly) { var part = FeedClient.Parse(S(Get(m, "url")), S(Get(m, "token"))); ParseFeed(new Source(), await FeedClient.Request(part.Key, part.Value, "GET", null, test, S(Get(m, "pin")))); }
-      else { await AddSource(S(Get(m, "url")), S(Get(m, "token")), S(Get(m, "name")), IsNotDisposed, FeedClient.Pin(S(Get(m, "pin")))); RebuildGroups(); }
+      if (testOnly) { var endpoint = FeedClient.Parse(S(Get(message, "url")), S(Get(message, "token"))); ParseFeed(new Source(), await FeedClient.Request(endpoint.Key, endpoint.Value, "GET", null, test, S(Get(message, "pin")))); }
+      else { await AddSource(S(Get(message, "url")), S(Get(message, "token")), S(Get(message, "name")), IsNotDisposed, FeedClient.Pin(S(Get(message, "pin")))); RebuildGroups(); }
       Result(req, true, null, null); if (!testOnly) PushPainel();
     } catch (Exception e) { Result(req, false, ErrorCode(e), null); }
   }
   // Ends this window's mouse capture, before the caption drag is handed to the system.
   [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool ReleaseCapture();
-  private void PainelMessage(string json) { object o; try { o = PainelJson.DeserializeObject(json); } catch { return; } string t = S(Get(o, "t"));
-    string req = S(Get(o, "req")); try {
+  private void PainelMessage(string json) { object message; try { message = PainelJson.DeserializeObject(json); } catch { return; } string type = S(Get(message, "t"));
+    string req = S(Get(message, "req")); try {
       // Ready clears the fallback, the failure count and the retry time, so the next failure
       // starts its backoff again from 10 s.
-      switch (t) { case "ready": painelOn = painelReady = true; painelFallback = false; painelFalhas = 0; painelRetry = DateTime.MinValue; UpdateHouseTimer();
+      switch (type) { case "ready": painelOn = painelReady = true; painelFallback = false; painelFalhas = 0; painelRetry = DateTime.MinValue; UpdateHouseTimer();
           PainelArea(); Invalidate(); PainelLog("painel: pronto 5.2.0"); Post(D("t", "hello", "version", Program.VersionString, "lang", Lang, "settings", PainelSettings(),
             "startup", settingsStartup,
             "workspace", sourceFilter == "home" ? "casa" : sourceFilter, "notes", PainelNotes(), "panel_problem", lastPanelProblem));
@@ -346,30 +346,30 @@ internal sealed partial class Dashboard : Form {
           // Releasing capture and sending WM_NCLBUTTONDOWN with HTCAPTION hands the drag to the
           // system's native window move.
           if (WindowState == FormWindowState.Normal && !dashboardFullscreen) { ReleaseCapture(); SendMessage(Handle, 0xA1, (IntPtr)2, IntPtr.Zero); } break;
-        case "win": PainelWindow(S(Get(o, "action"))); break; case "setting": PainelSetting(S(Get(o, "key")), Get(o, "value")); break;
-        case "settings.restore": SettingsResetSection(S(Get(o, "section"))); break;
-        case "conn.add": case "conn.test": ConnAdd(req, o, t == "conn.test"); break; case "conn.edit": ConnEdit(req, o); break;
-        case "conn.probe": PainelRefreshSource(req, S(Get(o, "id"))); break;
+        case "win": PainelWindow(S(Get(message, "action"))); break; case "setting": PainelSetting(S(Get(message, "key")), Get(message, "value")); break;
+        case "settings.restore": SettingsResetSection(S(Get(message, "section"))); break;
+        case "conn.add": case "conn.test": ConnAdd(req, message, type == "conn.test"); break; case "conn.edit": ConnEdit(req, message); break;
+        case "conn.probe": PainelRefreshSource(req, S(Get(message, "id"))); break;
         // The id is read now, because the removal runs after this handler returns. Exceptions
         // thrown there are not caught by the catch below.
-        case "conn.remove": string id = S(Get(o, "id")); BeginInvoke(new Action(() => ConnRemove(req, id))); break;
-        case "export": string name = S(Get(o, "name")), content = S(Get(o, "content"));
+        case "conn.remove": string id = S(Get(message, "id")); BeginInvoke(new Action(() => ConnRemove(req, id))); break;
+        case "export": string name = S(Get(message, "name")), content = S(Get(message, "content"));
           BeginInvoke(new Action(() => { PainelExport(req, name, content); PushPainel(); })); break;
-        case "open": PainelOpen(S(Get(o, "what"))); break; case "update.check": MenuUpdateVoid(); break;
+        case "open": PainelOpen(S(Get(message, "what"))); break; case "update.check": MenuUpdateVoid(); break;
         case "update.apply": UpdateAction(); break;
         case "notify.test": if (tray != null) tray.ShowBalloonTip(4000, "GeControl · " + T("teste", "test", "テスト"), T("Notificações nativas funcionando.", "Native notifications are working.", "ネイティブ通知は正常です。"), ToolTipIcon.Info); break;
         case "notify.event":
           if (tray == null || !desktopAlerts || QuietAlerts()) break;
-          string title = SafeLabel(Get(o, "title"), "");
-          string text = S(Get(o, "body")).Replace('\r', ' ').Replace('\n', ' ');
+          string title = SafeLabel(Get(message, "title"), "");
+          string text = S(Get(message, "body")).Replace('\r', ' ').Replace('\n', ' ');
           if (text.Length > 210) text = text.Substring(0, 210);
           if (title.Length == 0 || text.Length == 0) break;
-          noticeRoute = D("t", "notification.open", "id", S(Get(o, "id")));
+          noticeRoute = D("t", "notification.open", "id", S(Get(message, "id")));
           tray.ShowBalloonTip(6500, "GeControl · " + title, text, ToolTipIcon.Info);
           break;
         case "performance": PostPerformance(); break; case "log.export": BeginInvoke(new Action(ExportPainelLog)); break;
         case "uninstall": BeginInvoke(new Action(() => { if (ConfirmUninstall(this)) Exit(); })); break; }
-    } catch (Exception e) { PainelLog("painel: mensagem " + t + " falhou " + e.GetType().Name); if (req.Length > 0) Result(req, false, "format", null); } }
+    } catch (Exception e) { PainelLog("painel: mensagem " + type + " falhou " + e.GetType().Name); if (req.Length > 0) Result(req, false, "format", null); } }
   private string PainelNotes() { try { return S(Get(Program.Json.DeserializeObject(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "novidades.json"))), Lang)); } catch { return ""; } }
   private void PostPerformance() { using (var p = System.Diagnostics.Process.GetCurrentProcess()) { var now = DateTime.UtcNow;
     // The first sample reports null load. Example: 0.4 s of CPU over 2 s on 4 processors gives

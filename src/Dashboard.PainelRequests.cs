@@ -28,9 +28,9 @@ namespace FenveBex {
     /// </summary>
     static string ErrorCode(Exception e) {
       var web = e as WebException;
-      var r = web == null ? null : web.Response as HttpWebResponse;
+      var response = web == null ? null : web.Response as HttpWebResponse;
       // The response is disposed once its status has been read.
-      if (r != null) { int c = (int)r.StatusCode; r.Dispose(); return c < 500 ? "http:" + c : "http:5xx"; }
+      if (response != null) { int status = (int)response.StatusCode; response.Dispose(); return status < 500 ? "http:" + status : "http:5xx"; }
       if (web != null && web.Status == WebExceptionStatus.TrustFailure) return "tls";
       if (web != null && web.Status == WebExceptionStatus.SecureChannelFailure) return "tls";
       string kind = e is InvalidDataException ? e.Message : "";
@@ -38,12 +38,12 @@ namespace FenveBex {
         kind.StartsWith("format", StringComparison.Ordinal) || kind == "json" || kind == "size" ? "format" : "offline";
     }
 
-    void ConnEdit(string req, Object m) {
-      var source = sources.Find(delegate(Source x) { return x.Id == S(Get(m, "id")); });
+    void ConnEdit(string req, Object message) {
+      var source = sources.Find(delegate(Source x) { return x.Id == S(Get(message, "id")); });
       if (source == null) { Result(req, false, "format", null); return; }
       string oldName = source.Name, oldColor = source.ColorHex;
-      string name = SafeLabel(Get(m, "name"), "");
-      string color = S(Get(m, "color"));
+      string name = SafeLabel(Get(message, "name"), "");
+      string color = S(Get(message, "color"));
       // An empty label after SafeLabel keeps the current name. A color outside the palette leaves
       // the current color unchanged.
       if (name.Length > 0) source.Name = name;
@@ -96,13 +96,13 @@ namespace FenveBex {
     /// Unknown values do nothing. The wiki and office pages are not opened in test mode.
     /// </summary>
     void PainelOpen(string what) {
-      string child = Path.GetDirectoryName(settingsPath);
-      Directory.CreateDirectory(child);
+      string dataFolder = Path.GetDirectoryName(settingsPath);
+      Directory.CreateDirectory(dataFolder);
       if (what == "log") {
         // Writing one log line creates the file, so explorer's /select has something to highlight.
         if (!File.Exists(LogPath)) PainelLog("log aberto");
         Process.Start("explorer.exe", "/select,\"" + LogPath + "\"");
-      } else if (what=="data") Process.Start("explorer.exe", "\"" + child + "\"");
+      } else if (what=="data") Process.Start("explorer.exe", "\"" + dataFolder + "\"");
       else if (what == "docs-conexoes") Process.Start("https://docs.example/emulador-desktop/widget/CONEXOES.html");
       else if (what == "wiki" && !test) Process.Start("https://wiki.vendor.example/gecontrol/aprender?lang=" + Lang);
       else if (what == "office" && !test) Process.Start("https://ia.vendor.example/painel/office");
@@ -175,8 +175,8 @@ namespace FenveBex {
     static string CurrentLang() {
       string lang = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
       try {
-        var d = Program.Json.DeserializeObject(File.ReadAllText(Path.Combine(PainelPack.Base,"widget-v2.json"))) as Dictionary<string,Object>;
-        Object v; if (d != null && d.TryGetValue("idioma", out v) && v is string && ((string)v).Length == 2) lang = (string)v;
+        var saved = Program.Json.DeserializeObject(File.ReadAllText(Path.Combine(PainelPack.Base,"widget-v2.json"))) as Dictionary<string,Object>;
+        Object value; if (saved != null && saved.TryGetValue("idioma", out value) && value is string && ((string)value).Length == 2) lang = (string)value;
       } catch {}
       return lang == "pt" || lang == "ja" ? lang : "en";
     }
@@ -295,8 +295,8 @@ namespace FenveBex {
     static bool Accept() { return true; }
     static bool AcceptAll() { return true; }
     bool IsAlive() { return !disposed; }
-    object SourceSummary(Source x) {
-      return new { name = x.Name, machines = x.Machines.Count, live = SourceCurrent(x) };
+    object SourceSummary(Source source) {
+      return new { name = source.Name, machines = source.Machines.Count, live = SourceCurrent(source) };
     }
     static void EnableStyles() {
       Application.EnableVisualStyles();

@@ -271,21 +271,21 @@ namespace FenveBex
     // The Math.Max guard stops a zero elapsed time from dividing by zero.
     var cpu=(final.CPUTime-qaCpu).TotalMilliseconds/Math.Max(1d,qaClock.Elapsed.TotalMilliseconds)/Environment.ProcessorCount*100d;
     var withinWorkArea=Width<=WorkArea.Width&&Height<=WorkArea.Height;
-    var foregroundUnchanged=(IntPtr)qaForeground==GetForegroundWindow();
-    var competing=false;
+    var foregroundUnchanged=qaForeground==GetForegroundWindow();
+    var mutexFree=false;
     // The probe runs on its own thread because a Mutex is reentrant for the thread that owns it.
     // If this probe can take the mutex, no other holder exists and the singleton check fails.
     var probe=new Thread(()=>
     {
      using(var mutex=new Mutex(false,"Local\\FenveBex-Widget-QA"))
      {
-      competing=mutex.WaitOne(0);
-      if(competing)mutex.ReleaseMutex();
+      mutexFree=mutex.WaitOne(0);
+      if(mutexFree)mutex.ReleaseMutex();
      }
     });
     probe.Start();
     probe.Join();
-    var singleton=!competing;
+    var singleton=!mutexFree;
     qaTaskbar=(ExStyleFor(0,true)&0x40000)!=0&&(ExStyleFor(0,true)&ToolWindow)==0&&(ExStyleFor(0,false)&ToolWindow)!=0&&(CreateParams.Style&MinimizeStyle)!=0&&Icon!=null;
     var windowControls=!qaFull||qaMinimize&&qaTopmost&&qaHide;
     var focusNotStolen=qaFocusNegative&&qaFocusHook!=IntPtr.Zero&&!qaFocusStolen&&!OwnsWindow(GetForegroundWindow());

@@ -116,13 +116,13 @@ namespace FenveBex
                     CapturePanel(file);
                     // Every hit target must have non-negative size and stay within the LW × LH
                     // layout, with 1 px of tolerance.
-                    bool oversizedVisibleTarget = hits.TrueForAll(delegate(Hit hit) { return hit.Bounds.Width >= 0 && hit.Bounds.Height >= 0 && hit.Bounds.X >= -1 && hit.Bounds.Right <= LW + 1 && hit.Bounds.Bottom <= LH + 1; });
+                    bool targetsInBounds = hits.TrueForAll(delegate(Hit hit) { return hit.Bounds.Width >= 0 && hit.Bounds.Height >= 0 && hit.Bounds.X >= -1 && hit.Bounds.Right <= LW + 1 && hit.Bounds.Bottom <= LH + 1; });
                     // The strip must show min(4, machine count) titles. The other modes need
                     // navigation, a detail area wider than 300 px and a mode or focus control.
                     bool expectedDetails = compact && titleBounds.Count == Math.Min(4, machines.Count)
                         || !compact && !navBounds.IsEmpty && detailBounds.Width > 300 && hits.Exists(delegate(Hit hit) { return hit.Kind == "mode-menu" || hit.Kind == "work-focus"; });
                     // Any failing case latches qa220 to false for the whole run.
-                    bool pass = oversizedVisibleTarget && expectedDetails; qa220 &= pass;
+                    bool pass = targetsInBounds && expectedDetails; qa220 &= pass;
                     qa220Cases.Add(new
                     {
                         mode,
@@ -202,10 +202,10 @@ namespace FenveBex
                 // double-click check requires.
                 Bounds = ClampNativeRestoreRect(new Rectangle(monitor.Left + Pad, monitor.Top + Pad, Width, Height));
                 Rectangle beforeDashboardMaximize = ActualWindowRect();
-                Point beforeDashboardDesktop = lastNormal;
+                Point lastNormalBefore = lastNormal;
                 SetPanelMode("dashboard");
                 Check220("dashboard_fills_monitor_without_changing_saved_position", dashboardFullscreen
-                    && Bounds == Screen.FromHandle(Handle).WorkingArea && lastNormal == beforeDashboardDesktop);
+                    && Bounds == Screen.FromHandle(Handle).WorkingArea && lastNormal == lastNormalBefore);
                 Rectangle dashboardRect = Bounds;
                 // SC_MOVE while the dashboard fills the monitor must leave the bounds unchanged.
                 SendMessage(Handle, WM_SYSCOMMAND, new IntPtr(0xf010), IntPtr.Zero); // SC_MOVE

@@ -11,7 +11,7 @@ namespace FenveBex {
         // Copies are taken so the finally block restores the state as it was before the checks.
         var originalLayouts=new Dictionary<string,object>(monitorLayouts);var originalSources=new List<Source>(sources);
         bool migrated=windowPreferencesMigrated; object originalData=dashboardData;
-        object original=Get(atlas.Data,"estado_visual");
+        object originalVisualState=Get(atlas.Data,"estado_visual");
         try{
         NavigateHouse("summary");CapturePanel("304-route-before");
         // All three saved shapes, including strip and compact ones, must open as a non-compact
@@ -38,25 +38,25 @@ namespace FenveBex {
         // The menu chosen is the last visible one with exactly one item.
         if(fleetCard!=null){var point=new Point((int)((fleetCard.Bounds.X+fleetCard.Bounds.Width/2)*scale),(int)((fleetCard.Bounds.Y+32)*scale));OnMouseDown(this,new MouseEventArgs(MouseButtons.Right,1,point.X,point.Y,0));var menu=sourceMenus.FindLast(m=>m.Visible&&m.Items.Count==1);if(menu!=null){menu.Items[0].PerformClick();menu.Close();contextMenu=true;}}
         CaptureHouseQA("304-perfil");Check230("304_machine_context_menu_keeps_rail",contextMenu&&QaOnlyCurrentHouseShell()&&FindHouseProfile()==atlas&&hits.Exists(h=>h.Kind=="profile-tab:hardware"));
-        bool history=true;foreach(int hours in ProfileHours){ClickHit(hits.Find(h=>h.Kind=="profile-hours:"+hours));CapturePanel("304-profile-hours-"+hours);history&=houseProfileHours==hours&&QaOnlyCurrentHouseShell()&&tips.Exists(t=>t.Text.Contains("MiB/s"));}
-        Check230("304_profile_measured_1h_24h_7d",history);foreach(string tab in new[]{"hardware","running","history","incidents"}){ClickHit(hits.Find(h=>h.Kind=="profile-tab:"+tab));CaptureHouseQA("304-"+tab);Check230("304_profile_"+tab,houseProfileTab==tab&&QaOnlyCurrentHouseShell()&&FindHouseProfile()==atlas);}
+        bool hoursMeasured=true;foreach(int hours in ProfileHours){ClickHit(hits.Find(h=>h.Kind=="profile-hours:"+hours));CapturePanel("304-profile-hours-"+hours);hoursMeasured&=houseProfileHours==hours&&QaOnlyCurrentHouseShell()&&tips.Exists(t=>t.Text.Contains("MiB/s"));}
+        Check230("304_profile_measured_1h_24h_7d",hoursMeasured);foreach(string tab in new[]{"hardware","running","history","incidents"}){ClickHit(hits.Find(h=>h.Kind=="profile-tab:"+tab));CaptureHouseQA("304-"+tab);Check230("304_profile_"+tab,houseProfileTab==tab&&QaOnlyCurrentHouseShell()&&FindHouseProfile()==atlas);}
         // Item 0 must open settings and item 1 must return to the summary.
         using(var tray=BuildTrayMenu(()=>{})){tray.Items[0].PerformClick();CapturePanel("304-tray-settings");bool trayRail=settingsOpen&&hits.Exists(h=>h.Kind=="rail:settings");tray.Items[1].PerformClick();CapturePanel("304-tray-open");Check230("304_tray_actions_open_current_shell",trayRail&&QaOnlyCurrentHouseShell()&&houseView=="summary");}
         ShowWindowFromTray(false);OnKeyDown(new KeyEventArgs(Keys.F11));CapturePanel("304-fullscreen");
         bool fullscreen=dashboardFullscreen&&QaOnlyCurrentHouseShell();OnKeyDown(new KeyEventArgs(Keys.Escape));ClientSize=originalClient;CapturePanel("304-normal-window");
         Check230("304_keyboard_and_tray_restore_current_shell",fullscreen&&!dashboardFullscreen&&QaOnlyCurrentHouseShell());
         var external=new Source{Id="qa-source",Name="QA external",Stamp=Now,Error=""};var remote=QaSummaryMachine(external.Id+":pc","QA external machine",external,8,4,16,120,false);external.Machines.Add(remote);sources.Add(external);
-        var filter=hits.Find(h=>h.Kind=="source-filter");ClickHit(filter);var menu2=sourceMenus.FindLast(m=>m.Visible&&m.Items.Count>=3);
+        var filterHit=hits.Find(h=>h.Kind=="source-filter");ClickHit(filterHit);var filterMenu=sourceMenus.FindLast(m=>m.Visible&&m.Items.Count>=3);
         // The third item is used unless an item's text matches the source name.
-        if(menu2!=null){ToolStripItem chosen=menu2.Items[2];foreach(ToolStripItem item in menu2.Items)if(item.Text==external.Name)chosen=item;chosen.PerformClick();menu2.Close();}
+        if(filterMenu!=null){ToolStripItem chosen=filterMenu.Items[2];foreach(ToolStripItem item in filterMenu.Items)if(item.Text==external.Name)chosen=item;chosen.PerformClick();filterMenu.Close();}
         ClientSize=originalClient;CapturePanel("304-external-source");ClickHit(hits.Find(h=>h.Kind=="house-card:"+external.Id+":pc"));CapturePanel("304-external-profile");
-        Check230("304_external_source_stays_in_current_shell",menu2!=null&&sourceFilter==external.Id&&QaOnlyCurrentHouseShell()&&FindHouseProfile()==remote);
-        }finally{atlas.Data["estado_visual"]=original;sources.Clear();sources.AddRange(originalSources);dashboardData=originalData;sourceFilter="all";RebuildGroups();NavigateHouse("summary");panelMode=originalMode;normalPanelSize=originalNormal;windowPreferencesMigrated=migrated;monitorLayouts.Clear();foreach(var entry in originalLayouts)monitorLayouts.Add(entry.Key,entry.Value);ClientSize=originalClient;}
+        Check230("304_external_source_stays_in_current_shell",filterMenu!=null&&sourceFilter==external.Id&&QaOnlyCurrentHouseShell()&&FindHouseProfile()==remote);
+        }finally{atlas.Data["estado_visual"]=originalVisualState;sources.Clear();sources.AddRange(originalSources);dashboardData=originalData;sourceFilter="all";RebuildGroups();NavigateHouse("summary");panelMode=originalMode;normalPanelSize=originalNormal;windowPreferencesMigrated=migrated;monitorLayouts.Clear();foreach(var entry in originalLayouts)monitorLayouts.Add(entry.Key,entry.Value);ClientSize=originalClient;}
     }
     bool ProbeHouseStartup(object saved){
         // failed is set to true only around the capture and is then put back.
-        LoadWindowSettings(saved);selected=S(Get(saved,"selected_machine"));bool hide=failed;failed=true;
-        CapturePanel("304-initial-shell");failed=hide;return QaOnlyCurrentHouseShell()&&panelMode=="panel"&&!B(Get(SettingsData(),"compact"));
+        LoadWindowSettings(saved);selected=S(Get(saved,"selected_machine"));bool savedFailed=failed;failed=true;
+        CapturePanel("304-initial-shell");failed=savedFailed;return QaOnlyCurrentHouseShell()&&panelMode=="panel"&&!B(Get(SettingsData(),"compact"));
     }
 
     /// <summary>
@@ -102,12 +102,12 @@ namespace FenveBex {
         const float top=68f;float bottom=LH-10;Color railFill=IsGraphiteTheme?Color.FromArgb(27,26,39):Color.FromArgb(13,22,37);
         // Math.Max keeps the fill height at 1 or more when the window is very short.
         Fill(g,new RectangleF(8,top,44,Math.Max(1,bottom-top)),railFill,10);
-        for(int i=0;i<RailViews.Length;i++){string view=RailViews[i],kind="rail:"+view;float step=Math.Min(39f,Math.Max(27,(bottom-top-49)/(RailViews.Length-1)));float y=view=="settings"?bottom-43:top+6+i*step;var bind=new RectangleF(12,y,36,34);bool selected=RailSelection==view,hovered=hoveredChrome==kind;Color accentTone=SettingsAccent;if(selected||hovered)Fill(g,bind,Color.FromArgb(selected?40:21,accentTone),7);if(selected)Fill(g,new RectangleF(bind.X-3,bind.Y+7,2,20),accentTone,1);
-            ChromeIcon(g,view,bind.X+18,bind.Y+17,selected?accentTone:ink);
+        for(int i=0;i<RailViews.Length;i++){string view=RailViews[i],kind="rail:"+view;float step=Math.Min(39f,Math.Max(27,(bottom-top-49)/(RailViews.Length-1)));float y=view=="settings"?bottom-43:top+6+i*step;var buttonBounds=new RectangleF(12,y,36,34);bool railSelected=RailSelection==view,hovered=hoveredChrome==kind;Color accentTone=SettingsAccent;if(railSelected||hovered)Fill(g,buttonBounds,Color.FromArgb(railSelected?40:21,accentTone),7);if(railSelected)Fill(g,new RectangleF(buttonBounds.X-3,buttonBounds.Y+7,2,20),accentTone,1);
+            ChromeIcon(g,view,buttonBounds.X+18,buttonBounds.Y+17,railSelected?accentTone:ink);
             // The badge widens from 17 to 23 for counts above 9. The background fill under a
             // 1-unit inset fill leaves a ring separating it from the icon.
-            if(view=="alerts"&&alerts>0){var badge=new RectangleF(bind.Right-13,bind.Y-3,alerts>9?23:17,15);Fill(g,badge,HouseBackground,5);Fill(g,RectangleF.Inflate(badge,-1,-1),Color.FromArgb(62,49,33),4);CenterLabel(g,BadgeCount(alerts),small,AlertTone(alerts),badge);}
-            hits.Add(new Hit{Bounds=bind,Kind=kind});tips.Add(new TipHit{Bounds=bind,Text=RailLabel(view)});}
+            if(view=="alerts"&&alerts>0){var badge=new RectangleF(buttonBounds.Right-13,buttonBounds.Y-3,alerts>9?23:17,15);Fill(g,badge,HouseBackground,5);Fill(g,RectangleF.Inflate(badge,-1,-1),Color.FromArgb(62,49,33),4);CenterLabel(g,BadgeCount(alerts),small,AlertTone(alerts),badge);}
+            hits.Add(new Hit{Bounds=buttonBounds,Kind=kind});tips.Add(new TipHit{Bounds=buttonBounds,Text=RailLabel(view)});}
     }
     void DrawHouseAlertTag(Graphics g,RectangleF bounds,int count){
         Color tone=AlertTone(count);string label=RailLabel("alerts")+" · "+BadgeCount(count);
@@ -122,8 +122,8 @@ namespace FenveBex {
     /// only one with a strip mode.
     /// </summary>
     void DrawChrome(Graphics g){BrandIcon.DrawHeader(g,brandHeader,18,20);Label(g,"GeControl",title,ink,54,21,100);var kinds=new List<string>{"pin","minimize","maximize","hide"};if(qaLegacyLayout)kinds.Insert(1,"compact");float x=LW-Pad-kinds.Count*36+6,top=compact?(LH-30)/2:17;
-        foreach(string kind in kinds){var bind=new RectangleF(x,top,30,30);bool active=kind=="pin"&&pinned;Color tone=SettingsAccent;if(active||hoveredChrome==kind)Fill(g,bind,Color.FromArgb(active?40:21,tone),7);ChromeIcon(g,kind,bind.X+15,bind.Y+15,active?tone:ink);
-            hits.Add(new Hit{Bounds=bind,Kind=kind});tips.Add(new TipHit{Bounds=bind,Text=kind=="pin"?T("Sempre no topo","Always on top","常に手前に表示"):kind=="compact"?T("Faixa ou painel","Strip or panel","コンパクト / パネル"):kind=="minimize"?T("Minimizar","Minimize","最小化"):kind=="maximize"?T("Maximizar","Maximize","最大化"):T("Ocultar","Hide","隠す")});x+=36;}}
+        foreach(string kind in kinds){var buttonBounds=new RectangleF(x,top,30,30);bool active=kind=="pin"&&pinned;Color tone=SettingsAccent;if(active||hoveredChrome==kind)Fill(g,buttonBounds,Color.FromArgb(active?40:21,tone),7);ChromeIcon(g,kind,buttonBounds.X+15,buttonBounds.Y+15,active?tone:ink);
+            hits.Add(new Hit{Bounds=buttonBounds,Kind=kind});tips.Add(new TipHit{Bounds=buttonBounds,Text=kind=="pin"?T("Sempre no topo","Always on top","常に手前に表示"):kind=="compact"?T("Faixa ou painel","Strip or panel","コンパクト / パネル"):kind=="minimize"?T("Minimizar","Minimize","最小化"):kind=="maximize"?T("Maximizar","Maximize","最大化"):T("Ocultar","Hide","隠す")});x+=36;}}
     /// <summary>
     /// Work-area bounds are emptied so areas from the house view do not stay active under settings.
     /// </summary>

@@ -122,18 +122,18 @@ namespace FenveBex {
             SettingsCaption(g, row, T("Notificações", "Notifications", "通知"), T("Novos alertas da Casa no Windows", "New Home alerts in Windows", "ホームの新しい警告を Windows に表示"), 49);
             DrawSettingsToggle(g, row, "settings:alerts", desktopAlerts, true);
 
-            RectangleF settings = new RectangleF(body.X, body.Y + preferencesHeight, body.Width, 41 + rows * 47);
-            SettingsCard(g, settings, T("Máquinas visíveis", "Visible machines", "表示するマシン"));
-            if (homeMachines.Count == 0) Label(g, T("Aguardando telemetria da Casa", "Waiting for Home telemetry", "ホームからの計測を待機中"), small, SettingsMuted, settings.X + 14, settings.Y + 48, settings.Width - 28);
+            RectangleF machinesCard = new RectangleF(body.X, body.Y + preferencesHeight, body.Width, 41 + rows * 47);
+            SettingsCard(g, machinesCard, T("Máquinas visíveis", "Visible machines", "表示するマシン"));
+            if (homeMachines.Count == 0) Label(g, T("Aguardando telemetria da Casa", "Waiting for Home telemetry", "ホームからの計測を待機中"), small, SettingsMuted, machinesCard.X + 14, machinesCard.Y + 48, machinesCard.Width - 28);
             // Example: a 1000 wide card in 3 columns gives (1000 − 28 − 16) / 3 ≈ 318.7 per
             // machine.
-            float machineWidth = (settings.Width - 28 - (columns - 1) * 8) / columns;
+            float machineWidth = (machinesCard.Width - 28 - (columns - 1) * 8) / columns;
             for (int index = 0; index < homeMachines.Count; index++) {
                 var machine = homeMachines[index];
                 // Calculate from the full, unclipped list: a neighbor clipped
                 // by the viewport must not shift this row.
-                var box = new RectangleF(settings.X + 14 + (index % columns) * (machineWidth + 8),
-                    settings.Y + 41 + (index / columns) * 47, machineWidth, 38);
+                var box = new RectangleF(machinesCard.X + 14 + (index % columns) * (machineWidth + 8),
+                    machinesCard.Y + 41 + (index / columns) * 47, machineWidth, 38);
                 // The box is skipped after the position is computed, so indices stay aligned with
                 // the grid.
                 if (!box.IntersectsWith(settingsViewport)) continue;
@@ -269,11 +269,11 @@ namespace FenveBex {
         /// </summary>
         private void QaSettingsPreferences() {
             var snapshot = SettingsData();
-            Size size = ClientSize;
+            Size oldSize = ClientSize;
             float oldScale = scale;
-            bool openedSettings = settingsOpen;
-            bool startup = settingsStartupError;
-            bool? startupKnown = settingsStartup;
+            bool oldSettingsOpen = settingsOpen;
+            bool oldStartupError = settingsStartupError;
+            bool? oldStartup = settingsStartup;
             int oldSettingsScroll = settingsScroll;
             int oldHouseScroll = houseScroll;
             string oldLanguage = Lang;
@@ -327,9 +327,9 @@ namespace FenveBex {
                 SetPinned(B(Get(snapshot, "sempre_na_frente")));
                 reduceHouseEffects = B(Get(snapshot, "reduzir_efeitos"));
                 if (reduceEffectsItem != null) reduceEffectsItem.Checked = reduceHouseEffects;
-                settingsOpen = openedSettings; settingsStartup = startupKnown; settingsStartupError = startup;
+                settingsOpen = oldSettingsOpen; settingsStartup = oldStartup; settingsStartupError = oldStartupError;
                 settingsScroll = oldSettingsScroll; houseScroll = oldHouseScroll;
-                scale = oldScale; ClientSize = size; UpdateHouseTimer();
+                scale = oldScale; ClientSize = oldSize; UpdateHouseTimer();
             }
         }
         private string UpdatePackage { get { return Path.Combine(Path.GetDirectoryName(settingsPath), "widget-update.zip"); } }
@@ -449,12 +449,12 @@ namespace FenveBex {
             // This is a fixed UTC-3 clock with no daylight saving. The invariant culture keeps the
             // digits ASCII so the ordinal comparison below is valid.
             string local = DateTime.UtcNow.AddHours(-3).ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-            bool inside = String.CompareOrdinal(local, start) >= 0, outside = String.CompareOrdinal(local, end) < 0;
+            bool afterStart = String.CompareOrdinal(local, start) >= 0, beforeEnd = String.CompareOrdinal(local, end) < 0;
             // Ordinal comparison works because both ends are zero-padded HH:mm. Equal ends mean
             // quiet hours are off. When start is later than end the window wraps midnight: with
             // 22:00 to 07:00, 23:30 and 06:00 are quiet and 12:00 is not. Otherwise both bounds
             // must hold, so 13:00 to 14:00 covers only that hour.
-            return start == end ? false : (String.CompareOrdinal(start, end) >= 0 ? inside || outside : inside && outside);
+            return start == end ? false : (String.CompareOrdinal(start, end) >= 0 ? afterStart || beforeEnd : afterStart && beforeEnd);
         }
     }
 }

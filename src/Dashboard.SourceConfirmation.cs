@@ -128,11 +128,11 @@ internal sealed partial class Dashboard : Form {
         var previousSources = new List<Source>(sources); string previousFilter = sourceFilter; var previousMachines = new List<Machine>(machines);
         // The filter is pointed at the new source so the test can check that a failed removal
         // keeps it and a committed one resets it to "all".
-        Source unsaved = new Source { Name = "QA removal" }; sources.Add(unsaved); sourceFilter = unsaved.Id; bool failed = false;
+        Source unsaved = new Source { Name = "QA removal" }; sources.Add(unsaved); sourceFilter = unsaved.Id; bool removalFailed = false;
         // The save delegate throws to force a failure. The exception must reach this catch, and
         // the in-memory state must be left as it was before.
-        try { RemoveSourceTransactional(unsaved, () => { throw new InvalidDataException("synthetic-vault"); }); } catch (InvalidDataException) { failed = true; }
-        FeedCheck("231_source_remove_save_failure_restores_memory", failed && sources.Count == previousSources.Count + 1 && ReferenceEquals(sources[sources.Count - 1], unsaved) && sourceFilter == unsaved.Id && machines.Count == previousMachines.Count && machines.TrueForAll(m => previousMachines.Contains(m)));
+        try { RemoveSourceTransactional(unsaved, () => { throw new InvalidDataException("synthetic-vault"); }); } catch (InvalidDataException) { removalFailed = true; }
+        FeedCheck("231_source_remove_save_failure_restores_memory", removalFailed && sources.Count == previousSources.Count + 1 && ReferenceEquals(sources[sources.Count - 1], unsaved) && sourceFilter == unsaved.Id && machines.Count == previousMachines.Count && machines.TrueForAll(m => previousMachines.Contains(m)));
         RemoveSourceTransactional(unsaved, () => { });
         FeedCheck("231_source_remove_retry_commits_once", sources.Count == previousSources.Count && !sources.Contains(unsaved) && sourceFilter == "all");
         sources.Clear(); sources.AddRange(previousSources); sourceFilter = previousFilter; RebuildGroups();

@@ -11,7 +11,7 @@ internal sealed partial class Dashboard : Form {
     string qaError = "", qa232MemoryHash = ""; int qaProcessId;
     // The styled menus that are open (NewMenu adds them, and they leave the list when disposed).
     readonly System.Collections.Generic.List<ContextMenuStrip> sourceMenus = new System.Collections.Generic.List<ContextMenuStrip>();
-    async System.Threading.Tasks.Task Qa231(string standard) {
+    async System.Threading.Tasks.Task Qa231(string feedText) {
         // The test replaces sources and the filter and opens real popups, so it refuses to run
         // outside isolated test mode.
         if (!test) throw new InvalidOperationException("QA requires isolated test mode");
@@ -25,35 +25,35 @@ internal sealed partial class Dashboard : Form {
             // independent of display scaling.
             scale = 1f; sourceFilter = "home"; ChooseFilter(new RectangleF(12, 64, 146, 26));
             // ChooseFilter appends its menu, so the last entry is the one just opened.
-            var more = sourceMenus[sourceMenus.Count - 1];
-            FeedCheck("231_filter_dark_selected", more.Renderer is DesktopMenuRenderer
-                && !more.ShowImageMargin && more.ShowCheckMargin
-                && ((ToolStripMenuItem)more.Items[1]).Checked && !((ToolStripMenuItem)more.Items[0]).Checked);
-            FeedCheck("231_filter_toolwindow", AppIdentity.PopupIsToolWindow(more.Handle));
+            var filterMenu = sourceMenus[sourceMenus.Count - 1];
+            FeedCheck("231_filter_dark_selected", filterMenu.Renderer is DesktopMenuRenderer
+                && !filterMenu.ShowImageMargin && filterMenu.ShowCheckMargin
+                && ((ToolStripMenuItem)filterMenu.Items[1]).Checked && !((ToolStripMenuItem)filterMenu.Items[0]).Checked);
+            FeedCheck("231_filter_toolwindow", AppIdentity.PopupIsToolWindow(filterMenu.Handle));
             FeedCheck("231_process_identity", AppIdentity.CurrentProcessId() == "FenveBex.GeControl");
-            FeedCheck("231_filter_font", Math.Abs(more.Font.Size - 12) < 0.1 && more.Font.FontFamily.Name == normal.FontFamily.Name);
-            ((ToolStripMenuItem)more.Items[0]).Select();
-            using (var shot = new Bitmap(more.Width, more.Height)) {
-                more.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
+            FeedCheck("231_filter_font", Math.Abs(filterMenu.Font.Size - 12) < 0.1 && filterMenu.Font.FontFamily.Name == normal.FontFamily.Name);
+            ((ToolStripMenuItem)filterMenu.Items[0]).Select();
+            using (var shot = new Bitmap(filterMenu.Width, filterMenu.Height)) {
+                filterMenu.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
                 shot.Save(System.IO.Path.Combine(qaDirectory, "231-filter-dark.png"));
                 // Clamping to Height - 2 keeps the sampled row inside the bitmap when the item's
                 // middle lies near or below the bottom edge.
-                var edge = shot.GetPixel(5, Math.Min(shot.Height - 2, more.Items[0].Bounds.Top + more.Items[0].Height / 2));
-                FeedCheck("231_filter_no_white_margin", edge.R < 100 && edge.G < 120 && edge.B < 150);
+                var marginPixel = shot.GetPixel(5, Math.Min(shot.Height - 2, filterMenu.Items[0].Bounds.Top + filterMenu.Items[0].Height / 2));
+                FeedCheck("231_filter_no_white_margin", marginPixel.R < 100 && marginPixel.G < 120 && marginPixel.B < 150);
             }
-            more.Close();
+            filterMenu.Close();
             await PerformSourceConfirmationQaIfRequested(RectangleF.Empty);
-            using (var feed = new LocalFeedQA(standard)) {
+            using (var feed = new LocalFeedQA(feedText)) {
                 AddSourcePanel(new RectangleF(12, 64, 126, 26));
-                var first = sourcePopover;
-                var fc = (FlowLayoutPanel)((ToolStripControlHost)first.Items[0]).Control;
-                var input = (TextBox)fc.Controls["source-input"];
-                var token = (TextBox)fc.Controls["source-token"];
-                var add = (Button)fc.Controls["source-submit"];
-                var transfer = (Button)fc.Controls["source-transfer"];
-                var status = (Label)fc.Controls["source-status"];
-                FeedCheck("231_source_toolwindow", AppIdentity.PopupIsToolWindow(first.Handle));
-                FeedCheck("231_source_compact_initial", fc.Width == 344 && fc.Height < 290 && !token.Visible
+                var addPopover = sourcePopover;
+                var sourcePanel = (FlowLayoutPanel)((ToolStripControlHost)addPopover.Items[0]).Control;
+                var input = (TextBox)sourcePanel.Controls["source-input"];
+                var token = (TextBox)sourcePanel.Controls["source-token"];
+                var add = (Button)sourcePanel.Controls["source-submit"];
+                var transfer = (Button)sourcePanel.Controls["source-transfer"];
+                var status = (Label)sourcePanel.Controls["source-status"];
+                FeedCheck("231_source_toolwindow", AppIdentity.PopupIsToolWindow(addPopover.Handle));
+                FeedCheck("231_source_compact_initial", sourcePanel.Width == 344 && sourcePanel.Height < 290 && !token.Visible
                     && input.BorderStyle == BorderStyle.None && add.Width == transfer.Width);
                 input.Text = feed.Url;
                 FeedCheck("231_source_token_only_when_needed", token.Visible && token.UseSystemPasswordChar);
@@ -65,29 +65,29 @@ internal sealed partial class Dashboard : Form {
                 // the success path is tried.
                 feed.Status = 401;
                 add.PerformClick();
-                FeedCheck("231_source_loading_inline", !add.Enabled && first.Visible
+                FeedCheck("231_source_loading_inline", !add.Enabled && addPopover.Visible
                     && status.Text == T("Testando conexão…", "Testing connection…", "接続を確認中…"));
                 // Polling every 25 ms for at most 8 s bounds the wait to about 320 iterations if
                 // the button never re-enables.
-                var started = DateTime.UtcNow; var deadline = started.AddSeconds(8);
+                var deadline = DateTime.UtcNow.AddSeconds(8);
                 while (add.Enabled == false && DateTime.UtcNow < deadline) await System.Threading.Tasks.Task.Delay(25);
-                FeedCheck("231_source_error_keeps_input", add.Enabled && first.Visible && status.Text == SourceError(new InvalidDataException("http:401"))
+                FeedCheck("231_source_error_keeps_input", add.Enabled && addPopover.Visible && status.Text == SourceError(new InvalidDataException("http:401"))
                     && input.Text.EndsWith(feed.Token, StringComparison.Ordinal));
                 // The count taken here lets the loop below detect exactly one added source.
                 feed.Status = 200; int before = sources.Count;
-                add.PerformClick(); started = DateTime.UtcNow; deadline = started.AddSeconds(8);
+                add.PerformClick(); deadline = DateTime.UtcNow.AddSeconds(8);
                 while (sources.Count == before && DateTime.UtcNow < deadline) await System.Threading.Tasks.Task.Delay(25);
-                FeedCheck("231_source_success_inline", sources.Count == before + 1 && first.Visible
+                FeedCheck("231_source_success_inline", sources.Count == before + 1 && addPopover.Visible
                     && !add.Enabled && status.ForeColor == green && status.Text == T("Fonte adicionada.", "Source added.", "接続先を追加しました。")
                     && input.Text.Length == 0 && token.Text.Length == 0);
-                using (var shot = new Bitmap(first.Width, first.Height)) {
-                    first.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
+                using (var shot = new Bitmap(addPopover.Width, addPopover.Height)) {
+                    addPopover.DrawToBitmap(shot, new Rectangle(0, 0, shot.Width, shot.Height));
                     shot.Save(System.IO.Path.Combine(qaDirectory, "231-source-success.png"));
                 }
                 transfer.PerformClick();
                 // The transfer button opens a new popover, so the check requires a different
                 // instance from the one captured earlier.
-                FeedCheck("231_source_encrypted_transfer_link", !ReferenceEquals(first, sourcePopover) && sourcePopover.Visible && ControlText(((ToolStripControlHost)sourcePopover.Items[0]).Control).Contains(T("Senha de transporte", "Transfer password", "転送パスワード")));
+                FeedCheck("231_source_encrypted_transfer_link", !ReferenceEquals(addPopover, sourcePopover) && sourcePopover.Visible && ControlText(((ToolStripControlHost)sourcePopover.Items[0]).Control).Contains(T("Senha de transporte", "Transfer password", "転送パスワード")));
             }
         } finally { if (sourcePopover != null) { sourcePopover.Close(); sourcePopover.Dispose(); sourcePopover = null; } foreach (var menu in sourceMenus.ToArray()) menu.Dispose(); sources.Clear(); sources.AddRange(saved); sourceFilter = savedFilter; scale = savedScale; RebuildGroups(); }
     }

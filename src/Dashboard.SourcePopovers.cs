@@ -206,11 +206,11 @@ internal sealed partial class Dashboard : Form
     void ApplyImportedSources(object root)
     {
         // Rejects more than 16 entries before any of them is decoded.
-        var arr = Arr(Get(root, "sources")); if (arr.Count > 16) throw new InvalidDataException();
+        var entries = Arr(Get(root, "sources")); if (entries.Count > 16) throw new InvalidDataException();
         var imported = new List<Source>();
         // One repeated Id, or one repeated URL+token pair, inside the file rejects the whole
         // import. Nothing in sources has changed yet.
-        foreach (object value in arr) { var source = DecodeSource(value); if (imported.Exists(item => item.Id == source.Id || (item.Url == source.Url && item.Token == source.Token))) throw new InvalidDataException(); imported.Add(source); }
+        foreach (object value in entries) { var source = DecodeSource(value); if (imported.Exists(item => item.Id == source.Id || (item.Url == source.Url && item.Token == source.Token))) throw new InvalidDataException(); imported.Add(source); }
         var previous = new List<Source>(sources);
         string oldFilter = sourceFilter;
         foreach (var source in imported)
@@ -222,12 +222,12 @@ internal sealed partial class Dashboard : Form
         }
         // Imported sources come first, in file order. An existing source is kept after them only
         // if no imported entry shares its Id or its URL+token pair.
-        var fallback = new List<Source>(imported);
-        foreach (var old in previous) if (!imported.Exists(item => item.Id == old.Id || (item.Url == old.Url && item.Token == old.Token))) fallback.Add(old);
+        var merged = new List<Source>(imported);
+        foreach (var old in previous) if (!imported.Exists(item => item.Id == old.Id || (item.Url == old.Url && item.Token == old.Token))) merged.Add(old);
         // The merged list must still fit the 16-source limit. For example, 10 imported plus 7
         // unmatched existing sources fails here, before sources is touched.
-        if (fallback.Count > 16) throw new InvalidDataException();
-        sources.Clear(); sources.AddRange(fallback);
+        if (merged.Count > 16) throw new InvalidDataException();
+        sources.Clear(); sources.AddRange(merged);
         // A filter that points at a source that no longer exists falls back to "all". "all" and
         // "home" are never reset.
         if (sourceFilter != "all" && sourceFilter != "home" && !sources.Exists(item => item.Id == sourceFilter)) sourceFilter = "all";
@@ -390,10 +390,10 @@ internal sealed partial class Dashboard : Form
             var row = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.LeftToRight,WrapContents=false,Padding=Padding.Empty,Height=rowHeight,Tag="share-row"};
             var revoke = new Button { Text = T("Revogar", "Revoke", "取り消す"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(revoke);
             var renew = new Button { Text = T("+30 dias", "+30 days", "+30日"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(renew);
-            var copy = new Button { Text = T("Renomear", "Rename", "名前を変更"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(copy); p.Controls.Add(row);
+            var renameButton = new Button { Text = T("Renomear", "Rename", "名前を変更"), AutoSize = true, FlatStyle = FlatStyle.Flat, ForeColor = cyan, BackColor = Color.FromArgb(34, 48, 65), Margin = new Padding(3,0,4,3) }; row.Controls.Add(renameButton); p.Controls.Add(row);
             // Rename swaps the row for a name box and a Save button in place, which post the typed
             // name. Like revoke and renew, a failed rename is ignored.
-            copy.Click += delegate { string currentName = G(raw, "name");
+            renameButton.Click += delegate { string currentName = G(raw, "name");
                 int index = p.Controls.IndexOf(row); row.Dispose(); var field = Input(p, currentName); field.Tag = "share-row"; p.Controls.Add(field); var save = SourceButton(p, T("Salvar", "Save", "保存")); save.Tag = "share-row"; save.Height = rowHeight; p.Controls.Add(save); save.Click += async delegate { try { using (var req = new HttpReq("POST", adminUrl + "/" + id + "/rename", adminToken, new { name = field.Text })) await Check(req, 15000); await ShareList(p); } catch { } }; p.Controls.SetChildIndex(field, index); p.Controls.SetChildIndex(save, index + 1); };
             // Revoke and renew failures are silently ignored. The list is only refreshed when the
             // request succeeds.

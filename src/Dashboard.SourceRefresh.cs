@@ -18,15 +18,15 @@ sealed partial class Dashboard:Form{
 // What the developer share did in test mode instead of touching the clipboard, the browser or a
 // save dialog: copied text, opened URL, and the loopback schema download with its target file.
 string qaTechnicalClipboard="",qaTechnicalOpened="",qaSchemaUrl="",qaSchemaPath="";bool qaSchemaFinished;
-async Task TechnicalShareQa(Size viewport,float renderer)
+async Task TechnicalShareQa(Size viewport,float dpiScale)
 {
  const string readToken="synthetic-read-token-gecontrol-230-only";
- // For example, a width of 1280 at a renderer of 1.25 gives "1280_125".
- string suffix=viewport.Width+"_"+(int)(renderer*100f);
- using(var probe=new FlowLayoutPanel{Width=520})
+ // For example, a width of 1280 at a dpiScale of 1.25 gives "1280_125".
+ string suffix=viewport.Width+"_"+(int)(dpiScale*100f);
+ using(var choicesHost=new FlowLayoutPanel{Width=520})
  {
-  var level=ShareChoices(probe,"QA level",new[]{"Basic","Detailed"});
-  var days=ShareChoices(probe,"QA expiry",new[]{"7","30","0"});
+  var level=ShareChoices(choicesHost,"QA level",new[]{"Basic","Detailed"});
+  var days=ShareChoices(choicesHost,"QA expiry",new[]{"7","30","0"});
   level[1].Checked=true;days[2].Checked=true;
   // Distinct parents keep each radio group exclusive on its own, so checking an expiry cannot
   // uncheck a level.
@@ -37,7 +37,7 @@ async Task TechnicalShareQa(Size viewport,float renderer)
  bool expanded=TechnicalClick("technical-expand");
  TechnicalShow("technical-token");
  // Before any share exists, the token must read MASKED and Reveal must be disabled.
- Capture230("technicalshare-masked-default",viewport,renderer,expanded&&session!=null&&!session.Revealed&&session.ReadToken.Length==0&&TechnicalText().Contains("MASKED")&&TechnicalText().Contains("fenvebex-machines-feed/1")&&TechnicalControl("technical-reveal")!=null&&!TechnicalControl("technical-reveal").Enabled,true);
+ Capture230("technicalshare-masked-default",viewport,dpiScale,expanded&&session!=null&&!session.Revealed&&session.ReadToken.Length==0&&TechnicalText().Contains("MASKED")&&TechnicalText().Contains("fenvebex-machines-feed/1")&&TechnicalControl("technical-reveal")!=null&&!TechnicalControl("technical-reveal").Enabled,true);
  using(var feed=new LocalFeedQA(Program.Json.Serialize(new{url=PublicFeed,token=readToken})))
  {
   feed.ExpectedRequest="POST /machines/v1/shares HTTP/1.1";
@@ -48,22 +48,22 @@ async Task TechnicalShareQa(Size viewport,float renderer)
   Check230("POST_read_token_once_"+suffix,feed.Authenticated&&feed.Requests==1&&S(Get(Program.Json.DeserializeObject(feed.PostedBody),"level"))=="detailed"&&session.ReadToken==readToken&&!TechnicalText().Contains(feed.Token));
   bool curlMasked=TechnicalClick("technical-curl")&&!qaTechnicalClipboard.Contains(readToken)&&qaTechnicalClipboard.Contains(ReadShareToken(session))&&!qaTechnicalClipboard.Contains(feed.Token);
   TechnicalShow("technical-example");
-  Capture230("technicalshare-curl-masked",viewport,renderer,curlMasked&&!session.Revealed&&!TechnicalText().Contains(readToken),true);
+  Capture230("technicalshare-curl-masked",viewport,dpiScale,curlMasked&&!session.Revealed&&!TechnicalText().Contains(readToken),true);
   bool fetchMasked=TechnicalClick("technical-fetch")&&qaTechnicalClipboard.Contains("const token = \"")&&qaTechnicalClipboard.Contains("redirect: 'error'")&&qaTechnicalClipboard.Contains("Authorization: `Bearer ${token}`")&&!qaTechnicalClipboard.Contains(readToken)&&!qaTechnicalClipboard.Contains(feed.Token);
   TechnicalShow("technical-example");
-  Capture230("technicalshare-fetch-masked",viewport,renderer,fetchMasked,true);
+  Capture230("technicalshare-fetch-masked",viewport,dpiScale,fetchMasked,true);
   bool revealed=TechnicalClick("technical-reveal")&&session.Revealed&&TechnicalText().Contains(readToken)&&TechnicalClick("technical-curl")&&qaTechnicalClipboard.Contains("Bearer "+readToken)&&!qaTechnicalClipboard.Contains(feed.Token);
   TechnicalShow("technical-token");
-  Capture230("technicalshare-reveal-read-only",viewport,renderer,revealed,true);
+  Capture230("technicalshare-reveal-read-only",viewport,dpiScale,revealed,true);
   bool fetchRevealed=TechnicalClick("technical-fetch")&&qaTechnicalClipboard.Contains(readToken)&&!qaTechnicalClipboard.Contains(feed.Token);
   TechnicalShow("technical-example");
-  Capture230("technicalshare-fetch-revealed",viewport,renderer,fetchRevealed,true);
+  Capture230("technicalshare-fetch-revealed",viewport,dpiScale,fetchRevealed,true);
   bool hidden=TechnicalClick("technical-reveal")&&!session.Revealed&&!TechnicalText().Contains(readToken)&&TechnicalClick("technical-curl")&&!qaTechnicalClipboard.Contains(readToken);
-  Capture230("technicalshare-hide-and-copy",viewport,renderer,hidden,true);
+  Capture230("technicalshare-hide-and-copy",viewport,dpiScale,hidden,true);
   bool docs=TechnicalClick("technical-docs")&&qaTechnicalOpened==FeedDocs;
-  Capture230("technicalshare-docs",viewport,renderer,docs,true);
+  Capture230("technicalshare-docs",viewport,dpiScale,docs,true);
   bool schema=TechnicalClick("technical-schema")&&qaTechnicalOpened==FeedSchema;
-  Capture230("technicalshare-schema",viewport,renderer,schema,true);
+  Capture230("technicalshare-schema",viewport,dpiScale,schema,true);
   string text=TechnicalText();
   Check230("integration_contract_"+suffix,text.Contains("CORS")&&text.Contains("403")&&text.Contains("401")&&text.Contains("429")&&text.Contains("503")&&text.Contains("Retry-After")&&text.Contains("60")&&text.Contains("120")&&text.Contains("30")&&text.Contains("10")&&text.Contains("ai_accounts")&&text.Contains("dashboard"));
  }
@@ -71,7 +71,7 @@ async Task TechnicalShareQa(Size viewport,float renderer)
  {
   schemaFeed.PublicResource=true;
   qaSchemaUrl=schemaFeed.Url;
-  qaSchemaPath=Path.Combine(qaDirectory,"230-schema-"+viewport.Width+"-dpi"+(int)(renderer*100f)+".json");
+  qaSchemaPath=Path.Combine(qaDirectory,"230-schema-"+viewport.Width+"-dpi"+(int)(dpiScale*100f)+".json");
   qaSchemaFinished=false;
   bool clicked=TechnicalClick("technical-download");
   // Polls every 20 ms for up to 7 seconds for the download to report completion.
@@ -79,7 +79,7 @@ async Task TechnicalShareQa(Size viewport,float renderer)
   while(!qaSchemaFinished&&DateTime.UtcNow<deadline)await Task.Delay(20);
   // The public schema must be fetched once and without an Authorization header.
   bool downloaded=clicked&&qaSchemaFinished&&qaSchemaSaved&&File.Exists(qaSchemaPath)&&schemaFeed.Requests==1&&schemaFeed.Authenticated&&!schemaFeed.HadAuthorization;
-  Capture230("technicalshare-download-schema",viewport,renderer,downloaded,true);
+  Capture230("technicalshare-download-schema",viewport,dpiScale,downloaded,true);
   schemaFeed.Status=302;
   bool redirectRejected=false;
   try{await DownloadTechnicalSchema(qaSchemaPath+".redirect",schemaFeed.Url);}catch{redirectRejected=true;}

@@ -61,7 +61,7 @@ object Positive(object value) { double n = N(value, -1); return n >= 0 && n <= 1
 /// A side stays null when no pair supplied a value there, so "nothing reported" stays distinct from
 /// 0. Pairs shorter than two are ignored.
 /// </summary>
-object CombinedAgents(object value) { double used = 0, slots = 0; bool u = false, sl = false; foreach (var e in Map(value)) { List<object> p = Arr(e.Value); if (p.Count >= 2) { if (p[0] != null) { used += N(p[0]); u = true; } if (p[1] != null) { slots += N(p[1]); sl = true; } } } return new object[] { u ? (object)used : null, sl ? (object)slots : null }; }
+object CombinedAgents(object value) { double used = 0, slots = 0; bool hasUsed = false, hasSlots = false; foreach (var e in Map(value)) { List<object> p = Arr(e.Value); if (p.Count >= 2) { if (p[0] != null) { used += N(p[0]); hasUsed = true; } if (p[1] != null) { slots += N(p[1]); hasSlots = true; } } } return new object[] { hasUsed ? (object)used : null, hasSlots ? (object)slots : null }; }
 /// <summary>
 /// Only whole numbers from 0 to maximum pass. For example, 3.5 gives null.
 /// </summary>
@@ -128,7 +128,7 @@ flow = new Dictionary<string, object> { { "contas", accounts }, { "desatualizado
 // 101 marks "no value", since Percent only yields 0 to 100. Stale accounts are skipped. For
 // example, h5 at 40 and d7 at 25 give 25, and no usable window gives null.
 double low = 101; foreach (object a in accounts) { if (!AccountStale(a)) foreach (string role in new[] { "h5", "d7" }) { object r = Get(Get(Get(a, "janelas"), role), "restante_pct"); if (r != null) low = Math.Min(low, N(r)); } }
-((Map(flow)))["menor_folga_pct"] = low <= 100 ? (object)low : null; EnsureSummarySelection(false); flowScroll = Math.Max(0, Math.Min(flowScroll, FlowMaxScroll())); flowTarget = flowScroll; ResizeDashboard(); InvalidateTelemetry();
+Map(flow)["menor_folga_pct"] = low <= 100 ? (object)low : null; EnsureSummarySelection(false); flowScroll = Math.Max(0, Math.Min(flowScroll, FlowMaxScroll())); flowTarget = flowScroll; ResizeDashboard(); InvalidateTelemetry();
 }
 List<Machine> ParseFeed(Source s, string json) {
 object root = FeedRoot(json);
@@ -139,15 +139,15 @@ double generated = N(Get(root, "generated_at"), 0); if (double.IsNaN(generated) 
 if (!(Get(root, "machines") is object[])) throw new InvalidDataException("format:machines");
 // More than 100 machines rejects the whole feed rather than truncating it.
 List<object> items = Arr(Get(root, "machines")); if (items.Count > 100) throw new InvalidDataException("format:machines (max 100)");
-List<Machine> result = new List<Machine>(); HashSet<string> seen = new HashSet<string>(); int ai = 0;
+List<Machine> result = new List<Machine>(); HashSet<string> seen = new HashSet<string>(); int accountIndex = 0;
 // A non-object entry, or an empty, rejected or repeated id, fails the whole feed. Ids are prefixed
 // with the source id so equal raw ids from two sources stay distinct.
 foreach (object it in items) { if (!(it is Dictionary<string,object>)) throw new InvalidDataException("format:machines"); string rawId = SafeLabel(Get(it, "id")); if (rawId.Length == 0 || !seen.Add(rawId)) throw new InvalidDataException("format:machines.id"); string id = s.Id + ":" + rawId;
 // Scroll positions carry over from the machine with the same prefixed id in the previous parse.
 Machine previous = s.Machines.Find(delegate(Machine x) { return S(Get(x.Data, "id")) == id; }); Machine m = new Machine(); if (previous != null) { m.Scroll = previous.Scroll; m.ConfigScroll = previous.ConfigScroll; }
-object usage = Get(it, "usage"), agents = Get(usage, "agents"); Dictionary<string,object> aga = new Dictionary<string,object>();
+object usage = Get(it, "usage"), agents = Get(usage, "agents"); Dictionary<string,object> agentCapacities = new Dictionary<string,object>();
 // Only these agent keys are kept, and any others in the feed are dropped.
-foreach (string k in new[] { "shared", "claude", "codex", "cortex", "gemini", "glm", "qwen" }) if (Get(agents, k) != null) aga[k] = FeedCapacity(Get(agents, k));
+foreach (string k in new[] { "shared", "claude", "codex", "cortex", "gemini", "glm", "qwen" }) if (Get(agents, k) != null) agentCapacities[k] = FeedCapacity(Get(agents, k));
 // Only the first 30 entries are kept, with no time filtering, and invalid fields become null.
 List<object> history = new List<object>(); foreach (object point in Arr(Get(it, "history"))) { if (history.Count >= 30) break; history.Add(new { t = Positive(Get(point,"at")), cpu = Percent(Get(point,"cpu_percent")), ram = Percent(Get(point,"ram_percent")), gpu_c = Temperature(Get(point,"gpu_celsius")), gpu = Percent(Get(point,"gpu_percent")) }); }
 // Activities are read only at the detailed level.
@@ -156,22 +156,22 @@ List<object> services = new List<object>(); foreach (object raw in Arr(Get(it,"s
 List<object> gpus = new List<object>(); foreach (object gpu in Arr(level == "detailed" ? Get(it,"gpu_slots") : null)) { if (gpus.Count >= 40) break; gpus.Add(new { servico = SafeLabel(Get(gpu,"service")), nome = SafeLabel(Get(gpu,"name")), usados = FeedCount(Get(gpu,"used"), 1e6), total = FeedCount(Get(gpu,"total"), 1e6) }); }
 // The serialize and deserialize round trip turns the anonymous object into a dictionary, so the
 // lines below can add keys.
-m.Data = Map(Program.Json.DeserializeObject(Program.Json.Serialize(new { id = id, nome = SafeLabel(Get(it,"name"), rawId), online = Get(it,"online") != null && B(Get(it,"online")), stale = false, estado = SafeLabel(Get(it,"state")), cpu_pct = Percent(Get(it,"cpu_percent")), ram_pct = Percent(Get(it,"ram_percent")), gpu_pct = Percent(Get(it,"gpu_percent")), cpu_c = Temperature(Get(it,"cpu_celsius")), gpu_c = Temperature(Get(it,"gpu_celsius")), disco_livre_gb = MetricUsed(Get(it,"disk_free_gb"), Get(it,"disk_total_gb")), disco_total_gb = Positive(Get(it,"disk_total_gb")), cpu_nucleos_total = FeedCount(Get(it,"cpu_cores_total"), 65536), cpu_nucleos_usados = MetricUsed(Get(it,"cpu_cores_used"), Get(it,"cpu_cores_total")), ram_total_gb = Positive(Get(it,"ram_total_gb")), ram_usada_gb = MetricUsed(Get(it,"ram_used_gb"), Get(it,"ram_total_gb")), gpu_vram_total_gb = Positive(Get(it,"gpu_vram_total_gb")), gpu_vram_usada_gb = MetricUsed(Get(it,"gpu_vram_used_gb"), Get(it,"gpu_vram_total_gb")), tipo = S(Get(it,"type")) == "gpu" ? "gpu" : "", servicos = services, gpu_slots = gpus, agentes = aga, builds = FeedCapacity(Get(usage,"builds")), emuladores = FeedCapacity(Get(usage,"emulators")), fila = FeedCount(Get(usage,"queue"), 1e6), historico = history, history_24h = FeedHistory(Get(it,"history_24h"), 1440), history_30m = FeedHistory(Get(it,"history_30m"), 360), atividades = activities, config = new { tipo = SafeLabel(Get(it,"os")) } })));
+m.Data = Map(Program.Json.DeserializeObject(Program.Json.Serialize(new { id = id, nome = SafeLabel(Get(it,"name"), rawId), online = Get(it,"online") != null && B(Get(it,"online")), stale = false, estado = SafeLabel(Get(it,"state")), cpu_pct = Percent(Get(it,"cpu_percent")), ram_pct = Percent(Get(it,"ram_percent")), gpu_pct = Percent(Get(it,"gpu_percent")), cpu_c = Temperature(Get(it,"cpu_celsius")), gpu_c = Temperature(Get(it,"gpu_celsius")), disco_livre_gb = MetricUsed(Get(it,"disk_free_gb"), Get(it,"disk_total_gb")), disco_total_gb = Positive(Get(it,"disk_total_gb")), cpu_nucleos_total = FeedCount(Get(it,"cpu_cores_total"), 65536), cpu_nucleos_usados = MetricUsed(Get(it,"cpu_cores_used"), Get(it,"cpu_cores_total")), ram_total_gb = Positive(Get(it,"ram_total_gb")), ram_usada_gb = MetricUsed(Get(it,"ram_used_gb"), Get(it,"ram_total_gb")), gpu_vram_total_gb = Positive(Get(it,"gpu_vram_total_gb")), gpu_vram_usada_gb = MetricUsed(Get(it,"gpu_vram_used_gb"), Get(it,"gpu_vram_total_gb")), tipo = S(Get(it,"type")) == "gpu" ? "gpu" : "", servicos = services, gpu_slots = gpus, agentes = agentCapacities, builds = FeedCapacity(Get(usage,"builds")), emuladores = FeedCapacity(Get(usage,"emulators")), fila = FeedCount(Get(usage,"queue"), 1e6), historico = history, history_24h = FeedHistory(Get(it,"history_24h"), 1440), history_30m = FeedHistory(Get(it,"history_30m"), 360), atividades = activities, config = new { tipo = SafeLabel(Get(it,"os")) } })));
 // A network flag is kept only when it is a JSON boolean, and otherwise it is null.
 m.Data["network"] = new Dictionary<string,object>{ { "tunnel", Get(Get(it,"network"),"tunnel") is bool ? Get(Get(it,"network"),"tunnel") : null }, { "lan", Get(Get(it,"network"),"lan") is bool ? Get(Get(it,"network"),"lan") : null }, { "tailscale", Get(Get(it,"network"),"tailscale") is bool ? Get(Get(it,"network"),"tailscale") : null } };
 m.Data["hostname"] = SafeLabel(Get(it,"hostname"), ""); m.Data["kind"] = SafeLabel(Get(it,"kind"), ""); m.Data["so"] = SafeLabel(Get(it,"os"), "");
 m.Data["disk_read_bps"] = Positive(Get(it,"disk_read_bps")); m.Data["disk_write_bps"] = Positive(Get(it,"disk_write_bps"));
 m.Data["visto_epoch"] = Positive(Get(it,"last_seen_epoch"));
-string ms = S(Get(it,"state")); m.Data["estado_visual"] = ms == "throttled" ? "braked" : ms;
+string machineState = S(Get(it,"state")); m.Data["estado_visual"] = machineState == "throttled" ? "braked" : machineState;
 m.Source = s;
 result.Add(m); }
 // Account ids restart at account-1 for each feed, so they are positional; GroupAccount prefixes
 // remote ones with the source id.
-List<object> accounts = new List<object>(); ai = 0;
+List<object> accounts = new List<object>(); accountIndex = 0;
 // Both h5 and d7 are always present, with null fields when the feed omits them.
 foreach (object raw in Arr(level == "detailed" ? Get(root, "ai_accounts") : null)) { if (accounts.Count >= 24) break; Dictionary<string,object> windows = new Dictionary<string,object>(); foreach (string key in new[] { "h5", "d7" }) windows[key] = new { restante_pct = Percent(Get(Get(Get(raw,"windows"),key),"remaining_percent")), renova_epoch = Positive(Get(Get(Get(raw,"windows"),key),"renews_at")) };
 List<object> engines = new List<object>(); foreach (object engine in Arr(Get(raw,"engines"))) { if (engines.Count >= 12) break; string safe = SafeLabel(engine); if (safe.Length > 0) engines.Add(safe); }
-accounts.Add(new { id = "account-" + (++ai), apelido = SafeLabel(Get(raw,"alias"),"Account"), provedor = SafeLabel(Get(raw,"provider")), estado = NormalizeAccountState(S(Get(raw,"state"))), janelas = windows, posicao_cascata = FeedCount(Get(raw,"cascade_position"), 10000), reserva = B(Get(raw,"reserve")), fora_cascata_agentes = B(Get(raw,"outside_agent_cascade")), volta_epoch = Positive(Get(raw,"returns_at")), motores = engines, agentes_rodando = FeedCount(Get(raw,"agents_running"), 1e6), fila_cota = FeedCount(Get(raw,"quota_queue"), 1e6), ultimo_limite_epoch = Positive(Get(raw,"last_limit_at")), medido_epoch = Positive(Get(raw,"measured_at")) });
+accounts.Add(new { id = "account-" + (++accountIndex), apelido = SafeLabel(Get(raw,"alias"),"Account"), provedor = SafeLabel(Get(raw,"provider")), estado = NormalizeAccountState(S(Get(raw,"state"))), janelas = windows, posicao_cascata = FeedCount(Get(raw,"cascade_position"), 10000), reserva = B(Get(raw,"reserve")), fora_cascata_agentes = B(Get(raw,"outside_agent_cascade")), volta_epoch = Positive(Get(raw,"returns_at")), motores = engines, agentes_rodando = FeedCount(Get(raw,"agents_running"), 1e6), fila_cota = FeedCount(Get(raw,"quota_queue"), 1e6), ultimo_limite_epoch = Positive(Get(raw,"last_limit_at")), medido_epoch = Positive(Get(raw,"measured_at")) });
  }
 s.Flow = Program.Json.DeserializeObject(Program.Json.Serialize(new { contas = accounts }));
 // The stamp is set only after the whole feed has parsed, so a throwing parse leaves the previous
@@ -187,7 +187,7 @@ async Task RefreshSourcesInTurn() { foreach (Source s in sources.ToArray()) awai
 /// thread and is skipped until the handle exists.
 /// </summary>
 async Task RefreshSourceBasicLevel(Source s) { try { string url = s.Url + "?level=auto&basic=true&activity=false"; object feedRoot = Program.Json.DeserializeObject(await FeedClient.Get(url, s.Token)); s.Machines = ParseFeed(s, Program.Json.Serialize(feedRoot)); s.Error = ""; machineMessage = ""; } catch (Exception ex) { string error = SourceError(ex); if (s.Error != error) { s.Error = error; machineMessage = SourceError(ex); } } if (IsHandleCreated) { BeginInvoke((Action)delegate { RebuildGroups(); ResizeDashboard(); }); InvalidateTelemetry(); } }
-void DrawSourceToolbar(Graphics g, float? top = null, float left = 12) { float y = top ?? 130; string[] labels = { T("Compartilhar", "Share", "共有"), T("+ Adicionar fonte", "+ Add source", "＋接続先") }; string[] kinds = { "share", "add-source" }; for (int i = 0; i < 2; i++) { RectangleF r = new RectangleF(left + (i==0?0:108), y, i==0?100:126, 26); Fill(g, r, Color.FromArgb(36,49,67), 6); CenterLabel(g, labels[i], small, cyan, r); hits.Add(new Hit{Bounds=r, Kind=kinds[i]}); } string name = sourceFilter == "home" ? HomeName : T("Todos", "All", "すべて"); Source selected = sources.Find(delegate(Source x) { return x.Id == sourceFilter; }); if (selected != null) name = selected.Name; RectangleF sel = new RectangleF(left + 242, y, 146, 26); Fill(g, sel, Color.FromArgb(36,49,67), 6); CenterLabel(g, name + " ▾", small, ink, sel); hits.Add(new Hit{Bounds=sel, Kind="source-filter"}); tips.Add(new TipHit{Bounds=sel, Text=name}); }
+void DrawSourceToolbar(Graphics g, float? top = null, float left = 12) { float y = top ?? 130; string[] labels = { T("Compartilhar", "Share", "共有"), T("+ Adicionar fonte", "+ Add source", "＋接続先") }; string[] kinds = { "share", "add-source" }; for (int i = 0; i < 2; i++) { RectangleF r = new RectangleF(left + (i==0?0:108), y, i==0?100:126, 26); Fill(g, r, Color.FromArgb(36,49,67), 6); CenterLabel(g, labels[i], small, cyan, r); hits.Add(new Hit{Bounds=r, Kind=kinds[i]}); } string name = sourceFilter == "home" ? HomeName : T("Todos", "All", "すべて"); Source selectedSource = sources.Find(delegate(Source x) { return x.Id == sourceFilter; }); if (selectedSource != null) name = selectedSource.Name; RectangleF filterButton = new RectangleF(left + 242, y, 146, 26); Fill(g, filterButton, Color.FromArgb(36,49,67), 6); CenterLabel(g, name + " ▾", small, ink, filterButton); hits.Add(new Hit{Bounds=filterButton, Kind="source-filter"}); tips.Add(new TipHit{Bounds=filterButton, Text=name}); }
 int NavigationContent() { return SummaryNavigationContent(); }
 bool DrawGroups(Graphics g, RectangleF bounds) { DrawSummaryNavigation(g, bounds); return true; }
 /// <summary>

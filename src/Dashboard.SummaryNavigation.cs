@@ -158,23 +158,23 @@ internal sealed partial class Dashboard : Form {
             }
             Check230("231_legacy_observer_causal",
                 LegacyInteraction.CausalQa());
-            bool nativeWindowBusy;
-            bool nativeIdle = LegacyInteraction.WindowBusy(Process.GetCurrentProcess().Id,
-                GetThreadDesktop(GetCurrentThreadId()), Text, out nativeWindowBusy);
-            Check230("231_legacy_native_idle_window", nativeWindowBusy && !nativeIdle);
-            ContextMenuStrip nativePopover = NewMenu(false);
-            nativePopover.Items.Add("QA");
-            nativePopover.Show(this, new Point(20, 20));
+            bool windowProven;
+            bool windowBusy = LegacyInteraction.WindowBusy(Process.GetCurrentProcess().Id,
+                GetThreadDesktop(GetCurrentThreadId()), Text, out windowProven);
+            Check230("231_legacy_native_idle_window", windowProven && !windowBusy);
+            ContextMenuStrip probeMenu = NewMenu(false);
+            probeMenu.Items.Add("QA");
+            probeMenu.Show(this, new Point(20, 20));
             Check230("231_update_waits_open_menu", !UpdateInteractionSafe);
             Check230("231_shell_popover_does_not_add_taskbar_entry",
                 AppIdentity.TaskbarWindowCount() == baselineTaskbar);
             Check230("231_legacy_native_popover_refused",
                 (LegacyInteraction.WindowBusy(Process.GetCurrentProcess().Id,
-                    GetThreadDesktop(GetCurrentThreadId()), Text, out nativeWindowBusy) &&
-                 nativeWindowBusy));
+                    GetThreadDesktop(GetCurrentThreadId()), Text, out windowProven) &&
+                 windowProven));
             // The menu is closed before the next checks so it does not keep blocking updates.
-            nativePopover.Close();
-            nativePopover.Dispose();
+            probeMenu.Close();
+            probeMenu.Dispose();
             lastInteractionEpoch = Now - 11;
             // Input recorded after 11 idle seconds must make updates unsafe again.
             RecordInteraction();
@@ -194,12 +194,12 @@ internal sealed partial class Dashboard : Form {
                 flow = new Dictionary<string, object> { { "contas", accounts } };
                 flowScroll = 0;
                 CapturePanel("231-compact-accounts");
-                int eightWidthMatches = 0;
+                int chipsInsideRow = 0;
                 // With LW 1120, chips must end at or before 1066.
                 float rightLimit = LW - 12 - 42;
                 foreach (RectangleF chip in accountChipBounds)
-                    if (chip.X >= 12 && chip.Right <= rightLimit) eightWidthMatches++;
-                Check230("231_eight_accounts_same_width", eightWidthMatches >= 8);
+                    if (chip.X >= 12 && chip.Right <= rightLimit) chipsInsideRow++;
+                Check230("231_eight_accounts_same_width", chipsInsideRow >= 8);
             } finally {
                 Size = previousSize; scale = previousScale; compact = previousCompact;
                 panelMode = previousMode; flow = previousFlow;
@@ -400,10 +400,10 @@ internal sealed partial class Dashboard : Form {
         // Red means offline, amber means config.freio_ativo is set, and green covers everything
         // else.
         Color dot = !on ? red : B(Get(Get(m.Data, "config"), "freio_ativo")) ? amber : green;
-        Color inset = active ? Color.FromArgb(34, 65, 79) : Color.FromArgb(28, 38, 54);
-        Fill(g, row, inset, 6);
+        Color rowColor = active ? Color.FromArgb(34, 65, 79) : Color.FromArgb(28, 38, 54);
+        Fill(g, row, rowColor, 6);
         Fill(g, new RectangleF(row.X, row.Y, 2, row.Height), groupColor, 1);
-        RectangleF badge = DrawOsIcon(g, m, row.X + 9, row.Y + 5, on, inset);
+        RectangleF badge = DrawOsIcon(g, m, row.X + 9, row.Y + 5, on, rowColor);
         // Each metric column is at least 52 wide, or the caption width plus 8, but never more than
         // half the row minus 60. For example, a 300 row gives available 120; a 40 caption gives 52
         // and left = 300 - 104 - 23 = 173.
@@ -415,24 +415,24 @@ internal sealed partial class Dashboard : Form {
         float left = row.Width - metricWidth * 2 - 23;
         LabelVar(g, S(Get(m.Data, "nome")), bold, ink, row.X + 30, row.Y + 5,
             left - 30 + 3);
-        using (SolidBrush state = new SolidBrush(dot)) g.FillEllipse(state, row.X + left + 6,
+        using (SolidBrush dotBrush = new SolidBrush(dot)) g.FillEllipse(dotBrush, row.X + left + 6,
             row.Y + 10, 5, 5);
-        float metricCpu = row.Right - metricWidth * 2 - 6;
-        SlimInlineMetric(g, metricCpu, row.Y + 5, metricWidth - 5,
+        float cpuMetricX = row.Right - metricWidth * 2 - 6;
+        SlimInlineMetric(g, cpuMetricX, row.Y + 5, metricWidth - 5,
             IsGpu(m) ? "GPU" : "CPU",
             on ? Get(m.Data, IsGpu(m) ? "gpu_pct" : "cpu_pct") : null, cyan);
-        object metricRam = on ? Get(m.Data, "ram_pct") : null;
+        object memoryValue = on ? Get(m.Data, "ram_pct") : null;
         String metricLabel = "RAM";
         if (IsGpu(m)) {
             metricLabel = "VRAM";
             double total = N(Get(m.Data, "gpu_vram_total_gb"), 0);
             // The VRAM percentage is null when offline, when the total is zero or missing, or when
             // used is missing. For example, 6 of 8 GB gives 75.
-            metricRam = on && total > 0 && Get(m.Data, "gpu_vram_usada_gb") != null
+            memoryValue = on && total > 0 && Get(m.Data, "gpu_vram_usada_gb") != null
                 ? (object)(100 * N(Get(m.Data, "gpu_vram_usada_gb"), 0) / total) : null;
         }
-        SlimInlineMetric(g, metricCpu + metricWidth, row.Y + 5, metricWidth - 5,
-            metricLabel, metricRam, purple);
+        SlimInlineMetric(g, cpuMetricX + metricWidth, row.Y + 5, metricWidth - 5,
+            metricLabel, memoryValue, purple);
         string absolute = IsGpu(m) ? VramAbsolute(m) : DiskAbsolute(m);
         if (!on)
             absolute = T("Offline · último retrato", "Offline · last snapshot",
@@ -567,10 +567,10 @@ internal sealed partial class Dashboard : Form {
                 { "machine", SafeLabel(Get(task, "target"), "") },
                 { "status", SafeLabel(Get(task, "state"), "queued") } });
         }
-        List<object> alertQueue = SummaryDashboardTasks(Get(dashboard, "queue"));
+        List<object> dashboardQueue = SummaryDashboardTasks(Get(dashboard, "queue"));
         // When the feed lists no waiting tasks, the queue falls back to the first 100 dashboard
         // queue rows. That keeps the same cap as the loop above.
-        if (queue.Count == 0) queue = alertQueue.GetRange(0, Math.Min(alertQueue.Count, 100));
+        if (queue.Count == 0) queue = dashboardQueue.GetRange(0, Math.Min(dashboardQueue.Count, 100));
         foreach (object alert in Arr(Get(dashboard, "alerts"))) {
             if (alerts.Count >= 350) break;
             string linked = S(Get(alert, "task_id"));
@@ -599,7 +599,7 @@ internal sealed partial class Dashboard : Form {
             { "details_known", detailed },
             // Only detailed publications surface the dashboard's own tasks
             // (dashboard.queue and dashboard.history) in the summary; other levels withhold them.
-            { "alert_queue", detailed ? alertQueue : null },
+            { "alert_queue", detailed ? dashboardQueue : null },
             { "alert_queue_known", detailed && Get(dashboard, "queue") != null },
             { "history", detailed ? SummaryDashboardTasks(Get(dashboard, "history")) : null },
             { "history_known", detailed && Get(dashboard, "history") != null }

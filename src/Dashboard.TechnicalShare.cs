@@ -13,9 +13,8 @@ namespace FenveBex {
             if (session.Closed || disposed) {
                 return;
             }
-            string url = adminUrl;
             string adminKey = FeedClient.Token(adminToken);
-            object response = Program.Json.DeserializeObject(await FeedClient.Request(url, adminKey, "POST", new { name, level, days }, test, ""));
+            object response = Program.Json.DeserializeObject(await FeedClient.Request(adminUrl, adminKey, "POST", new { name, level, days }, test, ""));
             // The session may close or the form may be disposed while the request is pending; stop
             // here so nothing is filled into a closed session.
             if (session.Closed || disposed) {

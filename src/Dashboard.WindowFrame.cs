@@ -31,22 +31,22 @@ sealed partial class Dashboard:Form{
   if(N(Get(v,"schema"),-1)!=1)throw new InvalidDataException("format:version/schema");
   if(!(Get(v,"machines") is object[]))throw new InvalidDataException("format:machines");
   if(Arr(Get(v,"machines")).Count>100)throw new InvalidDataException("format:machines (max 100)");
-  var ms=new List<object>();var seen=new HashSet<string>();
+  var convertedMachines=new List<object>();var seen=new HashSet<string>();
   foreach(var raw in Arr(Get(v,"machines"))){
    string id=SafeLabel(Get(raw,"id"),""),label=SafeLabel(Get(raw,"label"),"");
    if(id.Length==0||!seen.Add(id))throw new InvalidDataException("format:machines.id");
    if(label.Length==0)throw new InvalidDataException("format:machines.label");
-   var h=Get(raw,"hardware");var g=Arr(Get(h,"gpus")).FirstOrDefault();var tasks=new List<object>();
+   var hardware=Get(raw,"hardware");var firstGpu=Arr(Get(hardware,"gpus")).FirstOrDefault();var tasks=new List<object>();
    // The four task lists share one cap of 50 per machine, filled in this order. Tasks beyond the
    // cap are dropped. Anything not from build_tasks or emulator_tasks is typed "agente".
-   foreach(var p in new[]{"tasks","build_tasks","emulator_tasks","activities"}){foreach(var tr in Arr(Get(raw,p))){if(tasks.Count>=50)break;tasks.Add(new{type=p=="build_tasks"?"build":p=="emulator_tasks"?"emu":"agente",name=SafeLabel(Get(tr,"title"),""),engine=SafeLabel(Get(tr,"engine"),""),account=SafeLabel(Get(tr,"account"),""),state=SafeLabel(Get(tr,"state"),"")});}}
+   foreach(var listKey in new[]{"tasks","build_tasks","emulator_tasks","activities"}){foreach(var task in Arr(Get(raw,listKey))){if(tasks.Count>=50)break;tasks.Add(new{type=listKey=="build_tasks"?"build":listKey=="emulator_tasks"?"emu":"agente",name=SafeLabel(Get(task,"title"),""),engine=SafeLabel(Get(task,"engine"),""),account=SafeLabel(Get(task,"account"),""),state=SafeLabel(Get(task,"state"),"")});}}
    var histories=new List<object>();
    // Keeps at most 30 history points per machine.
-   foreach(var pt in Arr(Get(raw,"history"))){if(histories.Count>=30)break;histories.Add(new{at=Get(pt,"at"),cpu_percent=Get(pt,"cpu_pct"),ram_percent=Get(pt,"mem_used_pct")});}
+   foreach(var point in Arr(Get(raw,"history"))){if(histories.Count>=30)break;histories.Add(new{at=Get(point,"at"),cpu_percent=Get(point,"cpu_pct"),ram_percent=Get(point,"mem_used_pct")});}
    // A reported online flag is overridden when last_seen is over 150 s old or over 120 s ahead.
    // With Now=1000, last_seen=840 gives offline. A missing or zero last_seen skips the check.
-   bool online=B(Get(raw,"online"));double seen_at=N(Get(raw,"last_seen"),0);if(seen_at>0&&(Now-seen_at>150||seen_at-Now>120))online=false;
-   ms.Add(new{id,name=label,online,cpu_percent=Get(h,"cpu_pct"),ram_percent=Get(h,"mem_used_pct"),ram_used_gb=Get(h,"ram_used_gb"),ram_total_gb=Get(h,"ram_total_gb"),cpu_cores_total=Get(h,"cpu_cores"),disk_free_gb=Get(h,"disk_free_gb"),disk_total_gb=Get(h,"disk_total_gb"),gpu_percent=Get(h,"gpu_pct")??Get(g,"util_pct"),gpu_celsius=Get(g,"temperature_c"),gpu_vram_used_gb=Get(g,"vram_used_gb"),gpu_vram_total_gb=Get(g,"vram_total_gb"),usage=new{agents=new{shared=new{running=Get(raw,"agents_used"),slots=Get(raw,"agents_total")}},builds=new{running=Get(raw,"builds_used"),slots=Get(raw,"builds_total")},emulators=new{running=Get(raw,"emulators_used"),slots=Get(raw,"emulators_total")}},activities=tasks,history=histories});
+   bool online=B(Get(raw,"online"));double lastSeen=N(Get(raw,"last_seen"),0);if(lastSeen>0&&(Now-lastSeen>150||lastSeen-Now>120))online=false;
+   convertedMachines.Add(new{id,name=label,online,cpu_percent=Get(hardware,"cpu_pct"),ram_percent=Get(hardware,"mem_used_pct"),ram_used_gb=Get(hardware,"ram_used_gb"),ram_total_gb=Get(hardware,"ram_total_gb"),cpu_cores_total=Get(hardware,"cpu_cores"),disk_free_gb=Get(hardware,"disk_free_gb"),disk_total_gb=Get(hardware,"disk_total_gb"),gpu_percent=Get(hardware,"gpu_pct")??Get(firstGpu,"util_pct"),gpu_celsius=Get(firstGpu,"temperature_c"),gpu_vram_used_gb=Get(firstGpu,"vram_used_gb"),gpu_vram_total_gb=Get(firstGpu,"vram_total_gb"),usage=new{agents=new{shared=new{running=Get(raw,"agents_used"),slots=Get(raw,"agents_total")}},builds=new{running=Get(raw,"builds_used"),slots=Get(raw,"builds_total")},emulators=new{running=Get(raw,"emulators_used"),slots=Get(raw,"emulators_total")}},activities=tasks,history=histories});
   }
   // source_at, when present, must be positive and within 120 s ahead or 150 s behind. generated_at
   // takes the earlier of at and source_at, so a missing at yields 0.
@@ -56,7 +56,7 @@ sealed partial class Dashboard:Form{
   // h5, 10080 (7 days) becomes d7, anything else is skipped. Remaining is 100 minus used, so used
   // 35 gives 65. A later window with the same id replaces the earlier one.
   foreach(var a in Arr(Get(Get(v,"ai_usage"),"accounts"))){if(accounts.Count>=24)break;var windows=new Dictionary<string,object>();foreach(var w in Arr(Get(a,"windows"))){string id=S(Get(w,"id"));double minutes=N(Get(w,"minutes"),0);if(id!="h5"&&id!="d7")id=minutes==300?"h5":minutes==10080?"d7":"";if(id.Length==0)continue;var used=Percent(Get(w,"used_pct"));windows[id]=new{remaining_percent=used==null?null:(object)(100-N(used,0)),renews_at=Get(w,"reset_at")};}accounts.Add(new{alias=SafeLabel(Get(a,"label"),""),provider=SafeLabel(Get(a,"provider"),""),state=NormalizeAccountState(S(Get(a,"state"))),cascade_position=Get(a,"order"),returns_at=Get(a,"retry_at"),agents_running=Get(a,"running"),measured_at=Get(a,"measured_at"),windows});}
-  var root=new{version="fenvebex-machines-feed/1",name=SafeLabel(Get(v,"name"),""),level="detailed",generated_at=at,machines=ms,ai_accounts=accounts};
+  var root=new{version="fenvebex-machines-feed/1",name=SafeLabel(Get(v,"name"),""),level="detailed",generated_at=at,machines=convertedMachines,ai_accounts=accounts};
   // The serialize/deserialize round trip turns the anonymous objects into the same
   // dictionary/array form the parser produces, so Get/Arr read both alike.
   return Program.Json.DeserializeObject(Program.Json.Serialize(root));
@@ -66,17 +66,17 @@ sealed partial class Dashboard:Form{
  /// </summary>
  void FeedCheck(string name,bool pass){qaFeedChecks.Add(name+":"+(pass?"pass":"FAIL"));qaFeeds&=pass;}
  /// <summary>
- /// first stays shared with root. Edits through f therefore reach every later ParseFeed call, while
+ /// first stays shared with root. Edits through firstMachine therefore reach every later ParseFeed call, while
  /// second is a deep copy taken before those edits.
  /// </summary>
  void QaFeed211(string original){
   object root=Program.Json.DeserializeObject(original);object first=Arr(Get(root,"machines")).First();
-  var f=Map(first);
-  f["cpu_cores_total"]=12;f["cpu_cores_used"]=3.4;f["ram_total_gb"]=32;f["ram_used_gb"]=12.8;
-  f["disk_total_gb"]=1000;f["disk_free_gb"]=244;f["gpu_vram_total_gb"]=96;f["gpu_vram_used_gb"]=62.2;
-  f["type"]="gpu";
-  f["services"]=new object[]{new Dictionary<string,object>{{"id","chat"},{"name","Motor de chat"},{"online",true},{"slots_used",3},{"slots_total",20},{"secret","NEVER_EXPORT"}}};
-  f["gpu_slots"]=new object[]{new Dictionary<string,object>{{"service","chat"},{"name","3 vagas ocupadas"},{"used",3},{"total",20}}};
+  var firstMachine=Map(first);
+  firstMachine["cpu_cores_total"]=12;firstMachine["cpu_cores_used"]=3.4;firstMachine["ram_total_gb"]=32;firstMachine["ram_used_gb"]=12.8;
+  firstMachine["disk_total_gb"]=1000;firstMachine["disk_free_gb"]=244;firstMachine["gpu_vram_total_gb"]=96;firstMachine["gpu_vram_used_gb"]=62.2;
+  firstMachine["type"]="gpu";
+  firstMachine["services"]=new object[]{new Dictionary<string,object>{{"id","chat"},{"name","Motor de chat"},{"online",true},{"slots_used",3},{"slots_total",20},{"secret","NEVER_EXPORT"}}};
+  firstMachine["gpu_slots"]=new object[]{new Dictionary<string,object>{{"service","chat"},{"name","3 vagas ocupadas"},{"used",3},{"total",20}}};
   var second=Map(Program.Json.DeserializeObject(Program.Json.Serialize(first)));second["id"]="gpu-media";second["gpu_vram_total_gb"]=48;second["gpu_vram_used_gb"]=25.4;
   Map(root)["machines"]=new object[]{first,second};
   object a=Arr(Get(root,"ai_accounts")).First();
@@ -84,9 +84,9 @@ sealed partial class Dashboard:Form{
   Map(a)["returns_at"]=Now+3600;Map(a)["engines"]=new object[]{"Opus 4.7"};
   Map(a)["agents_running"]=2;Map(a)["quota_queue"]=3;Map(a)["measured_at"]=Now;Map(a)["last_limit_at"]=Now-100;
   var source=new Source();var machines=ParseFeed(source,Program.Json.Serialize(root));
-  object md=machines[0].Data;
-  FeedCheck("211_public_absolutes_allowlist",N(Get(md,"cpu_nucleos_total"),0)==12&&N(Get(md,"cpu_nucleos_usados"),0)==3.4&&N(Get(md,"ram_total_gb"),0)==32&&N(Get(md,"ram_usada_gb"),0)==12.8&&N(Get(md,"disco_total_gb"),0)==1000&&N(Get(md,"disco_livre_gb"),0)==244);
-  FeedCheck("211_public_two_gpu_services_slots",machines.Count==2&&machines.All(IsGpu)&&N(Get(md,"gpu_vram_total_gb"),0)==96&&N(Get(machines[1].Data,"gpu_vram_total_gb"),0)==48&&Arr(Get(md,"servicos")).Count==1&&Arr(Get(md,"gpu_slots")).Count==1&&!Program.Json.Serialize(md).Contains("NEVER_EXPORT"));
+  object machineData=machines[0].Data;
+  FeedCheck("211_public_absolutes_allowlist",N(Get(machineData,"cpu_nucleos_total"),0)==12&&N(Get(machineData,"cpu_nucleos_usados"),0)==3.4&&N(Get(machineData,"ram_total_gb"),0)==32&&N(Get(machineData,"ram_usada_gb"),0)==12.8&&N(Get(machineData,"disco_total_gb"),0)==1000&&N(Get(machineData,"disco_livre_gb"),0)==244);
+  FeedCheck("211_public_two_gpu_services_slots",machines.Count==2&&machines.All(IsGpu)&&N(Get(machineData,"gpu_vram_total_gb"),0)==96&&N(Get(machines[1].Data,"gpu_vram_total_gb"),0)==48&&Arr(Get(machineData,"servicos")).Count==1&&Arr(Get(machineData,"gpu_slots")).Count==1&&!Program.Json.Serialize(machineData).Contains("NEVER_EXPORT"));
   object account=Arr(Get(source.Flow,"contas")).First();
   FeedCheck("211_public_account_order_and_popover_fields",N(Get(account,"posicao_cascata"),0)==1&&IsReserve(account)&&N(Get(account,"volta_epoch"),0)>Now&&N(Get(account,"agentes_rodando"),0)==2&&N(Get(account,"fila_cota"),0)==3&&EngineNames(account)=="Opus 4.7"&&N(Get(account,"medido_epoch"),0)>0);
   Map(Arr(Get(first,"services")).First())["online"]=null;
@@ -94,20 +94,20 @@ sealed partial class Dashboard:Form{
   FeedCheck("211_public_unknown_service_not_offline",Get(Arr(Get(machines[0].Data,"servicos")).First(),"online")==null);
   // Used values now exceed their totals (13 > 12 cores, 97 > 96 GB VRAM, 1001 > 1000 GB disk). The
   // check expects each to come out unknown (null).
-  f["cpu_cores_used"]=13;f["gpu_vram_used_gb"]=97.0;f["disk_free_gb"]=1001;machines=ParseFeed(source,Program.Json.Serialize(root));
+  firstMachine["cpu_cores_used"]=13;firstMachine["gpu_vram_used_gb"]=97.0;firstMachine["disk_free_gb"]=1001;machines=ParseFeed(source,Program.Json.Serialize(root));
   FeedCheck("211_public_invalid_absolutes_unknown",Get(machines[0].Data,"cpu_nucleos_usados")==null&&Get(machines[0].Data,"gpu_vram_usada_gb")==null&&Get(machines[0].Data,"disco_livre_gb")==null);
   Map(root)["level"]="basic";machines=ParseFeed(source,Program.Json.Serialize(root));
   FeedCheck("211_basic_does_not_consume_slot_identity",Arr(Get(machines[0].Data,"gpu_slots")).Count==0&&Arr(Get(source.Flow,"contas")).Count==0);
   Map(root)["level"]="detailed";
   // Only the first point should survive. The second is 90000 s old, past 24 h, and the third lies
   // 900 s in the future.
-  f["history_24h"]=new object[]{new{t=Now-300,cpu=32,ram=44,gpu=76,gpu_c=61,vram_used_gb=62,vram_total_gb=96,secret="NEVER_EXPORT"},new{t=Now-90000,cpu=99},new{t=Now+900,cpu=99}};
+  firstMachine["history_24h"]=new object[]{new{t=Now-300,cpu=32,ram=44,gpu=76,gpu_c=61,vram_used_gb=62,vram_total_gb=96,secret="NEVER_EXPORT"},new{t=Now-90000,cpu=99},new{t=Now+900,cpu=99}};
   // cpu -1, ram 101 and VRAM used above total are all expected to become null.
-  f["history_30m"]=new object[]{new{t=Now-60,cpu=-1,ram=101,gpu=40,gpu_c=61,vram_used_gb=97,vram_total_gb=96}};
+  firstMachine["history_30m"]=new object[]{new{t=Now-60,cpu=-1,ram=101,gpu=40,gpu_c=61,vram_used_gb=97,vram_total_gb=96}};
   object serviceData=Arr(Get(first,"services")).First();Map(serviceData)["policy"]="on_demand";Map(serviceData)["state"]="online";Map(serviceData)["runtime_state"]="sleeping";Map(serviceData)["model"]="Modelo sintético";Map(serviceData)["occupants"]=new object[]{"Serviço sintético","private@example.test","Bearer SECRET"};
-  machines=ParseFeed(source,Program.Json.Serialize(root));md=machines[0].Data;var history=Arr(Get(md,"history_24h"));var short_history=Arr(Get(md,"history_30m"));var service=Arr(Get(md,"servicos")).First();
-  FeedCheck("220_public_histories_bounded_allowlist",history.Count==1&&N(Get(history[0],"gpu"),0)==76&&N(Get(history[0],"vram_used_gb"),0)==62&&!Program.Json.Serialize(md).Contains("NEVER_EXPORT"));
-  FeedCheck("220_invalid_history_values_unknown",short_history.Count==1&&Get(short_history[0],"cpu")==null&&Get(short_history[0],"ram")==null&&Get(short_history[0],"vram_used_gb")==null);
+  machines=ParseFeed(source,Program.Json.Serialize(root));machineData=machines[0].Data;var history=Arr(Get(machineData,"history_24h"));var shortHistory=Arr(Get(machineData,"history_30m"));var service=Arr(Get(machineData,"servicos")).First();
+  FeedCheck("220_public_histories_bounded_allowlist",history.Count==1&&N(Get(history[0],"gpu"),0)==76&&N(Get(history[0],"vram_used_gb"),0)==62&&!Program.Json.Serialize(machineData).Contains("NEVER_EXPORT"));
+  FeedCheck("220_invalid_history_values_unknown",shortHistory.Count==1&&Get(shortHistory[0],"cpu")==null&&Get(shortHistory[0],"ram")==null&&Get(shortHistory[0],"vram_used_gb")==null);
   FeedCheck("220_service_policy_and_safe_occupants",S(Get(service,"policy"))=="on_demand"&&S(Get(service,"estado"))=="online"&&S(Get(service,"state"))=="sleeping"&&S(Get(service,"model"))=="Modelo sintético"&&Arr(Get(service,"occupants")).Count==1);
   Map(root)["level"]="basic";machines=ParseFeed(source,Program.Json.Serialize(root));service=Arr(Get(machines[0].Data,"servicos")).First();
   FeedCheck("220_basic_service_identity_private",Arr(Get(machines[0].Data,"history_24h")).Count==1&&S(Get(service,"model")).Length==0&&Arr(Get(service,"occupants")).Count==0);

@@ -11,13 +11,13 @@ using System.Windows.Forms;
 
 namespace FenveBex
 {
-    internal sealed partial class Dashboard : global::System.Windows.Forms.Form
+    internal sealed partial class Dashboard : Form
     {
         // Task-report rows by id, rebuilt on every paint of the history cards.
         private readonly Dictionary<string, object> reportRows = new Dictionary<string, object>();
         private void SetPanelMode(string mode)
         {
-            bool detachedFromMaximized = false;
+            bool leftFullscreen = false;
             if (mode != "dashboard")
             {
                 // Any mode other than "dashboard" is forced to "panel", unless qaLegacyLayout is
@@ -34,7 +34,7 @@ namespace FenveBex
                 changingBounds = true;
                 try { Bounds = dashboardRestore; }
                 finally { changingBounds = false; }
-                detachedFromMaximized = true;
+                leftFullscreen = true;
             }
             if (mode == "dashboard" && !dashboardFullscreen)
             {
@@ -66,7 +66,7 @@ namespace FenveBex
                 // After restoring the saved full-screen bounds, panel mode skips ResizeDashboard
                 // so the restored size is kept. Strip still resizes because it has its own compact
                 // size.
-                if (!detachedFromMaximized || compact) ResizeDashboard();
+                if (!leftFullscreen || compact) ResizeDashboard();
             }
             RoundedRegion();
             SaveSettings();
@@ -123,14 +123,14 @@ namespace FenveBex
 
         private string GpuMetaLine(Machine machine, bool full)
         {
-            object capacity = Get(machine.Data, "gpu_pct");
+            object gpuPercent = Get(machine.Data, "gpu_pct");
             object used = Get(machine.Data, "gpu_vram_usada_gb");
             object total = Get(machine.Data, "gpu_vram_total_gb");
             object temperature = Get(machine.Data, "gpu_c");
             List<string> parts = new List<string>();
             // The full line uses DecimalNumber, while the short line uses Number.
-            if (MeasuredGpuValue(capacity))
-                parts.Add("GPU " + (full ? DecimalNumber(capacity) : Number(capacity, "")) + "%");
+            if (MeasuredGpuValue(gpuPercent))
+                parts.Add("GPU " + (full ? DecimalNumber(gpuPercent) : Number(gpuPercent, "")) + "%");
             bool hasUsed = MeasuredGpuValue(used);
             bool hasTotal = MeasuredGpuValue(total);
             if (hasUsed && hasTotal)
@@ -182,12 +182,12 @@ namespace FenveBex
 
         private string ClaudeWarning()
         {
-            object c = Get(dashboardData, "claude");
+            object claude = Get(dashboardData, "claude");
             // Returns empty unless the home view is shown and every account is limited.
-            if (!HomeDashboard || !B(Get(c, "all_limited"))) return "";
+            if (!HomeDashboard || !B(Get(claude, "all_limited"))) return "";
             return T("Claude: todas no limite · ", "Claude: all accounts limited · ",
-                     "Claude: 全アカウント上限 · ") + ResetText(Get(c, "reset_epoch")) +
-                   (B(Get(c, "codex_routed")) ? T(" · fila → Codex", " · queue → Codex",
+                     "Claude: 全アカウント上限 · ") + ResetText(Get(claude, "reset_epoch")) +
+                   (B(Get(claude, "codex_routed")) ? T(" · fila → Codex", " · queue → Codex",
                                                   " · キュー → Codex") : "");
         }
 
@@ -370,17 +370,14 @@ namespace FenveBex
         private void WorkFilter(RectangleF anchor)
         {
             ContextMenuStrip m = NewMenu(false);
-            // copy gives each delegate its own value. Changing a filter resets scroll so the
-            // shorter list starts at the top.
+            // Changing a filter resets scroll so the shorter list starts at the top.
             foreach (string state in new[] { "all", "running", "queued", "paused", "quota", "publishing" })
-            { string copy = state;
-              AddMenu(m, state == "all" ? T("Todos os estados", "All states", "全状態") : TaskState(state),
-                      delegate { queueFilter = copy; workScroll = 0; Invalidate(); }); }
+            { AddMenu(m, state == "all" ? T("Todos os estados", "All states", "全状態") : TaskState(state),
+                      delegate { queueFilter = state; workScroll = 0; Invalidate(); }); }
             m.Items.Add(new ToolStripSeparator());
             foreach (string engine in new[] { "all", "claude", "codex" })
-            { string copy = engine;
-              AddMenu(m, engine == "all" ? T("Todos os motores", "All engines", "全エンジン") : engine,
-                      delegate { queueEngine = copy; workScroll = 0; Invalidate(); }); }
+            { AddMenu(m, engine == "all" ? T("Todos os motores", "All engines", "全エンジン") : engine,
+                      delegate { queueEngine = engine; workScroll = 0; Invalidate(); }); }
             ShowMenu(m, anchor);
         }
         private void DrawWork(Graphics g, RectangleF b)
@@ -422,10 +419,10 @@ namespace FenveBex
                                              Math.Max(16, b.Height - 88));
             // Row pitch per view. Each card is drawn 7 px shorter than this, which leaves the gap
             // between cards.
-            int h = workView == "queue" ? 86 : (workView == "history" ? 84 : 72);
+            int rowPitch = workView == "queue" ? 86 : (workView == "history" ? 84 : 72);
             // Scroll is clamped to 0..(content height - viewport). For example, 10 queue rows * 86
             // = 860 px in a 400 px body allows at most 460.
-            workScroll = Math.Max(0, Math.Min(workScroll, Math.Max(0, rows.Count * h - (int)body.Height)));
+            workScroll = Math.Max(0, Math.Min(workScroll, Math.Max(0, rows.Count * rowPitch - (int)body.Height)));
             if (rows.Count == 0)
                 LabelVar(g, dashboardData == null ? T("Aguardando telemetria…", "Waiting for telemetry…", "情報を待機中…")
                          : T("Nenhum registro neste filtro", "No entries for this filter", "この条件の記録はありません"),
@@ -438,7 +435,7 @@ namespace FenveBex
                 var old = g.Save(); g.SetClip(body, System.Drawing.Drawing2D.CombineMode.Intersect);
                 for (int i = 0; i < rows.Count; i++)
                 {
-                    RectangleF r = new RectangleF(body.X, body.Y + i * h - workScroll, body.Width, h - 7);
+                    RectangleF r = new RectangleF(body.X, body.Y + i * rowPitch - workScroll, body.Width, rowPitch - 7);
                     // Cards scrolled fully out of view are skipped. Hit and tip bounds below are
                     // cut to the body for the same reason.
                     if (!r.IntersectsWith(body)) continue;
@@ -455,8 +452,8 @@ namespace FenveBex
                         continue;
                     }
                     LabelVar(g, S(Get(row, "name")), bold, ink, r.X + 10, r.Y + 7, r.Width - 20);
-                    string meta2 = S(Get(row, "engine")) + " · " + S(Get(row, "account")) + " · " + MachineName(Get(row, "machine"));
-                    LabelVar(g, meta2, small, muted, r.X + 10, r.Y + 27, r.Width - 20);
+                    string taskMeta = S(Get(row, "engine")) + " · " + S(Get(row, "account")) + " · " + MachineName(Get(row, "machine"));
+                    LabelVar(g, taskMeta, small, muted, r.X + 10, r.Y + 27, r.Width - 20);
                     if (workView == "queue")
                     {
                         double secs = N(Get(row, "elapsed_s"), 0);
@@ -495,12 +492,12 @@ namespace FenveBex
                     }
                 }
                 g.Restore(old);
-                if (rows.Count * h > body.Height)
+                if (rows.Count * rowPitch > body.Height)
                 {
                     // The scrollbar thumb is proportional to the visible fraction, with a minimum
                     // of 20 px. For example, 400 * 400 / 860 ≈ 186 px.
-                    float track = Math.Max(20, body.Height * body.Height / (rows.Count * h));
-                    Fill(g, new RectangleF(body.Right - 3, body.Y + workScroll * (body.Height - track) / Math.Max(1, rows.Count * h - body.Height), 3, track), muted, 1);
+                    float thumb = Math.Max(20, body.Height * body.Height / (rows.Count * rowPitch));
+                    Fill(g, new RectangleF(body.Right - 3, body.Y + workScroll * (body.Height - thumb) / Math.Max(1, rows.Count * rowPitch - body.Height), 3, thumb), muted, 1);
                 }
             }
         }
@@ -525,15 +522,15 @@ namespace FenveBex
             {
                 // The chart covers the current hour plus the 23 before it. If the current hour
                 // starts at S, an hour_epoch of S - 23*3600 maps to slot 0 and S maps to slot 23.
-                double e=N(Get(row,"hour_epoch"),0), start=Math.Floor(Now/3600)*3600;
+                double hourEpoch=N(Get(row,"hour_epoch"),0), start=Math.Floor(Now/3600)*3600;
                 // Rows with no epoch, or with an hour outside that 24-slot window, are skipped
                 // rather than clamped.
-                int idx=(int)((e-(start-3600L*23))/3600); if(e<=0||idx<0||idx>23)continue;
-                float ch=(float)(N(Get(row,"claude"),0)/max*plotH), cx=(float)(N(Get(row,"codex"),0)/max*plotH);
+                int idx=(int)((hourEpoch-(start-3600L*23))/3600); if(hourEpoch<=0||idx<0||idx>23)continue;
+                float claudeHeight=(float)(N(Get(row,"claude"),0)/max*plotH), codexHeight=(float)(N(Get(row,"codex"),0)/max*plotH);
                 float x=b.X+4+idx*cell;
-                Fill(g,new RectangleF(x,b.Y+plotH+48-ch,Math.Max(2,cell-3),ch),cyan,1);
+                Fill(g,new RectangleF(x,b.Y+plotH+48-claudeHeight,Math.Max(2,cell-3),claudeHeight),cyan,1);
                 // The Codex bar is drawn above the Claude bar, so the column height is their sum.
-                Fill(g,new RectangleF(x,b.Y+plotH+48-ch-cx,Math.Max(2,cell-3),cx),purple,1);
+                Fill(g,new RectangleF(x,b.Y+plotH+48-claudeHeight-codexHeight,Math.Max(2,cell-3),codexHeight),purple,1);
                 tips.Add(new TipHit{Bounds=new RectangleF(x,b.Y+40,cell,plotH+12),Text=(LocalReset(N(Get(row,"hour_epoch"),0))!=null?LocalReset(N(Get(row,"hour_epoch"),0)).Value.ToString("HH:mm"):"—")+" · "+T("Pico observado","Observed peak","観測ピーク")+" · Claude "+S(Get(row,"claude"))+" · Codex "+S(Get(row,"codex"))});
             }
             float legend = g.MeasureString("Claude · Codex", small).Width - g.MeasureString("Codex", small).Width;
@@ -656,8 +653,8 @@ namespace FenveBex
             gaps.Sort();
             // With an even count, the upper of the two middle gaps is used. With no gaps, the
             // fallback is 300 s or 10 s.
-            double normal = gaps.Count > 0 ? gaps[gaps.Count / 2] : (graph24h ? 300 : 10);
-            return Math.Max(graph24h ? 180 : 45, normal * 2.5);
+            double medianGap = gaps.Count > 0 ? gaps[gaps.Count / 2] : (graph24h ? 300 : 10);
+            return Math.Max(graph24h ? 180 : 45, medianGap * 2.5);
         }
     }
 }

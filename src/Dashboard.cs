@@ -332,7 +332,7 @@ namespace FenveBex
                     else if (work.Right < full.Right) bar = new Rectangle(work.Right, full.Y, full.Right - work.Right, full.Height);
                     if (bar.Width < 1 || bar.Height < 1) continue;
                     string folder = Path.GetDirectoryName(settingsPath); Directory.CreateDirectory(folder);
-                    using (Bitmap sensor = new Bitmap(bar.Width, bar.Height)) { using (Graphics g = Graphics.FromImage(sensor)) g.CopyFromScreen(bar.Location, Point.Empty, bar.Size); sensor.Save(Path.Combine(folder, "widget-taskbar.png"), ImageFormat.Png); }
+                    using (Bitmap capture = new Bitmap(bar.Width, bar.Height)) { using (Graphics g = Graphics.FromImage(capture)) g.CopyFromScreen(bar.Location, Point.Empty, bar.Size); capture.Save(Path.Combine(folder, "widget-taskbar.png"), ImageFormat.Png); }
                     return;
                 }
             }

@@ -60,7 +60,7 @@ namespace FenveBex
         {
             byte[] salt = new byte[SaltSize], iv = new byte[IvSize];
             using (RandomNumberGenerator rng = RandomNumberGenerator.Create()) { rng.GetBytes(salt); rng.GetBytes(iv); }
-            byte[] encryption, authentication; Keys(pass, salt, out encryption, out authentication);
+            byte[] encryption, authentication; DeriveKeys(pass, salt, out encryption, out authentication);
             using (Aes aes = Aes.Create())
             using (ICryptoTransform encryptor = aes.CreateEncryptor(encryption, iv))
             using (MemoryStream output = new MemoryStream())
@@ -84,7 +84,7 @@ namespace FenveBex
             for (int i = 0; i < Magic.Length; i++) if (data[i] != Magic[i]) throw new CryptographicException();
             byte[] salt = new byte[SaltSize], iv = new byte[IvSize];
             Buffer.BlockCopy(data, Magic.Length, salt, 0, SaltSize); Buffer.BlockCopy(data, Magic.Length + SaltSize, iv, 0, IvSize);
-            byte[] encryption, authentication; Keys(pass, salt, out encryption, out authentication);
+            byte[] encryption, authentication; DeriveKeys(pass, salt, out encryption, out authentication);
             using (HMACSHA256 mac = new HMACSHA256(authentication))
             {
                 byte[] tag = mac.ComputeHash(data, 0, data.Length - TagSize);
@@ -97,7 +97,7 @@ namespace FenveBex
                 return decryptor.TransformFinalBlock(data, header, data.Length - header - TagSize);
         }
 
-        private static void Keys(string pass, byte[] salt, out byte[] encryption, out byte[] authentication)
+        private static void DeriveKeys(string pass, byte[] salt, out byte[] encryption, out byte[] authentication)
         {
             using (Rfc2898DeriveBytes derive = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(pass ?? ""), salt, Iterations, HashAlgorithmName.SHA256))
             { encryption = derive.GetBytes(32); authentication = derive.GetBytes(32); }

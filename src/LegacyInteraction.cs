@@ -63,29 +63,29 @@ if(File.Exists(path)){File.Replace(temporary,path,null);
  static void Receipt(string path,int pid,Snapshot state,int? result){string json="{\"schema\":1,\"pid\":"+pid.ToString(CultureInfo.InvariantCulture)+",\"observer_session\":"+Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture)+",\"ready_heartbeat\":"+(state.BridgeReady?"true":"false")+",\"allowed\":"+(state.Allowed?"true":"false")+",\"exists\":"+(state.Exists?"true":"false")+",\"reason\":\""+state.Reason+"\",\"result\":"+(result.HasValue?result.Value.ToString(CultureInfo.InvariantCulture):"null")+",\"momento_epoch\":"+Epoch(DateTime.UtcNow).ToString("0.000",CultureInfo.InvariantCulture)+"}";
 AtomicJson(path,json);
 }
- internal static int Observe(int pid,string report){var latest=new Snapshot{Exists=true,Allowed=false,Reason="not-proven"};int result=3;
-try{report=Path.GetFullPath(report);Directory.CreateDirectory(Path.GetDirectoryName(report));using(Process target=Process.GetProcessById(pid)){using(Process own=Process.GetCurrentProcess()){if(own.SessionId==0||target.SessionId!=own.SessionId){latest.Reason="wrong-session";Receipt(report,pid,latest,3);return 3;
+ internal static int Observe(int pid,string reportPath){var latest=new Snapshot{Exists=true,Allowed=false,Reason="not-proven"};int result=3;
+try{reportPath=Path.GetFullPath(reportPath);Directory.CreateDirectory(Path.GetDirectoryName(reportPath));using(Process target=Process.GetProcessById(pid)){using(Process own=Process.GetCurrentProcess()){if(own.SessionId==0||target.SessionId!=own.SessionId){latest.Reason="wrong-session";Receipt(reportPath,pid,latest,3);return 3;
 }
-string path=Path.GetFullPath(target.MainModule.FileName);if(!string.Equals(path,@"C:\fenvebex\widget\FenveBex.Widget.exe",StringComparison.OrdinalIgnoreCase)){latest.Reason="wrong-executable";Receipt(report,pid,latest,2);return 2;
-}var version=FileVersionInfo.GetVersionInfo(path);Version locutor;if(!Version.TryParse(version.FileVersion,out locutor)||locutor!=new Version(2,3,0,0)){latest.Reason="not-legacy-230";Receipt(report,pid,latest,2);return 2;
-}DateTime created=target.StartTime.ToUniversalTime();double createdEpoch=Epoch(created);string title="IxvoMex 2.3.0";var heartbeat=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"FenveBex","widget-interaction.json");AssertRegularPath(heartbeat);Directory.CreateDirectory(Path.GetDirectoryName(heartbeat));var clock=Stopwatch.StartNew();result=Coordinate
+string path=Path.GetFullPath(target.MainModule.FileName);if(!string.Equals(path,@"C:\fenvebex\widget\FenveBex.Widget.exe",StringComparison.OrdinalIgnoreCase)){latest.Reason="wrong-executable";Receipt(reportPath,pid,latest,2);return 2;
+}var versionInfo=FileVersionInfo.GetVersionInfo(path);Version fileVersion;if(!Version.TryParse(versionInfo.FileVersion,out fileVersion)||fileVersion!=new Version(2,3,0,0)){latest.Reason="not-legacy-230";Receipt(reportPath,pid,latest,2);return 2;
+}DateTime created=target.StartTime.ToUniversalTime();double createdEpoch=Epoch(created);string title="IxvoMex 2.3.0";var heartbeatPath=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"FenveBex","widget-interaction.json");AssertRegularPath(heartbeatPath);Directory.CreateDirectory(Path.GetDirectoryName(heartbeatPath));var clock=Stopwatch.StartNew();result=Coordinate
 (delegate{target.Refresh();if(target.HasExited){return latest=new Snapshot{Exists=false,Allowed=false,Reason="exited"};
-}double now=Epoch(DateTime.UtcNow);var test=new Snapshot{Exists=true,Allowed=false,MomentEpoch=now,LastInteractionEpoch=now,Reason="desktop-unproven"};if(target.StartTime.ToUniversalTime()!=created){test.Reason="identity-changed";return latest=test;
-}IntPtr thread=GetThreadDesktop(GetCurrentThreadId());IntPtr input=OpenInputDesktop(0,false,0x0001);try{if(DesktopName(thread)!="Default"||DesktopName(input)!="Default"){return latest=test;
-}var last=new LastInput{Size=(uint)Marshal.SizeOf(typeof(LastInput))};if(!GetLastInputInfo(ref last)){test.Reason="input-unproven";return latest=test;
-}test.InputTick=last.Tick;uint quiet=(uint)Environment.TickCount-last.Tick;test.LastInteractionEpoch=Math.Max(createdEpoch,now-(quiet/1000.0));bool busy;bool bridgeReady;busy=WindowBusy(pid,thread,title,out bridgeReady);test.BridgeReady=bridgeReady;if(busy){test.Reason=bridgeReady?"menu-popover-drag":"gui-not-on-desktop";return latest=test;
-}if(now-test.LastInteractionEpoch<10||(GetAsyncKeyState(1)&0x8000)!=0||(GetAsyncKeyState(2)&0x8000)!=0){test.Reason="recent-input";return latest=test;
-}test.Allowed=true;test.Reason="idle-ten-seconds";return latest=test;
+}double now=Epoch(DateTime.UtcNow);var snapshot=new Snapshot{Exists=true,Allowed=false,MomentEpoch=now,LastInteractionEpoch=now,Reason="desktop-unproven"};if(target.StartTime.ToUniversalTime()!=created){snapshot.Reason="identity-changed";return latest=snapshot;
+}IntPtr thread=GetThreadDesktop(GetCurrentThreadId());IntPtr input=OpenInputDesktop(0,false,0x0001);try{if(DesktopName(thread)!="Default"||DesktopName(input)!="Default"){return latest=snapshot;
+}var last=new LastInput{Size=(uint)Marshal.SizeOf(typeof(LastInput))};if(!GetLastInputInfo(ref last)){snapshot.Reason="input-unproven";return latest=snapshot;
+}snapshot.InputTick=last.Tick;uint quiet=(uint)Environment.TickCount-last.Tick;snapshot.LastInteractionEpoch=Math.Max(createdEpoch,now-(quiet/1000.0));bool busy;bool proven;busy=WindowBusy(pid,thread,title,out proven);snapshot.BridgeReady=proven;if(busy){snapshot.Reason=proven?"menu-popover-drag":"gui-not-on-desktop";return latest=snapshot;
+}if(now-snapshot.LastInteractionEpoch<10||(GetAsyncKeyState(1)&0x8000)!=0||(GetAsyncKeyState(2)&0x8000)!=0){snapshot.Reason="recent-input";return latest=snapshot;
+}snapshot.Allowed=true;snapshot.Reason="idle-ten-seconds";return latest=snapshot;
 }finally{if(input!=IntPtr.Zero){CloseDesktop(input);
 }}}
-,delegate(Snapshot state){latest=state;target.Refresh();if(state.Exists&&!target.HasExited&&target.StartTime.ToUniversalTime()==created){AtomicJson(heartbeat,HeartbeatJson(pid,target.SessionId,state));
-}Receipt(report,pid,state,null);
+,delegate(Snapshot state){latest=state;target.Refresh();if(state.Exists&&!target.HasExited&&target.StartTime.ToUniversalTime()==created){AtomicJson(heartbeatPath,HeartbeatJson(pid,target.SessionId,state));
+}Receipt(reportPath,pid,state,null);
 },delegate(int ms){Thread.Sleep(ms);
 },delegate{return clock.Elapsed.TotalSeconds;
 },60
 );
 }}}
-catch{latest.Allowed=false;latest.BridgeReady=false;latest.Reason="probe-failed";result=3;}try{Receipt(report,pid,latest,result);}catch{return 2;
+catch{latest.Allowed=false;latest.BridgeReady=false;latest.Reason="probe-failed";result=3;}try{Receipt(reportPath,pid,latest,result);}catch{return 2;
 }return result;
 }
 }

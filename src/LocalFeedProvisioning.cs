@@ -57,10 +57,10 @@ namespace FenveBex
                         // by the catch below.
                         client.ReceiveTimeout = 5000; client.SendTimeout = 5000;
                         using (NetworkStream stream = client.GetStream())
-                        using (StreamReader request = new StreamReader(stream, Encoding.ASCII, false, 1024, true))
+                        using (StreamReader reader = new StreamReader(stream, Encoding.ASCII, false, 1024, true))
                         {
-                            string requestLine = request.ReadLine(), line; bool authorized = false; bool hadAuthorization = false; int expected = 0;
-                            while (!string.IsNullOrEmpty(line = request.ReadLine()))
+                            string requestLine = reader.ReadLine(), line; bool authorized = false; bool hadAuthorization = false; int contentLength = 0;
+                            while (!string.IsNullOrEmpty(line = reader.ReadLine()))
                             {
                                 if (line.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase)) hadAuthorization = true;
                                 // The whole header line must match exactly and case-sensitively. A
@@ -69,20 +69,20 @@ namespace FenveBex
                                 // was sent.
                                 if (line == "Authorization: Bearer " + Token) authorized = true;
                                 // Substring(15) skips the 15 characters of "Content-Length:". A
-                                // value that does not parse sets expected to 0, so no body is
+                                // value that does not parse sets contentLength to 0, so no body is
                                 // read, and a later duplicate header overrides an earlier one.
-                                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(line.Substring(15).Trim(), out expected);
+                                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) int.TryParse(line.Substring(15).Trim(), out contentLength);
                             }
                             // Bodies are capped at 1048576 characters. The throw abandons the
                             // connection without a response and marks the stub unauthenticated.
-                            if (expected < 0 || expected > 1048576) throw new InvalidDataException();
-                            if (expected > 0)
+                            if (contentLength < 0 || contentLength > 1048576) throw new InvalidDataException();
+                            if (contentLength > 0)
                             {
                                 // ASCII decoding yields one char per byte, so the char count lines
                                 // up with Content-Length. If the client closes early, PostedBody
                                 // keeps only what arrived.
-                                char[] content = new char[expected]; int offset = 0, part;
-                                while (offset < expected && (part = request.Read(content, offset, expected - offset)) > 0) offset += part;
+                                char[] content = new char[contentLength]; int offset = 0, part;
+                                while (offset < contentLength && (part = reader.Read(content, offset, contentLength - offset)) > 0) offset += part;
                                 PostedBody = new string(content, 0, offset);
                             }
                             HadAuthorization |= hadAuthorization;

@@ -19,8 +19,7 @@ namespace FenveBex
         internal static string Override;
         internal static string BaseOverride;
         private static Dictionary<string, string> hashes;
-        private static bool resolving;
-        private static ResolveEventHandler ws;
+        private static bool resolverInstalled;
 
         /// <summary>
         /// The tag joins the version with the first 12 hex characters of the pinned hash, so a new
@@ -137,9 +136,9 @@ namespace FenveBex
         }
         internal static Type HostType()
         {
-            if (!resolving)
+            if (!resolverInstalled)
             {
-                resolving = true;
+                resolverInstalled = true;
                 AppDomain.CurrentDomain.AssemblyResolve += delegate(object sender, ResolveEventArgs e)
                 {
                     string name = new AssemblyName(e.Name).Name;

@@ -151,31 +151,31 @@ namespace FenveBex
         }
         static async Task<int> NetworkQA(String directory)
         {
-            Boolean copied = false; Int32 http = 0, bytes = 0; String digest = "", version = "";
+            Boolean manifestValid = false; Int32 httpStatus = 0, bytes = 0; String digest = "", version = "";
             try
             {
                 Byte[] data = await Download(ManifestUrl, 16 * 1024);
-                http = 200; bytes = data.Length;
+                httpStatus = 200; bytes = data.Length;
                 // Hash of the raw manifest bytes as 64 lowercase hex chars without dashes.
                 using (var sha = SHA256.Create()) digest = BitConverter.ToString(sha.ComputeHash(data)).Replace("-", "").ToLowerInvariant();
                 Dictionary<string, object> manifest = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(data));
-                object v, d, u;
-                if (manifest != null && manifest.TryGetValue("version", out v) && manifest.TryGetValue("sha256", out d) && manifest.TryGetValue("url", out u))
+                object versionValue, shaValue, urlValue;
+                if (manifest != null && manifest.TryGetValue("version", out versionValue) && manifest.TryGetValue("sha256", out shaValue) && manifest.TryGetValue("url", out urlValue))
                 {
-                    version = v as string ?? "";
-                    RegexOptions strict = RegexOptions.CultureInvariant;
+                    version = versionValue as string ?? "";
+                    RegexOptions invariant = RegexOptions.CultureInvariant;
                     // Version must be exactly three numeric parts, e.g. "1.4.2", and \z rejects a
                     // trailing newline. The url must equal the release path built from that
                     // version, e.g. ".../FenveBex.Widget-1.4.2.zip".
-                    copied = Regex.IsMatch(version, "\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z", strict) &&
-                        Regex.IsMatch(d as string ?? "", "\\A[0-9a-fA-F]{64}\\z", strict) &&
-                        (u as string == "https://game.example/emulador-desktop/widget/releases/FenveBex.Widget-" + version + ".zip");
+                    manifestValid = Regex.IsMatch(version, "\\A[0-9]+\\.[0-9]+\\.[0-9]+\\z", invariant) &&
+                        Regex.IsMatch(shaValue as string ?? "", "\\A[0-9a-fA-F]{64}\\z", invariant) &&
+                        (urlValue as string == "https://game.example/emulador-desktop/widget/releases/FenveBex.Widget-" + version + ".zip");
                 }
             }
             catch (WebException error)
             {
                 // Only HTTP error replies record a status. Other failures leave 0.
-                using (HttpWebResponse response = error.Response as HttpWebResponse) if (response != null) http = (Int32)response.StatusCode;
+                using (HttpWebResponse response = error.Response as HttpWebResponse) if (response != null) httpStatus = (Int32)response.StatusCode;
             }
             catch { }
             try
@@ -183,11 +183,11 @@ namespace FenveBex
                 Directory.CreateDirectory(directory);
                 // The report is written even when the check failed, with zero or empty fields for
                 // the steps that were never reached.
-                File.WriteAllText(Path.Combine(directory, "network.json"), Json.Serialize(new { ok = copied, protocol = ServicePointManager.SecurityProtocol.ToString(), process_bits = IntPtr.Size * 8, status = http, version = VersionString, published_version = version, bytes, sha256 = digest }), new UTF8Encoding(false));
+                File.WriteAllText(Path.Combine(directory, "network.json"), Json.Serialize(new { ok = manifestValid, protocol = ServicePointManager.SecurityProtocol.ToString(), process_bits = IntPtr.Size * 8, status = httpStatus, version = VersionString, published_version = version, bytes, sha256 = digest }), new UTF8Encoding(false));
             }
             catch { return 1; }
             // Returns 0 only when the manifest passed and the report was written.
-            return copied ? 0 : 1;
+            return manifestValid ? 0 : 1;
         }
     }
 }
