@@ -62,7 +62,7 @@ namespace FenveBex
         /// <summary>
         /// The process's explicit AppUserModelID, or "" when none was set.
         /// </summary>
-        internal static string CurrentProcessId()
+        internal static string CurrentAppUserModelId()
         {
             string id;
             return GetCurrentProcessExplicitAppUserModelID(out id) == 0 ? id : "";
@@ -117,7 +117,7 @@ namespace FenveBex
         /// The shell's rule for a taskbar button: a window with WS_EX_APPWINDOW, or an unowned
         /// window that is not a tool window.
         /// </summary>
-        internal static bool TaskbarButton(IntPtr window)
+        internal static bool HasTaskbarButton(IntPtr window)
         {
             int style = GetWindowLong(window, GWL_EXSTYLE);
             return (style & WS_EX_APPWINDOW) != 0 || (GetWindow(window, GW_OWNER) == IntPtr.Zero && (style & WS_EX_TOOLWINDOW) == 0);
@@ -133,7 +133,7 @@ namespace FenveBex
             EnumWindows(delegate(IntPtr window, IntPtr data)
             {
                 uint pid; GetWindowThreadProcessId(window, out pid);
-                if (pid == own && IsWindowVisible(window) && TaskbarButton(window)) count++;
+                if (pid == own && IsWindowVisible(window) && HasTaskbarButton(window)) count++;
                 return true;
             }, IntPtr.Zero);
             return count;

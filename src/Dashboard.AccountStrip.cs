@@ -325,10 +325,10 @@ namespace FenveBex
    foreach(Control child in root.Controls)text.Append('\n').Append(ControlText(child));
    return text.ToString();
   }
-  private void Capture230(string name,Size viewport,float renderer,bool pass,bool popup=false)
+  private void Capture230(string name,Size viewport,float dpiScale,bool pass,bool popup=false)
   {
-   // The name encodes the viewport and scale. For example, renderer 1.5 gives dpi150.
-   string png="230-"+name+"-"+viewport.Width+"x"+viewport.Height+"-dpi"+(int)(renderer*100)+".png";string hash="";bool captured=false;int width=0,height=0;
+   // The name encodes the viewport and scale. For example, dpiScale 1.5 gives dpi150.
+   string png="230-"+name+"-"+viewport.Width+"x"+viewport.Height+"-dpi"+(int)(dpiScale*100)+".png";string hash="";bool captured=false;int width=0,height=0;
    try
    {
     Control target=popup?(Control)sourcePopover:this;
@@ -354,7 +354,7 @@ namespace FenveBex
    }catch{captured=false;}
    // The hash is taken only for a valid capture. Failed cases keep an empty hash.
    if(captured)using(var sha=SHA256.Create())hash=BitConverter.ToString(sha.ComputeHash(File.ReadAllBytes(Path.Combine(qaDirectory,png)))).Replace("-","").ToLowerInvariant();
-   qa230&=pass&&captured;qa230Cases.Add(new{name,language=Lang,viewport_width=viewport.Width,viewport_height=viewport.Height,scale_percent=(int)(renderer*100),capture=png,capture_sha256=hash,pass=pass&&captured,native_draw_to_bitmap=captured,synthetic_data=true,dpi_renderer_scaled=true,popup,capture_width=width,capture_height=height});
+   qa230&=pass&&captured;qa230Cases.Add(new{name,language=Lang,viewport_width=viewport.Width,viewport_height=viewport.Height,scale_percent=(int)(dpiScale*100),capture=png,capture_sha256=hash,pass=pass&&captured,native_draw_to_bitmap=captured,synthetic_data=true,dpi_renderer_scaled=true,popup,capture_width=width,capture_height=height});
    GC.Collect();GC.WaitForPendingFinalizers();
   }
   private object Qa230Account(string id,string state,object h5,object week,object reset5,object resetWeek,object returns,object measured,object rank,bool reserve=false,string provider="claude")
@@ -364,7 +364,7 @@ namespace FenveBex
   private bool Qa230Layout()
   {
    // Every hit area must lie inside the logical surface, with 1 px of tolerance.
-   bool noHit=hits.TrueForAll(hit=>hit.Bounds.X>=-1&&hit.Bounds.Y>=-1&&hit.Bounds.Right<=LW+1&&hit.Bounds.Bottom<=LH+1);
+   bool hitsInside=hits.TrueForAll(hit=>hit.Bounds.X>=-1&&hit.Bounds.Y>=-1&&hit.Bounds.Right<=LW+1&&hit.Bounds.Bottom<=LH+1);
    // Exactly five perimeter controls must be present, and none may overlap another.
    var perimeter=hits.FindAll(h=>h.Kind=="share"||h.Kind=="add-source"||h.Kind=="source-filter"||h.Kind=="work-focus"||h.Kind=="mode-menu");bool nonOverlapping=perimeter.Count==5;
    for(int i=0;i<perimeter.Count;i++)for(int j=i+1;j<perimeter.Count;j++)nonOverlapping&=!perimeter[i].Bounds.IntersectsWith(perimeter[j].Bounds);
@@ -372,7 +372,7 @@ namespace FenveBex
    foreach(var h in perimeter)nonOverlapping&=h.Bounds.Y>=Header+FlowHeight&&h.Bounds.Bottom<navBounds.Top;
    // Each label must fit its button with 4 px to spare. source-filter has no text and is skipped.
    using(var g=CreateGraphics()){foreach(var h in perimeter){string text=h.Kind=="share"?T("Compartilhar","Share","共有"):h.Kind=="add-source"?T("+ Adicionar fonte","+ Add source","＋接続先"):h.Kind=="work-focus"?T("Fila e atividades","Queue and activity","キュー・履歴"):h.Kind=="mode-menu"?T("Painel ▾","Panel ▾","パネル ▾"):"";if(text.Length>0)nonOverlapping&=g.MeasureString(text,small).Width<=h.Bounds.Width-4;}}
-      return noHit&&nonOverlapping&&detailBounds.Width>300&&navBounds.Top==164&&navBounds.Bottom<=LH;
+      return hitsInside&&nonOverlapping&&detailBounds.Width>300&&navBounds.Top==164&&navBounds.Bottom<=LH;
   }
   private string VaultPath { get { return Path.Combine(Path.GetDirectoryName(settingsPath),"widget-sources.dpapi"); } }
   private string HomeName { get { return T("Casa","Home","ホーム"); } }

@@ -121,7 +121,7 @@ namespace FenveBex {
   }
 
   private async void RetrySettingsStartup() { settingsScroll=0; await RefreshSettingsStartup(false,null); }
-  private async void UpdateAfterTransfer(object sender,EventArgs e) { await RefreshSettingsStartup(!settingsStartupError,null); }
+  private async void ToggleSettingsStartup(object sender,EventArgs e) { await RefreshSettingsStartup(!settingsStartupError,null); }
 
   private void UpdateDownloadProgress(CancellationTokenSource cancel,AtualizacaoMedicao estado) {
    // A progress report from a replaced or cancelled download is dropped, matched by reference to

@@ -247,11 +247,11 @@ namespace FenveBex {
       Result(req, SourceCurrent(s), s.Error, null);
       PushPainel();
     }
-    async void MenuStartupVoid() {
+    async void RefreshStartupAndPost() {
       await RefreshSettingsStartup(false, default(bool?));
       PostSettings();
     }
-    async void MenuUpdateVoid() {
+    async void CheckUpdateAndPost() {
       await CheckUpdate(true); PostUpdate();
     }
     async void SettingsResetSection(string section) {

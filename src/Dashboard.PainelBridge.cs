@@ -335,7 +335,7 @@ internal sealed partial class Dashboard : Form {
           Post(D("t", "perfil.estado", "sessao", D("tipo", "local")));
           // A route that was queued while the panel was loading is delivered only after hello and
           // the first snapshot.
-          PushPainel(); if (pendingPainelRoute != null) { Post(pendingPainelRoute); pendingPainelRoute = null; } MenuStartupVoid(); break;
+          PushPainel(); if (pendingPainelRoute != null) { Post(pendingPainelRoute); pendingPainelRoute = null; } RefreshStartupAndPost(); break;
         // A request whose req is not exactly 36 characters gets no reply.
         case "perfil.equipar": if (req.Length == 36)
           // A standalone panel cannot resolve/download/verify a FenveBex capability.
@@ -355,7 +355,7 @@ internal sealed partial class Dashboard : Form {
         case "conn.remove": string id = S(Get(message, "id")); BeginInvoke(new Action(() => ConnRemove(req, id))); break;
         case "export": string name = S(Get(message, "name")), content = S(Get(message, "content"));
           BeginInvoke(new Action(() => { PainelExport(req, name, content); PushPainel(); })); break;
-        case "open": PainelOpen(S(Get(message, "what"))); break; case "update.check": MenuUpdateVoid(); break;
+        case "open": PainelOpen(S(Get(message, "what"))); break; case "update.check": CheckUpdateAndPost(); break;
         case "update.apply": UpdateAction(); break;
         case "notify.test": if (tray != null) tray.ShowBalloonTip(4000, "GeControl · " + T("teste", "test", "テスト"), T("Notificações nativas funcionando.", "Native notifications are working.", "ネイティブ通知は正常です。"), ToolTipIcon.Info); break;
         case "notify.event":

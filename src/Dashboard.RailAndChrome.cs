@@ -73,7 +73,7 @@ namespace FenveBex {
         taskbarItem=new ToolStripMenuItem(T("Botão na barra de tarefas","Taskbar button","タスクバーに表示"),null,delegate{SetTaskbar(!taskbar);SaveSettings();}){Checked=taskbar};
         reduceEffectsItem=new ToolStripMenuItem(T("Reduzir efeitos","Reduce effects","効果を減らす"),null,delegate{ToggleHouseEffects();}){Checked=reduceHouseEffects};
         startupItem=new ToolStripMenuItem(T("Iniciar com o Windows","Start with Windows","Windows起動時に開始"),null,StartupMenu_Click);
-        menu.Items.AddRange(new ToolStripItem[]{new ToolStripSeparator(),pinItem,taskbarItem,reduceEffectsItem,startupItem,new ToolStripMenuItem(T("Procurar atualização","Check for updates","更新を確認"),null,delegate{MenuUpdateVoid();}),new ToolStripSeparator(),new ToolStripMenuItem(T("Sair","Exit","終了"),null,delegate{Exit();})});
+        menu.Items.AddRange(new ToolStripItem[]{new ToolStripSeparator(),pinItem,taskbarItem,reduceEffectsItem,startupItem,new ToolStripMenuItem(T("Procurar atualização","Check for updates","更新を確認"),null,delegate{CheckUpdateAndPost();}),new ToolStripSeparator(),new ToolStripMenuItem(T("Sair","Exit","終了"),null,delegate{Exit();})});
         menu.Opening+=delegate{RefreshStartupState();};
         return menu;
     }

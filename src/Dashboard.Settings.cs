@@ -235,7 +235,7 @@ namespace FenveBex {
                 // Effects and startup return here and skip the shared SaveSettings and Invalidate
                 // at the end.
                 case "effects": ToggleHouseEffects(); return true;
-                case "startup": UpdateAfterTransfer(this, EventArgs.Empty); return true;
+                case "startup": ToggleSettingsStartup(this, EventArgs.Empty); return true;
                 case "alerts":
                     desktopAlerts = !desktopAlerts;
                     // Clearing the baseline makes the next pass treat the alerts already present

@@ -30,7 +30,7 @@ internal sealed partial class Dashboard : Form {
                 && !filterMenu.ShowImageMargin && filterMenu.ShowCheckMargin
                 && ((ToolStripMenuItem)filterMenu.Items[1]).Checked && !((ToolStripMenuItem)filterMenu.Items[0]).Checked);
             FeedCheck("231_filter_toolwindow", AppIdentity.PopupIsToolWindow(filterMenu.Handle));
-            FeedCheck("231_process_identity", AppIdentity.CurrentProcessId() == "FenveBex.GeControl");
+            FeedCheck("231_process_identity", AppIdentity.CurrentAppUserModelId() == "FenveBex.GeControl");
             FeedCheck("231_filter_font", Math.Abs(filterMenu.Font.Size - 12) < 0.1 && filterMenu.Font.FontFamily.Name == normal.FontFamily.Name);
             ((ToolStripMenuItem)filterMenu.Items[0]).Select();
             using (var shot = new Bitmap(filterMenu.Width, filterMenu.Height)) {

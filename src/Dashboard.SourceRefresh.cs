@@ -197,7 +197,7 @@ private sealed class AddSourcePopup
   try{
    try{
     KeyValuePair<string,string> parsed=owner.ParseSourcePaste(text.Text,token.Visible?token.Text:"");
-    await owner.AddSource(parsed.Key,parsed.Value,"",Open,"");
+    await owner.AddSource(parsed.Key,parsed.Value,"",IsOpen,"");
     // The popup can close while the test connection runs. Once it is gone, no control is touched
     // and the result is dropped.
     if(panel.IsDisposed||popup.IsDisposed||!popup.Visible)return;
@@ -221,7 +221,7 @@ private sealed class AddSourcePopup
    if(!panel.IsDisposed){text.ReadOnly=completed;token.ReadOnly=completed;add.Enabled=!completed;transfer.Enabled=true;fit();}
   }
  }
- public bool Open(){return !owner.disposed&&!panel.IsDisposed&&!popup.IsDisposed&&popup.Visible;}
+ public bool IsOpen(){return !owner.disposed&&!panel.IsDisposed&&!popup.IsDisposed&&popup.Visible;}
 }
 
 private sealed partial class ReadSharePanel

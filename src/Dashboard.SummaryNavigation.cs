@@ -145,7 +145,7 @@ internal sealed partial class Dashboard : Form {
                 !QaMemoryClockAllowed(true, double.PositiveInfinity) &&
                 !QaMemoryClockAllowed(true, 0));
             Check230("231_shell_process_identity",
-                AppIdentity.CurrentProcessId() == "FenveBex.GeControl");
+                AppIdentity.CurrentAppUserModelId() == "FenveBex.GeControl");
             int baselineTaskbar = AppIdentity.TaskbarWindowCount();
             // Opacity 0 keeps the probe invisible while it still adds a taskbar window.
             using (ShellEligibilityProbe probe = new ShellEligibilityProbe {

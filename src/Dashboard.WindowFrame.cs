@@ -261,7 +261,7 @@ sealed partial class Dashboard:Form{
  /// Width is clamped to [PanelMinWindowWidth, 2600] and height to [440, 1800]. A missing value
  /// keeps the current size.
  /// </summary>
- Size MonitorPanelSize(object layout){return new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(layout,"width"),normalPanelSize.Width))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(layout,"height"),normalPanelSize.Height))));}
+ Size MonitorPanelSize(object layout){return new Size((int)Math.Max(PanelMinWindowWidth,Math.Min(2600d,N(Get(layout,"width"),normalPanelSize.Width))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(layout,"height"),normalPanelSize.Height))));}
  void LoadWindowSettings(object data){
   string mode=S(Get(data,"panel_mode"));
   // Strip (compact) mode exists only in the legacy layout. Elsewhere such settings are only
@@ -272,7 +272,7 @@ sealed partial class Dashboard:Form{
   monitorLayouts.Clear();
   // At most 16 monitor layouts are loaded.
   foreach(var kv in Map(Get(data,"monitor_layouts")))if(monitorLayouts.Count<16)monitorLayouts[kv.Key]=kv.Value;
-  normalPanelSize=new Size((int)Math.Max((double)PanelMinWindowWidth,Math.Min(2600d,N(Get(data,"panel_width"),1120))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(data,"panel_height"),680))));
+  normalPanelSize=new Size((int)Math.Max(PanelMinWindowWidth,Math.Min(2600d,N(Get(data,"panel_width"),1120))),(int)Math.Max(NormalMinWindowHeight,Math.Min(1800d,N(Get(data,"panel_height"),680))));
  }
  void AddWindowSettings(Dictionary<string,object> data){data["panel_mode"]=compact?"strip":panelMode;data["panel_width"]=normalPanelSize.Width;data["panel_height"]=normalPanelSize.Height;data["monitor_layouts"]=monitorLayouts;}
  Task BeginShownLoad(Func<Task> firstFetch){ResizeDashboard();return firstFetch();}

@@ -43,8 +43,8 @@ namespace FenveBex
             }
             return new
             {
-                schema = 1, version = Program.VersionString, app_id = AppIdentity.CurrentProcessId(),
-                taskbar_button = AppIdentity.TaskbarButton(window), taskbar_windows = AppIdentity.TaskbarWindowCount(),
+                schema = 1, version = Program.VersionString, app_id = AppIdentity.CurrentAppUserModelId(),
+                taskbar_button = AppIdentity.HasTaskbarButton(window), taskbar_windows = AppIdentity.TaskbarWindowCount(),
                 style = GetWindowLong(window, GWL_STYLE), ex_style = GetWindowLong(window, GWL_EXSTYLE),
                 visible, iconic, dpi = GetDpiForWindow(window),
                 bounds = new { x = bounds.X, y = bounds.Y, width = bounds.Width, height = bounds.Height }, image,
