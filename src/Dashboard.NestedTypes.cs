@@ -207,7 +207,7 @@ internal sealed partial class Dashboard : Form {
    for(int index=count-1;index>=0;index--){Byte(integerDigits[index]);Byte(0);}
    return true;
   }
-  private string[] Keys(Dictionary<string,object> map){
+  private string[] OrderedKeys(Dictionary<string,object> map){
    // Shortcut for the common history map: when it holds exactly the seven history keys under an
    // exact-case comparer, the fixed array is returned instead of copying and sorting. This gives
    // the same bytes only because historyKeys is already in ordinal order, so any key added there
@@ -257,7 +257,7 @@ internal sealed partial class Dashboard : Form {
    string text=value as string;if(text!=null){Text(text);return;}
    Dictionary<string,object> map=value as Dictionary<string,object>;
    if(map!=null){
-    Byte(2);foreach(string key in Keys(map)){
+    Byte(2);foreach(string key in OrderedKeys(map)){
      if(exclude&&NonVisualTelemetry.Contains(key))continue;
      Byte(1);Text(key);Write(map[key],exclude,depth+1);
     }

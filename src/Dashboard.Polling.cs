@@ -155,7 +155,7 @@ namespace FenveBex
    fetching=true;
    try
    {
-    RefreshLocalConfig();
+    RefreshLocalWsl();
     var endpoint=File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"endpoint.txt")).Trim();
     Uri uri;
     // Anything other than an https address on the one fixed host, under the widget path, throws

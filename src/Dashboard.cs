@@ -222,7 +222,7 @@ namespace FenveBex
             this.Text = "GeControl " + Program.VersionString;
             FormBorderStyle = FormBorderStyle.None; AutoScaleMode = AutoScaleMode.None; DoubleBuffered = true; BackColor = Color.FromArgb(16, 21, 31);
             StartPosition = FormStartPosition.Manual; scale = 1; selected = "summary:all"; detailTab = "running";
-            brandApplicationIcon = BrandIcon.LoadApplication(); Icon = brandApplicationIcon; trayIcon = BrandIcon.LoadTray(BrandIcon.LightTaskbar(), Math.Max(16, SystemInformation.SmallIconSize.Width)); InitializeBrandDpi(); InitializeHouseRows(); if (!test) RefreshLocalConfig();
+            brandApplicationIcon = BrandIcon.LoadApplication(); Icon = brandApplicationIcon; trayIcon = BrandIcon.LoadTray(BrandIcon.LightTaskbar(), Math.Max(16, SystemInformation.SmallIconSize.Width)); InitializeBrandDpi(); InitializeHouseRows(); if (!test) RefreshLocalWsl();
             LoadSettings(); LoadSources(null); if (GroupSummarySelected) selected = SummarySelection(sourceFilter); ShowInTaskbar = taskbar && !test; Size = new Size(934, 354);
             // Test mode puts the window far off-screen and fully transparent, so it is never seen.
             if (test) { Location = new Point(-24000, -24000); Opacity = 0; }
