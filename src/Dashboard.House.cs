@@ -480,7 +480,7 @@ namespace FenveBex {
       HouseBeginScroll(totalHeight, area);
       GraphicsState state = g.Save(); g.SetClip(area, CombineMode.Intersect);
       float y = area.Y - houseScroll;
-      // Second pass repeats the same row heights; y must advance by the same rowHeight plus 12
+      // Second pass repeats the same row heights; y must advance by the same rowHeight plus cardGap
       // as the first pass, or the scroll range and the drawn content drift apart.
       for (int i = 0; i < visible.Count; i += columns) {
         float rowHeight = 255;

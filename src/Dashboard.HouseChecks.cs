@@ -142,7 +142,7 @@ sealed partial class Dashboard : Form {
  // houseProfileId was never saved, so it is reset to empty rather than restored.
  houseView=oldView;houseProfileId="";houseOpen=oldOpen;sourceFilter=oldSource;selected=oldSelected;dashboardData=oldData;flow=oldFlow;homeFlow=oldHomeFlow;
    epoch=oldEpoch;scale=oldScale;ClientSize=oldSize;houseScroll=oldScroll;
-   // savedHomeMachines is the copy of homeMachines; savedMachines is the copy of the field.
+   // savedHomeMachines is the copy of homeMachines; savedMachines is the copy of this.machines.
    homeMachines.Clear();homeMachines.AddRange(savedHomeMachines);this.machines.Clear();this.machines.AddRange(savedMachines);
    houseMachineFilter=houseHovered="";
    houseAnimateInQa=false;houseTimer.Stop();houseAnimated.Clear();InvalidateTelemetry();
